@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace GalveRix.Analysis;
+
+public static partial class OpenSeesRunner
+{
+    // ---- collapse pushdown -------------------------------------------------------------
+
+    /// <summary>
+    /// Turns the recorder output of the collapse analysis into what the viewer plays: one frame set
+    /// per pushdown step it recorded, each with its own moments, and the timeline between them.
+    /// </summary>
+    private static JsonObject ParseCollapse(string text, Plan plan)
+    {
+        double Dbl(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+        int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+
+        var b = plan.Collapse;
+        var dynamic = b.Procedure == "dynamic";
+        var x = new List<double> { 0 };
+        var disp = new List<double> { 0 };
+        var factor = new List<double> { 1 };                 // pushdown load factor / gravity multiplier
+        var events = new List<(int step, int element, int end, string kind)>();
+        var hingeLimit = new Dictionary<(int Element, int End), double>();
+        var phi = new Dictionary<(int, int), SortedDictionary<int, double>>();
+        var vShear = new Dictionary<(int, int), SortedDictionary<int, double>>();
+        var hm = new Dictionary<(int, int), (double My, double Mz)>();
+        var modes = new List<(int n, double f, double mass, double area)>();
+        var columns = new JsonArray();
+        var verticalMode = Array.Empty<double>();
+        int omegaStep = -1, stopStep = -1, collapseStep = -1, removed = -1;
+        double removalArea = 0;
+        var steps = new List<int>();
+        var MsBy = new Dictionary<int, Dictionary<int, double[]>>();
+        var RsBy = new Dictionary<int, Dictionary<int, double[]>>();
+        var PsBy = new Dictionary<int, Dictionary<int, (double Mz, double My)>>();
+        var BsBy = new Dictionary<int, Dictionary<int, double[]>>();
+
+        var lines = text.Split('\n');
+        for (var i = 0; i < lines.Length; i++)
+        {
+            var l = lines[i];
+            var f = l.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (f.Length < 2) continue;
+            switch (f[0])
+            {
+                case "P":
+                    if (Int(f[1]) <= 0) break;
+                    x.Add(Dbl(f[2])); disp.Add(Dbl(f[3])); factor.Add(f.Length > 4 ? Dbl(f[4]) : 1);
+                    break;
+                case "RF":
+                    columns.Add(new JsonObject { ["node"] = Int(f[1]), ["f"] = new JsonArray(Numbers(f, 2).Select(v => (JsonNode?)Sig(v)).ToArray()) });
+                    break;
+                case "M":
+                    modes.Add((Int(f[1]), Dbl(f[2]), Dbl(f[3]), Dbl(f[4])));
+                    break;
+                case "VERT":
+                    verticalMode = Numbers(f, 1);
+                    break;
+                case "REMOVED":
+                    removed = Int(f[1]);
+                    break;
+                case "OMEGA":
+                    if (omegaStep < 0) omegaStep = Int(f[1]);
+                    break;
+                case "STOP":
+                    stopStep = Int(f[1]);
+                    break;
+                case "COLLAPSE":
+                    collapseStep = Int(f[1]);
+                    break;
+                case "AREA":
+                    removalArea = Dbl(f[1]);
+                    break;
+                case "C":
+                case "Y":
+                    events.Add((Int(f[1]), Int(f[2]), Int(f[3]), f[0] == "Y" ? "yield" : "crush"));
+                    if (f[0] == "Y" && f.Length > 4) hingeLimit[(Int(f[2]), Int(f[3]))] = Dbl(f[4]);
+                    break;
+                case "V":
+                    events.Add((Int(f[1]), Int(f[2]), Int(f[3]), "shear"));
+                    break;
+                case "H":
+                    var key = (Int(f[2]), Int(f[3]));
+                    if (!phi.TryGetValue(key, out var map)) phi[key] = map = new SortedDictionary<int, double>();
+                    map[Int(f[1])] = Dbl(f[4]);
+                    if (f.Length > 5)
+                    {
+                        if (!vShear.TryGetValue(key, out var sh)) vShear[key] = sh = new SortedDictionary<int, double>();
+                        sh[Int(f[1])] = Dbl(f[5]);
+                    }
+                    break;
+                case "HM":
+                    hm[(Int(f[1]), Int(f[2]))] = (Dbl(f[3]), Dbl(f[4]));
+                    break;
+                case "F":
+                    steps.Add(Int(f[1]));
+                    break;
+                case "U":
+                    CollapseSlot(MsBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    break;
+                case "R":
+                    CollapseSlot(RsBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    break;
+                case "B":
+                    CollapseSlot(BsBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    break;
+                case "S":
+                    CollapseSlot(PsBy, Int(f[1]))[Int(f[2])] = (Dbl(f[3]), Dbl(f[4]));
+                    break;
+            }
+        }
+
+        if (x.Count < 2 && stopStep < 0 && collapseStep < 0)
+            throw new InvalidOperationException("OpenSees returned no step after the column removal (the first step did not converge).");
+
+        steps = steps.Distinct().OrderBy(s => s).ToList();
+
+        // One frame set per step that was recorded, each with its own moments.
+        var frames = BuildFrames(plan, steps, MsBy, RsBy, PsBy, BsBy,
+            s => s == 0 ? "Gravity loads, intact frame" :
+                 dynamic ? $"t = {X(x, s):0.000} s · drop {X(disp, s) * -1000:0.0} mm" :
+                           $"load factor {X(factor, s):0.00} · drop {X(disp, s) * -1000:0.0} mm",
+            s => dynamic ? X(x, s) : s);
+
+        // Peak after the removal (step 0 is the intact frame).
+        var peakIndex = 0;
+        for (var s = 1; s < disp.Count; s++) if (Math.Abs(disp[s]) > Math.Abs(disp[peakIndex])) peakIndex = s;
+
+        var hinges = new JsonArray();
+        foreach (var (key, rot) in phi.Where(h => plan.HingeEnds?.Contains(h.Key) ?? true).OrderBy(h => h.Key.Item1).ThenBy(h => h.Key.Item2))
+        {
+            var (e, n) = key;
+            var limit = hm.GetValueOrDefault((e, n));
+            hinges.Add(new JsonObject
+            {
+                ["element"] = e, ["end"] = n,
+                ["phiY"] = hingeLimit.TryGetValue((e, n), out var yield) ? yield : null,
+                ["phi"] = new JsonArray(rot.Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
+                ["phiMax"] = Math.Max(limit.My, rot.Values.Max()),
+                ["v"] = new JsonArray((vShear.GetValueOrDefault((e, n)) ?? new SortedDictionary<int, double>()).Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
+                ["vMax"] = limit.Mz,
+            });
+        }
+
+        var events2 = new JsonArray();
+        foreach (var (s, e, n, kind) in events)
+            events2.Add(new JsonObject { ["step"] = s, ["x"] = X(x, s), ["element"] = e, ["end"] = n, ["kind"] = kind });
+
+        var sc = plan.Collapse;
+        var scenario = sc.Scenario;
+        var collapsed = collapseStep >= 0;
+        var stopped = !collapsed && stopStep >= 0;
+        var entry = new JsonObject
+        {
+            ["name"] = sc.Name,
+            ["location"] = scenario["location"]?.DeepClone(),
+            ["storey"] = scenario["storey"]?.DeepClone(),
+            ["node"] = sc.Node,
+            ["elements"] = scenario["elements"]?.DeepClone(),
+            ["procedure"] = sc.Procedure,
+            ["span"] = scenario["span"]?.DeepClone(),
+            ["limit"] = sc.Limit,
+            ["x"] = new JsonArray(x.Select(v => (JsonNode?)Sig(v)).ToArray()),
+            ["disp"] = new JsonArray(disp.Select(v => (JsonNode?)Sig(v)).ToArray()),
+            ["peak"] = new JsonObject { ["disp"] = disp[peakIndex], ["x"] = x[peakIndex], ["step"] = peakIndex },
+            ["final"] = disp[^1],
+            ["removedStep"] = removed,
+            ["columnForces"] = columns,
+            ["events"] = events2,
+            ["hinges"] = hinges,
+            ["collapsed"] = collapsed,
+            ["stopped"] = stopped,
+        };
+        if (collapsed || stopped)
+            entry["collapse"] = new JsonObject
+            {
+                ["step"] = collapseStep >= 0 ? collapseStep : stopStep,
+                ["x"] = X(x, collapseStep >= 0 ? collapseStep : stopStep),
+                ["reason"] = collapseStep >= 0 ? "displacement" : "convergence",
+            };
+
+        if (dynamic)
+        {
+            entry["modes"] = new JsonArray(modes.Select(m => (JsonNode?)new JsonObject
+            {
+                ["mode"] = m.n,
+                ["period"] = m.f > 0 ? 2 * Math.PI / m.f : 0.0,
+                ["verticalMass"] = m.mass,
+            }).ToArray());
+            if (verticalMode.Length >= 5)
+            {
+                entry["verticalMode"] = (int)verticalMode[0];
+                entry["period"] = verticalMode[1];
+                entry["rampTime"] = verticalMode[2];
+                entry["damping"] = new JsonObject { ["ratio"] = sc.Damping, ["alpha"] = verticalMode[3], ["beta"] = verticalMode[4] };
+                var tail = Enumerable.Range(0, x.Count).Where(i => x[i] >= x[^1] - verticalMode[1]).ToList();
+                if (!collapsed && !stopped && tail.Count > 2)
+                    entry["steady"] = tail.Average(i => disp[i]);
+            }
+        }
+        else
+        {
+            entry["factor"] = new JsonArray(factor.Select(v => (JsonNode?)Sig(v)).ToArray());
+            entry["omega"] = sc.Omega;
+            entry["omegaStep"] = omegaStep;
+            entry["capacity"] = factor.Max();
+            entry["areaLoad"] = removalArea;
+            if (removed >= 0) entry["removalDisp"] = X(disp, removed);
+        }
+
+        var notes = new JsonArray();
+        foreach (var w in plan.Warnings) notes.Add(w);
+        var already = events.Where(e => e.step == 0 && e.kind == "yield").Select(e => e.element).Distinct().Count();
+        if (already > 0)
+            notes.Add($"{already} member{(already == 1 ? "" : "s")} already yield under the gravity loads of the intact frame: their reinforcement is not enough for them.");
+        if (collapsed)
+            notes.Add($"Collapse: the node above the removed column dropped more than {sc.Limit * 1000:0} mm.");
+        else if (stopped)
+            notes.Add("The analysis stopped: it did not converge after the column removal, before the drop reached the collapse limit. Likely a collapse, but not shown by the drop: read the hinges and the drop at the stop.");
+        else if (!dynamic && omegaStep < 0)
+            notes.Add($"The pushdown did not reach the dynamic increase factor Ω_N = {sc.Omega:0.00} (capacity {factor.Max():0.00}).");
+
+        return new JsonObject
+        {
+            ["ok"] = true,
+            ["analysis"] = plan.Analysis,
+            ["nodeIds"] = new JsonArray(plan.NodeIds.Select(n => (JsonNode?)n).ToArray()),
+            ["frames"] = frames,
+            ["frameCollapse"] = new JsonObject { ["procedure"] = sc.Procedure, ["scenarios"] = new JsonArray(entry) },
+            ["warnings"] = notes,
+        };
+    }
+
+    private static Dictionary<int, T> CollapseSlot<T>(Dictionary<int, Dictionary<int, T>> d, int step)
+    {
+        if (!d.TryGetValue(step, out var m)) d[step] = m = new Dictionary<int, T>();
+        return m;
+    }
+}

@@ -1,0 +1,30 @@
+using GalveRix.Analysis;
+
+namespace GalveRix.Analysis;
+
+/// Assembler's view of a line load.
+internal static class LineLoad
+{
+    /// <summary>
+    /// Linear load on an element of intrinsic length: the fixed-end forces (q·L/2 each node);
+    /// a beam element also gets the fixed-end moments (q·L²/12). <paramref name="projected"/>
+    /// converts the plain-length load to its projection on the member.
+    /// </summary>
+    public static void Apply(V3 a, V3 b, V3 q,
+        bool beam, int nodeA, int nodeB, Thermal.AddForce add, bool projected = false)
+    {
+        V3 axis = b - a;
+        double lm = axis.Length;
+        if (lm <= 0) return;
+        if (projected && q.Length > 0)
+        {
+            var qu = q;
+            var sinb = V3.Cross(axis / lm, q.Normalized);         // sine factor between them
+            q = qu * sinb.Length;
+        }
+        var half = q * (lm / 2.0);
+        var torque = beam ? V3.Cross(axis / lm, q) * (lm * lm / 12.0) : default;
+        add(nodeA, half, torque);
+        add(nodeB, half, torque * -1.0);
+    }
+}

@@ -1,0 +1,5 @@
+namespace GalveRix.Analysis;
+
+public static partial class OpenSeesJacket
+{
+}

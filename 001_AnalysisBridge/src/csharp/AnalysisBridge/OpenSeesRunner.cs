@@ -1,0 +1,190 @@
+using System.Text.Json.Nodes;
+
+namespace GalveRix.Analysis;
+
+public static partial class OpenSeesRunner
+{
+    /// <summary>任程响应协议：协议块追加规则。</summary>
+    internal static void AppendTimeHistoryOutput(System.Text.StringBuilder sb) {
+        // 两自由度分别回信：双向地震的峰值不是各分量峰值的包络。
+        sb.AppendLine(
+            "puts $fh \"PK $pkU $pkUt $pkV $pkVt $pkU2 $pkU2t $pkV2 $pkV2t\"\r\n" +
+            "for {set i 1} {$i <= $nlev} {incr i} {\r\n" +
+            "  puts $fh \"ST $i $dmax($i,$dof) $dtime($i,$dof) $dcur($i,$dof)\"\r\n" +
+            "  puts $fh \"ST2 $i $dmax($i,$dof2) $dtime($i,$dof2) $dcur($i,$dof2)\"\r\n" +
+            "}\r\n" +
+            "foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info exists phiMax($id,$end)]} { puts $fh \"HM $id $end $phiMax($id,$end) $vMax($id,$end)\" } } }\r\n" +
+            // 井架 AX-T1.4：必须在 remove recorders 之前读结果。
+            "if {[llength [info procs fea_wg_peaks]]} { fea_wg_peaks }\r\n" +
+            "remove recorders\r\n" +
+            "foreach {tag name} {FA floors.out EU envU.out EB envB.out} {\r\n" +
+            "  if {[file exists $name]} {\r\n" +
+            "    set rf [open $name r]\r\n" +
+            "    while {[gets $rf line] >= 0} { if {[string trim $line] ne \"\"} { puts $fh \"$tag $line\" } }\r\n" +
+            "    close $rf\r\n" +
+            "  }\r\n" +
+            "}");
+    }
+
+    /// <summary>
+    /// 线弹性加速度反应谱（完全对口 IOPS.acceration_response_spectrum → response.py，
+    /// AX-T1.2 #25）：线性加速度法在 m=1, u0=u'0=0 下的等效求解，每周期 O(1)。
+    /// 地面加速度 mm/s² —— 需要 g 的场合由调用方换算。
+    /// </summary>
+    public static double[] ResponseSpectrum(
+        double dt, double[] a1, double[]? a2, double[] periods, double xi = 0.05)
+    {
+        double At(double[] cn, int cs) => cs < cn.Length ? cn[cs] : 0.0;
+        var sa = new double[periods.Length];
+        for (var pi = 0; pi < periods.Length; pi++)
+        {
+            var t = periods[pi];
+            if (!(t > 0.0))
+            {
+                var peak = 0.0;
+                for (var s = 0; s < a1.Length; s++)
+                    peak = Math.Max(peak, a2 == null
+                        ? Math.Abs(a1[s])
+                        : Math.Sqrt(a1[s] * a1[s] + (s < a2.Length ? a2[s] * a2[s] : 0.0)));
+                sa[pi] = peak;
+                continue;
+            }
+            double w = 2.0 * Math.PI / t, wd = w * Math.Sqrt(1.0 - xi * xi), e = Math.Exp(-xi * w * dt);
+            double sn = Math.Sin(wd * dt), cs2 = Math.Cos(wd * dt), zd = xi / Math.Sqrt(1.0 - xi * xi), k = w * w;
+            double a11 = e * (zd * sn + cs2), a12 = e * sn / wd;
+            double a21 = 1.0 / k * (2.0 * xi / (w * dt) + e * (((1 - 2 * xi * xi) / (wd * dt) - zd) * sn - (1 + 2 * xi / (w * dt)) * cs2));
+            double a22 = 1.0 / k * (1 - 2 * xi / (w * dt) + e * ((2 * xi * xi - 1) / (wd * dt) * sn + 2 * xi / (w * dt) * cs2));
+            double a31 = -e * (w / (t > 0 ? Math.Sqrt(1.0 - xi * xi) : 1.0)) * sn, a32 = e * (cs2 - zd * sn);
+            double a41 = 1.0 / k * (-1 / dt + e * ((w / Math.Sqrt(1.0 - xi * xi) + xi / dt / Math.Sqrt(1.0 - xi * xi)) * sn + cs2 / dt));
+            double a42 = 1.0 / (k * dt) * (1 - e * (zd * sn + cs2));
+            double p = 0, q = 0, vv = 0, ww = 0, peakSa = 0;
+            var nsteps = Math.Max(a1.Length, a2?.Length ?? 0);
+            for (var i = 0; i + 1 < nsteps; i++)
+            {
+                double b10 = -At(a1, i), b11 = -At(a1, i + 1);
+                double pp = a11 * p + a12 * q + a21 * b10 + a22 * b11;
+                double qq = a31 * p + a32 * q + a41 * b10 + a42 * b11;
+                p = pp; q = qq;
+                double rm;
+                if (a2 != null)
+                {
+                    double b20 = -At(a2, i), b21 = -At(a2, i + 1);
+                    double vn = a11 * vv + a12 * ww + a21 * b20 + a22 * b21;
+                    double wn = a31 * vv + a32 * ww + a41 * b20 + a42 * b21;
+                    vv = vn; ww = wn; rm = Math.Sqrt(p * p + vv * vv);
+                }
+                else rm = Math.Abs(p);
+                if (rm > peakSa) peakSa = rm;
+            }
+            sa[pi] = k * peakSa;
+        }
+        return sa;
+    }
+
+    /// <summary>理想均匀地震波按常时步 dt 重采样（线性插值）。</summary>
+    private static double[] Resample(List<double> t, List<double> y, double dt)
+    {
+        if (t.Count == 0) return Array.Empty<double>();
+        int n = (int)Math.Floor(t[^1] / dt + 1e-9) + 1;
+        var r = new double[n];
+        var j = 0;
+        for (var i = 0; i < n; i++)
+        {
+            double ti = i * dt;
+            while (j + 1 < t.Count && t[j + 1] < ti) j++;
+            if (j + 1 >= t.Count) r[i] = y[^1];
+            else
+            {
+                double h = t[j + 1] - t[j];
+                r[i] = h > 0 ? y[j] + (y[j + 1] - y[j]) * Math.Clamp((ti - t[j]) / h, 0.0, 1.0) : y[j + 1];
+            }
+        }
+        return r;
+    }
+
+    /// <summary>指定地面分量在 t 时刻（分量端已由调用方换至结构轴）。</summary>
+    private static double GroundAt(double[]? a, double dt, double t)
+    {
+        if (a == null || a.Length == 0) return 0.0;
+        double p = t / dt;
+        var i = (int)Math.Floor(p);
+        if (i < 0 || i >= a.Length) return 0.0;
+        return i + 1 >= a.Length ? a[i] : a[i] + (a[i + 1] - a[i]) * (p - i);
+    }
+
+    /// <summary>
+    /// 任程层结果：重采样到常时步波 + 线弹性反应谱（IOPS.response.response_spectrum_acc）。
+    /// </summary>
+    private static JsonArray FloorResults(
+        TimeHistoryPlan th, List<double[]> rows, PushoverPlan po, double[] periods)
+    {
+        int dof = po.Dof; double c = po.ShakeC, s = po.ShakeS;
+        var arr = new JsonArray();
+        if (rows.Count == 0 || th.Floors.Count == 0) return arr;
+        var col = th.Floors.SelectMany(f => f.Item2).Distinct().Select((n, i) => (n, i))
+                           .ToDictionary(x => x.n, x => 1 + 2 * x.i);
+        var t = new List<double> { 0.0 };
+        t.AddRange(rows.Select(r => r[0]));
+        JsonArray Arr(double[] cs) => new(cs.Select(ct => (JsonNode)Sig(ct)).ToArray());
+        for (var k = 0; k < th.Floors.Count; k++)
+        {
+            var (z, nodes, mass) = th.Floors[k];
+            double total = mass.Sum();
+            var ax = new List<double> { 0.0 };     // IOPS.response 自续在首个守卫处写 0
+            var ay = new List<double> { 0.0 };
+            foreach (var r in rows)
+            {
+                // 结构轴投影；加速度绝对化须地面分量换至同一结构轴（AX-T1.4）
+                var sum = 0.0; var sumn = 0.0;
+                for (var q = 0; q < nodes.Length; q++)
+                {
+                    var coli = col[nodes[q]];
+                    if (coli + 1 < r.Length) { sum += mass[q] * r[coli]; sumn += mass[q] * r[coli + 1]; }
+                }
+                double dispc = (dof == 1 ? sum : sumn) / total, dispn = (dof == 1 ? sumn : sum) / total;
+                double gc = th.Absolute ? 0.0 : GroundAt(th.Accel, th.Dt, r[0]);
+                double gn = th.Absolute ? 0.0 : GroundAt(th.Accel2, th.Dt, r[0]);
+                ax.Add((c * dispc + s * dispn + gc) / StandardGravity);
+                ay.Add((c * dispn - s * dispc + gn) / StandardGravity);
+            }
+            var au = Resample(t, ax, th.Dt);
+            var av = Resample(t, ay, th.Dt);
+            var entry = new JsonObject
+            {
+                ["index"] = k + 1,
+                ["z"] = z,
+                ["nodes"] = new JsonArray(nodes.Select(nd => (JsonNode)nd).ToArray()),
+                ["pfa"] = new JsonArray(
+                    au.Length == 0 ? 0.0 : au.Max(Math.Abs), av.Length == 0 ? 0.0 : av.Max(Math.Abs)),
+                ["sa"] = new JsonArray(
+                    Arr(ResponseSpectrum(th.Dt, au, null, periods, th.FloorDamping)),
+                    Arr(ResponseSpectrum(th.Dt, av, null, periods, th.FloorDamping))),
+            };
+            if (!th.SummaryOnly)
+                entry["accel"] = new JsonArray(Arr(au), Arr(av));
+            arr.Add(entry);
+        }
+        return arr;
+    }
+
+    /// <summary>
+    /// 模态层结果：周期 + 有效质量比系数（IOPS.response.main_modal_response）。
+    /// </summary>
+    private static JsonArray ModeResults(
+        List<(int Mode, double Omega, double Pf1, double Pf2)> modes, double totalMass)
+    {
+        var arr = new JsonArray();
+        foreach (var m in modes)
+            arr.Add(new JsonObject
+            {
+                ["mode"] = m.Mode,
+                ["period"] = m.Omega > 0 ? 2.0 * Math.PI / m.Omega : 0.0,
+                ["effectiveMass"] = totalMass > 0 ? m.Pf1 / totalMass : 0.0,
+                ["effectiveMass2"] = totalMass > 0 ? m.Pf2 / totalMass : 0.0,
+            });
+        return arr;
+    }
+
+    private static JsonObject ParseTimeHistory(string text, Plan plan)
+        => ParseTimeHistory((IEnumerable<string>)text.Split('\n'), plan);
+}

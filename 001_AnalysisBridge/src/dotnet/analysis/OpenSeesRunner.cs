@@ -1,0 +1,65 @@
+using System.Text.Json;
+
+namespace GalveRix.Analysis;
+
+public static partial class OpenSeesRunner
+{
+    internal sealed partial record SolverSettings
+    {
+        public double RhoInf        // Bathe2p rho
+        {
+            get => bmy;
+            init => bmy = value;
+        }
+
+        public bool ArcLength       // arc-length control
+        {
+            get => bmz;
+            init => bmz = value;
+        }
+
+        public bool Explicit => Integrator is "CentralDifference" or "ExplicitDifference";
+    }
+
+    internal sealed record SiteLayer(
+        double Thickness,
+        double Vs,
+        double Rho,
+        double Nu,
+        string Model,
+        double Phi,
+        double Cu,
+        double Dr,
+        double Hpo,
+        double K);
+
+    public sealed class TimeHistoryPlan
+    {
+        public required double Dt { get; init; }
+        public required double[] Accel { get; init; }
+        public double[]? Accel2 { get; init; }          // orthogonal (bi-directional)
+        public double[]? AccelV { get; init; }          // optional vertical-component excitation
+
+        public bool Bidirectional => Accel2 is not null;
+        public required double Xi { get; init; }
+
+        // Per-floor recorded response: (Z, nodes, directions).
+        public List<(double Z, int[] Nodes, double[] Dirs)> Floors { get; } = [];
+
+        public required double DriftLimit { get; init; }
+
+        // Story Z-spans (bottom, top).
+        public required List<(double Bot, double Top)> Stories { get; init; }
+        public double TotalMass { get; init; }
+
+        // Ductility-based element removal.
+        public bool Absolute { get; set; }
+        public RemovalPlan? Removal { get; init; }
+        public double FloorDamping { get; init; } = 0.05;
+        public int HingeEvery { get; init; } = 1;
+        public bool SummaryOnly { get; init; }
+        public bool ModesOnly { get; init; }
+    }
+
+    public sealed record RemovalPlan(double Fracture, bool Crush, bool Shear, double ExtraTime);
+}
