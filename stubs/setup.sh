@@ -3,3 +3,14 @@
 # (see README, "Stand-ins"). Safe to run again.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+
+need=()
+command -v tclsh >/dev/null || need+=(tcl)
+command -v gcc >/dev/null || need+=(gcc libc6-dev)
+dpkg -s libcjson-dev >/dev/null 2>&1 || need+=(libcjson-dev)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -q && apt-get install -y -q --no-install-recommends "${need[@]}"
+fi
+
+# The native stand-ins for ChronoAdapter and NetgenAdapter (no solve).
+bash stubs/chrono/build.sh
