@@ -5,6 +5,9 @@ using Microsoft.UI.Xaml;
 using System.Linq;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
+// MAUI's global usings name these too; here they are WinUI's.
+using DataPackageOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation;
+using DragEventHandler = Microsoft.UI.Xaml.DragEventHandler;
 
 namespace GalveRix.Desktop;
 

@@ -52,7 +52,7 @@ public sealed class ExpiredPage : ContentPage
 		{
 			Text = "Check for updates",
 			HorizontalOptions = LayoutOptions.Center,
-			IsVisible = ProductInfo.UpdateFeed().Url is not null
+			IsVisible = ProductInfo.UpdateFeed().FeedUrl is not null
 		};
 		_updateButton.Clicked += async (_, _) => await UpdateAsync();
 
@@ -124,10 +124,7 @@ public sealed class ExpiredPage : ContentPage
 			var progress = new Progress<double>(v => _status.Text = $"Downloading {ProductInfo.Name} {_found.Version}… {Math.Round(v * 100)} %");
 			var installer = await updates.DownloadAsync(_found, progress);
 
-			if (installer.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-				System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer, "/passive") { UseShellExecute = true });
-			else
-				System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("msiexec.exe", "/i \"" + installer + "\" /passive") { UseShellExecute = true });
+			StartInstaller(installer);
 			_status.Text = $"Installing {ProductInfo.Name} {_found.Version}…";
 			await Task.Delay(500);                  // let the installer elevate before the app closes
 			Application.Current?.Quit();
@@ -140,5 +137,14 @@ public sealed class ExpiredPage : ContentPage
 		{
 			_updateButton.IsEnabled = true;
 		}
+	}
+
+	/// <summary>Starts a downloaded installer: a setup program as it is, an .msi through msiexec.</summary>
+	public static void StartInstaller(string installer)
+	{
+		if (installer.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer, "/passive") { UseShellExecute = true });
+		else
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("msiexec.exe", "/i \"" + installer + "\" /passive") { UseShellExecute = true });
 	}
 }

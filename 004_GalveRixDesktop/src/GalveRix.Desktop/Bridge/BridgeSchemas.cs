@@ -24,3 +24,15 @@ public sealed record PerformanceStats(
     int LogicalProcessors);
 
 public sealed record RecoveryInfo(string Content, string? OriginalPath, string SavedAt);
+
+public sealed record SystemAppearance(
+    string Accent,
+    string AccentLight1,
+    string AccentLight2,
+    string AccentLight3,
+    string AccentDark1,
+    string AccentDark2,
+    string AccentDark3,
+    double TextScale,
+    bool HighContrast,
+    string Backdrop);

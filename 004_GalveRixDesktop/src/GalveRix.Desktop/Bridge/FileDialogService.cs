@@ -80,7 +80,7 @@ internal sealed partial class FileDialogService : IFileDialogService
         {
             all.Add(new FileFilter(subject, extensions.ToArray()));
         }
-        all.Add(new FileFilter("All files", "*"));
+        all.Add(new FileFilter("All files", new[] { "*" }));
 
         // Each filter is a shown text and a pattern, each NUL ended, and the list
         // ends with one more NUL.

@@ -7,6 +7,18 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using MauiPrefs = Microsoft.Maui.Storage.Preferences;
 using WinColor = Windows.UI.Color;
+// MAUI's global usings name these too; here they are WinUI's.
+using Brush = Microsoft.UI.Xaml.Media.Brush;
+using Grid = Microsoft.UI.Xaml.Controls.Grid;
+using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
+using MenuFlyout = Microsoft.UI.Xaml.Controls.MenuFlyout;
+using MenuFlyoutItem = Microsoft.UI.Xaml.Controls.MenuFlyoutItem;
+using MenuFlyoutSeparator = Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator;
+using Setter = Microsoft.UI.Xaml.Setter;
+using SolidColorBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
+using Style = Microsoft.UI.Xaml.Style;
+using Thickness = Microsoft.UI.Xaml.Thickness;
+using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace GalveRix.Desktop.Shell;
 
