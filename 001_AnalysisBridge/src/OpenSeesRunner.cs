@@ -154,16 +154,16 @@ public static partial class OpenSeesRunner
                     steps.Add(int.Parse(t[1]));
                     break;
                 case "U":
-                    Inner(disp, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    CollapseSlot(disp, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "R":
-                    Inner(dispDia, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    CollapseSlot(dispDia, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "B":
-                    Inner(sps, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    CollapseSlot(sps, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "S":
-                    Inner(flipped, int.Parse(t[1]))[int.Parse(t[2])] = (Dbl(t[3]), Dbl(t[4]));
+                    CollapseSlot(flipped, int.Parse(t[1]))[int.Parse(t[2])] = (Dbl(t[3]), Dbl(t[4]));
                     break;
                 case "FA":
                     floorAccel.Add(Numbers(t, 1));
@@ -226,6 +226,15 @@ public static partial class OpenSeesRunner
                 flipped[int.MaxValue] = lastFlip;
             steps.Add(int.MaxValue);
         }
+        string FrameLabel(int step) =>
+            throw new NotImplementedException("frame time history: ParseTimeHistory's FrameLabel is filled by the issue on frame time history");
+        double FrameTime(int step) =>
+            throw new NotImplementedException("frame time history: ParseTimeHistory's FrameTime is filled by the issue on frame time history");
+        double EventTime(int step) =>
+            throw new NotImplementedException("frame time history: ParseTimeHistory's EventTime is filled by the issue on frame time history");
+        // A curve's peak and its time: from the PK line (peak, time for each curve) or else from the list.
+        (double Peak, double Time) Crest(int curve, List<double> list, int at) =>
+            peaks != null && peaks.Length > 2 * curve + 1 ? (peaks[2 * curve], peaks[2 * curve + 1]) : (list[at], time[at]);
         var frameData = BuildFrames(plan, steps, disp, dispDia, flipped, sps, FrameLabel, FrameTime);
         if (steps.Count > 0 && steps[steps.Count - 1] == int.MaxValue)
             frameData[frameData.Count - 1]["envelope"] = true;

@@ -115,9 +115,9 @@ public static class ChronoFrameTimeHistory
     public static bool Handles(Translation t) =>
         t.Input["analysis"]?.GetValue<string>() == "frametimehistory" && t.Input["solver"] is null;
 
-    private static bool IsIda(StudyOptions o) => o.ThIda?["scales"] is JsonArray { Count: > 0 };
+    internal static bool IsIda(StudyOptions o) => o.ThIda?["scales"] is JsonArray { Count: > 0 };
 
-    private static bool IsSuite(StudyOptions o) =>
+    internal static bool IsSuite(StudyOptions o) =>
         o.ThSuite?["enabled"] is JsonValue v && v.TryGetValue(out bool enabled) && enabled;
 
     public static string Run(FeaProject p, int? studyId, Translation t, Action<double, string> report, CancellationToken ct,

@@ -380,7 +380,7 @@ public static class OffshoreTranslator
                     if (dis != null && of.Controller)
                     {
                         string? disLib = dis.Library.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase)
-                            ? OpenFastRunner.FindAsset(dis.Library.Substring("builtin:".Length))
+                            ? OpenFastHost.FindAsset(dis.Library.Substring("builtin:".Length))
                             : (File.Exists(dis.Library) ? Path.GetFullPath(dis.Library) : null);
                         string? disIn = ResolveOpenFastFile(dis.Input);
                         if (disLib == null) errors.Add($"Rotor {r.Name}: controller library \"{dis.Library}\" not found (ROSCO's libdiscon.dll goes beside OpenFAST.exe; native/build.ps1 downloads it).");

@@ -54,6 +54,16 @@ public static class OpenFastHost
         return null;
     }
 
+    /// <summary>A file beside openfast.exe (a controller library such as ROSCO's libdiscon.dll),
+    /// or null when OpenFAST or the file is not there.</summary>
+    public static string? FindAsset(string name)
+    {
+        var exe = FindExecutable();
+        if (exe is null) return null;
+        var path = Path.Combine(Path.GetDirectoryName(exe), name);
+        return File.Exists(path) ? path : null;
+    }
+
     public static OpenFastInfo Info(bool refresh = false)
     {
         if (info is not null && !refresh) return info;

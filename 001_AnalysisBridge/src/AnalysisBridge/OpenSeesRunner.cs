@@ -13,7 +13,7 @@ public static partial class OpenSeesJacket
     {
         var idx = r.Steps.Select((s, i) => (s, i)).ToDictionary(x => x.s, x => x.i);
         var (events, members) = Events(r.Steps,
-            s => idx.TryGetValue(s, out var i) ? r.Lambda[i] : 0, _ => 0, r.State, r.Watch, m);
+            s => idx.TryGetValue(s, out var i) ? r.Lambda[i] : 0, _ => 0, r.State, r.Watch, m, false);
         var peak = r.Lambda.Select((l, i) => (l, i)).MaxBy(x => x.l);
         var disp = r.Ref.Select(u => u[0] * r.Dir[0] + u[1] * r.Dir[1] + u[2] * r.Dir[2]).ToList();
 

@@ -69,7 +69,7 @@ public static partial class OpenSeesJacket
         public int HeadElement, HeadNode, TipNode;
         public List<PileSpring> Springs = new();
         public double[] Up = { 0, 0, 1 };          // unit vector, seabed → head
-        public List<(int El, int N1, int N2, int Mat)> Written = new();
+        public List<(int Node, int Ground, int TzE, int QzE)> Written = new();
     }
 
     internal sealed class JModel
@@ -104,7 +104,7 @@ public static partial class OpenSeesJacket
         }
     }
 
-    private sealed record RunOutput(bool Ok, string Error, string Text, List<string> Lines, string Version);
+    private sealed record RunOutput(bool Ok, string? Error, string Text, List<string> Lines, string? Version = null);
 
     private sealed class DirectionRun
     {
@@ -117,7 +117,8 @@ public static partial class OpenSeesJacket
         public Dictionary<int, Dictionary<int, double[]>> State = new();
         public Dictionary<int, Dictionary<int, double[]>> Watch = new();
         public Dictionary<int, Dictionary<int, double[]>> Nodes = new();
-        public string Reason = "target", Error = "", Version = "";
+        public string Reason = "target";
+        public string? Error = "", Version = "";
         public List<string> Log = new();
     }
 

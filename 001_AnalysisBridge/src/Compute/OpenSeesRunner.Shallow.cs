@@ -39,6 +39,21 @@ public static partial class OpenSeesRunner
             var along = Vec(f["along"]);
             var across = Cross(new[] { 0, 0, 1.0 }, along);
             var cen = Vec(f["centre"]);
+            // A frame's reactions summed over this footing's nodes, in the footing's axes: the vertical load, the shears
+            // along and across, and the moments about the centre around the along and the across axis.
+            (double P, double gx, double gy, double wy, double wz) F(JsonNode? frame)
+            {
+                var force = new double[3];
+                var moment = new double[3];
+                foreach (var r in frame?["reactions"] as JsonArray ?? new JsonArray())
+                {
+                    if (r?["node"]?.GetValue<int>() is not int node || !mine.Contains(node)) continue;
+                    var fr = Vec(r["f"]);
+                    force = Add(force, fr);
+                    moment = Add(moment, Add(Vec(r["m"]), nodes.TryGetValue(node, out var at) ? Cross(Sub(at, cen), fr) : new double[3]));
+                }
+                return (force[2], Dot(force, along), Dot(force, across), Dot(moment, along), Dot(moment, across));
+            }
             // The gravity load that arrived at this footing from the run.
             var grav = F(frames.FirstOrDefault());
             double P0 = grav.P;

@@ -8,7 +8,6 @@ public static partial class OpenSeesRunner
 {
     public sealed partial record ImkSpec
     {
-        public double ThetaY => My/K;
         public string Command(int tag)
         {
             string backbone=$"{D(ThetaP)} {D(ThetaPc)} {D(ThetaU)} {D(My)} {D(McMy)} {D(Residual)}";
@@ -27,7 +26,7 @@ public static partial class OpenSeesRunner
         public required string Kind { get;init; }
         public int Index { get;init; }
         public double Value { get;init; }
-        public int Flag { get;init; }
+        public int Flag { get;set; }
         public Dictionary<int,double[]> Disp { get; } = new();
         public Dictionary<int,double[]> React { get; } = new();
         public Dictionary<int,double[]> BeamF { get; } = new();

@@ -16,6 +16,15 @@ public static partial class OpenSeesRunner
         var extra = new List<(int Node, bool[] Fixed)>();
         var fixAll = new[] { true, true, true, true, true, true };
         sb.AppendLine("# Bridge: bearings, abutments (OpenSeesRunner.Bridge.cs)");
+        // A uniaxialMaterial from its spec, $tag replaced by a new material tag; returns the tag.
+        int Dfe(string spec)
+        {
+            int tag = plan.NewMaterial();
+            sb.AppendLine("uniaxialMaterial " + spec.Replace("$tag", tag.ToString(CultureInfo.InvariantCulture)));
+            return tag;
+        }
+        int Dff(double friction) =>
+            throw new NotImplementedException("frame pushover: WriteBridgeParts' Dff is filled by the issue on frame pushover");
 
         foreach (JsonNode? n in bridge["bearings"] as JsonArray ?? new JsonArray())
         {

@@ -51,6 +51,20 @@ public static partial class OpenSeesRunner
             ? dArr.Select(x => Num(x)).ToArray() : [1.0, 1.0, 0.5];
         double zeta = options?["dampingRatio"] is JsonValue ? Num(options["dampingRatio"], 0.05) : 0.05;
         bool cqc = options?["combination"]?.GetValue<string>() != "100-30";
+        // The spectral acceleration at a period: linear between the points, the end values outside them.
+        double SpectrumAt(double T)
+        {
+            if (T <= Ts[0]) return Sa[0];
+            for (int i = 1; i < Ts.Length; i++)
+                if (T <= Ts[i]) return Sa[i - 1] + (Sa[i] - Sa[i - 1]) * (T - Ts[i - 1]) / (Ts[i] - Ts[i - 1]);
+            return Sa[^1];
+        }
+        double SrssOverModes(Func<int, double> value, int dir, double[][] factors) =>
+            throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: ParseSpectrum's SrssOverModes is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
+        double[] CqcOverModes(int dir, double[][] factors, bool scaled) =>
+            throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: ParseSpectrum's CqcOverModes is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
+        double CumulativeMass(int dir) =>
+            throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: ParseSpectrum's CumulativeMass is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
 
         // Permanent result and shape.
         var perm = states.FirstOrDefault(s => s.Kind == "F")

@@ -114,6 +114,7 @@ public static partial class OpenSeesRunner
       var eyv = Cross(ez, ex);
       var origin = new double[3];
       foreach (var c in columns) origin = Add(origin, Scale(Vec(c!["base"]), 1.0 / columns.Count));
+      double[] ToLocal(double[] p) { var d = Sub(p, origin); return new[] { Dot(d, ex), Dot(d, eyv), Dot(d, ez) }; }
 
       // ---- the mesh -------------------------------------------------------
       double eI = My1 / Math.Max(phiY1, 1e-12);

@@ -233,8 +233,8 @@ public static partial class OpenSeesJacket {
         return count > 0 ? sum / count : deck[deck.Count - 1];
     }
 
-    static void AddMass(int node, double mx, double my, double mz, ref fx a) {
-        if (!a.m.Mass.TryGetValue(node, out var mass)) a.m.Mass[node] = mass = new double[3];
+    static void AddMass(int node, double mx, double my, double mz, JModel m) {
+        if (!m.Mass.TryGetValue(node, out var mass)) m.Mass[node] = mass = new double[3];
         mass[0] += mx;
         mass[1] += my;
         mass[2] += mz;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using static GalveRix.Analysis.OpenSeesRunner;
-using static GalveRix.Analysis.PileCore;
 
 namespace GalveRix.Analysis;
 
@@ -124,6 +123,27 @@ public static partial class OpenSeesJacket
         RefNode = m.RefNode, Height = m.Height, MudlineZ = m.MudlineZ, Msl = m.Msl,
         Mass = m.Mass, Warnings = m.Warnings,
     };
+
+    /// <summary>One heading's push-over run: the script on its own engine, read back into a
+    /// DirectionRun. Error stays null when the run finished.</summary>
+    private static DirectionRun RunPushoverOne(string exe, string script, NodalLoads env, double heading,
+        CancellationToken ct)
+    {
+        var tot = env.Total();
+        double a = heading * Math.PI / 180.0;
+        var r = new DirectionRun
+        {
+            Heading = heading, Dir = new[] { Math.Cos(a), Math.Sin(a), 0 },
+            EnvShear = Math.Sqrt(tot[0] * tot[0] + tot[1] * tot[1]),
+        };
+        var run = RunScript(exe, script, new Dictionary<string, string>(), null, ct);
+        r.Version = run.Version;
+        r.Log = OpenSeesRunner.Condense(run.Lines.Where(l => l.StartsWith("WARNING", StringComparison.Ordinal)), 3).ToList();
+        if (!run.Ok) { r.Error = run.Error; return r; }
+        ParsePushoverText(run.Text, r);
+        r.Error = null;
+        return r;
+    }
 
     private static void ParsePushoverText(string text, DirectionRun r)
     {

@@ -41,6 +41,8 @@ public static partial class OpenSeesRunner
         bool explicitModel = cm == "Concrete01" || cm == "Concrete02" || cm == "Concrete04" || cm == "ConcreteCM";
         d.model = explicitModel ? cm : mander ? "Concrete04" : d.ft > 0 ? "Concrete02" : "Concrete01";
         d.ftCm = ft > 0 ? ft : P("concFtCoef", 0.33) * Math.Sqrt(fc / 1e6) * 1e6;
+        static string uw(int tag, double fc, double e0, double residual, double ecu, ref ConcreteState d) =>
+            throw new NotImplementedException("frame pushover: WriteFiberSection's uw is filled by the issue on frame pushover");
 
         sb.AppendLine(uw(d.cover, fc, P("concE0", 0.002), P("concCoverResidual", 0d) * fc, P("concEcuCover", 0.006), ref d));
         sb.AppendLine(uw(coreTag, fcc, ecc, -P("concCoreResidual", 0.2) * fcc, ecu, ref d));

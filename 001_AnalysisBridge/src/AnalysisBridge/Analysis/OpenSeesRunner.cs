@@ -19,6 +19,7 @@ public static partial class OpenSeesRunner
     {
         double Dbl(string s) => double.Parse(s, CultureInfo.InvariantCulture);
         int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+        double X(List<double> v, int step) => v[Math.Min(step, v.Count - 1)];
 
         var b = plan.Collapse;
         var dynamic = b.Procedure == "dynamic";

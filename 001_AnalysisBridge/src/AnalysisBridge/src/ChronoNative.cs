@@ -25,12 +25,27 @@ internal static partial class ChronoNative
     [LibraryImport(Dll, EntryPoint = "fea_bemio_write", StringMarshalling = StringMarshalling.Utf8)]
     private static partial int BemioWriteNative(string inputJson, out nint output);
 
+    [LibraryImport(Dll, EntryPoint = "fea_chrono_run", StringMarshalling = StringMarshalling.Utf8)]
+    private static unsafe partial int RunNative(string inputJson,
+        delegate* unmanaged<double, byte*, nint, void> progress, nint user, out nint output);
+
+    [LibraryImport(Dll, EntryPoint = "fea_mfem_run", StringMarshalling = StringMarshalling.Utf8)]
+    private static unsafe partial int MfemRunNative(string inputJson,
+        delegate* unmanaged<double, byte*, nint, void> progress, nint user, out nint output);
+
+    [LibraryImport(Dll, EntryPoint = "fea_cbfem_run", StringMarshalling = StringMarshalling.Utf8)]
+    private static unsafe partial int CbfemRunNative(string inputJson,
+        delegate* unmanaged<double, byte*, nint, void> progress, nint user, int threads, out nint output);
+
     public static string Version => Marshal.PtrToStringUTF8(VersionPtr()) ?? Dll;
 
     /// <summary>True if the native library loaded; otherwise the reason.</summary>
-    public static bool TryLoad(out string? error)
+    public static bool TryLoad(out string? error) => TryLoad(() => Version, out error);
+
+    // A library loads when its version can be read (NetgenNative uses the same probe).
+    internal static bool TryLoad(Func<string> version, out string? error)
     {
-        try { _ = Version; error = null; return true; }
+        try { _ = version(); error = null; return true; }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or
                                        BadImageFormatException) { error = e.Message; return false; }
     }
@@ -41,18 +56,42 @@ internal static partial class ChronoNative
     public static string BemioWrite(string inputJson) =>
         Output(BemioWriteNative(inputJson, out var p), p);
 
+    /// <summary>Solve a model (Chrono). The caller registers <see cref="Cancel"/> on its token.</summary>
+    public static unsafe string Run(string inputJson, Action<double, string>? progress) =>
+        WithProgress(progress, user => Output(RunNative(inputJson, &OnProgress, user, out var p), p));
+
+    /// <summary>Solve a solid model (MFEM). The caller registers <see cref="Cancel"/> on its token.</summary>
+    public static unsafe string MfemRun(string inputJson, Action<double, string>? progress) =>
+        WithProgress(progress, user => Output(MfemRunNative(inputJson, &OnProgress, user, out var p), p));
+
+    /// <summary>Solve a connection model (CBFEM) on <paramref name="threads"/> threads (0 = the library's choice).</summary>
+    public static unsafe string CbfemRun(string inputJson, Action<double, string>? progress,
+        CancellationToken ct, int threads)
+    {
+        using var registration = ct.Register(Cancel);
+        return WithProgress(progress, user => Output(CbfemRunNative(inputJson, &OnProgress, user, threads, out var p), p));
+    }
+
+    // The progress callback goes in as a GCHandle (0 when there is none), freed after the call.
+    internal static string WithProgress(Action<double, string>? progress, Func<nint, string> call)
+    {
+        var handle = progress is null ? default : GCHandle.Alloc(progress);
+        try { return call(handle.IsAllocated ? GCHandle.ToIntPtr(handle) : 0); }
+        finally { if (handle.IsAllocated) handle.Free(); }
+    }
+
     // Adapter-owned strings are UTF-8; we copy to a .NET string and release the block.
-    private static string Output(int code, nint output)
+    internal static string Output(int code, nint output, string library = Dll, Action<nint>? free = null)
     {
         try
         {
             var text = output == 0 ? null : Marshal.PtrToStringUTF8(output);
             return text ?? throw new InvalidOperationException(
-                $"ChronoAdapter returned no output (code {code}).");
+                $"{library} returned no output (code {code}).");
         }
         finally
         {
-            if (output != 0) Free(output);
+            if (output != 0) (free ?? Free)(output);
         }
     }
 

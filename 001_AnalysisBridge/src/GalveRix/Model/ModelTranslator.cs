@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using GalveRix.Chrono;
 
 namespace GalveRix.Analysis;
 

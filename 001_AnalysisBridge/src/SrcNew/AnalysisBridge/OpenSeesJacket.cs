@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static GalveRix.Analysis.Tcl;
+using static GalveRix.Analysis.OpenSeesExport.Tcl;
 
 namespace GalveRix.Analysis {
 /// <summary>
@@ -86,7 +86,7 @@ public static partial class OpenSeesJacket
             sb.AppendLine($"# pile (curve {pl.Curve}): API p-y, t-z, Q-z springs");
             pl.Written = ApiPileSprings.Write(sb, pl.Springs, pl.D, pl.Up, m.Pos,
                 () => ++m.NextNode, () => ++m.NextElem, () => ++m.NextMat);
-            groundNodes.AddRange(pl.Written.Select(w => w.Anchor));
+            groundNodes.AddRange(pl.Written.Select(w => w.Ground));
         }
 
         var galpha = m.Elems.Where(e => e.Kind != "truss").ToList();
@@ -303,8 +303,6 @@ public static partial class OpenSeesJacket
             else Console.Error.WriteLine("OpenSees files kept in " + dir);
         }
     }
-
-    private record RunOutput(bool Ok, string? Error, string Data, List<string> Lines, string? Version = null);
 
     private static double P(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 

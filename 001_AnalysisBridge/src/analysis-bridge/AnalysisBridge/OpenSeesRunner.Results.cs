@@ -181,7 +181,7 @@ internal static bool IsDampingGroup(string id) => id is "damper" or "dashpot";
 internal static void AppendEnergySetup(StringBuilder sb, Plan plan, JsonObject input) {
   var script = sb.ToString();
   var members = plan.Members.Select(m => m.Id).ToHashSet();
-  var links = LinkElements(script, plan).ToDictionary(l => l.eltag, l => l.id);
+  var links = LinkElements(script, plan).ToDictionary(l => l.id, l => l.type);
   var panels = WallPanelsOf(input).Values.Distinct().ToDictionary(p => p["element"]!.GetValue<int>(), p => p);
 
   var energy = EnergyScript.Read(script);
@@ -210,7 +210,7 @@ internal static void AppendEnergySetup(StringBuilder sb, Plan plan, JsonObject i
     }
   }
 
-  var groups = EnergyGroups.Select(g => g.id).Where(g => rows.Any(r => r.group == g)).ToList();
+  var groups = EnergyGroups.Select(g => g.Id).Where(g => rows.Any(r => r.group == g)).ToList();
 
   sb.AppendLine($"set feaEnergyEvery {PI("energyEvery", 0, 0)}");
   sb.AppendLine("namespace eval fe {");

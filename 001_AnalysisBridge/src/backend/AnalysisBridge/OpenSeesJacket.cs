@@ -19,21 +19,30 @@ public static partial class OpenSeesJacket
         m.Msl = off?.MslZ ?? 0;
         m.MudlineZ = off is not null ? off.MslZ - off.WaterDepth : nodes.Values.Min(n => n.Z);
 
-        static bool IsPile((FeaElement E, BeamProfile P, FeaCurve? C) l) => l.C?.Offshore?.Role == "pile";
+        static bool IsPile((FeaElement E, BeamProfile P, FeaCurve? C) l) => l.C?.Offshore?.Pile == true;
 
         JElem Elem(int id, int source, int i, int j, (FeaElement E, BeamProfile P, FeaCurve? C) l, bool pile) => new JElem
         {
             Id = id,
-            Source = source,
+            Orig = source,
             I = i,
             J = j,
-            Kind = pile ? "pile" : "member",
+            Kind = pile ? "pile" : l.E.Type == "Truss" ? "truss" : Pipe(l.P).Item1 > 0 ? "fiber" : "elastic",
+            Fy = PushoverTranslator.YieldStrength(materials[l.E.Material].Grade, 355e6),
+            Vecxz = Vecxz(m.Pos[i], m.Pos[j], l.C?.Section?.Roll ?? 0),
             Curve = l.C?.Id ?? 0,
             Mat = materials[l.E.Material],
             Prof = l.P,
             Length = Len(Sub(m.Pos[j], m.Pos[i])),
             Radius = Pipe(l.P).Item1 / 2,
         };
+
+        // The local x-z plane holds the member's local z (MemberAxes): never parallel to the member.
+        static double[] Vecxz(double[] a, double[] b, double roll)
+        {
+            var z = MemberAxes.RolledZ(new V3(a[0], a[1], a[2]), new V3(b[0], b[1], b[2]), roll);
+            return new[] { z.X, z.Y, z.Z };
+        }
 
         var members = new List<(FeaElement E, BeamProfile P, FeaCurve? C)>();
         foreach (var e in p.Mesh.Elements.Where(e => e.Type != "Cable" && e.Nodes.All(nodes.ContainsKey)))
@@ -227,7 +236,7 @@ public static partial class OpenSeesJacket
 
         void Add(int node, double ix, double iy, double iz)
         {
-            m.Masses[node] = m.Masses.TryGetValue(node, out var v)
+            m.Mass[node] = m.Mass.TryGetValue(node, out var v)
                 ? new[] { v[0] + ix, v[1] + iy, v[2] + iz }
                 : new[] { ix, iy, iz };
         }

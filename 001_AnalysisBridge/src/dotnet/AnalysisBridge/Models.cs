@@ -168,3 +168,4 @@ public sealed class FeaStudy
 
 public sealed record Translation(System.Text.Json.Nodes.JsonObject Input, IReadOnlyList<string> Errors, IReadOnlyList<string> Warnings, StudyInfo Study);
 public sealed record StudyInfo(int? Id, string Name, string Type);
+public sealed record LineMember(FeaElement Element, BeamProfile Profile, FeaCurve? Curve);

@@ -18,6 +18,9 @@ public static partial class OpenSeesRunner
             init => bmz = value;
         }
 
+        private double bmy = RhoInf;
+        private bool bmz = ArcLength;
+
         public bool Explicit => Integrator is "CentralDifference" or "ExplicitDifference";
     }
 
@@ -48,8 +51,8 @@ public static partial class OpenSeesRunner
 
         public required double DriftLimit { get; init; }
 
-        // Story Z-spans (bottom, top).
-        public required List<(double Bot, double Top)> Stories { get; init; }
+        // Storeys: floor level and storey height.
+        public required List<(double Z, double H)> Stories { get; init; }
         public double TotalMass { get; init; }
 
         // Ductility-based element removal.

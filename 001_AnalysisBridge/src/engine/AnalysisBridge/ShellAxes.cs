@@ -11,13 +11,7 @@ public static class ShellAxes
     /// <summary>Surface normal of a planar polygon loop (vertices in order; either winding). Sign-fixed to point upward (+Z).</summary>
     public static V3 SurfaceNormal(V3[] pts)
     {
-        var n = new V3(0, 0, 0);
-        for (int i = 0; i < pts.Length; i++)
-        {
-            V3 a = pts[i], b = pts[(i + 1) % pts.Length];
-            n += new V3((a.Y - b.Y) * (a.Z + b.Z), (a.Z - b.Z) * (a.X + b.X), (a.X - b.X) * (a.Y + b.Y));
-        }
-        n = n.Normalized;
+        var n = V3.Newell(pts).Normalized;
         return n.Z < -1e-6 ? n * -1 : n;
     }
 

@@ -115,7 +115,7 @@ internal static class Thermal
                     }
                     double det = V3.Dot(j0, V3.Cross(j1, j2));
                     if (det == 0) continue;
-                    var d0 = V3.Cross(j1, j2) / det, d1 = V3.Cross(j2, j0) / det, d2 = V3.Cross(j0, j1) / det;
+                    V3 d0 = V3.Cross(j1, j2) / det, d1 = V3.Cross(j2, j0) / det, d2 = V3.Cross(j0, j1) / det;
                     for (int i = 0; i < 8; i++)
                         cc[i] += (d0 * dLdxi[i].X + d1 * dLdxi[i].Y + d2 * dLdxi[i].Z) * System.Math.Abs(det);
                 }

@@ -7,18 +7,18 @@ public static partial class OpenSeesRunner
 {
     public sealed partial record Member
     {
-        public double T { get; init; }
-        public double Zo { get; init; }
-        public double Beta { get; init; }
+        public double T { get; init; } = T;
+        public double Zo { get; init; } = Zo;
+        public double Beta { get; init; } = Beta;
     }
 
     private sealed class FiberWatch
     {
-        public List<(double Area, double Y)> Steel { get; } = new();
-        public List<(double Area, double Y)> Core { get; } = new();
+        public List<(double y, double z)> Steel { get; } = new();
+        public List<(double y, double z)> Core { get; } = new();
         public List<int> Elements { get; } = new();
         public Dictionary<(int node, int dof), int> SlipElements { get; } = new();
-        public Dictionary<int, List<(int Steel, int Core)>> Ends { get; } = new();
+        public Dictionary<int, List<(int sec, int end)>> Ends { get; } = new();
         public int IntegrationTag { get; init; }
         public int SteelTag { get; init; }
         public int CoreTag { get; init; }

@@ -80,11 +80,11 @@ public static partial class OpenSeesRunner
                 case "WGX": ReadWallGaugePeak(f, wGaugePeak); break;
                 case "W": wMass[el] = double.Parse(f[2], CultureInfo.InvariantCulture); break;
                 case "F": fnodes.Add(el); break;
-                case "U": Idx(fU, el)[int.Parse(f[2])] = Numbers(f, 3); break;
-                case "R": Idx(fR, el)[int.Parse(f[2])] = Numbers(f, 3); break;
-                case "B": Idx(fB, el)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "U": CollapseSlot(fU, el)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "R": CollapseSlot(fR, el)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "B": CollapseSlot(fB, el)[int.Parse(f[2])] = Numbers(f, 3); break;
                 case "S":
-                    Idx(fL, el)[int.Parse(f[2])] = (
+                    CollapseSlot(fL, el)[int.Parse(f[2])] = (
                         double.Parse(f[3], CultureInfo.InvariantCulture),
                         double.Parse(f[4], CultureInfo.InvariantCulture));
                     break;

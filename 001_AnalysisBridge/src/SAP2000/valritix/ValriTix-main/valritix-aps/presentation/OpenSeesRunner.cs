@@ -16,6 +16,16 @@ public static partial class OpenSeesRunner
         bool nonlinear = soil["mode"]?.GetValue<string>() == "uplift" || head;
         int grid = Math.Clamp((int)Num(soil["grid"], 5), 2, 10);
         bool radiation = soil["radiation"]?.GetValue<bool>() ?? false;
+        // A new node at p, fixed in every direction: a ground point of the springs.
+        int GroundNode(double[] p)
+        {
+            int node = plan.NewNode();
+            sb.AppendLine($"node {node} {D(p[0])} {D(p[1])} {D(p[2])}");
+            sb.AppendLine($"fix {node} 1 1 1 1 1 1");
+            pos[node] = p;
+            ground.Add((node, all));
+            return node;
+        }
         foreach (JsonNode f in soil["footings"] as JsonArray ?? new JsonArray())
         {
             var work = f["nodes"].AsArray().Select(n => n.GetValue<int>()).Where(pos.ContainsKey).ToArray();
@@ -113,6 +123,8 @@ public static partial class OpenSeesRunner
                 cells.Add((px, py, Math.Abs(px) > L / 2 - endZone * L || Math.Abs(py) > B / 2 - endZone * B));
             }
         }
+        double Eval(double factor) =>
+            throw new NotImplementedException("frame pushover: WriteBnwf's Eval is filled by the issue on frame pushover");
         // End-zone factor: bisection on [1, 50]; without a sign change it is 1 or 50.
         double lo = 1, hi = 50;
         double fc = 1;
