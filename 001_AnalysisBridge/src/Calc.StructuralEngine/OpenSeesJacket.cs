@@ -104,7 +104,7 @@ public static partial class OpenSeesJacket
         }
     }
 
-    private sealed record RunOutput(bool Ok, string? Error, string Text, List<string> Lines, string? Version = null);
+    internal sealed record RunOutput(bool Ok, string? Error, string Text, List<string> Lines, string? Version = null);
 
     private sealed class DirectionRun
     {

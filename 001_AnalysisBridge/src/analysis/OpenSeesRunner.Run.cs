@@ -10,18 +10,102 @@ public static partial class OpenSeesRunner
     [ThreadStatic] private static string? runCache;
 
     /// <summary>Runs the study on OpenSees: the result JSON, or {"ok":false,"message":…} on failure.</summary>
-    public static string Run(JsonObject input, Action<double, string>? report, CancellationToken ct) =>
-        throw new NotImplementedException("OpenSees static/modal run: Run is filled by the issue on OpenSees static/modal run");
+    public static string Run(JsonObject input, Action<double, string>? report, CancellationToken ct)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), $"fea-opensees-{Guid.NewGuid():N}");
+        try
+        {
+            string? exe = FindExecutable();
+            if (exe == null) return Failed(NotFoundMessage);
+            using var parameters = UseParameters(input["openSees"]);
+            var site = ApplySiteResponse(input, exe, ct);
+            string analysis = input["analysis"]?.GetValue<string>() ?? "";
+            report?.Invoke(0.02, $"OpenSees · {analysis} · writing the model");
+            string resultFile = Path.Combine(dir, "results.txt");
+            var (script, plan) = BuildScript(input, resultFile);
+            script = InjectOutputs(script, input, plan);
+
+            // A run of the same script is read back from the run cache (a folder) when it holds one.
+            string? cached = runCache is { Length: > 0 }
+                ? Path.Combine(runCache, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(script))) + ".txt")
+                : null;
+            string text;
+            var log = new List<string>();
+            string? version = null;
+            if (cached != null && File.Exists(cached)) text = File.ReadAllText(cached);
+            else
+            {
+                report?.Invoke(0.05, $"OpenSees · {analysis}");
+                var run = OpenSeesJacket.RunScript(exe, script, [], (s, ns) => report?.Invoke(0.05 + 0.9 * s / Math.Max(1, ns), $"OpenSees · {analysis} · step {s} of {ns}"), ct, dir);
+                if (!run.Ok) return Failed("OpenSees failed: " + run.Error);
+                (text, log, version) = (run.Text, run.Lines, run.Version);
+                if (cached != null) { Directory.CreateDirectory(runCache!); File.WriteAllText(cached, text); }
+            }
+
+            var result = ParseResults(text, input, plan);
+            MarkMembers(result, input, plan, resultFile);
+            AddShallowResults(result, input, plan, report, ct);
+            if (BridgeOf(input) is { } bridge && result["framePushover"] is JsonObject pushover)
+                pushover["bridge"] = BridgeBents(input, bridge, text.Split('\n'), plan, exe, report ?? ((_, _) => { }), ct);
+            if (site != null) result["site"] = site;
+            var warnings = result["warnings"] as JsonArray ?? (JsonArray)(result["warnings"] = new JsonArray());
+            foreach (var note in plan.Notes.Concat(Condense(log.Where(l => l.StartsWith("WARNING", StringComparison.Ordinal)), 3).Select(l => "OpenSees: " + l)))
+                warnings.Add(note);
+            result["solver"] = version == null ? "OpenSees" : "OpenSees " + version;
+            result["stats"] ??= new JsonObject { ["nodes"] = plan.NodeIds.Count, ["elements"] = plan.Members.Count, ["dofs"] = plan.NodeIds.Count * plan.Ndf };
+            return result.ToJsonString();
+        }
+        catch (OperationCanceledException)
+        {
+            return Failed("The analysis was cancelled.", true);
+        }
+        catch (Exception e)
+        {
+            return Failed(e.Message);
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) OpenSeesJacket.KeepOrDelete(dir);
+        }
+    }
+
+    private static string Failed(string message, bool cancelled = false) =>
+        new JsonObject { ["ok"] = false, ["message"] = message, ["cancelled"] = cancelled }.ToJsonString();
 
     /// <summary>The OpenSees script of the study and what its builder decided.</summary>
     public static (string Script, Plan Plan) BuildScript(JsonObject input, string resultFile) =>
         BuildScriptFor(input, resultFile, input["analysis"]?.GetValue<string>() ?? "");
 
-    /// <summary>The OpenSees program: FEA_OPENSEES when it names a file, else none.</summary>
+    /// <summary>The OpenSees program: FEA_OPENSEES, else where the desktop looks for it (the one chosen with Browse,
+    /// beside the app, on PATH, folders named OpenSees* at the drive roots and in Program Files); else none.</summary>
     public static string? FindExecutable()
     {
-        var exe = Environment.GetEnvironmentVariable("FEA_OPENSEES");
-        return !string.IsNullOrEmpty(exe) && File.Exists(exe) ? exe : null;
+        string name = OperatingSystem.IsWindows() ? "OpenSees.exe" : "OpenSees";
+        string? In(string? p)
+        {
+            p = p?.Trim().Trim('"');
+            if (string.IsNullOrEmpty(p)) return null;
+            if (File.Exists(p)) return p;
+            return new[] { "", "bin" }.Select(sub => Path.Combine(p, sub, name)).FirstOrDefault(File.Exists);
+        }
+        string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalveRix", "opensees.txt");
+        var places = new List<string?> { Environment.GetEnvironmentVariable("FEA_OPENSEES"),
+            File.Exists(store) ? File.ReadLines(store).FirstOrDefault() : null, Path.Combine(AppContext.BaseDirectory, "opensees") };
+        places.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
+        var found = places.Select(In).FirstOrDefault(e => e != null);
+        if (found != null) return found;
+        var roots = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady).Select(d => d.RootDirectory.FullName)
+            .Append(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)).Where(Directory.Exists).Distinct();
+        foreach (var root in roots)
+        {
+            try
+            {
+                foreach (var folder in Directory.EnumerateDirectories(root, "OpenSees*").OrderByDescending(x => x, StringComparer.OrdinalIgnoreCase))
+                    if (In(folder) is { } exe) return exe;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* unreadable folder; keep looking */ }
+        }
+        return null;
     }
 
     /// <summary>Makes <paramref name="cache"/> (the study's RunCache option) the run cache of the runs on this thread

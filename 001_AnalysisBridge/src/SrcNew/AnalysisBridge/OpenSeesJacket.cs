@@ -250,7 +250,8 @@ public static partial class OpenSeesJacket
     }
 
 
-    private static RunOutput RunScript(string exe, string script, Dictionary<string, string> files, Action<int, int>? progress, CancellationToken ct)
+    // With a folder given (OpenSeesRunner.Run) the script runs there and the caller keeps or deletes the folder.
+    internal static RunOutput RunScript(string exe, string script, Dictionary<string, string> files, Action<int, int>? progress, CancellationToken ct, string? folder = null)
     {
         var lines = new List<string>();
         // Output can arrive on stdout and stderr; split on any line end.
@@ -263,7 +264,7 @@ public static partial class OpenSeesJacket
                 && int.TryParse(t[1], out int s) && int.TryParse(t[2], out int ns)) progress(s, ns);
         };
 
-        string dir = Path.Combine(Path.GetTempPath(), $"fea-opensees-jacket-{Guid.NewGuid():N}");
+        string dir = folder ?? Path.Combine(Path.GetTempPath(), $"fea-opensees-jacket-{Guid.NewGuid():N}");
         Directory.CreateDirectory(dir);
         try
         {
@@ -298,10 +299,16 @@ public static partial class OpenSeesJacket
         }
         finally
         {
-            string? keep = Environment.GetEnvironmentVariable("FEA_OPENSEES_KEEP");
-            if (keep is not { Length: > 0 }) { try { Directory.Delete(dir, true); } catch { } }
-            else Console.Error.WriteLine("OpenSees files kept in " + dir);
+            if (folder is null) KeepOrDelete(dir);
         }
+    }
+
+    // The scratch folder of a run is deleted unless FEA_OPENSEES_KEEP is set.
+    internal static void KeepOrDelete(string dir)
+    {
+        string? keep = Environment.GetEnvironmentVariable("FEA_OPENSEES_KEEP");
+        if (keep is not { Length: > 0 }) { try { Directory.Delete(dir, true); } catch { } }
+        else Console.Error.WriteLine("OpenSees files kept in " + dir);
     }
 
     private static double P(string s) => double.Parse(s, CultureInfo.InvariantCulture);
