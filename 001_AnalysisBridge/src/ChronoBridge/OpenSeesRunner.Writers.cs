@@ -41,6 +41,18 @@ public static partial class OpenSeesRunner
     }
 
     /// <summary>The rigid floors of the condensed model (rigidDiaphragm lines), leaving out the nodes to keep free.</summary>
-    private static void WriteDiaphragms(StringBuilder sb, Plan plan, Condensed condensed, Dictionary<int, double[]> pos, HashSet<int> keep) =>
-        throw new NotImplementedException("frame pushover: WriteDiaphragms is filled by the issue on frame pushover");
+    /// The node nearest the floor's centre is retained; the others are tied to it and so not picked as the control node.
+    private static void WriteDiaphragms(StringBuilder sb, Plan plan, Condensed condensed, Dictionary<int, double[]> pos, HashSet<int> keep)
+    {
+        foreach (var (_, nodes) in condensed.Diaphragms)
+        {
+            var free = nodes.Where(n => pos.ContainsKey(n) && !keep.Contains(n)).ToList();
+            if (free.Count < 2) continue;
+            double cx = free.Average(n => pos[n][0]), cy = free.Average(n => pos[n][1]);
+            int retained = free.OrderBy(n => Math.Pow(pos[n][0] - cx, 2) + Math.Pow(pos[n][1] - cy, 2)).ThenBy(n => n).First();
+            var tied = free.Where(n => n != retained).ToList();
+            sb.AppendLine($"rigidDiaphragm 3 {retained} {string.Join(' ', tied)}");
+            plan.Tied.UnionWith(tied);
+        }
+    }
 }

@@ -64,11 +64,18 @@ public static partial class OpenSeesRunner
             return node;
         }
 
-        public IEnumerable<(int, double)> ResolveInterp(int key, int depth) =>
-            throw new NotImplementedException("frame pushover: CondenseScope.ResolveInterp is filled by the issue on frame pushover");
+        // The weights of a condensed node over written nodes: a weight on a node condensed away itself (a slab node
+        // next to the inner node of a merged beam) goes on through that node's own weights.
+        public IEnumerable<(int, double)> ResolveInterp(int key, int depth)
+        {
+            foreach (var (node, weight) in res.Interp[key])
+            {
+                if (written.Contains(node) || depth >= 8 || !res.Interp.ContainsKey(node)) yield return (node, weight);
+                else foreach (var (inner, w) in ResolveInterp(node, depth + 1)) yield return (inner, weight * w);
+            }
+        }
 
-        public bool KeepsWeight((int, double) weight) =>
-            throw new NotImplementedException("frame pushover: CondenseScope.KeepsWeight is filled by the issue on frame pushover");
+        public bool KeepsWeight((int, double) weight) => written.Contains(weight.Item1) && weight.Item2 != 0;
 
         public bool IsFoldedAway(int node) => !written.Contains(node);
 
@@ -97,8 +104,25 @@ public static partial class OpenSeesRunner
         public Dictionary<int, List<JsonObject>> beamRefs = null!;
         public HashSet<int> gone = null!;
 
-        public bool IsChainJoint(int node) =>
-            throw new NotImplementedException("frame pushover: BeamScope.IsChainJoint is filled by the issue on frame pushover");
+        // A node inside a run of beams: held by two beams alone, the one ending there and the next starting there in
+        // line with it, with the same properties.
+        public bool IsChainJoint(int node)
+        {
+            if (!beamRefs.TryGetValue(node, out var two) || two.Count != 2 || outer.refs.GetValueOrDefault(node) != 2) return false;
+            var (a, b) = ElementNodes(two[0])[1] == node ? (two[0], two[1]) : (two[1], two[0]);
+            int[] na = ElementNodes(a), nb = ElementNodes(b);
+            if (na[1] != node || nb[0] != node) return false;
+            double[] u = Sub(outer.pos[na[1]], outer.pos[na[0]]), v = Sub(outer.pos[nb[1]], outer.pos[nb[0]]);
+            if (Dot(u, v) <= 0 || Len(Cross(u, v)) > 1e-6 * Len(u) * Len(v)) return false;
+            static JsonObject Properties(JsonObject beam)
+            {
+                var p = (JsonObject)beam.DeepClone();
+                p.Remove("id");
+                p.Remove("n");
+                return p;
+            }
+            return JsonNode.DeepEquals(Properties(a), Properties(b));
+        }
 
         public bool IsKept(JsonNode? element) => element is not null && !gone.Contains(element.GetValue<int>());
     }
