@@ -25,8 +25,168 @@ public static partial class OpenSeesRunner
 
     /// <summary>The frame collapse: sets plan.Collapse and writes the column removal with its pushdown or its dynamic run.</summary>
     private static void AppendCollapse(StringBuilder sb, Plan plan, JsonObject input, List<FiberWatch> fibers, Dictionary<int, double[]> loads,
-        List<(int Node, bool[] Fix)> supports, Dictionary<int, double[]> pos, List<JsonObject> beams) =>
-        throw new NotImplementedException("frame collapse: AppendCollapse is filled by the issue on frame collapse");
+        List<(int Node, bool[] Fix)> supports, Dictionary<int, double[]> pos, List<JsonObject> beams)
+    {
+        var cp = input["collapse"]!;
+        var sc = cp["scenario"] ?? throw new NotSupportedException("The progressive collapse has no removal scenario.");
+        // The removed column: the scenario's elements, or the columns under its node; the node is the column's top.
+        bool Column(JsonObject b) { var n = ElementNodes(b); var d = Sub(pos[n[1]], pos[n[0]]); return Math.Abs(d[2]) > 0.7 * Len(d); }
+        int Top(JsonObject b) { var n = ElementNodes(b); return pos[n[1]][2] >= pos[n[0]][2] ? n[1] : n[0]; }
+        var elements = ((sc["elements"] as JsonArray) ?? []).Select(e => e!.GetValue<int>()).ToList();
+        int node = sc["node"] is JsonValue nv ? nv.GetValue<int>() : 0;
+        if (elements.Count == 0 && node != 0)
+            elements = beams.Where(b => Column(b) && Top(b) == node).Select(b => b["id"]!.GetValue<int>()).ToList();
+        var removed = beams.Where(b => elements.Contains(b["id"]!.GetValue<int>())).ToList();
+        if (removed.Count == 0) throw new NotSupportedException("The removal scenario names no column of the frame to remove.");
+        if (node == 0) node = removed.Select(Top).MaxBy(n => pos[n][2]);
+
+        var procedure = Text(cp["procedure"]) == "static" ? "static" : "dynamic";
+        plan.Collapse = new CollapsePlan
+        {
+            Procedure = procedure, Scenario = sc, Name = Text(sc["name"]), Node = node,
+            Limit = Num(cp["limit"], 0.10), Damping = Num(cp["damping"], 0.05),
+            // Ω_N: the study's, else the load increase factor 2 of the linear static procedures (GSA 2003, UFC 4-023-03).
+            Omega = Num(cp["omega"], 2.0),
+        };
+
+        // The nodes only the removed column holds: they take no part in the pushdown's loads.
+        var others = new[] { "beams", "bars", "shells", "tetras", "hexas", "cables" }
+            .SelectMany(k => (input[k] as JsonArray) ?? []).Select(e => e!.AsObject())
+            .Where(e => !removed.Any(r => r["id"]!.GetValue<int>() == e["id"]!.GetValue<int>()))
+            .SelectMany(ElementNodes).ToHashSet();
+        var orphans = removed.SelectMany(ElementNodes).Where(n => !others.Contains(n)).Distinct().ToList();
+
+        var po = PushoverSetup(input["framePushover"]!, loads, supports, pos, plan.Tied);
+        AppendFrameSetup(sb, plan, po, fibers, beams.Select(b => b["id"]!.GetValue<int>()).ToList());
+        AppendGravityHold(sb);
+        sb.AppendLine($"set cnode {node}; set u0 [nodeDisp {node} 3]; set climit {D(plan.Collapse.Limit)}; set cSteps {Math.Max(4, (int)Num(cp["steps"], 40))}; set cOmega {D(plan.Collapse.Omega)}");
+        sb.AppendLine("fea_check 0");
+        sb.AppendLine("fea_frame 0");
+        // The column out: its elements with their bar-slip and concentrated-hinge springs. The forces they put on the nodes
+        // that stay (rf, the negated element forces) are the column's forces; nodes left with no element are fixed.
+        sb.AppendLine($"set cEls {{{string.Join(' ', elements)}}}");
+        sb.AppendLine(@"set cGone $cEls
+foreach id $cEls {
+  foreach end {0 1} { if {[info exists slipEl($id,$end)]} { lappend cGone $slipEl($id,$end) } }
+  if {[info exists imkEl]} { foreach ie $imkEl { if {[lindex $ie 0] == $id} { lappend cGone [lindex $ie 2] } } }
+}
+foreach e $cGone { set cOut($e) 1 }
+foreach e [getEleTags] { if {![info exists cOut($e)]} { foreach nd [eleNodes $e] { set cKeep($nd) 1 } } }
+set bnodes {}; set cLoose {}
+foreach e $cGone {
+  set ns [eleNodes $e]; set f [eleForce $e]; set per [expr {[llength $f] / [llength $ns]}]; set i 0
+  foreach nd $ns {
+    if {[info exists cKeep($nd)]} {
+      if {![info exists rf($nd)]} { set rf($nd) [lrepeat $per 0.0]; lappend bnodes $nd }
+      set v {}; foreach a $rf($nd) b [lrange $f [expr {$i * $per}] [expr {($i + 1) * $per - 1}]] { lappend v [expr {$a - $b}] }; set rf($nd) $v
+    } else { lappend cLoose $nd }
+    incr i
+  }
+}
+foreach n $bnodes { puts $fh ""RF $n $rf($n)"" }
+foreach e $cGone { remove element $e }
+foreach nd [lsort -unique -integer $cLoose] { catch {fix $nd 1 1 1 1 1 1} }
+set l {}; foreach id $fibEl { if {![info exists cOut($id)]} { lappend l $id } }; set fibEl $l
+set l {}; foreach id $beamIds { if {![info exists cOut($id)]} { lappend l $id } }; set beamIds $l
+if {[info exists imkEl]} { set l {}; foreach ie $imkEl { if {![info exists cOut([lindex $ie 0])]} { lappend l $ie } }; set imkEl $l }");
+        if (procedure == "static") AppendCollapsePushdown(sb, loads, pos, sc, node, orphans);
+        else AppendCollapseDynamic(sb, plan, input, cp, loads, supports, pos);
+    }
+
+    /// <summary>The dynamic removal (GSA 2016, UFC 4-023-03): the column's forces held, then taken off over a ramp of a
+    /// tenth of the damaged frame's vertical period with Rayleigh damping at that mode, the run lasting a number of such
+    /// periods. Writes the modes (M mode ω vertical-mass area-mass), the vertical mode (VERT mode period ramp α β) and
+    /// a P line a step (P step time drop 1).</summary>
+    private static void AppendCollapseDynamic(StringBuilder sb, Plan plan, JsonObject input, JsonNode cp,
+        Dictionary<int, double[]> loads, List<(int Node, bool[] Fix)> supports, Dictionary<int, double[]> pos)
+    {
+        var mass = LumpedMass(loads, input, supports.Select(s => s.Node).ToHashSet(), plan.Warnings);
+        if (mass.Count == 0) throw new NotSupportedException(NoMassMessage("progressive collapse", null));
+        var area = cp["scenario"]!["area"];
+        double zMin = Num(area?["z"], pos[plan.Collapse!.Node][2] - 0.001);
+        bool InArea(double[] p) => p[0] >= Num(area?["x0"], double.NegativeInfinity) - 0.001 && p[0] <= Num(area?["x1"], double.PositiveInfinity) + 0.001
+            && p[1] >= Num(area?["y0"], double.NegativeInfinity) - 0.001 && p[1] <= Num(area?["y1"], double.PositiveInfinity) + 0.001 && p[2] >= zMin - 0.001;
+        double rot = P("rotInertia", 1e-4);
+        foreach (var (n, m) in mass) sb.AppendLine($"mass {n} {D(m)} {D(m)} {D(m)} {D(rot * m)} {D(rot * m)} {D(rot * m)}");
+        sb.AppendLine($"set massNodes {{{string.Join(' ', mass.Keys)}}}");
+        foreach (var (n, m) in mass) sb.AppendLine($"set nmass({n}) {D(m)}; set inArea({n}) {(pos.TryGetValue(n, out var p) && InArea(p) ? 1 : 0)}");
+        sb.AppendLine($"set cXi {D(plan.Collapse.Damping)}; set cRamp {D(Num(cp["rampFraction"], 0.1))}; set cPeriods {D(Num(cp["periods"], 6))}; set cMaxSteps {Math.Max(1, (int)Num(cp["maxSteps"], 3000))}; set feaModeCap {PI("thModes", 12, 1)}");
+        sb.AppendLine(@"timeSeries Constant 5
+pattern Plain 5 5 { foreach n $bnodes { load $n {*}$rf($n) } }
+# The vertical modes of the damaged frame: the one with the most vertical mass over the removal area sets the period.
+wipeAnalysis
+constraints Transformation
+numberer RCM
+system FullGeneral
+set nmodes [expr {min($feaModeCap, 3 * [llength $massNodes])}]
+if {[catch {set lam [eigen $nmodes]} emsg]} { error ""the vibration modes of the damaged frame could not be found: $emsg"" }
+set totalMass 0.0; foreach n $massNodes { set totalMass [expr {$totalMass + $nmass($n)}] }
+set meffs {}; set best 1; set bestA -1.0; set bestV -1.0; set k 0
+foreach l $lam {
+  incr k
+  set num 0.0; set numA 0.0; set den 0.0
+  foreach n $massNodes {
+    set ev [nodeEigenvector $n $k]
+    set num [expr {$num + $nmass($n) * [lindex $ev 2]}]
+    if {$inArea($n)} { set numA [expr {$numA + $nmass($n) * [lindex $ev 2]}] }
+    set den [expr {$den + $nmass($n) * ([lindex $ev 0] ** 2 + [lindex $ev 1] ** 2 + [lindex $ev 2] ** 2)}]
+  }
+  set meff 0.0; set meffA 0.0
+  if {$den > 0} { set meff [expr {$num * $num / $den}]; set meffA [expr {$numA * $numA / $den}] }
+  lappend meffs $meff
+  if {$meffA > $bestA || ($meffA == $bestA && $meff > $bestV)} { set bestA $meffA; set bestV $meff; set best $k }
+  puts $fh ""M $k [expr {sqrt($l)}] $meff $meffA""
+}
+# Rayleigh damping: the ratio at the vertical mode and at the mode where the vertical mass reaches 90 %.
+set b 0; set cum 0.0; set k 0
+foreach me $meffs { incr k; set cum [expr {$cum + $me}]; if {$b == 0 && $k > $best && $cum >= 0.9 * $totalMass} { set b $k } }
+if {$b == 0} { set b [llength $lam] }
+set wa [expr {sqrt([lindex $lam [expr {$best - 1}]])}]; set wb [expr {sqrt([lindex $lam [expr {$b - 1}]])}]
+if {$b == $best} { set alpha [expr {$cXi * $wa}]; set beta [expr {$cXi / $wa}] } else {
+  set alpha [expr {2.0 * $cXi * $wa * $wb / ($wa + $wb)}]; set beta [expr {2.0 * $cXi / ($wa + $wb)}] }
+set Tv [expr {2.0 * acos(-1) / $wa}]; set tr [expr {$cRamp * $Tv}]
+puts $fh ""VERT $best $Tv $tr $alpha $beta""
+rayleigh $alpha 0.0 0.0 $beta");
+        if (plan.Springs.Count > 0) sb.AppendLine($"region 8 -ele {string.Join(' ', plan.Springs)} -rayleigh 0.0 0.0 0.0 0.0");
+        AppendTransientAnalysis(sb);
+        sb.AppendLine(@"# The removal: the column's forces taken off over the ramp.
+timeSeries Path 6 -time [list 0.0 $tr 1.0e10] -values {0.0 1.0 1.0}
+pattern Plain 6 6 { foreach n $bnodes { set v {}; foreach x $rf($n) { lappend v [expr {-$x}] }; load $n {*}$v } }
+# One step: all algorithms, then the fall-back tiers over what is left of it.
+proc fea_cadv {h} {
+  global feaTiers
+  set goal [expr {[getTime] + $h}]
+  foreach alg {{Newton} {ModifiedNewton -initial} {KrylovNewton} {NewtonLineSearch 0.8}} { algorithm {*}$alg; if {[analyze 1 $h] == 0} { algorithm Newton; return 0 } }
+  algorithm Newton
+  foreach {n tol} $feaTiers {
+    set left [expr {$goal - [getTime]}]
+    if {$left <= 1.0e-9 * $h} { return 0 }
+    test NormDispIncr $tol 100 0
+    set ok 0
+    for {set i 0} {$i < $n && $ok == 0} {incr i} { set ok [analyze 1 [expr {$left / $n}]] }
+    test NormDispIncr 1.0e-6 30 0
+    if {$ok == 0} { return 0 }
+  }
+  return 1
+}
+set cDt [expr {min($Tv / $cSteps, $tr / 4.0)}]
+set cN [expr {min($cMaxSteps, int(ceil($cPeriods * $Tv / $cDt)))}]
+set cEvery [expr {max(1, $cN / 30)}]
+set idx 0; set done 0; set removed 0
+for {set k 1} {$k <= $cN} {incr k} {
+  if {[fea_cadv $cDt] != 0} { puts $fh ""STOP $idx [getTime]""; fea_frame $idx; set done 1; break }
+  incr idx
+  set d [expr {[nodeDisp $cnode 3] - $u0}]
+  puts $fh ""P $idx [getTime] $d 1.0""
+  fea_check $idx
+  puts ""FEA_PROGRESS $idx $cN""; flush stdout
+  if {!$removed && [getTime] >= $tr * (1.0 - 1.0e-9)} { set removed 1; puts $fh ""REMOVED $idx"" }
+  if {abs($d) > $climit} { puts $fh ""COLLAPSE $idx [getTime]""; fea_frame $idx; set done 1; break }
+  if {$idx % $cEvery == 0} { fea_frame $idx }
+}
+if {!$done && $idx % $cEvery != 0} { fea_frame $idx }
+foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info exists phiMax($id,$end)]} { puts $fh ""HM $id $end $phiMax($id,$end) $vMax($id,$end)"" } } }");
+    }
 
     /// <summary>A member with concentrated (IMK) hinges at its ends; returns the hinge springs it wrote.</summary>
     private static IEnumerable<ImkEnd> WriteImkMember(StringBuilder sb, Plan plan, JsonNode section, int id, int[] ends, double[] ux,
