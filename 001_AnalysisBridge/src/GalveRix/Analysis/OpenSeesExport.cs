@@ -174,7 +174,7 @@ public static class OpenSeesExport {
         public List<(string File, string What)> Recorders { get; } = new();
     }
 
-    private static string D(double x) => x.ToString("R", CultureInfo.InvariantCulture);
+    private static string D(double x) => OpenSeesRunner.D(x);
 
     // The body of the solver script without the in-app run's catch wrapper and its version line.
     internal static string Unwrap(string script)

@@ -138,7 +138,7 @@ public static class ApiPileSprings
         return Math.Min(qk * SigmaV(layers, z), fmax);
     }
 
-    static string D(double x) => x.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+    static string D(double x) => OpenSeesRunner.D(x);
 
     /// <summary>
     /// Lumps soil reaction at every pile node over the half-lengths to its neighbours; the first and
