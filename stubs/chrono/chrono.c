@@ -559,7 +559,7 @@ EXPORT int fea_cbfem_run(const char *text, progress_fn cb, intptr_t user, int th
     return answer(root, out);
 }
 
-/* ---------- bemio: the stand-in keeps the hydrodynamic data as JSON in the .h5 path ---------- */
+/* ---------- bemio: the stand-in keeps the hydrodynamic data as JSON in the .h5 path and names HDF5 ---------- */
 
 static char *read_all(const char *path)
 {
@@ -595,10 +595,12 @@ EXPORT int fea_bemio_read(const char *path, char **out)
         snprintf(message, sizeof message, "The hydrodynamic file %s could not be opened.", path);
         return fail(out, message);
     }
-    cJSON *file = cJSON_Parse(text);
+    /* an HDF5 file (the Capytaine bridge's) is named by its stem; its data is not read */
+    int hdf5 = strncmp(text, "\211HDF\r\n\032\n", 8) == 0;
+    cJSON *file = hdf5 ? cJSON_CreateObject() : cJSON_Parse(text);
     free(text);
     if (!file) {
-        snprintf(message, sizeof message, "The Chrono stand-in reads only the JSON files its bemio write makes, not HDF5: %s.", path);
+        snprintf(message, sizeof message, "The Chrono stand-in reads only the JSON files its bemio write makes (HDF5 only by name): %s.", path);
         return fail(out, message);
     }
     cJSON *data = cJSON_DetachItemFromObjectCaseSensitive(file, "data");

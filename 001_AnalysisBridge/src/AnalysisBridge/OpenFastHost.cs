@@ -277,7 +277,7 @@ public static class OpenFastHost
                 return new OpenFastRunResult(false, false, -1,
                     "turbsim.exe was not found beside openfast.exe (native/openfast/build.ps1 builds both).", 0);
         }
-        else if (program != "openfast")
+        else if (program is not ("openfast" or "turbsim"))
             return new OpenFastRunResult(false, false, -1, "Unknown program " + program + ".", 0);
         if (exe is null) return new OpenFastRunResult(false, false, -1,
             "openfast.exe was not found. Build it with native/openfast/build.ps1, or set FEA_OPENFAST to " +
