@@ -526,6 +526,9 @@ proc ShallowFoundationGen {tag conn file args} {
 proc integrator {args} { set ::os::integ $args; return }
 proc analysis {type args} { set ::os::atype $type; return }
 proc wipeAnalysis {} { set ::os::atype Static; set ::os::integ {LoadControl 1.0}; return }
+# The convergence test of the last step: one iteration, a zero norm (nothing is solved).
+proc testIter {} { return 1 }
+proc testNorms {} { return {0.0} }
 
 proc analyze {n {dt ""} args} {
     for {set s 0} {$s < $n} {incr s} {

@@ -59,13 +59,6 @@ public static partial class OpenSeesRunner
                 if (T <= Ts[i]) return Sa[i - 1] + (Sa[i] - Sa[i - 1]) * (T - Ts[i - 1]) / (Ts[i] - Ts[i - 1]);
             return Sa[^1];
         }
-        double SrssOverModes(Func<int, double> value, int dir, double[][] factors) =>
-            throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: ParseSpectrum's SrssOverModes is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
-        double[] CqcOverModes(int dir, double[][] factors, bool scaled) =>
-            throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: ParseSpectrum's CqcOverModes is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
-        double CumulativeMass(int dir) =>
-            throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: ParseSpectrum's CumulativeMass is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
-
         // Permanent result and shape.
         var perm = states.FirstOrDefault(s => s.Kind == "F")
             ?? throw new InvalidOperationException("OpenSees returned no permanent-load solution.");
@@ -140,6 +133,36 @@ public static partial class OpenSeesRunner
             ? bArr.Select(x => Num(x)).ToArray() : Array.Empty<double>();
         var baseShear = new double[3];
         double[] scale = [1, 1, 1];
+        // One value per mode (times each mode's factor in the direction) combined by the square root of the sum of squares.
+        double SrssOverModes(Func<int, double> value, int dir, double[][] factors) =>
+            Math.Sqrt(Enumerable.Range(0, nm).Sum(k => Math.Pow(value(k) * factors[k][dir], 2)));
+        // The modal responses (each mode's frame times its factor in the direction) combined by CQC, with the
+        // correlation of equal modal damping; scaled, the forces and reactions take the direction's base-shear scale.
+        double[] CqcOverModes(int dir, double[][] factors, bool scaled)
+        {
+            var rho = new double[nm, nm];
+            for (int k = 0; k < nm; k++)
+                for (int l = 0; l < nm; l++)
+                {
+                    double r = w[l] / w[k];
+                    rho[k, l] = 8 * zeta * zeta * (1 + r) * Math.Pow(r, 1.5)
+                        / (Math.Pow(1 - r * r, 2) + 4 * zeta * zeta * r * Math.Pow(1 + r, 2));
+                }
+            int displacements = plan.Ndf == 6 ? 2 * nu : nu;
+            var result = new double[n];
+            for (int i = 0; i < n; i++)
+            {
+                double sum = 0;
+                for (int k = 0; k < nm; k++)
+                    for (int l = 0; l < nm; l++)
+                        sum += rho[k, l] * perFrames[k][i] * factors[k][dir] * perFrames[l][i] * factors[l][dir];
+                result[i] = Math.Sqrt(Math.Max(0, sum)) * (scaled && i >= displacements ? scale[dir] : 1);
+            }
+            return result;
+        }
+        // The share of the free mass the modes take in the direction.
+        double CumulativeMass(int dir) => freeMass[dir] > 0 ? eff[dir] / freeMass[dir] : 0;
+
         for (int d = 0; d < 3; d++)
         {
             baseShear[d] = SrssOverModes(k => shears[k][d], d, modeDisp);
