@@ -704,11 +704,15 @@ proc responseSpectrumAnalysis {tsTag dir args} {
     if {$k < 1 || $k > [llength $::os::lam]} { error "responseSpectrumAnalysis: run eigen first" }
     set l [lindex $::os::lam $k-1]
     set sa [expr {[::os::sval $tsTag [expr {2 * acos(-1) / sqrt($l)}]] * $scale}]
-    set num 0.0; set den 0.0
-    foreach n [array names ::os::node] {
-        set m [::os::pad [expr {[info exists ::os::mass($n)] ? $::os::mass($n) : {1 1 1}}] 6]
-        set num [expr {$num + [lindex $m $dir-1] * [::os::shape $n $k $dir]}]
-        foreach d {1 2 3} { set den [expr {$den + [lindex $m $d-1] * [::os::shape $n $k $d] ** 2}] }
+    # With no translational mass command (the elements' own mass only), every node counts as a unit mass.
+    foreach unit {0 1} {
+        set num 0.0; set den 0.0
+        foreach n [array names ::os::node] {
+            set m [::os::pad [expr {!$unit && [info exists ::os::mass($n)] ? $::os::mass($n) : {1 1 1}}] 6]
+            set num [expr {$num + [lindex $m $dir-1] * [::os::shape $n $k $dir]}]
+            foreach d {1 2 3} { set den [expr {$den + [lindex $m $d-1] * [::os::shape $n $k $d] ** 2}] }
+        }
+        if {$den > 0} break
     }
     set ::os::rsa [list $k [expr {$den > 0 ? $sa * $num / $den / $l : 0.0}]]
     ::os::touch

@@ -44,6 +44,7 @@ public static partial class OpenSeesRunner
 
             var result = ParseResults(text, input, plan);
             MarkMembers(result, input, plan, resultFile);
+            ReadOutputs(result, dir);
             AddShallowResults(result, input, plan, report, ct);
             if (BridgeOf(input) is { } bridge && result["framePushover"] is JsonObject pushover)
                 pushover["bridge"] = BridgeBents(input, bridge, text.Split('\n'), plan, exe, report ?? ((_, _) => { }), ct);

@@ -6,25 +6,10 @@ namespace GalveRix.Tests.Analysis;
 public class OpenSeesExportTests
 {
     // A portal frame with a Static study on OpenSees and a Wave study, which OpenSees does not run.
-    internal const string Portal = """
-    {
-      "project": { "name": "Portal" },
-      "geometry": { "nodes": [
-        { "id": 1, "x": 0, "y": 0, "z": 0 }, { "id": 2, "x": 0, "y": 0, "z": 3.5 },
-        { "id": 3, "x": 6, "y": 0, "z": 3.5 }, { "id": 4, "x": 6, "y": 0, "z": 0 } ] },
-      "materials": [ { "name": "S355", "E": 210e9, "nu": 0.3, "density": 7850 } ],
-      "profiles": [ { "name": "HEB300", "shape": "I", "dims": [0.3, 0.3, 0.011, 0.019], "A": 0.0149, "Iy": 2.517e-4, "Iz": 8.563e-5, "J": 1.85e-6 } ],
-      "mesh": { "elements": [
-        { "id": 1, "type": "Beam", "nodes": [1, 2], "material": "S355", "profile": "HEB300" },
-        { "id": 2, "type": "Beam", "nodes": [2, 3], "material": "S355", "profile": "HEB300" },
-        { "id": 3, "type": "Beam", "nodes": [3, 4], "material": "S355", "profile": "HEB300" } ] },
-      "constraints": [ { "id": 1, "type": "Fixed", "targets": [1, 4] } ],
-      "loads": [ { "id": 1, "type": "Force", "direction": [1, 0, 0], "magnitude": 20000, "targets": [2] } ],
-      "studies": [
-        { "id": 1, "name": "Static", "type": "Static", "options": { "solver": "opensees", "openSeesLicence": true } },
-        { "id": 2, "name": "Waves", "type": "Wave", "options": { "solver": "opensees", "openSeesLicence": true } } ]
-    }
-    """;
+    internal static readonly string Portal = TestProjects.Portal("""
+    [ { "id": 1, "name": "Static", "type": "Static", "options": { "solver": "opensees", "openSeesLicence": true } },
+      { "id": 2, "name": "Waves", "type": "Wave", "options": { "solver": "opensees", "openSeesLicence": true } } ]
+    """);
 
     [Fact]
     public void StaticExportIsTheSameModelInTclAndPythonAndRuns()
