@@ -131,7 +131,7 @@ public static partial class OpenSeesJacket
         return $"H {s.H:0.##} m, T {s.T:0.##} s, {s.Theory}";
     }
 
-    internal static string F(double x) => x.ToString("R", CultureInfo.InvariantCulture);
+    internal static string F(double x) => OpenSeesRunner.D(x);
 
     private static string Fail(string message, bool cancelled = false) =>
         new JsonObject

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
+using static GalveRix.Analysis.OpenSeesRunner;
 
 namespace GalveRix.Analysis;
 

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static GalveRix.Analysis.OpenSeesRunner;
 
 namespace GalveRix.Analysis;
 
@@ -91,15 +92,7 @@ public static partial class OpenSeesJacket
 
     // ---- little vector math ------------------------------------------------------------------
 
-    private static double[] Sub(double[] a, double[] b) => new[] { a[0]-b[0], a[1]-b[1], a[2]-b[2] };
-    private static double Dot(double[] a, double[] b) => a[0]*b[0] + a[1]*b[1] + a[2]*b[2];
-    private static double[] Cross(double[] a, double[] b) => new[]
-    {
-        a[1]*b[2] - a[2]*b[1],
-        a[2]*b[0] - a[0]*b[2],
-        a[0]*b[1] - a[1]*b[0],
-    };
-    private static double Len(double[] a) => Math.Sqrt(Dot(a, a));
+    // Sub, Dot, Cross and Len are OpenSeesRunner's.
     private static double[] Unit(double[] a) { double l = Len(a); return l > 0 ? new[] { a[0]/l, a[1]/l, a[2]/l } : new[] { 0.0, 0.0, 1.0 }; }
 
     /// <summary>(OD, wall) for a pipe-section beam, the wall capped at half the OD, else (0,0).</summary>

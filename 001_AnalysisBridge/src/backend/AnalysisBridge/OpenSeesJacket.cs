@@ -1,3 +1,5 @@
+using static GalveRix.Analysis.OpenSeesRunner;
+
 namespace GalveRix.Analysis;
 
 public static partial class OpenSeesJacket
@@ -222,7 +224,6 @@ public static partial class OpenSeesJacket
         return m;
     }
 
-    private static double[] Scale(double[] a, double s) => new[] { a[0] * s, a[1] * s, a[2] * s };
 
     /// <summary>Masses (kg) on the jacket's nodes: the members' own mass, the water moved with
     /// the submerged members, and the downward point loads.</summary>
