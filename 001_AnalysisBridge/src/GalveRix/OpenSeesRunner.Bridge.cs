@@ -23,8 +23,11 @@ public static partial class OpenSeesRunner
             sb.AppendLine("uniaxialMaterial " + spec.Replace("$tag", tag.ToString(CultureInfo.InvariantCulture)));
             return tag;
         }
-        int Dff(double friction) =>
-            throw new NotImplementedException("frame pushover: WriteBridgeParts' Dff is filled by the issue on frame pushover");
+        // A sliding direction: elastic-perfectly-plastic at the friction force, reached over the bearing's slip
+        // displacement; free (a token stiffness) without friction.
+        int Dff(double friction) => friction > 0
+            ? Dfe($"ElasticPP $tag {D(friction / P("bearingSlip", 0.002))} {D(P("bearingSlip", 0.002))}")
+            : Dfe($"Elastic $tag {D(P("bearingFree", 1.0))}");
 
         foreach (JsonNode? n in bridge["bearings"] as JsonArray ?? new JsonArray())
         {

@@ -41,22 +41,26 @@ public static partial class OpenSeesRunner
         bool explicitModel = cm == "Concrete01" || cm == "Concrete02" || cm == "Concrete04" || cm == "ConcreteCM";
         d.model = explicitModel ? cm : mander ? "Concrete04" : d.ft > 0 ? "Concrete02" : "Concrete01";
         d.ftCm = ft > 0 ? ft : P("concFtCoef", 0.33) * Math.Sqrt(fc / 1e6) * 1e6;
-        static string uw(int tag, double fc, double e0, double residual, double ecu, ref ConcreteState d) =>
-            throw new NotImplementedException("frame pushover: WriteFiberSection's uw is filled by the issue on frame pushover");
+        // The concrete material d.model names, compression negative: Concrete01; Concrete02 with the tension d.ft;
+        // Concrete04 (Mander) on d.ecMander; ConcreteCM with its tension d.ftCm.
+        static string uw(int tag, double fc, double e0, double residual, double ecu, ref ConcreteState d)
+        {
+            string curve = $"{D(-Math.Abs(fc))} {D(-Math.Abs(e0))}";
+            return d.model switch
+            {
+                "Concrete02" => $"uniaxialMaterial Concrete02 {tag} {curve} {D(-Math.Abs(residual))} {D(-Math.Abs(ecu))} {D(P("concLambda", 0.1))} {D(d.ft)} {D(d.ft / P("concTensionStrain", 0.002))}",
+                "Concrete04" => $"uniaxialMaterial Concrete04 {tag} {curve} {D(-Math.Abs(ecu))} {D(d.ecMander)}" + (d.ft > 0 ? $" {D(d.ft)} {D(d.ft / d.ecMander)}" : ""),
+                "ConcreteCM" => $"uniaxialMaterial ConcreteCM {tag} {curve} {D(d.ecMander)} {D(P("cmRc", 0.0) > 0 ? P("cmRc", 0.0) : Math.Max(1.5, Math.Abs(fc) / 1e6 / 5.2 - 1.9))} {D(P("cmXcrn", 1.039))} {D(d.ftCm)} {D(d.ftCm / d.ecMander)} {D(P("cmRt", 1.2))} {D(P("cmXcrp", 10000.0))}",
+                _ => $"uniaxialMaterial Concrete01 {tag} {curve} {D(-Math.Abs(residual))} {D(-Math.Abs(ecu))}",
+            };
+        }
 
         sb.AppendLine(uw(d.cover, fc, P("concE0", 0.002), P("concCoverResidual", 0d) * fc, P("concEcuCover", 0.006), ref d));
         sb.AppendLine(uw(coreTag, fcc, ecc, -P("concCoreResidual", 0.2) * fcc, ecu, ref d));
 
         double Ec = ConcreteE(fc);
         double G = Ec / P("concEOverG", 2.4);
-        double J;
-        if (circ)
-            J = Math.PI * Math.Pow(B1, 4) / 32.0;
-        else
-        {
-            double a = Math.Max(B1, H), b1 = Math.Min(B1, H);
-            J = b1 * b1 * b1 * a * (1.0 / 3.0 - 0.21 * b1 / a * (1.0 - Math.Pow(b1, 4) / (12.0 * Math.Pow(a, 4))));
-        }
+        double J = RcTorsion(circ, B1, H);
         sb.AppendLine($"section Fiber {integration} -GJ {D(P("torsionFactor", 0.1) * G * J)} {{");
 
         var watch = new FiberWatch { IntegrationTag = integration, SteelTag = st, CoreTag = coreTag, Ey = fy / Es, Ecu = ecu, ElasticTag = hinge ? 300000 + index + 1 : 0 };
@@ -165,6 +169,15 @@ public static partial class OpenSeesRunner
                 watch.Steel.Add((x, y));
 
         return watch;
+    }
+
+    /// <summary>The torsion constant of a circle (diameter b) or a b × h rectangle.</summary>
+    private static double RcTorsion(bool circ, double B1, double H)
+    {
+        if (circ)
+            return Math.PI * Math.Pow(B1, 4) / 32.0;
+        double a = Math.Max(B1, H), b1 = Math.Min(B1, H);
+        return b1 * b1 * b1 * a * (1.0 / 3.0 - 0.21 * b1 / a * (1.0 - Math.Pow(b1, 4) / (12.0 * Math.Pow(a, 4))));
     }
 
     private static PushoverPlan PushoverSetup(System.Text.Json.Nodes.JsonNode fp, Dictionary<int, double[]> loads, List<(int n, bool[] kind)> supports, Dictionary<int, double[]> pos, HashSet<int>? tied = null)

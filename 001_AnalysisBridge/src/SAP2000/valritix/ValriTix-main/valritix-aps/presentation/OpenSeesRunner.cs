@@ -50,7 +50,7 @@ public static partial class OpenSeesRunner
                 if (!nonlinear)
                 {
                     // Linear: translational and rotational springs in all six directions.
-                    var mats = new[] { K[0], K[1], K[2], R[0], R[1], R[2] }.Select(v => plan.NewMaterial()).ToArray();
+                    var mats = new[] { K[0], K[1], K[2], R[0], R[1], R[2] }.Select(v => ElasticSpring(sb, plan, v / n)).ToArray();
                     int element = plan.NewElement();
                     sb.AppendLine($"element zeroLength {element} {point} {acting} -mat {string.Join(' ', mats)} -dir 1 2 3 4 5 6 {orient}");
                     if (radiation)
@@ -61,7 +61,7 @@ public static partial class OpenSeesRunner
                 }
                 // Uplift: both horizontal directions and the twist about the vertical; nonlinear: the twist only.
                 double[] dir = head ? [R[2]] : [K[0], K[1], R[2]];
-                int[] mat = dir.Select(_ => plan.NewMaterial()).ToArray();
+                int[] mat = dir.Select(v => ElasticSpring(sb, plan, v / n)).ToArray();
                 int spring = plan.NewElement();
                 sb.AppendLine($"element zeroLength {spring} {point} {acting} -mat {string.Join(' ', mat)} -dir {(head ? "6" : "1 2 6")} {orient}");
                 if (radiation)
@@ -123,8 +123,15 @@ public static partial class OpenSeesRunner
                 cells.Add((px, py, Math.Abs(px) > L / 2 - endZone * L || Math.Abs(py) > B / 2 - endZone * B));
             }
         }
-        double Eval(double factor) =>
-            throw new NotImplementedException("frame pushover: WriteBnwf's Eval is filled by the issue on frame pushover");
+        // The residual of the end-zone factor: the grid's rocking stiffnesses about the two footing axes (each cell's share
+        // of the vertical stiffness times its lever arm squared) over the footing's R, less one, summed.
+        double Eval(double factor)
+        {
+            double weights = cells.Sum(s => s.End ? factor : 1.0), residual = 0;
+            foreach (var (rocking, target) in new[] { (cells.Sum(s => (s.End ? factor : 1.0) * s.Py * s.Py), R[0]), (cells.Sum(s => (s.End ? factor : 1.0) * s.Px * s.Px), R[1]) })
+                if (target > 0) residual += K[2] * rocking / weights / target - 1;
+            return residual;
+        }
         // End-zone factor: bisection on [1, 50]; without a sign change it is 1 or 50.
         double lo = 1, hi = 50;
         double fc = 1;
@@ -168,6 +175,14 @@ public static partial class OpenSeesRunner
             sb.AppendLine($"uniaxialMaterial QzSimple1 {law} 1 {D(q1)} {D(0.525 * q1 / t1)} 0.0 0.0");
             sb.AppendLine($"element flatSliderBearing {plan.NewElement()} {grounded} {acting} {mat} {D(axial)} -P {law} -T {vertical} -My {vertical} -Mz {vertical} -orient 0 0 1 {D(x[0])} {D(x[1])} {D(x[2])}");
         }
+    }
+
+    // A linear spring of stiffness k; returns its material tag.
+    private static int ElasticSpring(StringBuilder sb, Plan plan, double k)
+    {
+        int tag = plan.NewMaterial();
+        sb.AppendLine($"uniaxialMaterial Elastic {tag} {D(k)}");
+        return tag;
     }
 
     // Radiation damping: viscous dashpots c = ρ·V·A shared among the footing's points; horizontal with the shear-wave velocity,
