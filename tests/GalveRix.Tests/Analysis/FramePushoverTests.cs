@@ -1,0 +1,125 @@
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using GalveRix.Analysis;
+using static GalveRix.Tests.Analysis.FramePushoverProjects;
+
+namespace GalveRix.Tests.Analysis;
+
+public class FramePushoverTests
+{
+    private static async Task<JsonNode> Run(string project)
+    {
+        var result = await new ChronoAnalysisService().RunAsync("FramePushover", project, 1, null, CancellationToken.None);
+        Assert.True(result.Success, result.Message);
+        return JsonNode.Parse(result.Json!)!;
+    }
+
+    private static string Script(string project) =>
+        OpenSeesRunner.BuildScript(ModelTranslator.Translate(FeaProject.Parse(project), "FramePushover", 1).Input, "results.txt").Script;
+
+    [Fact]
+    public async Task TwoStoreyFrameGivesItsCurveAndHingeStates()
+    {
+        var root = await Run(TwoStorey());
+        var push = root["framePushover"]!;
+        var d = push["displacement"]!.AsArray().Select(x => x!.GetValue<double>()).ToList();
+        var v = push["baseShear"]!.AsArray().Select(x => x!.GetValue<double>()).ToList();
+        // Gravity, then the ten steps to 2 % of the 6 m height.
+        Assert.Equal(11, d.Count);
+        Assert.Equal(d.Count, v.Count);
+        Assert.Equal(0.12, d[^1], 6);
+        Assert.True(v[^1] > v[1] && v[1] > 0);
+        Assert.Equal("X", push["direction"]!.GetValue<string>());
+
+        // Both ends of the six fibre members, each with its curvature at every step, and their yield and crushing events.
+        var hinges = push["hinges"]!.AsArray();
+        Assert.Equal(12, hinges.Count);
+        Assert.All(hinges, h => Assert.Equal(11, h!["phi"]!.AsArray().Count));
+        var events = push["events"]!.AsArray().Select(e => (e!["element"]!.GetValue<int>(), e["kind"]!.GetValue<string>())).ToList();
+        Assert.Contains((1, "yield"), events);
+        Assert.Contains((1, "crush"), events);
+        Assert.NotEmpty(root["frames"]!.AsArray());
+    }
+
+    public static TheoryData<string> Features => new() { "imk", "joint", "wall", "springs", "bnwf", "shallow", "bridge" };
+
+    // Each feature on the same frame: what it writes into the script, and what the run reads back of it.
+    [Theory]
+    [MemberData(nameof(Features))]
+    public async Task FeatureIsWrittenAndReadBack(string feature)
+    {
+        JsonObject Footing(int node, double x) => new()
+        {
+            ["name"] = $"F{node}", ["nodes"] = new JsonArray(node), ["along"] = new JsonArray(1, 0, 0), ["centre"] = new JsonArray(x, 0, 0),
+            ["K"] = new JsonArray(1e8, 1e8, 2e8), ["R"] = new JsonArray(1e8, 2e8, 1e8), ["L"] = 2.0, ["B"] = 2.0, ["h"] = 0.5,
+        };
+        JsonObject Soil(string mode) => new() { ["mode"] = mode, ["footings"] = new JsonArray(Footing(1, 0), Footing(4, 6)), ["G"] = 5e7, ["grid"] = 3,
+            ["shallow"] = new JsonObject { ["c"] = 0, ["phi"] = 30, ["gamma"] = 18000 } };
+        var (edit, written, readBack) = feature switch
+        {
+            "imk" => ((Action<JsonObject>)(p => Options(p)["openSees"]!["members"]!["imk"] = true),
+                @"uniaxialMaterial IMKPeakOriented 800001 .*\r?\n.*\r?\nelement zeroLength 7 1 7 -mat 999998 999998 999998 999998 800001 800002 -dir 1 2 3 4 5 6",
+                (Func<JsonNode, bool>)(r => r["warnings"]!.AsArray().Any(w => w!.GetValue<string>().StartsWith("Degrading (IMK) hinges"))
+                    && r["framePushover"]!["hinges"]!.AsArray().Count == 12)),
+            "joint" => (p =>
+            {
+                Options(p)["openSees"]!["members"]!["joints"] = true;
+                Fiber(p)["joints"] = JsonNode.Parse("""[{ "node": 2, "beams": [5], "x": { "M": 2e5, "K": 5e7 }, "y": { "M": 2e5, "K": 5e7 } }]""");
+            }, @"element zeroLength 7 2 7 -mat 999997 999997 999997 800001 800002 999997 -dir 1 2 3 4 5 6(.|\n)*element forceBeamColumn 5 7 5 ",
+                r => r["jointRotations"]![0]!["node"]!.GetValue<int>() == 2),
+            "wall" => (p =>
+            {
+                p["mesh"]!["elements"]!.AsArray().Add(JsonNode.Parse("""{ "id": 7, "type": "Quad", "nodes": [1, 4, 5, 2], "material": "C30", "thickness": 0.2 }"""));
+                Fiber(p)["walls"] = JsonNode.Parse("""
+                    { "fc": 3e7, "fy": 5e8, "Es": 2e11, "ecu": 0.004,
+                      "panels": [{ "element": 7, "nodes": [1, 4, 5, 2], "width": 6, "height": 3, "t": 0.2, "rho": [0.01, 0.005, 0.01], "base": true }] }
+                    """);
+            }, @"element MVLEM_3D 7 1 4 5 2 3 ", r => r["framePushover"]!["walls"]!.AsArray().Count == 1),
+            "springs" => (p => Fiber(p)["soil"] = Soil("linear"),
+                @"uniaxialMaterial Elastic 800006 100000000\r?\nelement zeroLength 7 7 1 -mat 800001 800002 800003 800004 800005 800006 -dir 1 2 3 4 5 6",
+                r => Reactions(r).SequenceEqual([7, 8])),
+            "bnwf" => (p => Fiber(p)["soil"] = Soil("nonlinear"), @"element flatSliderBearing \d+ \d+ \d+ 800002 ",
+                r => Reactions(r).Count > 2),
+            "shallow" => (p => Fiber(p)["soil"] = Soil("shallow"), @"fix 1 1 1 1 1 1 1\r?\nfix 4 1 1 1 1 1 1",
+                r => r["shallowFoundations"]!["footings"]!.AsArray().Count > 0),
+            _ => (p => Fiber(p)["bridge"] = JsonNode.Parse("""
+                    { "directions": ["longitudinal"],
+                      "bearings": [{ "top": 6, "bottom": 3, "along": [1, 0, 0], "friction": 50000 }],
+                      "bents": [{ "name": "Bent 1", "seat": [0, 0, 6], "along": [1, 0, 0], "across": [0, 1, 0], "weight": 800000,
+                        "columns": [{ "section": 0, "base": [0, 0, 0], "top": [0, 0, 6], "elements": [1, 2], "z": [0, 1, 0], "lp": 0.4 }] }] }
+                    """),
+                @"uniaxialMaterial ElasticPP 800002 25000000 0.002\r?\n.*\r?\nelement twoNodeLink 7 3 6 -mat 800001 800002 800003 ",
+                r => r["framePushover"]!["bridge"]!["bents"]![0]!["name"]!.GetValue<string>() == "Bent 1"),
+        };
+        string project = TwoStorey(edit);
+        Assert.Matches(new Regex(written), Script(project));
+        Assert.True(readBack(await Run(project)));
+    }
+
+    private static List<int> Reactions(JsonNode r) =>
+        r["frames"]![0]!["reactions"]!.AsArray().Select(x => x!["node"]!.GetValue<int>()).ToList();
+
+    // What the OpenSees script builder refuses, as the run reports it.
+    [Fact]
+    public void RefusesOffshoreChronoPushoverAndCablesOutsideStaticAndNonlinear()
+    {
+        JsonObject Input(Action<JsonObject> edit)
+        {
+            var input = ModelTranslator.Translate(FeaProject.Parse(TwoStorey()), "FramePushover", 1).Input;
+            edit(input);
+            return input;
+        }
+        string Message(JsonObject input)
+        {
+            var answer = JsonNode.Parse(OpenSeesRunner.Run(input, null, CancellationToken.None))!;
+            Assert.False(answer["ok"]!.GetValue<bool>());
+            return answer["message"]!.GetValue<string>();
+        }
+        var cable = JsonNode.Parse("""[{ "id": 9, "n": [3, 6], "mat": 0, "A": 0.001 }]""");
+        Assert.Contains("offshore models", Message(Input(i => i["offshore"] = new JsonObject())));
+        Assert.Contains("does not run Chrono's pushover", Message(Input(i => i["pushover"] = new JsonObject())));
+        Assert.Contains("Dynamic study's plastic hinges", Message(Input(i => { i["pushover"] = new JsonObject(); i["analysis"] = "dynamic"; })));
+        Assert.Contains("cables in Static and Nonlinear studies only", Message(Input(i => i["cables"] = cable!.DeepClone())));
+        Assert.Contains("cables in Static and Nonlinear studies only", Message(Input(i => { i["cables"] = cable!.DeepClone(); i["analysis"] = "modal"; })));
+    }
+}
