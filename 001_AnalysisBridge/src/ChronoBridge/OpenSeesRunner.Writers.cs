@@ -91,7 +91,7 @@ public static partial class OpenSeesRunner
             {
                 if (column)
                 {
-                    // Lignos et al. (2019): My (Eqs. 2, 3), θp, θpc, Λ, Mmax/My, θu (Eqs. 5-13) with the axial ratio.
+                    // Lignos et al. (2019): My (Eqs. 2, 3), θp, θpc, Λ, Mmax/My and the residual (Eqs. 5-13) with the axial ratio.
                     double my = 1.15 * mp * (ratio <= 0.2 ? 1 - ratio / 2 : 9.0 / 8 * (1 - ratio));
                     double lambda = ratio <= 0.35
                         ? 25500 * Math.Pow(ht, -2.14) * Math.Pow(lry, -0.53) * Math.Pow(1 - ratio, 4.92)
@@ -100,7 +100,7 @@ public static partial class OpenSeesRunner
                         Math.Clamp(12.5 * Math.Pow(ht, -0.2) * Math.Pow(lry, -0.4) * Math.Pow(1 - ratio, 0.4), 1.0, 1.3),
                         shape ? Math.Min(0.2, 294 * Math.Pow(ht, -1.7) * Math.Pow(lry, -0.7) * Math.Pow(1 - ratio, 1.6)) : P("imkThetaP", 0.03),
                         shape ? Math.Min(0.3, 90 * Math.Pow(ht, -0.8) * Math.Pow(lry, -0.8) * Math.Pow(1 - ratio, 2.5)) : P("imkThetaPc", 0.1),
-                        0.08 * (1 - 0.6 * ratio), 0.5 - 0.4 * ratio, Math.Min(3.0, lambda));
+                        P("imkThetaU", 0.2), 0.5 - 0.4 * ratio, Math.Min(3.0, lambda));
                 }
                 // Lignos & Krawinkler (2011), other than RBS: θp, θpc and Λ (Eq. 13); My = 1.1 Mp, Mc/My = 1.1, residual 0.4.
                 double ld = clear / 2 / Math.Max(h, 1e-9), dd = h / 0.533, ff = fyMpa / 355;

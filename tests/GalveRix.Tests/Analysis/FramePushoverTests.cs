@@ -41,7 +41,7 @@ public class FramePushoverTests
         Assert.NotEmpty(root["frames"]!.AsArray());
     }
 
-    public static TheoryData<string> Features => new() { "imk", "joint", "wall", "springs", "bnwf", "shallow", "bridge" };
+    public static TheoryData<string> Features => new() { "imk", "joint", "panelZones", "wall", "springs", "bnwf", "shallow", "bridge" };
 
     // Each feature on the same frame: what it writes into the script, and what the run reads back of it.
     [Theory]
@@ -67,6 +67,18 @@ public class FramePushoverTests
                 Fiber(p)["joints"] = JsonNode.Parse("""[{ "node": 2, "beams": [5], "x": { "M": 2e5, "K": 5e7 }, "y": { "M": 2e5, "K": 5e7 } }]""");
             }, @"element zeroLength 7 2 7 -mat 999997 999997 999997 800001 800002 999997 -dir 1 2 3 4 5 6(.|\n)*element forceBeamColumn 5 7 5 ",
                 r => r["jointRotations"]![0]!["node"]!.GetValue<int>() == 2),
+            // Steel I columns and girders: a Krawinkler panel zone at each of the four connections, the girders on its copy.
+            "panelZones" => (p =>
+            {
+                Options(p)["openSees"]!["members"]!["panelZones"] = true;
+                Fiber(p)["sections"] = JsonNode.Parse("""
+                    [{ "member": "steel", "kind": "I", "b": 0.3, "h": 0.3, "fy": 355e6, "Es": 2.1e11, "elements": [1, 2, 3, 4],
+                       "steel": { "tf": 0.019, "tw": 0.011, "A": 0.0149, "Iy": 2.517e-4, "Iz": 8.563e-5, "J": 1.85e-6 } },
+                     { "member": "steel", "kind": "I", "b": 0.18, "h": 0.4, "fy": 355e6, "Es": 2.1e11, "elements": [5, 6],
+                       "steel": { "tf": 0.0135, "tw": 0.0086, "A": 0.00845, "Iy": 2.313e-4, "Iz": 1.318e-5, "J": 5.1e-7 } }]
+                    """);
+            }, @"uniaxialMaterial Hysteretic 800001 281160 0.00263714\d* 350363.7 (.|\n)*element zeroLength 7 2 7 -mat 999997 999997 999997 999997 800001 999997 (.|\n)*element forceBeamColumn 5 7 9 ",
+                r => r["jointRotations"]!.AsArray().Select(j => j!["node"]!.GetValue<int>()).SequenceEqual([2, 3, 5, 6])),
             "wall" => (p =>
             {
                 p["mesh"]!["elements"]!.AsArray().Add(JsonNode.Parse("""{ "id": 7, "type": "Quad", "nodes": [1, 4, 5, 2], "material": "C30", "thickness": 0.2 }"""));
