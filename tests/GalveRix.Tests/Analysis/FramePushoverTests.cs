@@ -41,7 +41,16 @@ public class FramePushoverTests
         Assert.NotEmpty(root["frames"]!.AsArray());
     }
 
-    public static TheoryData<string> Features => new() { "imk", "joint", "panelZones", "wall", "springs", "bnwf", "shallow", "bridge" };
+    public static TheoryData<string> Features =>
+        new() { "imk", "imkSteel", "joint", "panelZones", "wall", "springs", "uplift", "bnwf", "shallow", "bridge" };
+
+    // Steel I columns and girders.
+    private const string SteelSections = """
+        [{ "member": "steel", "kind": "I", "b": 0.3, "h": 0.3, "fy": 355e6, "Es": 2.1e11, "elements": [1, 2, 3, 4],
+           "steel": { "tf": 0.019, "tw": 0.011, "A": 0.0149, "Iy": 2.517e-4, "Iz": 8.563e-5, "J": 1.85e-6 } },
+         { "member": "steel", "kind": "I", "b": 0.18, "h": 0.4, "fy": 355e6, "Es": 2.1e11, "elements": [5, 6],
+           "steel": { "tf": 0.0135, "tw": 0.0086, "A": 0.00845, "Iy": 2.313e-4, "Iz": 1.318e-5, "J": 5.1e-7 } }]
+        """;
 
     // Each feature on the same frame: what it writes into the script, and what the run reads back of it.
     [Theory]
@@ -67,21 +76,25 @@ public class FramePushoverTests
                 Fiber(p)["joints"] = JsonNode.Parse("""[{ "node": 2, "beams": [5], "x": { "M": 2e5, "K": 5e7 }, "y": { "M": 2e5, "K": 5e7 } }]""");
             }, @"element zeroLength 7 2 7 -mat 999997 999997 999997 800001 800002 999997 -dir 1 2 3 4 5 6(.|\n)*element forceBeamColumn 5 7 5 ",
                 r => r["jointRotations"]![0]!["node"]!.GetValue<int>() == 2),
-            // Steel I columns and girders: a Krawinkler panel zone at each of the four connections, the girders on its copy.
+            // Lignos et al.'s columns (Mmax/My at its 1.3 bound) and Lignos & Krawinkler's girders (My = 1.1 Mp).
+            "imkSteel" => (p =>
+            {
+                Options(p)["openSees"]!["members"]!["imk"] = true;
+                Fiber(p)["sections"] = JsonNode.Parse(SteelSections);
+            }, @"uniaxialMaterial IMKBilin 800001 1162854000 [\d.]+ 0.3 0.2 730959.78\d* 1.3 0.5 (.|\n)*uniaxialMaterial IMKBilin 800017 \d+ [\d.]+ [\d.]+ 0.2 [\d.]+ 1.1 0.4 ",
+                r => r["framePushover"]!["hinges"]!.AsArray().Count == 12),
+            // A Krawinkler panel zone at each of the four connections, the girders on its copy.
             "panelZones" => (p =>
             {
                 Options(p)["openSees"]!["members"]!["panelZones"] = true;
-                Fiber(p)["sections"] = JsonNode.Parse("""
-                    [{ "member": "steel", "kind": "I", "b": 0.3, "h": 0.3, "fy": 355e6, "Es": 2.1e11, "elements": [1, 2, 3, 4],
-                       "steel": { "tf": 0.019, "tw": 0.011, "A": 0.0149, "Iy": 2.517e-4, "Iz": 8.563e-5, "J": 1.85e-6 } },
-                     { "member": "steel", "kind": "I", "b": 0.18, "h": 0.4, "fy": 355e6, "Es": 2.1e11, "elements": [5, 6],
-                       "steel": { "tf": 0.0135, "tw": 0.0086, "A": 0.00845, "Iy": 2.313e-4, "Iz": 1.318e-5, "J": 5.1e-7 } }]
-                    """);
+                Fiber(p)["sections"] = JsonNode.Parse(SteelSections);
             }, @"uniaxialMaterial Hysteretic 800001 281160 0.00263714\d* 350363.7 (.|\n)*element zeroLength 7 2 7 -mat 999997 999997 999997 999997 800001 999997 (.|\n)*element forceBeamColumn 5 7 9 ",
                 r => r["jointRotations"]!.AsArray().Select(j => j!["node"]!.GetValue<int>()).SequenceEqual([2, 3, 5, 6])),
             "wall" => (p =>
             {
                 p["mesh"]!["elements"]!.AsArray().Add(JsonNode.Parse("""{ "id": 7, "type": "Quad", "nodes": [1, 4, 5, 2], "material": "C30", "thickness": 0.2 }"""));
+                // A wall with no fibre member: the frame's beams stay elastic.
+                Fiber(p).Remove("sections");
                 Fiber(p)["walls"] = JsonNode.Parse("""
                     { "fc": 3e7, "fy": 5e8, "Es": 2e11, "ecu": 0.004,
                       "panels": [{ "element": 7, "nodes": [1, 4, 5, 2], "width": 6, "height": 3, "t": 0.2, "rho": [0.01, 0.005, 0.01], "base": true }] }
@@ -90,6 +103,9 @@ public class FramePushoverTests
             "springs" => (p => Fiber(p)["soil"] = Soil("linear"),
                 @"uniaxialMaterial Elastic 800006 100000000\r?\nelement zeroLength 7 7 1 -mat 800001 800002 800003 800004 800005 800006 -dir 1 2 3 4 5 6",
                 r => Reactions(r).SequenceEqual([7, 8])),
+            "uplift" => (p => Fiber(p)["soil"] = Soil("uplift"),
+                @"uniaxialMaterial Elastic 800003 100000000\r?\nelement zeroLength 7 7 1 -mat 800001 800002 800003 -dir 1 2 6 ",
+                r => Reactions(r).Count == 2 + 2 * 9),
             "bnwf" => (p => Fiber(p)["soil"] = Soil("nonlinear"), @"element flatSliderBearing \d+ \d+ \d+ 800002 ",
                 r => Reactions(r).Count > 2),
             "shallow" => (p => Fiber(p)["soil"] = Soil("shallow"), @"fix 1 1 1 1 1 1 1\r?\nfix 4 1 1 1 1 1 1",

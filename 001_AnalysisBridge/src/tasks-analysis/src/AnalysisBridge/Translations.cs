@@ -31,7 +31,7 @@ public static class OpenSeesPushover
             ["targetDrift"] = o.TargetDrift > 0 ? o.TargetDrift : 0.02,
             ["steps"] = o.LoadSteps > 0 ? o.LoadSteps : 100,
             ["stopAtShear"] = o.PushStopAtShear != false,
-            ["sections"] = o.Fiber["sections"]!.DeepClone()
+            ["sections"] = o.Fiber["sections"]?.DeepClone() ?? new JsonArray()
         };
         if (o.PushCyclic == true)
         {
