@@ -218,6 +218,7 @@ foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info 
             sb.AppendLine(specZ.Command(matZ));
             int spring = plan.NewElement();
             sb.AppendLine($"element zeroLength {spring} {ends[end]} {inner[end]} -mat 999998 999998 999998 999998 {matY} {matZ} -dir 1 2 3 4 5 6 -orient {D(ux[0])} {D(ux[1])} {D(ux[2])} {D(zAxis[0])} {D(zAxis[1])} {D(zAxis[2])}");
+            plan.Springs.Add(spring);
             hinges.Add(new ImkEnd(id, end, spring, specY.ThetaY, specZ.ThetaY,
                 Math.Max(Num(section["shear"]?["Vy"], 0), 0), Math.Max(Num(section["shear"]?["Vz"], 0), 0)));
         }

@@ -26,6 +26,7 @@ public static partial class OpenSeesRunner
                 for (int end = 0; end < 2; end++)
                     if (ends[end] == joint.Node) remap[(beam, end)] = joint.Copy;
         plan.Joints.Add((joint.Node, spring));
+        plan.Springs.Add(spring);
     }
 
     /// <summary>A joint spring's material from its backbone (M, K); returns its tag.</summary>
