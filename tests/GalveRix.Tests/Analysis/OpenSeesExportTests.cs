@@ -32,6 +32,12 @@ public class OpenSeesExportTests
         Assert.Contains("ops.analyze(1)", py);
 
         // The exported script runs to its end on the OpenSees the tests use.
+        Assert.StartsWith("U 1 ", RunToItsEnd(tcl));
+    }
+
+    /// <summary>Runs an exported model.tcl in a folder of its own; the results file it wrote.</summary>
+    private static string RunToItsEnd(string tcl)
+    {
         var folder = Directory.CreateTempSubdirectory("galverix-export-").FullName;
         try
         {
@@ -41,11 +47,29 @@ public class OpenSeesExportTests
             using var run = Process.Start(start)!;
             string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
             run.WaitForExit();
-            Assert.Equal(0, run.ExitCode);
+            Assert.True(run.ExitCode == 0, output);
             Assert.Contains("Done.", output);
-            Assert.StartsWith("U 1 ", File.ReadAllText(Path.Combine(folder, "results.txt")));
+            return File.ReadAllText(Path.Combine(folder, "results.txt"));
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void FrameStudiesExportWhatTheRunRuns()
+    {
+        var pushover = OpenSeesExport.Build(FramePushoverProjects.TwoStorey(), "FramePushover", null);
+        Assert.True(pushover.Ok, pushover.Message);
+        string tcl = pushover.Files.Single(f => f.Name == "model.tcl").Content;
+        Assert.Contains("section Fiber", tcl);
+        Assert.Contains("integrator DisplacementControl", tcl);
+        Assert.Contains("ops.section('Fiber'", pushover.Files.Single(f => f.Name == "model.py").Content);
+        Assert.NotEmpty(RunToItsEnd(tcl));
+
+        // A collapse study removes its columns one job at a time: the export holds the first scenario and says so.
+        var collapse = OpenSeesExport.Build(FrameCollapseProjects.TwoBayFrame("static"), "FrameCollapse", null);
+        Assert.True(collapse.Ok, collapse.Message);
+        Assert.Contains(collapse.Warnings, w => w.StartsWith("The study has 2 removal scenarios: the export holds the first"));
+        Assert.NotEmpty(RunToItsEnd(collapse.Files.Single(f => f.Name == "model.tcl").Content));
     }
 
     [Fact]

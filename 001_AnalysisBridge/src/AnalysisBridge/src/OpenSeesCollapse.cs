@@ -68,6 +68,15 @@ public static class OpenSeesCollapse
         return t with { Warnings = warnings, Study = info };
     }
 
+    /// <summary>The study's input for one removal scenario: each scenario is its own OpenSees job.</summary>
+    internal static JsonObject ForScenario(JsonObject studyInput, JsonNode scenario)
+    {
+        var input = (JsonObject)studyInput.DeepClone();
+        input["collapse"]!["scenario"] = scenario.DeepClone();
+        input["collapse"]!.AsObject().Remove("scenarios");
+        return input;
+    }
+
     private static double Pos(JsonNode? n, double fallback) => n is not null && n.GetValue<double>() > 0 ? n.GetValue<double>() : fallback;
 
     /// <summary>
@@ -87,9 +96,7 @@ public static class OpenSeesCollapse
             new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = par, CancellationToken = ct },
             i =>
             {
-                var input = (JsonObject)translation.Input.DeepClone();
-                input["collapse"]!["scenario"] = scenarios[i]!.DeepClone();
-                input["collapse"]!.AsObject().Remove("scenarios");
+                var input = ForScenario(translation.Input, scenarios[i]!);
                 // a single scenario keeps the solver's running counter; over several
                 // it would run from one to another and drop back again
                 var one = scenarios.Count == 1 ? report : null;

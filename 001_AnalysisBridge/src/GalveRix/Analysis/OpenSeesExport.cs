@@ -82,7 +82,16 @@ public static class OpenSeesExport {
             if (studyType == "FrameTimeHistory" && OpenSeesTimeHistory.IsIda(project, studyId))
                 warnings.Add("The study is an incremental dynamic analysis: the export holds the record at a scale of 1 " +
                              "(scale the ground motion file to run the other intensities).");
-            return FromInputs([(null, tr.Input)], info, external, warnings);
+            JsonObject input = tr.Input;
+            if (studyType == "FrameCollapse" && input["collapse"]?["scenarios"] is JsonArray { Count: > 0 } scenarios)
+            {
+                // Each removal scenario is its own OpenSees job; the export holds the first.
+                input = OpenSeesCollapse.ForScenario(input, scenarios[0]!);
+                if (scenarios.Count > 1)
+                    warnings.Add($"The study has {scenarios.Count} removal scenarios: the export holds the first " +
+                                 "(put another scenario first to export it).");
+            }
+            return FromInputs([(null, input)], info, external, warnings);
         }
         catch (NotSupportedException ex) { return Fail(ex.Message); }
         catch (Exception ex) { return Fail("The OpenSees model could not be written: " + ex.Message); }
