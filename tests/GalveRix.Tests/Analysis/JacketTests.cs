@@ -11,18 +11,8 @@ public sealed class JacketRuns;
 /// from the Chrono stand-in's wave run, the OpenSees stand-in that FEA_OPENSEES names. Some set
 /// FEA_OPENSEES, FEA_OPENSEES_KEEP and TMPDIR, so they run alone.</summary>
 [Collection(nameof(JacketRuns))]
-public sealed class JacketTests : IDisposable
+public sealed class JacketTests : OpenSeesEnvironment
 {
-    private readonly string temp = Directory.CreateTempSubdirectory("galverix-jacket-").FullName;
-    private readonly Dictionary<string, string?> saved = new[] { "FEA_OPENSEES", "FEA_OPENSEES_KEEP", "TMPDIR" }
-        .ToDictionary(k => k, Environment.GetEnvironmentVariable);
-
-    public void Dispose()
-    {
-        foreach (var (key, value) in saved) Environment.SetEnvironmentVariable(key, value);
-        Directory.Delete(temp, true);
-    }
-
     private static async Task<(AnalysisResult Result, JsonNode? Root)> Run(string studyType, JsonObject options)
     {
         var result = await new ChronoAnalysisService().RunAsync(studyType, JacketProjects.Jacket(studyType, options), 1, null, CancellationToken.None);
@@ -105,8 +95,7 @@ public sealed class JacketTests : IDisposable
     public async Task ScriptHasThePileSpringsTheSteelAndOrientedMembers()
     {
         // The run's folder is kept in a temporary folder of the test's own, to read the script back.
-        Environment.SetEnvironmentVariable("FEA_OPENSEES_KEEP", "1");
-        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        KeepRuns();
 
         var (result, root) = await Run("JacketPushover", Push(0));
 

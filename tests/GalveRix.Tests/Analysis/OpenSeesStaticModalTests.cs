@@ -9,24 +9,13 @@ public sealed class OpenSeesProgram;
 /// <summary>Static and Modal studies on OpenSees (the stand-in FEA_OPENSEES names) through ChronoAnalysisService.RunAsync.
 /// They set FEA_OPENSEES, FEA_OPENSEES_KEEP and TMPDIR, so they run alone.</summary>
 [Collection(nameof(OpenSeesProgram))]
-public sealed class OpenSeesStaticModalTests : IDisposable
+public sealed class OpenSeesStaticModalTests : OpenSeesEnvironment
 {
-    private readonly string temp = Directory.CreateTempSubdirectory("galverix-opensees-").FullName;
-    private readonly Dictionary<string, string?> saved = new[] { "FEA_OPENSEES", "FEA_OPENSEES_KEEP", "TMPDIR" }
-        .ToDictionary(k => k, Environment.GetEnvironmentVariable);
-
-    public void Dispose()
-    {
-        foreach (var (key, value) in saved) Environment.SetEnvironmentVariable(key, value);
-        Directory.Delete(temp, true);
-    }
-
     [Fact]
     public async Task StaticStudyHandsTheModelToOpenSeesAndReturnsItsNodes()
     {
         // The run's folder is kept in a temporary folder of the test's own, to read the script back.
-        Environment.SetEnvironmentVariable("FEA_OPENSEES_KEEP", "1");
-        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        KeepRuns();
 
         var result = await FrameProject.RunAsync("Static", FrameProject.Build().ToJsonString(), 1);
 
