@@ -226,12 +226,11 @@ public static partial class OpenSeesRunner
                 flipped[int.MaxValue] = lastFlip;
             steps.Add(int.MaxValue);
         }
-        string FrameLabel(int step) =>
-            throw new NotImplementedException("frame time history: ParseTimeHistory's FrameLabel is filled by the issue on frame time history");
-        double FrameTime(int step) =>
-            throw new NotImplementedException("frame time history: ParseTimeHistory's FrameTime is filled by the issue on frame time history");
-        double EventTime(int step) =>
-            throw new NotImplementedException("frame time history: ParseTimeHistory's EventTime is filled by the issue on frame time history");
+        // A sample's time: the P line of that sample (time[0] is the gravity state); the envelope stands at the end of the run.
+        double FrameTime(int step) => time[Math.Clamp(step, 0, time.Count - 1)];
+        string FrameLabel(int step) => step == int.MaxValue ? "Envelope (peaks of the run)"
+            : step == 0 ? "Gravity loads" : $"t = {FrameTime(step):0.00} s";
+        double EventTime(int step) => FrameTime(step);
         // A curve's peak and its time: from the PK line (peak, time for each curve) or else from the list.
         (double Peak, double Time) Crest(int curve, List<double> list, int at) =>
             peaks != null && peaks.Length > 2 * curve + 1 ? (peaks[2 * curve], peaks[2 * curve + 1]) : (list[at], time[at]);

@@ -11,7 +11,7 @@ public static class ChronoFrameTimeHistory
 {
     private const double G = 9.80665;
 
-    private sealed record GroundRecord(string Name, double Dt, double[] Accel, double[]? Accel2, double[]? AccelV);
+    internal sealed record GroundRecord(string Name, double Dt, double[] Accel, double[]? Accel2, double[]? AccelV);
 
     private static double[]? Values(JsonNode? n)
     {
@@ -20,7 +20,7 @@ public static class ChronoFrameTimeHistory
     }
 
     /// <summary>The study's records; a record without a time step or samples gets Dt = 0 (unusable).</summary>
-    private static List<GroundRecord> Records(StudyOptions o)
+    internal static List<GroundRecord> Records(StudyOptions o)
     {
         JsonArray list = o.ThRecords as JsonArray ?? new JsonArray();
         return list.Select(r =>
@@ -31,10 +31,10 @@ public static class ChronoFrameTimeHistory
         }).ToList();
     }
 
-    private static bool Usable(GroundRecord r) => r.Dt > 0;
+    internal static bool Usable(GroundRecord r) => r.Dt > 0;
 
     /// <summary>The selected record when it is usable, else the first usable one.</summary>
-    private static int Chosen(StudyOptions o, List<GroundRecord> records)
+    internal static int Chosen(StudyOptions o, List<GroundRecord> records)
     {
         int index = Math.Clamp(o.ThRecord ?? 0, 0, Math.Max(0, records.Count - 1));
         return records.Count > 0 && Usable(records[index]) ? index : records.FindIndex(Usable);
@@ -163,7 +163,12 @@ public static class ChronoFrameTimeHistory
     /// the full result kept for the run closest to the study's own scale, summaries for the others.
     /// </summary>
     public static string RunIda(FeaProject p, int? studyId, Translation baseTranslation, Action<double, string> report, CancellationToken ct,
-        Func<JsonObject, Action<double, string>?, CancellationToken, string> solve)
+        Func<JsonObject, Action<double, string>?, CancellationToken, string> solve) =>
+        RunIda(p, studyId, baseTranslation, report, ct, (input, r, c) => Finish(solve(input, r, c)), "Chrono");
+
+    /// <summary>The incremental dynamic analysis on <paramref name="solver"/>, whose <paramref name="solve"/> gives finished results.</summary>
+    internal static string RunIda(FeaProject p, int? studyId, Translation baseTranslation, Action<double, string>? report, CancellationToken ct,
+        Func<JsonObject, Action<double, string>?, CancellationToken, string> solve, string solver)
     {
         StudyOptions o = ModelTranslator.FindStudy(p, "FrameTimeHistory", studyId)!.Options;
         List<GroundRecord> records = Records(o);
@@ -181,11 +186,23 @@ public static class ChronoFrameTimeHistory
                 jobs.Add((i, factors?[i]?[k]?.GetValue<double>() ?? levels[k], levels[k]));
         }
         if (jobs.Count == 0) return Failure("The incremental dynamic analysis has no level to run.");
+        return Sweep(o, records, baseTranslation, jobs, o.ThIda, "ida", "incremental dynamic analysis", report, ct, solve, solver);
+    }
 
+    /// <summary>
+    /// Runs the records at their scales (the jobs) with the study's settings, one after the other: the full result kept for
+    /// the run of the chosen record closest to the study's own scale, summaries for the others, listed under
+    /// frameTimeHistory.<paramref name="key"/> {runs, main}.
+    /// </summary>
+    internal static string Sweep(StudyOptions o, List<GroundRecord> records, Translation baseTranslation,
+        List<(int Record, double Scale, double Level)> jobs, JsonNode? settings, string key, string what, Action<double, string>? report,
+        CancellationToken ct, Func<JsonObject, Action<double, string>?, CancellationToken, string> solve, string solver)
+    {
+        int chosen = Chosen(o, records);
         double own = o.ThScale > 0 ? o.ThScale.Value : 1;
         int main = Enumerable.Range(0, jobs.Count).Where(i => jobs[i].Record == chosen)
             .OrderBy(i => Math.Abs(Math.Log(jobs[i].Scale / own))).FirstOrDefault();
-        double timeLimit = o.ThIda["timeLimit"] is JsonValue tl && tl.TryGetValue(out double limit) ? limit : 3600;
+        double timeLimit = settings?["timeLimit"] is JsonValue tl && tl.TryGetValue(out double limit) ? limit : 3600;
 
         var results = new JsonObject?[jobs.Count];
         string? firstError = null;
@@ -199,14 +216,14 @@ public static class ChronoFrameTimeHistory
             if (w != main) th["summaryOnly"] = true;
             if (timeLimit > 0) th["timeLimit"] = timeLimit;
             int index = w, count = jobs.Count;
-            JsonObject result = JsonNode.Parse(Finish(solve(input, (f, stage) =>
-                report(0.02 + 0.96 * (index + Math.Clamp(f, 0, 1)) / count,
-                    $"Chrono · incremental dynamic analysis · run {index + 1} of {count} · {stage}"), ct)))!.AsObject();
+            JsonObject result = JsonNode.Parse(solve(input, (f, stage) =>
+                report?.Invoke(0.02 + 0.96 * (index + Math.Clamp(f, 0, 1)) / count,
+                    $"{solver} · {what} · run {index + 1} of {count} · {stage}"), ct))!.AsObject();
             if (result["cancelled"]?.GetValue<bool>() ?? false) throw new OperationCanceledException();
             if (result["ok"]?.GetValue<bool>() ?? false) results[w] = result;
-            else firstError ??= result["message"]?.GetValue<string>() ?? "Chrono failed.";
+            else firstError ??= result["message"]?.GetValue<string>() ?? $"{solver} failed.";
         }
-        if (results.All(r => r is null)) return Failure(firstError ?? "Chrono failed.");
+        if (results.All(r => r is null)) return Failure(firstError ?? $"{solver} failed.");
         if (results[main] is null) main = Enumerable.Range(0, jobs.Count).First(i => results[i] is not null);
 
         JsonObject output = results[main]!;
@@ -235,7 +252,7 @@ public static class ChronoFrameTimeHistory
             }
             runs.Add(run);
         }
-        output["frameTimeHistory"]!.AsObject()["ida"] = new JsonObject { ["runs"] = runs, ["main"] = main };
+        output["frameTimeHistory"]!.AsObject()[key] = new JsonObject { ["runs"] = runs, ["main"] = main };
         JsonArray warnings = output["warnings"] as JsonArray ?? new JsonArray();
         if (results.Any(r => r is null))
             warnings.Add($"{results.Count(r => r is null)} of the {jobs.Count} runs failed: {firstError}");

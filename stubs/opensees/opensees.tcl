@@ -239,7 +239,7 @@ proc ::os::nodesOf {type} {
     switch -- $type {
         ShellDKGT - ShellNLDKGT - tri31 - Tri31 { return 3 }
         ShellMITC4 - ShellDKGQ - ShellNLDKGQ - ShellMITC4Thermal - quad - FourNodeTetrahedron - SFI_MVLEM_3D - MVLEM_3D -
-        SSPquad - bbarQuad - enhancedQuad - ASDShellQ4 { return 4 }
+        SSPquad - bbarQuad - enhancedQuad - ASDShellQ4 - quadUP { return 4 }
         stdBrick - bbarBrick - SSPbrick { return 8 }
         ShellMITC9 { return 9 }
         default { return 2 }
@@ -431,7 +431,8 @@ proc section {type tag args} {
 }
 foreach cmd {uniaxialMaterial nDMaterial frictionModel geomTransf beamIntegration patch layer fiber
              equalDOF rigidLink rigidDiaphragm groundMotion imposedMotion sp
-             constraints numberer system test algorithm rayleigh modalDamping region reactions} {
+             constraints numberer system test algorithm rayleigh modalDamping region reactions
+             updateMaterialStage setParameter} {
     proc $cmd {args} { return }
 }
 

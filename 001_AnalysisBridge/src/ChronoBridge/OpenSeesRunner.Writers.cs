@@ -17,12 +17,6 @@ public static partial class OpenSeesRunner
         Dictionary<int, double[]> pos, Dictionary<int, bool[]> fixes) =>
         throw new NotImplementedException("OpenSees dynamic/spectrum/nonlinear: FreeMass is filled by the issue on OpenSees dynamic/spectrum/nonlinear");
 
-    /// <summary>The frame time history: sets plan.TimeHistory and writes the gravity hold, the modes and damping, the ground
-    /// motion, the recorders and the time-stepping loop.</summary>
-    private static void AppendTimeHistory(StringBuilder sb, Plan plan, PushoverPlan po, JsonNode timeHistory, List<FiberWatch> fibers,
-        Dictionary<int, double[]> loads, Dictionary<int, double[]> pos, List<JsonObject> beams, JsonObject input) =>
-        throw new NotImplementedException("frame time history: AppendTimeHistory is filled by the issue on frame time history");
-
     /// <summary>The frame collapse: sets plan.Collapse and writes the column removal with its pushdown or its dynamic run.</summary>
     private static void AppendCollapse(StringBuilder sb, Plan plan, JsonObject input, List<FiberWatch> fibers, Dictionary<int, double[]> loads,
         List<(int Node, bool[] Fix)> supports, Dictionary<int, double[]> pos, List<JsonObject> beams) =>
