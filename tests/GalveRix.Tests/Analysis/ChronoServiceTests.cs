@@ -95,7 +95,7 @@ public class ChronoServiceTests
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RunStudy.dll"));
-        start.ArgumentList.Add(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../examples/portal-frame.feaproj")));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "portal-frame.feaproj"));
         foreach (string a in args) start.ArgumentList.Add(a);
         if (!withLibrary) start.Environment.Remove("LD_LIBRARY_PATH");
         using var process = Process.Start(start)!;
