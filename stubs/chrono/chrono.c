@@ -6,7 +6,7 @@
  * shape its C# caller reads, worked out from the input alone: the DOF count, one frame per step
  * for the input's nodes, and the framePushover, frameTimeHistory, frameCollapse, offshore and
  * cbfem blocks. The numbers in them are placeholders (nodal loads over a nominal stiffness, a
- * bilinear push curve, frequencies 1, 2, 3 ... Hz): never read them as results of an analysis.
+ * bilinear push curve, frequencies k times that of the nominal stiffness on the model's mass): never read them as results of an analysis.
  *
  * Conventions (as ChronoNative expects): UTF-8 JSON in; a malloc'd UTF-8 JSON string out through
  * the out pointer, released with fea_free; 0 returned on success; progress through
@@ -106,6 +106,7 @@ typedef struct {
     double *p, *load;       /* 3 per node; 6 per node (f, m) */
     double total[6];        /* sum of the nodal loads */
     double zmin, height;
+    double mass;            /* of the beams and bars: density x A x length */
 } Model;
 
 static int node_index(const Model *m, int id)
@@ -164,6 +165,17 @@ static void model_load(Model *m, const cJSON *in)
     }
     m->dofs = 6 * m->n;
     for (i = 0; i < 6 * m->n; i++) m->dofs -= m->fix[i];
+    const char *lines[] = {"beams", "bars"};
+    for (int t = 0; t < 2; t++)
+        cJSON_ArrayForEach(x, item(in, lines[t])) {
+            const cJSON *ends = item(x, "n");
+            int a = node_index(m, cJSON_IsNumber(cJSON_GetArrayItem(ends, 0)) ? cJSON_GetArrayItem(ends, 0)->valueint : 0);
+            int b = node_index(m, cJSON_IsNumber(cJSON_GetArrayItem(ends, 1)) ? cJSON_GetArrayItem(ends, 1)->valueint : 0);
+            const cJSON *mat = cJSON_GetArrayItem(item(in, "materials"), (int)num(x, "mat", 0));
+            if (a < 0 || b < 0) continue;
+            double dx = m->p[3 * b] - m->p[3 * a], dy = m->p[3 * b + 1] - m->p[3 * a + 1], dz = m->p[3 * b + 2] - m->p[3 * a + 2];
+            m->mass += num(mat, "density", 0) * num(x, "A", 0) * sqrt(dx * dx + dy * dy + dz * dz);
+        }
 }
 
 static void model_free(Model *m) { free(m->id); free(m->sup); free(m->fix); free(m->p); free(m->load); }
@@ -226,14 +238,16 @@ static void static_frames(const Model *m, cJSON *frames, double *d)
 static void modal_frames(const Model *m, cJSON *frames, double *d, const cJSON *options)
 {
     int modes = (int)num(options, "modes", 6);
+    /* ascending: k times the frequency of the nominal stiffness on the model's mass (1 kg when it has none) */
+    double f1 = sqrt(K_NOMINAL / (m->mass > 0 ? m->mass : 1)) / (2 * M_PI);
     char label[64];
     for (int k = 1; k <= modes; k++) {
-        snprintf(label, sizeof label, "Mode %d: %.3g Hz", k, (double)k);
+        snprintf(label, sizeof label, "Mode %d: %.3g Hz", k, k * f1);
         sway_shape(m, (k - 1) % 2, k, 1, d);
         cJSON *f = frame(m, label, 0, d);
         cJSON_AddNumberToObject(f, "mode", k);
-        cJSON_AddNumberToObject(f, "frequency", k);   /* ascending, 1 Hz apart */
-        cJSON_AddNumberToObject(f, "period", 1.0 / k);
+        cJSON_AddNumberToObject(f, "frequency", k * f1);
+        cJSON_AddNumberToObject(f, "period", 1.0 / (k * f1));
         cJSON_AddItemToArray(frames, f);
     }
 }

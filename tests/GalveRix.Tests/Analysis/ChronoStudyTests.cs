@@ -26,7 +26,7 @@ public class ChronoStudyTests
         Assert.Equal("Static 1", root["study"]!["name"]!.GetValue<string>());
 
         AnalysisResult modal = await ChronoProject.Run(project, "Modal", 2);
-        Assert.StartsWith("Modal 2: 3 modes, first at 1 Hz", modal.Message);
+        Assert.StartsWith("Modal 2: 3 modes, first at ", modal.Message);
 
         AnalysisResult dynamic = await ChronoProject.Run(project, "Dynamic", 3);
         Assert.StartsWith("Dynamic 3: 11 time frames", dynamic.Message);

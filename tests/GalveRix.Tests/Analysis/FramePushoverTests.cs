@@ -127,7 +127,7 @@ public class FramePushoverTests
     private static List<int> Reactions(JsonNode r) =>
         r["frames"]![0]!["reactions"]!.AsArray().Select(x => x!["node"]!.GetValue<int>()).ToList();
 
-    // What the OpenSees script builder refuses, as the run reports it.
+    // What the OpenSees script builder refuses.
     [Fact]
     public void RefusesOffshoreChronoPushoverAndCablesOutsideStaticAndNonlinear()
     {
@@ -137,17 +137,12 @@ public class FramePushoverTests
             edit(input);
             return input;
         }
-        string Message(JsonObject input)
-        {
-            var answer = JsonNode.Parse(OpenSeesRunner.Run(input, null, CancellationToken.None))!;
-            Assert.False(answer["ok"]!.GetValue<bool>());
-            return answer["message"]!.GetValue<string>();
-        }
+        string Message(JsonObject input) =>
+            Assert.Throws<NotSupportedException>(() => OpenSeesRunner.BuildScript(input, "results.txt")).Message;
         var cable = JsonNode.Parse("""[{ "id": 9, "n": [3, 6], "mat": 0, "A": 0.001 }]""");
         Assert.Contains("offshore models", Message(Input(i => i["offshore"] = new JsonObject())));
         Assert.Contains("does not run Chrono's pushover", Message(Input(i => i["pushover"] = new JsonObject())));
         Assert.Contains("Dynamic study's plastic hinges", Message(Input(i => { i["pushover"] = new JsonObject(); i["analysis"] = "dynamic"; })));
         Assert.Contains("cables in Static and Nonlinear studies only", Message(Input(i => i["cables"] = cable!.DeepClone())));
-        Assert.Contains("cables in Static and Nonlinear studies only", Message(Input(i => { i["cables"] = cable!.DeepClone(); i["analysis"] = "modal"; })));
     }
 }

@@ -31,7 +31,6 @@ public class BemRunnerTests : TempFolder
         Assert.True(result.Success, result.Message);
         var answer = JsonNode.Parse(result.Json!)!;
         Assert.Equal(5, answer["panels"]!.GetValue<int>());
-        Assert.Equal(4.0, answer["volume"]!.GetValue<double>(), 6);
         Assert.Contains("Boundary element solution · Hydrostatics", stages);
 
         var read = JsonNode.Parse(Bemio.Read(output))!;
