@@ -72,10 +72,10 @@ public static partial class OpenSeesRunner
 
         // A rigid link ties the DOFs flagged in f; with an axis and a stiffness it is a rotational spring about that axis.
         var rigidLinks = ((input["rigidLinks"] as JsonArray) ?? [])
-            .Select(l => (A: l!["a"]!.GetValue<int>(), B: l!["b"]!.GetValue<int>(),
-                F: (l!["f"] as JsonArray ?? []).Select(x => Num(x, 0) > 0).ToArray(),
-                Axis: l!["axis"] is JsonArray ax ? ax.Select(x => Num(x, 0)).ToArray() : null,
-                K: Num(l!["k"], 0))).ToList();
+            .Select(l => (A: l!["master"]!.GetValue<int>(), B: l!["slave"]!.GetValue<int>(),
+                F: (l!["fix"] as JsonArray ?? []).Select(x => Num(x, 0) > 0).ToArray(),
+                Axis: l!["spring"]?["axis"] is JsonArray ax ? ax.Select(x => Num(x, 0)).ToArray() : null,
+                K: Num(l!["spring"]?["k"], 0))).ToList();
 
         bool framed = beams.Count + shells.Count > 0;
         int solidCount = tetras.Count + hexas.Count;

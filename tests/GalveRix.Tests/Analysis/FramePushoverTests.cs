@@ -20,8 +20,10 @@ public class FramePushoverTests
     [Fact]
     public async Task TwoStoreyFrameGivesItsCurveAndHingeStates()
     {
-        var root = await Run(TwoStorey());
+        // The study's control node (the run would pick node 3, the first of the roof's).
+        var root = await Run(TwoStorey(p => Fiber(p)["controlNode"] = 6));
         var push = root["framePushover"]!;
+        Assert.Equal(6, push["controlNode"]!.GetValue<int>());
         var d = push["displacement"]!.AsArray().Select(x => x!.GetValue<double>()).ToList();
         var v = push["baseShear"]!.AsArray().Select(x => x!.GetValue<double>()).ToList();
         // Gravity, then the ten steps to 2 % of the 6 m height.

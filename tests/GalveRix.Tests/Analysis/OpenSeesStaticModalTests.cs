@@ -32,6 +32,29 @@ public sealed class OpenSeesStaticModalTests : OpenSeesEnvironment
     }
 
     [Fact]
+    public async Task RigidLinkAndSemiRigidJointReachTheScript()
+    {
+        KeepRuns();
+        // A beam 4-5 from node 4, which stands on node 3 and is joined to it by a spring about Y; node 5 tied to node 2.
+        var project = FrameProject.Build();
+        project["geometry"]!["nodes"]!.AsArray().Add(JsonNode.Parse("""{ "id": 4, "x": 4, "y": 0, "z": 3 }"""));
+        project["geometry"]!["nodes"]!.AsArray().Add(JsonNode.Parse("""{ "id": 5, "x": 6, "y": 0, "z": 3 }"""));
+        project["mesh"]!["elements"]!.AsArray().Add(JsonNode.Parse(
+            """{ "id": 3, "type": "Beam", "nodes": [4, 5], "material": "S355", "profile": "HEB200" }"""));
+        project["rigidLinks"] = JsonNode.Parse("""
+            [{ "id": 1, "master": 3, "slave": 4, "spring": { "axis": [0, 2, 0], "k": 5e6 } },
+             { "id": 2, "master": 2, "slave": 5, "dofs": [true, true, true, true, true, true] }]
+            """);
+
+        var result = await FrameProject.RunAsync("Static", project.ToJsonString(), 1);
+
+        Assert.True(result.Success, result.Message);
+        var script = File.ReadAllText(Directory.GetFiles(temp, "model.tcl", SearchOption.AllDirectories).Single());
+        Assert.Matches(@"uniaxialMaterial Elastic (\d+) 5000000\s+element zeroLength \d+ 3 4 -mat \1 -dir 5\s+equalDOF 3 4 1 2 3 4 6", script);
+        Assert.Contains("rigidLink beam 2 5", script);
+    }
+
+    [Fact]
     public async Task ModalStudyReturnsItsModesWithFrequencies()
     {
         var result = await FrameProject.RunAsync("Modal", FrameProject.Build().ToJsonString(), 2);

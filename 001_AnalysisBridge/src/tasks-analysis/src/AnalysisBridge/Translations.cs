@@ -49,6 +49,7 @@ public static class OpenSeesPushover
         if (o.Fiber["rigid"] is JsonObject rg && rg.Count > 0) input["framePushover"]!["rigid"] = rg.DeepClone();
         if (o.Fiber["hinges"] is JsonObject hg && hg.Count > 0) input["framePushover"]!["hinges"] = hg.DeepClone();
         if (o.Fiber["bridge"] is JsonObject br) input["framePushover"]!["bridge"] = br.DeepClone();
+        if (o.Fiber["controlNode"] is JsonValue cn && cn.TryGetValue(out int controlNode)) input["framePushover"]!["controlNode"] = controlNode;
         OpenSeesRunner.CopyFiberExtras(o.Fiber, input["framePushover"]!.AsObject());
         return tr with { Study = study };
     }
