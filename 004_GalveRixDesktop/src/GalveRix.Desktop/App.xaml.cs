@@ -69,7 +69,7 @@ public partial class App : Microsoft.Maui.Controls.Application
         }
         if (_auth.Required && _auth.Current is null)
         {
-            return new Microsoft.Maui.Controls.Window(new SignInPage(_auth, null, onSignedIn: ShowApp)) { Title = ProductInfo.Name, TitleBar = _titleBar };
+            return new Microsoft.Maui.Controls.Window(new SignInPage(_auth, null, signedIn: ShowApp)) { Title = ProductInfo.Name, TitleBar = _titleBar };
         }
         _appShown = true;
         _auth.StartRenewing();
@@ -130,7 +130,7 @@ public partial class App : Microsoft.Maui.Controls.Application
         }
         _appShown = false;
         _reloadOnShow = true;
-        win.Page = new SignInPage(_auth, _signOutReason == "user" ? null : _signOutReason, onSignedIn: ShowApp);
+        win.Page = new SignInPage(_auth, _signOutReason == "user" ? null : _signOutReason, signedIn: ShowApp);
         SetTitle(ProductInfo.Name);
     }
 

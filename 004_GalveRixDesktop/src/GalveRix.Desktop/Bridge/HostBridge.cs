@@ -181,6 +181,14 @@ public sealed class HostBridge
     public Task<AnalysisResult> RunNetgen(string runId, string inputJson) =>
         RunAnalysis(runId, "The mesh", (progress, cancel) => _analysis.RunNetgenAsync(inputJson, progress, cancel));
 
+    public Task<AnalysisResult> RunBem(string runId, string requestJson) =>
+        RunAnalysis(runId, "The BEM solution", (progress, cancel) => BemRunner.RunAsync(requestJson, progress, cancel));
+
+    /// <summary>A hydrodynamic HDF5 file read, and one written, as the library's JSON.</summary>
+    public Task<string> BemioRead(string path) => Task.Run(() => Bemio.Read(path));
+
+    public Task<string> BemioWrite(string json) => Task.Run(() => Bemio.Write(json));
+
     /// <summary>Stops an analysis or an Abaqus export started here.</summary>
     public void CancelRun(string runId)
     {

@@ -58,7 +58,7 @@ public sealed class PerformanceMonitor
                         : 0;
                     if (id == Environment.ProcessId) host += percent;
                     else if (kind == CoreWebView2ProcessKind.Renderer) renderer += percent;
-                    else if (kind == CoreWebView2ProcessKind.GpuProcess) gpuProcess += percent;
+                    else if (kind == CoreWebView2ProcessKind.Gpu) gpuProcess += percent;
                     else other += percent;
                 }
                 catch (Exception e) when (e is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
