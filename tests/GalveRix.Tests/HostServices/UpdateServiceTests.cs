@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using GalveRix.HostServices;
 
@@ -65,5 +66,27 @@ public class UpdateServiceTests : IDisposable
         var target = await updates.DownloadAsync(right!);
         try { Assert.Equal(bytes, File.ReadAllBytes(target)); }
         finally { File.Delete(target); }
+    }
+
+    [Fact]
+    public async Task InstallerOverPlainHttpIsRefused()
+    {
+        var bytes = RandomNumberGenerator.GetBytes(1000);
+        var updates = new UpdateService(new HttpClient(new Serve(bytes)), "1.0");
+        var hash = Convert.ToHexString(SHA256.HashData(bytes));
+
+        var (_, plain) = await updates.CheckAsync(Feed("latest.json", "1.1", hash, "http://updates.example/GalveRix-plain.msi"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => updates.DownloadAsync(plain!));
+
+        var (_, secure) = await updates.CheckAsync(Feed("latest.json", "1.1", hash, "https://updates.example/GalveRix-secure.msi"));
+        var target = await updates.DownloadAsync(secure!);
+        try { Assert.Equal(bytes, File.ReadAllBytes(target)); }
+        finally { File.Delete(target); }
+    }
+
+    private sealed class Serve(byte[] body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
     }
 }

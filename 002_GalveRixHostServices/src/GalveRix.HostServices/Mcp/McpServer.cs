@@ -62,7 +62,7 @@ public sealed class McpServer
 
         var id = msg["id"]?.DeepClone();
         string? method = msg["method"] is JsonValue v && v.TryGetValue<string>(out var m) ? m : null;
-        if (method is null) return id is null ? null : Error(id, -32600, "Invalid request: missing method.");
+        if (method is null) return id is null || msg.ContainsKey("result") || msg.ContainsKey("error") ? null : Error(id, -32600, "Invalid request: missing method.");
         var isNotification = !msg.ContainsKey("id");
         var parameters = msg["params"] as JsonObject;
 

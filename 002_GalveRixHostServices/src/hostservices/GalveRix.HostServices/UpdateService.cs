@@ -121,11 +121,13 @@ public sealed class UpdateService
             return await reader.ReadToEndAsync(cancellation);
     }
 
-    /// <summary>Opens an http(s) or file:// location, together with the announced length where there is one.</summary>
+    /// <summary>Opens an https or file:// location, together with the announced length where there is one.
+    /// Plain http is refused: the feed and its installer must not be open to change on the way.</summary>
     private async Task<(Stream Stream, long Length)> OpenAsync(string location, CancellationToken cancellation)
     {
         if (Uri.TryCreate(location, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
         {
+            if (uri.Scheme == "http") throw new HttpRequestException("Updates are fetched over https only, not " + location);
             var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellation);
             response.EnsureSuccessStatusCode();
             return (await response.Content.ReadAsStreamAsync(cancellation), response.Content.Headers.ContentLength ?? -1);
