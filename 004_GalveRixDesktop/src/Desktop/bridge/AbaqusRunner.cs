@@ -87,7 +87,6 @@ public static class AbaqusRunner
         var work = Path.Combine(Path.GetTempPath(), "GalveRix", "abaqus", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
         var script = Path.Combine(work, "fea_odb_export.py");
-        await File.WriteAllTextAsync(script, scriptSource, ct);
 
         var output = OutputPath(odb);
         var args = new List<string> { "python", script, odb, "--out", output };
@@ -106,6 +105,7 @@ public static class AbaqusRunner
 
         try
         {
+            await File.WriteAllTextAsync(script, scriptSource, ct);
             using var proc = Process.Start(start) ?? throw new InvalidOperationException($"{command} could not be started.");
             using var reg = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
 
@@ -170,12 +170,13 @@ public static class AbaqusRunner
     }
 
     /// <summary>Of the versioned abq commands, takes the one whose name sorts
-    /// last; an HF number sorts after its base.</summary>
+    /// last, numbers by their value; an HF number sorts after its base.</summary>
     internal static string? PreferNewest(IEnumerable<string> files)
     {
         return files
             .Where(f => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileNameWithoutExtension(f), @"^abq\d{4}(hf\d+)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-            .OrderByDescending(f => Path.GetFileNameWithoutExtension(f), StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(f => Path.GetFileNameWithoutExtension(f),
+                StringComparer.Create(System.Globalization.CultureInfo.InvariantCulture, System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.NumericOrdering))
             .FirstOrDefault();
     }
 

@@ -55,7 +55,7 @@ internal sealed partial class FileDialogService : IFileDialogService
 
     public Task<string[]> PickOpenManyAsync(IReadOnlyList<string> extensions, string description,
         IReadOnlyList<FileFilter>? filters = null)
-        => Task.FromResult(Pick(extensions, description, filters, true));
+        => Task.FromResult(Pick(extensions, description, filters, true) ?? []);
 
     private string[]? Pick(IReadOnlyList<string> extensions, string description,
         IReadOnlyList<FileFilter>? filters, bool many)

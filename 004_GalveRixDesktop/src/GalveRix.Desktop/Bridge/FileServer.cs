@@ -106,6 +106,9 @@ public static class FileServer
         // file. Nothing reads it until the last piece has arrived and it has been
         // renamed into place.
         var part = path + ".part";
+        // The request is read here, on the thread its handler runs on; only the
+        // stream it hands over is read on the pool.
+        var content = request.Content;
         await Task.Run(async () =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -120,7 +123,7 @@ public static class FileServer
 
             // Content is null for a piece that carries nothing, and CopyTo throws
             // on a null source stream rather than doing nothing.
-            if (request.Content is { } content)
+            if (content is not null)
                 await using (var body = content.AsStreamForRead())
                     await body.CopyToAsync(file, 1 << 20);
 

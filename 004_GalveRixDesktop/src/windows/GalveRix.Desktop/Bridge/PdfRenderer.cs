@@ -35,11 +35,11 @@ public sealed class PdfRenderer
 
         var temp = Path.GetTempPath();
         var file = Path.Combine(temp, "fea-print-" + Guid.NewGuid().ToString("N") + ".html");
-        await File.WriteAllTextAsync(file, html);
 
         var controller = await first.Environment.CreateCoreWebView2ControllerAsync(CoreWebView2ControllerWindowReference.CreateFromWindowHandle(hwnd));
         try
         {
+            await File.WriteAllTextAsync(file, html);
             controller.IsVisible = false;
             var engine = controller.CoreWebView2;
             var loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -48,7 +48,8 @@ public sealed class PdfRenderer
             if (!await loaded.Task.WaitAsync(TimeSpan.FromSeconds(60)))
                 throw new InvalidOperationException("The page to print could not be loaded.");
             // Web fonts arrive after the page does, and printed text takes the fallback until they land.
-            await engine.ExecuteScriptAsync("document.fonts ? document.fonts.ready.then(() => 1) : 1");
+            await engine.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
+                JsonSerializer.Serialize(new { expression = "document.fonts ? document.fonts.ready.then(() => 1) : 1", awaitPromise = true }));
 
             var pdf = await engine.CallDevToolsProtocolMethodAsync("Page.printToPDF",
                 JsonSerializer.Serialize(new { printBackground = true, preferCSSPageSize = true, generateTaggedPDF = false }));
