@@ -90,7 +90,7 @@ public static partial class OpenSeesRunner
             Modes = Math.Max(1, input["options"]?["modes"]?.GetValue<int>() ?? 6),
             Positions = pos,
             LastNode = nodes.Count == 0 ? 0 : nodes.Max(n => n.Id),
-            LastElement = new[] { beams, bars, shells, tetras, hexas }
+            LastElement = new[] { beams, bars, shells, tetras, hexas, cables }
                 .SelectMany(l => l).Select(e => e!["id"]!.GetValue<int>()).DefaultIfEmpty(0).Max(),
         };
         if (condensed != null)
@@ -188,6 +188,7 @@ public static partial class OpenSeesRunner
                 lines.AppendLine($"element zeroLength {plan.NewElement()} {ground} {id} -mat {string.Join(' ', dirs.Select(i => heldMat))} -dir {string.Join(' ', dirs.Select(i => i + 1))}");
                 pos[ground] = xyz;
                 sups.Add((ground, f.ToArray()));
+                plan.SupportNodes.Add(ground);
                 continue;
             }
             lines.AppendLine($"fix {id} {string.Join(' ', f.Take(NdfOf(id)).Select(x => x ? 1 : 0))}");
@@ -425,7 +426,7 @@ public static partial class OpenSeesRunner
                     if (hinged && (hinge == null || hinge.Count <= 0 || !(Num(hinge[0], 0) > 0) && (hinge.Count <= 1 || !(Num(hinge[1], 0) > 0))))
                     {
                         // A member with no hinge stays elastic.
-                        lines.AppendLine($"element elasticBeamColumn {id} {ends[0]} {ends[1]} {D(fiber.ElasticA)} {D(fiber.ElasticE)} {D(fiber.ElasticG)} {D(fiber.ElasticJ)} {D(fiber.ElasticIy)} {D(fiber.ElasticIz)} {transfTag}{massArgs}");
+                        lines.AppendLine($"element elasticBeamColumn {id} {elemEnds[0]} {elemEnds[1]} {D(fiber.ElasticA)} {D(fiber.ElasticE)} {D(fiber.ElasticG)} {D(fiber.ElasticJ)} {D(fiber.ElasticIy)} {D(fiber.ElasticIz)} {transfTag}{massArgs}");
                         AddMass(bn, mat.D * A * len);
                         fiber.Elements.Add(id);
                         elastic = true;
@@ -471,7 +472,7 @@ public static partial class OpenSeesRunner
             var (bendFactor, torsionFactor) = BridgeStiffness(bridgePlan, id);
             lines.Append($"element elasticBeamColumn {id} {ends[0]} {ends[1]} {D(A)} {D(mat.E)} {D(G)} {D(torsionFactor * Num(b["J"], 0))} {D(bendFactor * Iy)} {D(bendFactor * Iz)} {transfTag}");
             if (MassDensity(mat.D) > 0)
-                lines.Append($" -mass {D(mat.D * A)}{(massed || consistentMass ? " -cMass" : "")}");
+                lines.Append($" -mass {D(mat.D * A)}{(consistentMass ? " -cMass" : "")}");
             lines.AppendLine();
             AddMass(bn, mat.D * A * len);
             plan.Members.Add(member);

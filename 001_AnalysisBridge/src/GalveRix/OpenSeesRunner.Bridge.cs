@@ -209,9 +209,9 @@ public static partial class OpenSeesRunner
         bool Held(int node, int axis) => held[node].Length >= axis && held[node][axis - 1];
 
         var groups = heldAll.Where(pos.ContainsKey)
-            .GroupBy(n => known.Count > 0 ? known.MinBy(kv => Len(Sub(pos[n], pos[kv.Key]))).Key : 0)
+            .GroupBy(n => known.Count > 0 ? known.MinBy(kv => Len(Sub(pos[n], pos[kv.Key]))).Value : 0)
             .OrderBy(g => g.Key).ToList();
-        int maxShift = groups.Count > 0 ? groups.Max(g => g.Key) : 0;
+        int maxShift = groups.Count > 0 ? (int)Math.Round(groups.Max(g => g.Key) / dt) : 0;
         sb.AppendLine("proc fea_excite {} {");
         sb.AppendLine("  global dof dof2 shakeC shakeS");
         sb.AppendLine("  if {![info exists shakeC]} { set shakeC 1.0; set shakeS 0.0 }");

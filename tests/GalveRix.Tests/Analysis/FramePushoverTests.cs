@@ -129,6 +129,29 @@ public class FramePushoverTests
     private static List<int> Reactions(JsonNode r) =>
         r["frames"]![0]!["reactions"]!.AsArray().Select(x => x!["node"]!.GetValue<int>()).ToList();
 
+    // Member 1 alone hinged: the other, elastic members stand on their shear springs too. A solid block beside
+    // the frame: its three-DOF nodes still give their frames.
+    [Fact]
+    public async Task ElasticMembersKeepTheirSpringsAndSolidsGiveTheirFrames()
+    {
+        var script = Script(TwoStorey(p =>
+        {
+            Options(p)["openSees"]!["members"]!["shearSprings"] = true;
+            Fiber(p)["hinges"] = JsonNode.Parse("""{ "1": [0.4, 0.4] }""");
+        }));
+        var spring = Regex.Match(script, @"element zeroLength \d+ 2 (\d+) ").Groups[1].Value;
+        Assert.Contains($"element elasticBeamColumn 2 {spring} 3 ", script);
+
+        var root = await Run(TwoStorey(p =>
+        {
+            foreach (var (id, x) in new[] { (7, 10.0), (8, 11.0), (9, 10.0), (10, 10.0) })
+                p["geometry"]!["nodes"]!.AsArray().Add(new JsonObject { ["id"] = id, ["x"] = x, ["y"] = id == 9 ? 1 : 0, ["z"] = id == 10 ? 1 : 0 });
+            p["mesh"]!["elements"]!.AsArray().Add(JsonNode.Parse("""{ "id": 7, "type": "Tetra", "nodes": [7, 8, 9, 10], "material": "C30" }"""));
+            p["constraints"]!.AsArray().Add(JsonNode.Parse("""{ "id": 2, "type": "Fixed", "targets": [7, 8, 9] }"""));
+        }));
+        Assert.All(root["frames"]!.AsArray(), f => Assert.Equal(30, f!["u"]!.AsArray().Count));
+    }
+
     // What the OpenSees script builder refuses.
     [Fact]
     public void RefusesOffshoreChronoPushoverAndCablesOutsideStaticAndNonlinear()

@@ -120,6 +120,21 @@ public class FrameTimeHistoryTests
     }
 
     [Fact]
+    public void MultiSupportShiftsEachSupportByItsDelay()
+    {
+        // Node 1 takes the record at once, node 2 0.1 s (five samples) later.
+        var project = JsonNode.Parse(TwoStorey(new JsonObject { ["thRecords"] = new JsonArray(Record("A", 0.3)) }))!;
+        project["studies"]![0]!["options"]!["fiber"]!["bridge"] = JsonNode.Parse("""{ "multiSupport": { "delays": { "1": 0, "2": 0.1 } } }""");
+        var script = OpenSeesRunner.BuildScript(OpenSeesTimeHistory.Translate(FeaProject.Parse(project.ToJsonString()), 1).Input, "results.txt").Script;
+        double[] Series(int tag) => System.Text.RegularExpressions.Regex.Match(script, $@"timeSeries Path {tag} -dt \S+ -values \{{([^}}]*)\}}")
+            .Groups[1].Value.Split(' ').Select(double.Parse).ToArray();
+        double[] first = Series(7001), second = Series(7004);
+        Assert.NotEqual(first[0], first[1]);
+        Assert.Equal(first.Take(40), second.Skip(5).Take(40));
+        Assert.Equal(first[0], second[4]);
+    }
+
+    [Fact]
     public async Task AStudyWithoutGroundMotionIsRefused()
     {
         var (result, _) = await Run(new JsonObject { ["thRecords"] = new JsonArray(new JsonObject { ["name"] = "Empty", ["dt"] = 0.02 }) });

@@ -55,6 +55,39 @@ public sealed class OpenSeesStaticModalTests : OpenSeesEnvironment
     }
 
     [Fact]
+    public void CablesAndAHeldRigidLinkKeepTheirTagsAndReactions()
+    {
+        // A column 1-2 and a beam 2-3; node 3 carries a slack cable to node 4 (id 3, above the beams' ids).
+        JsonObject Input(string extra) => JsonNode.Parse($$"""
+            { "analysis": "static", "solver": "opensees",
+              "materials": [ { "E": 2.1e11, "nu": 0.3, "density": 7850 } ],
+              "nodes": [ { "id": 1, "p": [0, 0, 0] }, { "id": 2, "p": [0, 0, 3] }, { "id": 3, "p": [4, 0, 3] }, { "id": 4, "p": [8, 0, 3] } ],
+              "beams": [ { "id": 1, "n": [1, 2], "mat": 0, "A": 0.01, "Iy": 1e-4, "Iz": 1e-4, "J": 1e-6 },
+                         { "id": 2, "n": [2, 3], "mat": 0, "A": 0.01, "Iy": 1e-4, "Iz": 1e-4, "J": 1e-6 } ],
+              "forces": [ { "node": 3, "f": [0, 0, -1000], "m": [0, 0, 0] } ], {{extra}} }
+            """)!.AsObject();
+
+        // The cable's free nodes get stabiliser springs of their own tags.
+        var cables = Input("""
+            "supports": [ { "node": 1, "fix": [1, 1, 1, 1, 1, 1] }, { "node": 4, "fix": [1, 1, 1, 0, 0, 0] } ],
+            "cables": [ { "id": 3, "n": [3, 4], "mat": 0, "A": 0.001 } ]
+            """);
+        var tags = OpenSeesRunner.BuildScript(cables, "results.txt").Script.Split('\n')
+            .Where(l => l.StartsWith("element ")).Select(l => l.Split(' ')[2]).ToList();
+        Assert.Equal(tags.Count, tags.Distinct().Count());
+
+        // Node 2, pinned, is the master of a fully rigid link to node 3: a spring to a fixed ground node holds it.
+        var held = Input("""
+            "supports": [ { "node": 1, "fix": [1, 1, 1, 1, 1, 1] }, { "node": 2, "fix": [1, 1, 1, 0, 0, 0] } ],
+            "rigidLinks": [ { "master": 2, "slave": 3, "fix": [1, 1, 1, 1, 1, 1] } ]
+            """);
+        var result = JsonNode.Parse(OpenSeesRunner.Run(held, null, CancellationToken.None))!;
+        Assert.True(result["ok"]!.GetValue<bool>(), result["message"]?.GetValue<string>());
+        var reactions = result["frames"]![0]!["reactions"]!.AsArray().Select(r => r!["node"]!.GetValue<int>()).ToList();
+        Assert.Contains(OpenSeesRunner.BuildScript(held, "results.txt").Plan.LastNode, reactions);
+    }
+
+    [Fact]
     public async Task ModalStudyReturnsItsModesWithFrequencies()
     {
         var result = await FrameProject.RunAsync("Modal", FrameProject.Build().ToJsonString(), 2);

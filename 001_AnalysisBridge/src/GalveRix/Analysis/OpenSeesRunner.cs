@@ -62,7 +62,7 @@ public static partial class OpenSeesRunner
 						var df = u.GetValueOrDefault(s) ?? [];
 						foreach (int id in plan.NodeIds)
 						{
-								var v = df.GetValueOrDefault(id) ?? zeros;
+								var v = Pad(df.GetValueOrDefault(id) ?? zeros, 6);
 								for (int i = 0; i < 3; i++) uArr.Add(Sig(v[i]));
 								for (int i = 3; i < 6; i++) rArr.Add(Sig(v[i]));
 						}
@@ -120,8 +120,11 @@ public static partial class OpenSeesRunner
 								["bars"] = new JsonArray()
 						};
 						var react = new JsonArray();
-						foreach (var (id, v) in reactions.GetValueOrDefault(s) ?? [])
+						foreach (var (id, r) in reactions.GetValueOrDefault(s) ?? [])
+						{
+								var v = Pad(r, 6);
 								react.Add(new JsonObject { ["node"] = id, ["f"] = new JsonArray(v[0], v[1], v[2]), ["m"] = new JsonArray(v[3], v[4], v[5]) });
+						}
 						frame["reactions"] = react;
 						frames.Add(frame);
 				}
