@@ -166,10 +166,10 @@ public static class OffshoreTranslator
             if (!(D > 0)) { noProfile.Add(m.Element.Id); continue; }
             bool hollow = prof.Shape is "Pipe" or "Box";
             bool flooded = mh?.Flooded == true && hollow;    // inside admits the water
-            // Outside area: a box's full rectangle, else the circle of the diameter; solid
-            // circles and rectangles displace it, other shapes their section area. A hollow
+            // Outside area: a box's or rectangle's full rectangle, else the circle of the diameter;
+            // solid circles and rectangles displace it, other shapes their section area. A hollow
             // member displaces the outside area, or only its steel when flooded.
-            double boxArea = prof.Shape == "Box" && prof.Dims.Length >= 2 ? prof.Dims[0] * prof.Dims[1] : 0.7853981633974483 * D * D;
+            double boxArea = prof.Shape is "Box" or "Rectangle" && prof.Dims.Length >= 2 ? prof.Dims[0] * prof.Dims[1] : 0.7853981633974483 * D * D;
             double wet = prof.Shape is "Circle" or "Rectangle" ? boxArea : prof.A;
             double boyArea = mh?.BuoyancyArea is > 0 ? mh.BuoyancyArea.Value
                            : hollow ? (flooded ? prof.A : boxArea) : wet;

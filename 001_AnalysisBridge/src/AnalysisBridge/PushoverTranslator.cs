@@ -112,16 +112,17 @@ public static class PushoverTranslator
     }
 
     /// <summary>Yield strength in Pa from a material grade: A36 is 250 MPa,
-    /// "Gr. NN" is read in ksi (so Gr.42 is 42 ksi, not 42 MPa), otherwise a
-    /// three-digit token is read in MPa; no token gives <paramref name="fallback"/>.</summary>
+    /// "Gr. NN" or "Grade NN" is read in ksi (so Gr.42 is 42 ksi, not 42 MPa), otherwise a
+    /// three-digit token that is no ASTM designation (A992) is read in MPa; no token gives
+    /// <paramref name="fallback"/>.</summary>
     public static double YieldStrength(string? grade, double fallback)
     {
         if (string.IsNullOrWhiteSpace(grade)) return fallback;
         var upper = grade.ToUpperInvariant();
         if (upper.Contains("A36")) return 250e6;
-        var ksi = Regex.Match(upper, @"GR\.?\s*(\d{2})\b");
+        var ksi = Regex.Match(upper, @"GR(?:ADE)?\.?\s*(\d{2})\b");
         if (ksi.Success) return double.Parse(ksi.Groups[1].Value) * 6.894757e6;
-        var mpa = Regex.Match(upper, @"(\d{3})");
+        var mpa = Regex.Match(upper, @"(?<!A\s*|\d)(\d{3})");
         if (mpa.Success) return double.Parse(mpa.Groups[1].Value) * 1e6;
         return fallback;
     }

@@ -41,6 +41,19 @@ public class ChronoStudyTests
     }
 
     [Fact]
+    public void WaveStudyFloatsASolidRectangleOnItsOwnArea()
+    {
+        // A flat bar 0.6 m by 0.2 m: it displaces and wets its 0.12 m², not the circle of its 0.6 m width.
+        JsonObject p = JsonNode.Parse(ChronoProject.Json((1, "Wave", """{"cases":[1]}""")))!.AsObject();
+        p["profiles"] = JsonNode.Parse("""[ { "name": "HEB300", "shape": "Rectangle", "dims": [0.6, 0.2], "A": 0.12, "Iy": 3.6e-3, "Iz": 4e-4, "J": 1.2e-3 } ]""");
+        Translation t = ModelTranslator.Translate(FeaProject.Parse(p.ToJsonString()), "Wave", 1);
+        Assert.Empty(t.Errors);
+        JsonObject member = t.Input["offshore"]!["members"]![0]!.AsObject();
+        Assert.Equal(0.6, member["D"]!.GetValue<double>(), 9);
+        Assert.Equal(0.12, member["Ab"]!.GetValue<double>(), 9);
+    }
+
+    [Fact]
     public async Task StaticPerCaseGivesOneLabelledFramePerLoadCase()
     {
         AnalysisResult r = await ChronoProject.Run(ChronoProject.Json((1, "Static", """{"perCase":true}""")), "Static", 1);

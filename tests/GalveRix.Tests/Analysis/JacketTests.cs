@@ -162,6 +162,16 @@ public sealed class JacketTests : OpenSeesEnvironment
     }
 
     [Fact]
+    public void SteelYieldsFromTheGradesStrengthNotItsDesignation()
+    {
+        Assert.Equal(355e6, PushoverTranslator.YieldStrength("S355", 1));
+        Assert.Equal(50 * 6.894757e6, PushoverTranslator.YieldStrength("A572 Gr.50", 1), 1);
+        Assert.Equal(50 * 6.894757e6, PushoverTranslator.YieldStrength("ASTM A572 Grade 50", 1), 1);
+        // A designation alone gives no strength: the fallback.
+        Assert.Equal(1, PushoverTranslator.YieldStrength("ASTM A992", 1));
+    }
+
+    [Fact]
     [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public async Task OpenSeesWarningsAreCondensedAndAFailedRunIsReported()
     {

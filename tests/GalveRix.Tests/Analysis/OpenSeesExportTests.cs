@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using GalveRix.Analysis;
 
 namespace GalveRix.Tests.Analysis;
@@ -52,6 +54,26 @@ public class OpenSeesExportTests
             return File.ReadAllText(Path.Combine(folder, "results.txt"));
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void PerCaseExportGivesEachCaseItsOwnFiles()
+    {
+        // Two load cases whose names reduce to the same file name (no Latin letters in either).
+        var project = JsonNode.Parse(TestProjects.Portal("""
+            [ { "id": 1, "name": "Static", "type": "Static", "options": { "solver": "opensees", "openSeesLicence": true, "perCase": true } } ]
+            """))!.AsObject();
+        project["loadCases"] = JsonNode.Parse("""[ { "name": "Ветер" }, { "name": "Снег" } ]""");
+        project["loads"] = JsonNode.Parse("""
+            [ { "id": 1, "type": "Force", "direction": [1, 0, 0], "magnitude": 20000, "targets": [2], "case": "Ветер" },
+              { "id": 2, "type": "Force", "direction": [-1, 0, 0], "magnitude": 20000, "targets": [2], "case": "Снег" } ]
+            """);
+        var build = OpenSeesExport.Build(project.ToJsonString(), "Static", 1);
+        Assert.True(build.Ok, build.Message);
+        string tcl = build.Files.Single(f => f.Name == "model.tcl").Content;
+        Assert.Equal(2, Regex.Matches(tcl, @"open \{(results_[\w-]+\.txt)\} w").Select(m => m.Groups[1].Value).Distinct().Count());
+        Assert.Equal(2, Regex.Matches(tcl, @"-file (disp_[\w-]+\.out)").Select(m => m.Groups[1].Value).Distinct().Count());
+        Assert.Contains("`results_case_1.txt`, `results_case_2.txt`", build.Files.Single(f => f.Name == "README.md").Content);
     }
 
     [Fact]

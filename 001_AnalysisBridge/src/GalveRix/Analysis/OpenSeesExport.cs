@@ -101,11 +101,12 @@ public static class OpenSeesExport {
         bool external = true, IReadOnlyList<string>? warnings = null)
     {
         List<OpenSeesExportFile> files = new();
+        List<string> slugs = Slugs(inputs.Select(c => c.Name).ToList());
         List<(string? Name, string Body, OpenSeesRunner.Plan Plan, JsonObject Input, string Suffix)> runs = inputs.Select((c, k) =>
         {
-            string resultsFile = inputs.Count == 1 ? "results.txt" : "results_" + Slug(c.Name ?? $"case{k + 1}") + ".txt";
+            string resultsFile = inputs.Count == 1 ? "results.txt" : "results_" + slugs[k] + ".txt";
             (string script, OpenSeesRunner.Plan plan) = OpenSeesRunner.BuildScript(c.Input, resultsFile);
-            return (c.Name, Unwrap(script), plan, c.Input, inputs.Count == 1 ? "" : "_" + Slug(c.Name ?? $"case{k + 1}"));
+            return (c.Name, Unwrap(script), plan, c.Input, inputs.Count == 1 ? "" : "_" + slugs[k]);
         }).ToList();
 
         State st = new() { Info = info, External = external };
@@ -169,6 +170,13 @@ public static class OpenSeesExport {
     {
         string t = Regex.Replace(s.Trim(), @"[^A-Za-z0-9_-]+", "_").Trim('_');
         return t.Length > 0 ? t : "case";
+    }
+
+    // The load cases' names in their files; names that come out the same also take their case's number.
+    private static List<string> Slugs(List<string?> names)
+    {
+        List<string> slugs = names.Select((c, k) => Slug(c ?? $"case{k + 1}")).ToList();
+        return slugs.Select((s, k) => slugs.Count(x => x == s) > 1 ? $"{s}_{k + 1}" : s).ToList();
     }
 
     private sealed class State
@@ -416,7 +424,7 @@ public static class OpenSeesExport {
         sb.AppendLine("## Output");
         sb.AppendLine();
         string results = cases.Count > 1
-            ? string.Join(", ", cases.Select(c => "`results_" + Slug(c ?? "") + ".txt`"))
+            ? string.Join(", ", Slugs(cases).Select(s => "`results_" + s + ".txt`"))
             : "`results.txt`";
         sb.AppendLine($"{results}: the app's own results format, one line per item (what the app reads back after a run):");
         sb.AppendLine();

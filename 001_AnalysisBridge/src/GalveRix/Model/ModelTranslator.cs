@@ -90,8 +90,8 @@ public static class ModelTranslator
             }
             if (!(m.E > 0) || m.Nu is <= -1 or >= 0.5)
                 errors.Add($"Material \"{name}\": E must be positive and Poisson's ratio between -1 and 0.5.");
-            // Modal and dynamic analysis need mass, so say which material is missing it.
-            if (studyType is "Modal" or "Dynamic" && !(m.Density > 0))
+            // Modal, spectrum and dynamic analysis need mass, so say which material is missing it.
+            if (studyType is "Modal" or "Spectrum" or "Dynamic" && !(m.Density > 0))
                 errors.Add($"Material \"{name}\" needs a density for {studyType.ToLowerInvariant()} analysis.");
             materials.Add(new JsonObject { ["name"] = name, ["E"] = m.E, ["nu"] = m.Nu, ["density"] = m.Density });
             return matIndex[name] = materials.Count - 1;   // later elements reuse the same entry
