@@ -119,11 +119,15 @@ public static class OpenFastHost
         Parallel.For(0, paths.Length, i =>
         {
             if (!File.Exists(paths[i])) return;
-            var t = File.ReadAllText(paths[i], Text);
+            string t;
+            try { t = File.ReadAllText(paths[i], Text); }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException) { return; }
             // the point block's own DataArray, not the DataArrays scanned past to reach it
             var start = t.IndexOf("<Points>", StringComparison.Ordinal);
             if (start < 0) return;
-            var c0 = t.IndexOf('>', t.IndexOf("<DataArray", start, StringComparison.Ordinal)) + 1;
+            var da = t.IndexOf("<DataArray", start, StringComparison.Ordinal);
+            if (da < 0) return;
+            var c0 = t.IndexOf('>', da) + 1;
             var c1 = t.IndexOf("</DataArray>", c0, StringComparison.Ordinal);
             if (c0 <= 0 || c1 < 0) return;
             var pts = new List<float>(1024);

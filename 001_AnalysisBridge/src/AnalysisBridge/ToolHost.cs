@@ -146,8 +146,9 @@ public static class ToolHost
         {
             var dir = FindNemoh(chosen);
             exe = dir == null ? null : Program(dir, tool.Substring(6));
-            foreach (var sub in new[] { "mesh", "results", "Motion", "Mechanics", "QTFPreprocOut", Path.Combine("results", "QTF"), Path.Combine("results", "sources"), Path.Combine("results", "X-SEA Components") })
-                Directory.CreateDirectory(Path.Combine(folder, sub));
+            if (Directory.Exists(folder))
+                foreach (var sub in new[] { "mesh", "results", "Motion", "Mechanics", "QTFPreprocOut", Path.Combine("results", "QTF"), Path.Combine("results", "sources"), Path.Combine("results", "X-SEA Components") })
+                    Directory.CreateDirectory(Path.Combine(folder, sub));
         }
         else
             return new ToolRunResult(false, false, -1, "Unknown program " + tool + ".", 0d);

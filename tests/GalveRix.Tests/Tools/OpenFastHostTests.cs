@@ -37,6 +37,21 @@ public class OpenFastHostTests : TempFolder
     }
 
     [Fact]
+    public void ReadsVtkPointsAndGivesNullForACutOrHeldFile()
+    {
+        string Vtp(string name, string text) { var p = Path.Combine(folder, name); File.WriteAllText(p, text); return p; }
+        var whole = Vtp("a.vtp", "<VTKFile><PolyData><Piece><Points><DataArray type=\"Float32\" NumberOfComponents=\"3\" format=\"ascii\">1 2 3</DataArray></Points></Piece></PolyData></VTKFile>");
+        var cut = Vtp("b.vtp", "<VTKFile><PolyData><Piece><Points>");
+        var held = Vtp("c.vtp", File.ReadAllText(whole));
+        using var solver = new FileStream(held, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
+        var points = OpenFastHost.ReadVtkPoints([whole, cut, held]);
+        Assert.Equal(Convert.ToBase64String(new[] { 1f, 2f, 3f }.SelectMany(BitConverter.GetBytes).ToArray()), points[0]);
+        Assert.Null(points[1]);
+        Assert.Null(points[2]);
+    }
+
+    [Fact]
     public async Task RunsTurbSimBesideOpenFast()
     {
         var inp = Path.Combine(folder, "wind.inp");

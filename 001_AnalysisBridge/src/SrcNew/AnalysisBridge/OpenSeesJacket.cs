@@ -159,7 +159,7 @@ public static partial class OpenSeesJacket
             "integrator LoadControl $jkGravInc",
             "analysis Static",
             "set ok [analyze $jkGravSteps]",
-            "if {$ok != 0} { algorithm KrylovNewton; test NormDispIncr $jkGravTol2 $jkGravIter2 0; set ok [analyze $jkGravSteps] }",
+            "if {$ok != 0} { algorithm KrylovNewton; test NormDispIncr $jkGravTol2 $jkGravIter2 0; set ok [analyze [expr {$jkGravSteps - round([getTime] / $jkGravInc)}]] }",
             "if {$ok != 0} { puts \"FEA_ERROR the permanent loads could not be applied (no convergence: is the structure stable on its supports and piles?)\"; exit }",
             "test NormDispIncr 1.0e-6 50 0",
             "algorithm Newton",
