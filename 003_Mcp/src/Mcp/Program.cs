@@ -24,6 +24,7 @@ internal static class Program {
         var writeLock = new SemaphoreSlim(1, 1);
         McpEndpoint? endpoint = null;
         var connectLock = new SemaphoreSlim(1, 1);
+        bool launching = false; // while a launch waits for the product, lifecycle requests do not wait behind it
 
         Log(product + " MCP bridge started.");
         using var stdin = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
@@ -50,7 +51,7 @@ internal static class Program {
             bool isRequest = message != null && message.ContainsKey("id") && message.ContainsKey("method");
 
             try {
-                McpEndpoint? target = await ResolveAsync(launch: false);
+                McpEndpoint? target = launching && isRequest ? null : await ResolveAsync(launch: false);
                 // Lifecycle requests the bridge can answer while the product
                 // is not connected: answer now.
                 if (target == null && isRequest && TryHandle(method, message!["params"] as JsonObject) is { } early) {
@@ -140,15 +141,18 @@ internal static class Program {
                 if (executable == null) {
                     return null;
                 }
-                if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable)).Length > 0) {
+                Process[] same = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable));
+                Array.ForEach(same, p => p.Dispose());
+                if (same.Length > 0) {
                     throw new BridgeException(product + " is running, but access for AI assistants is off. "
                         + "Turn it on in " + product + ": Help › AI Assistants (MCP).");
                 }
                 Log("Starting " + executable);
+                launching = true;
                 Process.Start(new ProcessStartInfo(executable) {
                     UseShellExecute = true,
                     WorkingDirectory = Path.GetDirectoryName(executable),
-                });
+                })?.Dispose();
                 DateTime deadline = DateTime.UtcNow.AddSeconds(90);
                 while (DateTime.UtcNow < deadline) {
                     await Task.Delay(500);
@@ -160,6 +164,7 @@ internal static class Program {
                 throw new BridgeException(product + " was started but did not open its MCP endpoint within 90 s. "
                     + "Check that Help › AI Assistants (MCP) is on.");
             } finally {
+                launching = false;
                 connectLock.Release();
             }
         }
