@@ -1,5 +1,0 @@
-namespace GalveRix.Analysis;
-
-public static partial class OpenSeesJacket
-{
-}
