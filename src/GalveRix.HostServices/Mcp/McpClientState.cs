@@ -8,7 +8,7 @@ public enum McpClientState
     Available,
     /// <summary>The client is wired up to this app.</summary>
     Connected,
-    /// <summary>Pointed at this app, but at an address it no longer has. Usually the app
-    /// restarted on another port, which Restart fixes.</summary>
+    /// <summary>Has an entry for this app, but one that runs another copy of the bridge
+    /// or another product. Connecting again updates it.</summary>
     Outdated,
 }

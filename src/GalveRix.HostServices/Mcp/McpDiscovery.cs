@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace GalveRix.HostServices.Mcp;
 
-/// <summary>The running app's MCP endpoint, written for <c>galverix mcp</c> to find.
+/// <summary>The running app's MCP endpoint, written for the stdio bridge (GalveRix.Mcp) to find.
 /// Held in the user's local application data (not shared across Windows accounts) and deleted
 /// when the app exits. The bridge rereads it on every launch, so a standby never keeps
 /// the port or the token of an app that has restarted since.</summary>
@@ -19,8 +19,8 @@ public static class McpDiscovery
     /// details pasted (or stored in an environment variable) can find the file itself.</summary>
     public static string EndpointPath(string productName) => Path.Combine(Folder(productName), "mcp.json");
 
-    /// <summary>The dialog's description of the controls, for the models that can't see its
-    /// screenshot. Written with the endpoint so it never describes a build that isn't
+    /// <summary>The app's tool catalog (its instructions and tools), for the bridge to answer
+    /// from while the app is not connected. Written with the endpoint so it never describes a build that isn't
     /// running: a client left open across an upgrade reads the catalog of the app it is
     /// connected to, not of the one on disk.</summary>
     public static string CatalogPath(string productName) => Path.Combine(Folder(productName), "mcp-tools.json");
