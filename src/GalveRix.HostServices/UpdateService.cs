@@ -15,15 +15,15 @@ public sealed class UpdateService
         if (string.IsNullOrWhiteSpace(feedUrl)) return (new UpdateCheck(CurrentVersion, null, false, null, null, "No update feed is configured."), null);
         try
         {
-            var m = JsonSerializer.Deserialize<UpdateManifest>(await ReadTextAsync(feedUrl.Trim(), cancellation), Json)
+            var manifest = JsonSerializer.Deserialize<UpdateManifest>(await ReadTextAsync(feedUrl.Trim(), cancellation), Json)
                 ?? throw new FormatException("The feed is empty.");
-            if (string.IsNullOrWhiteSpace(m.Version) || string.IsNullOrWhiteSpace(m.Url) || string.IsNullOrWhiteSpace(m.Sha256))
+            if (string.IsNullOrWhiteSpace(manifest.Version) || string.IsNullOrWhiteSpace(manifest.Url) || string.IsNullOrWhiteSpace(manifest.Sha256))
                 throw new FormatException("The feed must give version, url and sha256.");
-            if (!string.IsNullOrWhiteSpace(m.Setup) && !string.IsNullOrWhiteSpace(m.SetupSha256))
-                m = m with { Url = m.Setup, Sha256 = m.SetupSha256 };
-            m = m with { Url = Resolve(feedUrl.Trim(), m.Url) };
-            var newer = CompareVersions(m.Version, CurrentVersion) > 0;
-            return (new UpdateCheck(CurrentVersion, m.Version, newer, m.Notes, feedUrl, null), m);
+            if (!string.IsNullOrWhiteSpace(manifest.Setup) && !string.IsNullOrWhiteSpace(manifest.SetupSha256))
+                manifest = manifest with { Url = manifest.Setup, Sha256 = manifest.SetupSha256 };
+            manifest = manifest with { Url = Resolve(feedUrl.Trim(), manifest.Url) };
+            var newer = CompareVersions(manifest.Version, CurrentVersion) > 0;
+            return (new UpdateCheck(CurrentVersion, manifest.Version, newer, manifest.Notes, feedUrl, null), manifest);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or FormatException or TaskCanceledException)
         {
