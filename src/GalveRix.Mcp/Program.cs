@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -187,11 +188,11 @@ internal static class Program {
                     + "(or call the tool again to start it).");
             }
             using (response) {
-                if ((int)response.StatusCode == 202) {
+                if (response.StatusCode == HttpStatusCode.Accepted) {
                     return null;
                 }
                 string text = await response.Content.ReadAsStringAsync();
-                if ((int)response.StatusCode == 401) {
+                if (response.StatusCode == HttpStatusCode.Unauthorized) {
                     throw new BridgeException(product + " refused the access token. It changes when a new token "
                         + "is issued; restart the MCP client.");
                 }
