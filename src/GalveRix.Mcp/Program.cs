@@ -60,8 +60,7 @@ internal static class Program {
                     return;
                 }
                 if (target == null && !isRequest) {
-                    return; // a notification for a product that is not
-                    // running has nothing to act on
+                    return; // a notification for a product that is not running has nothing to act on
                 }
 
                 target ??= await ResolveAsync(mayLaunch) ?? throw new BridgeException(UnreachableMessage());
