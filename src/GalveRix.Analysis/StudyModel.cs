@@ -9,18 +9,18 @@ public sealed class SeaState
     public int Id { get; set; }
     public string Name { get; set; } = "";
     public string Kind { get; set; } = "regular";
-    /// <summary>规则波理论:airy | stokes | cnoidal | solitary。</summary>
+    /// <summary>Regular-wave theory: airy | stokes | cnoidal | solitary.</summary>
     public string? Theory { get; set; }
-    /// <summary>规则波波高(m)。</summary>
+    /// <summary>Regular wave height (m).</summary>
     [JsonPropertyName("H")] public double? H { get; set; }
-    /// <summary>规则波周期(s)。</summary>
+    /// <summary>Regular wave period (s).</summary>
     [JsonPropertyName("T")] public double? T { get; set; }
     public int? Order { get; set; }
-    /// <summary>随机谱:JONSWAP | Bretschneider | TMA | PiersonMoskowitz | …</summary>
+    /// <summary>Irregular-sea spectrum: JONSWAP | Bretschneider | TMA | PiersonMoskowitz | …</summary>
     public string? Spectrum { get; set; }
-    /// <summary>随机有效波高(m)。</summary>
+    /// <summary>Irregular-sea significant wave height (m).</summary>
     [JsonPropertyName("Hs")] public double? Hs { get; set; }
-    /// <summary>随机峰值周期(s)。</summary>
+    /// <summary>Irregular-sea peak period (s).</summary>
     [JsonPropertyName("Tp")] public double? Tp { get; set; }
     public double? Gamma { get; set; }
     public int? Seed { get; set; }
@@ -28,7 +28,7 @@ public sealed class SeaState
     public double Heading { get; set; } // deg
     public string? Stretching { get; set; }
     public bool? Doppler { get; set; }
-    /// <summary>方向集中度指数 m。</summary>
+    /// <summary>Directional spreading exponent m.</summary>
     public double? Spreading { get; set; }
     public int? Directions { get; set; }
     public List<SeaPartition>? Partitions { get; set; }
@@ -39,7 +39,7 @@ public sealed class SoilLayer
     public double Top { get; set; }
     public double Bottom { get; set; }
     public string Type { get; set; } = "clay";
-    /// <summary>𝛾̅ 浮重度(N/m³)。</summary>
+    /// <summary>Submerged unit weight γ' (N/m³).</summary>
     public double Gamma { get; set; } = 9000;
     public double? CuTop { get; set; }
     public double? CuBottom { get; set; }
@@ -53,14 +53,14 @@ public sealed class SoilLayer
     [JsonPropertyName("G0Bottom")] public double? G0Bottom { get; set; }
 }
 
-/// <summary>海底接触面设置。</summary>
+/// <summary>Seabed contact settings.</summary>
 public sealed class SeabedSettings
 {
     public double Stiffness { get; set; } = 1e6;
     public double Friction { get; set; } = 0.5;
 }
 
-/// <summary>动力输出系统节点。</summary>
+/// <summary>A power take-off (PTO) on a floating body.</summary>
 public sealed class Pto
 {
     public int Id { get; set; }
@@ -72,18 +72,18 @@ public sealed class Pto
     public double Damping { get; set; }
     public double Stiffness { get; set; }
     public double? MaxForce { get; set; }
-    /// <summary>PTO 类型,默认 linear。</summary>
+    /// <summary>PTO kind; linear by default.</summary>
     public string Kind { get; set; } = "linear";
 }
 
-/// <summary>风机节点。</summary>
+/// <summary>A wind turbine rotor on a structural node.</summary>
 public sealed class Rotor
 {
     public int Id { get; set; }
     public string Name { get; set; } = "";
     public int Node { get; set; }
     public double Heading { get; set; }
-    /// <summary>风机模型:"curve" 或 "openfast"。</summary>
+    /// <summary>Rotor model: "curve" or "openfast".</summary>
     public string Model { get; set; } = "curve";
     public double[]? HubOffset { get; set; }
     public RotorOpenFast? OpenFast { get; set; }
@@ -113,7 +113,7 @@ public sealed class RotorThrust
 
 public sealed class RotorOpenFast
 {
-    /// <summary>AeroDyn 输入文件。</summary>
+    /// <summary>AeroDyn input file.</summary>
     public string AeroDyn { get; set; } = "builtin:NREL5MW/AeroDyn.dat";
     public double HubRadius { get; set; } = 1.5;
     public double BladeLength { get; set; } = 61.5;
@@ -123,7 +123,7 @@ public sealed class RotorOpenFast
     public double Pitch { get; set; } = 0;
     public double? RotorInertia { get; set; }
     public double? GeneratorInertia { get; set; }
-    /// <summary>齿轮箱传动比。</summary>
+    /// <summary>Gearbox ratio.</summary>
     public double? Gearbox { get; set; }
     public double? RatedGenSpeed { get; set; }
     public double? RatedPower { get; set; }
