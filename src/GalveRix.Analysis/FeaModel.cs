@@ -50,7 +50,7 @@ public sealed class FeaNode { public int Id { get; set; } public double X { get;
 public sealed class CurveSection
 {
     public string? Profile { get; set; }
-    /// <summary>"hypothesis_noshear" (Bernoulli) | "hypothesis_shear" (Timoshenko).</summary>
+    /// <summary>Cable formulation: "ancf" for an ANCF cable; otherwise the cable is a bar.</summary>
     public string? Formulation { get; set; }
     public double? Roll { get; set; }
     /// <summary>Per-member eccentricity from the node line, in member axes; applied as a rigid offset.</summary>
@@ -76,7 +76,7 @@ public sealed class MemberHydro
     public double? DragDiameter { get; set; }
     public double? BuoyancyArea { get; set; }
     public double? CdAir { get; set; }
-    /// <summary>Soil law for the pile springs: "Matlock" | "Salmos" | "API" | "DNV" | "FromFile".</summary>
+    /// <summary>Soil law for the pile springs: "pisa" for the PISA curves, anything else the API p-y curves.</summary>
     public string? SoilModel { get; set; }
 }
 
@@ -111,12 +111,12 @@ public sealed class FeaMaterial
     public double E { get; set; }
     public double Nu { get; set; }
     public double Density { get; set; }
-    /// <summary>Density-to-mass coefficient override; null = the default.</summary>
+    /// <summary>Thermal expansion coefficient (per degree); temperature loads need it.</summary>
     public double? Alpha { get; set; }
     public string? Grade { get; set; }
 }
 
-/// <summary>Mirrors the bemio output dict keys</summary>
+/// <summary>A beam cross-section: its shape, dimensions and section properties</summary>
 public sealed class BeamProfile
 {
     public string Name { get; set; } = "";
@@ -135,7 +135,7 @@ public sealed class BeamProfile
     public PrincipalAxes? Principal { get; set; }
 }
 
-/// <summary>bemio principal-axes dict: beam axes rotated by the angle,
+/// <summary>Principal bending axes of a section: the beam axes rotated by the angle,
 /// eccentricities in the same frame</summary>
 public sealed class PrincipalAxes
 {
@@ -159,7 +159,7 @@ public sealed class MeshSource
 public sealed class FeaElement
 {
     public int Id { get; set; }
-    public string Type { get; set; } = ""; // Linear|Quadratic|Shell4|Shell8|Tri3|Tri6|Brick8|Tetra4|Wedge6
+    public string Type { get; set; } = ""; // Beam|Truss|Cable|Spring|Shell|Triangle|Quad|Tetra|Hexa
     public List<int> Nodes { get; set; } = new();
     public string Material { get; set; } = "";
     public MeshSource? Source { get; set; }
@@ -172,13 +172,13 @@ public sealed class MeshData { public List<FeaElement> Elements { get; set; } = 
 public sealed class FeaLoad
 {
     public int Id { get; set; }
-    public string Type { get; set; } = ""; // Force | Moment | Gravity
+    public string Type { get; set; } = ""; // Force | Moment | Gravity | Distributed | Temperature | Pressure | Area
     public double[] Direction { get; set; } = new double[3];
     public double Magnitude { get; set; }
-    public List<int> Targets { get; set; } = new(); // node ids / surface ids
+    public List<int> Targets { get; set; } = new(); // node, curve or surface ids
     public string? Case { get; set; }
     public bool? Projected { get; set; }
-    /// <summary>"nodes" (share by count) | "area" (share by tributary area)</summary>
+    /// <summary>Area load: "one-way" spans a rectangle across its short sides; otherwise all edges share it</summary>
     public string? Distribution { get; set; }
 
     /// <summary>True for a Force or Moment applied to at least one target that is not a node.</summary>
@@ -200,8 +200,8 @@ public sealed class FeaLoad
         return scaled;
     }
     public List<FeaModelTarget>? On { get; set; }
-    /// <summary>Line profile over a regional load's curves:
-    /// default UDL when absent</summary>
+    /// <summary>Profile of an area load over space:
+    /// uniform when absent</summary>
     public LoadProfile? Profile { get; set; }
 }
 
@@ -259,9 +259,9 @@ public sealed class FeaModelTarget
 public sealed class FeaConstraint
 {
     public int Id { get; set; }
-    public string Type { get; set; } = ""; // Fixed | Pin | Sym | Roller | Driver | Set | Displacement
+    public string Type { get; set; } = ""; // Fixed | Pin | Roller | Symmetry | Custom
     public List<int> Targets { get; set; } = new();
-    public bool[]? Dofs { get; set; }   // [x,y,z,rx,ry,rz]; Driver: the fixed axes; Set: per-DOF membership
+    public bool[]? Dofs { get; set; }   // [x,y,z,rx,ry,rz]; Custom: the held freedoms
     public string? Axis { get; set; }
 }
 
@@ -278,7 +278,7 @@ public sealed class FeaRigidLink
 
 public sealed class FeaRigidLinkSpring
 {
-    public double[] Axis { get; set; } = Array.Empty<double>(); // unit vector in model axes
+    public double[] Axis { get; set; } = Array.Empty<double>(); // direction in model axes (any length)
     public double K { get; set; }
     /// <summary>Finite positive stiffness along a finite, non-zero 3-vector axis.</summary>
     public bool IsValid => double.IsFinite(K) && K > 0 && Axis is { Length: 3 } a
@@ -288,7 +288,7 @@ public sealed class FeaRigidLinkSpring
 /// <summary>Per-analysis options</summary>
 public sealed class StudyOptions
 {
-    // Linear static families: case name -> factor
+    // Load combination: case name -> factor
     public Dictionary<string, double>? LoadCases { get; set; }
     /// <summary>true: analyze each case and emit per-case results; false: a single
     /// combined case</summary>
@@ -306,7 +306,7 @@ public sealed class StudyOptions
     public string? PushDirection { get; set; }
     /// <summary>uniform|parabolic|inverse_parabolic; default uniform</summary>
     public string? PushPattern { get; set; }
-    public double? TargetDrift { get; set; }     // mm
+    public double? TargetDrift { get; set; }     // drift ratio
     public bool? PushShear { get; set; }
     public bool? PushStopAtShear { get; set; }
     public bool? PushCyclic { get; set; }
@@ -368,7 +368,7 @@ public sealed class StudyOptions
     public double? MaxOffset { get; set; }
     public int? OffsetSteps { get; set; }
     public List<int>? BrokenLines { get; set; }
-    public int? BreakLine { get; set; }          // 0-based progressive index
+    public int? BreakLine { get; set; }          // curve id of the line that fails
     public double? BreakTime { get; set; }
     public bool? ForceHistory { get; set; }
     /// <summary>"native" (default) | "opensees"</summary>
@@ -388,7 +388,7 @@ public sealed class StudyOptions
     public double? Fy { get; set; }               // pushover capacity yield strength (N)
     public double? Imperfection { get; set; }     // overall geometric amplitude
     public bool? MidSpanHinges { get; set; }      // buckling hinge refinement
-    public double? MaxFactor { get; set; }        // buckling λ_max
+    public double? MaxFactor { get; set; }        // pushover: largest load factor
     public double? LoadIncrement { get; set; }    // pushover load factor per step
     /// <summary>Time-varying loads sampled each solver step</summary>
     public List<LoadHistory>? LoadHistories { get; set; }
@@ -526,7 +526,7 @@ public sealed class DesignCase
     public int Id { get; set; }
     public string Name { get; set; } = "";
     public string Category { get; set; } = "extreme"; // permanent|operational|extreme|accidental
-    public int SeaState { get; set; }        // 1-based into sea_states
+    public int SeaState { get; set; }        // id of its sea state
     public double Heading { get; set; }      // degrees
     public double PermanentFactor { get; set; } = 1;
     public double EnvironmentalFactor { get; set; } = 1;
@@ -573,9 +573,8 @@ public sealed class GrowthZone
     public double Density { get; set; } = 1325;
 }
 
-// --- Hydrodynamics decks ------------------------
-// Not round-trip types — read straight off the Offshore object,
-// like the rest of the Offshore model (see OffshoreSettings above)
+// --- Floating-body hull data ---------------------
+// Read with the rest of the Offshore model (see FloatingBody)
 
 /// <summary>A 1D Hydrodynamics member</summary>
 public sealed class HullMember
