@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace GalveRix.Analysis;
 
-/// <summary>Translates a <see cref="FeaProject"/> into the JSON model contract consumed by AnalysisBridge.</summary>
+/// <summary>Translates a <see cref="FeaProject"/> into the JSON model contract the native solver bridge reads.</summary>
 public static class ModelTranslator
 {
     private static readonly string[] AnalysisTypes = ["Static", "Modal", "Dynamic", "Nonlinear",
@@ -80,7 +80,7 @@ public static class ModelTranslator
         var materials = new JsonArray();
         var matIndex = new Dictionary<string, int>();
         var matByName = p.Materials.GroupBy(m => m.Name).ToDictionary(g => g.Key, g => g.First());
-        int? BemtMat(string name, int elementId)
+        int? MaterialIndex(string name, int elementId)
         {
             if (matIndex.TryGetValue(name, out var i)) return i;
             if (!matByName.TryGetValue(name, out var m))
@@ -110,7 +110,7 @@ public static class ModelTranslator
         // --- Forces ---------------------------------------------------------
         var forces = new Dictionary<int, (V3 F, V3 M)>();
         void Force(int node, V3 f, V3 m)
-        { var c = forces.GetValueOrDefault(node); forces[node] = (c.Item1 + f, c.Item2 + m); }
+        { var c = forces.GetValueOrDefault(node); forces[node] = (c.F + f, c.M + m); }
         V3 Pos(int id) => nodes.TryGetValue(id, out var n) ? new V3(n.X, n.Y, n.Z) : default;
 
         // --- Elements -------------------------------------------------------
@@ -122,7 +122,7 @@ public static class ModelTranslator
         var hexas = new JsonArray();
         var members = new List<LineMember>();
         var used = new HashSet<int>();
-        var mats = new HashSet<string>();   // materials lacking a thermal coefficient
+        var noExpansion = new HashSet<string>();   // materials lacking a thermal coefficient
         var solidElements = new List<FeaElement>();     // for pressure loads on solid faces
         var broken = new HashSet<int>(study?.Options?.BrokenLines ?? []);
         // Only dynamic analysis hands mooring lines to MoorDyn.
@@ -144,7 +144,7 @@ public static class ModelTranslator
                 errors.Add($"Element {el.Id} uses the same node twice.");
             else
             {
-                int? mat = BemtMat(el.Material, el.Id);
+                int? mat = MaterialIndex(el.Material, el.Id);
                 if (mat is null) continue;
                 var matRef = matByName[el.Material];
                 var xyz = el.Nodes.Select(Pos).ToArray();
@@ -155,7 +155,7 @@ public static class ModelTranslator
                 {
                     double rise = el.Nodes.Average(n => dT.GetValueOrDefault(n));
                     if (rise != 0)
-                        if (matRef.Alpha is not { } alpha) mats.Add(matRef.Name);
+                        if (matRef.Alpha is not { } alpha) noExpansion.Add(matRef.Name);
                         else eps0 = alpha * rise;
                 }
 
@@ -201,8 +201,8 @@ public static class ModelTranslator
                         }
                         if (el.Type == "Beam")
                         {
-                            var mem = profile.Principal;   // principal bending axes, if the section has them
-                            var beam = mem is null
+                            var principal = profile.Principal;   // principal bending axes, if the section has them
+                            var beam = principal is null
                                 ? new JsonObject
                                 {
                                     ["id"] = el.Id, ["n"] = nodesJ, ["mat"] = mat,
@@ -213,9 +213,9 @@ public static class ModelTranslator
                                 : new JsonObject
                                 {
                                     ["id"] = el.Id, ["n"] = nodesJ, ["mat"] = mat,
-                                    ["A"] = profile.A, ["Iy"] = mem.Iy, ["Iz"] = mem.Iz,
-                                    ["J"] = profile.J, ["cy"] = mem.Cy, ["cz"] = mem.Cz,
-                                    ["beta"] = mem.Angle, ["eps0"] = eps0,
+                                    ["A"] = profile.A, ["Iy"] = principal.Iy, ["Iz"] = principal.Iz,
+                                    ["J"] = profile.J, ["cy"] = principal.Cy, ["cz"] = principal.Cz,
+                                    ["beta"] = principal.Angle, ["eps0"] = eps0,
                                 };
                             if (lineCurve?.Section?.Roll is { } roll && roll != 0)
                                 beam["up"] = MemberAxes.RolledZ(xyz[0], xyz[1], roll).ToJson();
@@ -279,7 +279,7 @@ public static class ModelTranslator
         }
         if (mfem && bars.Count + cables.Count + shells.Count + beams.Count > 0)
             errors.Add("The MFEM solver handles solid elements (Tetra, Hexa) only; this model also has beams, trusses, cables or shells. Use the Chrono solver for it.");
-        foreach (var m in mats) errors.Add($"Material \"{m}\" has no thermal expansion coefficient, which temperature loads need.");
+        foreach (var m in noExpansion) errors.Add($"Material \"{m}\" has no thermal expansion coefficient, which temperature loads need.");
         if (used.Count == 0 && errors.Count == 0 && moorDyn.Count == 0)
             errors.Add("The model has no elements. Generate a mesh (Mesh → Generate) or add elements.");
 
@@ -329,13 +329,12 @@ public static class ModelTranslator
                     continue;
                 }
                 int ra = Find(l.Master), rb = Find(l.Slave);
-                int r = ra;
-                if (r == rb)
+                if (ra == rb)
                 {
                     warnings.Add($"Rigid link {l.Id}: nodes {l.Master} and {l.Slave} are already tied by other links; the link was skipped.");
                     continue;
                 }
-                parent[rb] = r;   // the master's root wins
+                parent[rb] = ra;   // the master's root wins
                 // A spring with k = 0 or no axis is meaningless, so the link stays rigid,
                 // and the user is told so.
                 var spring = l.Spring is { IsValid: true } sp0 ? sp0 : null;
@@ -373,7 +372,7 @@ public static class ModelTranslator
         // --- Loads ----------------------------------------------------------
         var gravity = new V3(0, 0, 0);
         var pressuresJ = new JsonArray();
-        var pressureFaces = new Lazy<List<(int Surface, int[] Nodes, bool Added)>>(
+        var pressureFaces = new Lazy<List<(int Surface, int[] Nodes, bool Solid)>>(
             () => PressureFaces(p, surfaces, solidElements, Pos));
         foreach (var load in loads)
         {
@@ -506,11 +505,11 @@ public static class ModelTranslator
             : null;
 
         // --- Pack to JSON ---------------------------------------------------
-        var nodesJ2 = new JsonArray();
+        var usedNodesJ = new JsonArray();
         foreach (var id in used.OrderBy(i => i))
         {
             var n = nodes[id];
-            nodesJ2.Add(new JsonObject { ["id"] = id, ["p"] = new JsonArray((JsonNode)n.X, n.Y, n.Z) });
+            usedNodesJ.Add(new JsonObject { ["id"] = id, ["p"] = new JsonArray(n.X, n.Y, n.Z) });
         }
         // One entry per supported node.
         var supportsJ = new JsonArray();
@@ -518,7 +517,7 @@ public static class ModelTranslator
             supportsJ.Add(new JsonObject
             {
                 ["node"] = node,
-                ["fix"] = new JsonArray([.. fix.Select(d => (JsonNode)(d != false ? 1 : 0))]),
+                ["fix"] = new JsonArray([.. fix.Select(d => (JsonNode)(d ? 1 : 0))]),
             });
 
         // Nodal loads on nodes in the model; a modal run gets none.
@@ -527,62 +526,62 @@ public static class ModelTranslator
                                                 .OrderBy(k => k.Key))
             forcesJ.Add(new JsonObject { ["node"] = node, ["f"] = v.F.ToJson(), ["m"] = v.M.ToJson() });
 
-        var timeJ = study?.Options ?? new StudyOptions();
+        var studyOptions = study?.Options ?? new StudyOptions();
 
         // Defaults for any option left unset.
-        double duration = timeJ.Duration is > 0 ? (double)timeJ.Duration : 1.0;
+        double duration = studyOptions.Duration is > 0 ? (double)studyOptions.Duration : 1.0;
         var opts = new JsonObject
         {
-            ["modes"] = timeJ.Modes is > 0 ? timeJ.Modes.Value : 6,
+            ["modes"] = studyOptions.Modes is > 0 ? studyOptions.Modes.Value : 6,
             ["duration"] = duration,
-            ["timeStep"] = timeJ.TimeStep is > 0 ? (double)timeJ.TimeStep : duration / 200,
-            ["damping"] = timeJ.Damping is > 0 ? (double)timeJ.Damping : 0,
-            ["loadSteps"] = timeJ.LoadSteps is > 0 ? timeJ.LoadSteps.Value : 10,
+            ["timeStep"] = studyOptions.TimeStep is > 0 ? (double)studyOptions.TimeStep : duration / 200,
+            ["damping"] = studyOptions.Damping is > 0 ? (double)studyOptions.Damping : 0,
+            ["loadSteps"] = studyOptions.LoadSteps is > 0 ? studyOptions.LoadSteps.Value : 10,
             ["maxFrames"] = 200,
         };
         // Offshore options. Written only when set, so the bridge keeps its own defaults.
-        if (timeJ.PhaseSteps is > 0) opts["phaseSteps"] = timeJ.PhaseSteps.Value;
-        if (timeJ.PermanentFactor is > 0) opts["permanentFactor"] = timeJ.PermanentFactor.Value;
-        if (timeJ.EnvironmentalFactor is > 0) opts["environmentalFactor"] = timeJ.EnvironmentalFactor.Value;
-        if (timeJ.Ramp is >= 0) opts["ramp"] = timeJ.Ramp.Value;
-        if (timeJ.HydroMass is { } hydroMass) opts["hydroMass"] = hydroMass;
-        if (timeJ.StaticStart is { } staticStart) opts["staticStart"] = staticStart;
+        if (studyOptions.PhaseSteps is > 0) opts["phaseSteps"] = studyOptions.PhaseSteps.Value;
+        if (studyOptions.PermanentFactor is > 0) opts["permanentFactor"] = studyOptions.PermanentFactor.Value;
+        if (studyOptions.EnvironmentalFactor is > 0) opts["environmentalFactor"] = studyOptions.EnvironmentalFactor.Value;
+        if (studyOptions.Ramp is >= 0) opts["ramp"] = studyOptions.Ramp.Value;
+        if (studyOptions.HydroMass is { } hydroMass) opts["hydroMass"] = hydroMass;
+        if (studyOptions.StaticStart is { } staticStart) opts["staticStart"] = staticStart;
         // A keyword the solver otherwise defaults, so it is written only when it is one of the
         // accepted values — anything else leaves the bridge's own default in place.
-        if (timeJ.Integrator is "euler" or "hht") opts["integrator"] = timeJ.Integrator;
-        if (timeJ.Radiation is "state-space" or "convolution") opts["radiation"] = timeJ.Radiation;
-        if (timeJ.AllPhases is { } allPhases) opts["allPhases"] = allPhases;
-        if (timeJ.Headings is { Count: > 0 } hs)
+        if (studyOptions.Integrator is "euler" or "hht") opts["integrator"] = studyOptions.Integrator;
+        if (studyOptions.Radiation is "state-space" or "convolution") opts["radiation"] = studyOptions.Radiation;
+        if (studyOptions.AllPhases is { } allPhases) opts["allPhases"] = allPhases;
+        if (studyOptions.Headings is { Count: > 0 } hs)
             opts["headings"] = new JsonArray([.. hs.Select(x => (JsonNode)x)]);
-        if (timeJ.Periods is { Count: > 0 } pers)
+        if (studyOptions.Periods is { Count: > 0 } pers)
             opts["periods"] = new JsonArray([.. pers.Where(x => x > 0).Select(x => (JsonNode)x)]);
-        if (timeJ.WaveHeight is > 0) opts["waveHeight"] = timeJ.WaveHeight.Value;
-        if (timeJ.DynamicResponse is { } dyn) opts["dynamic"] = dyn;
-        if (timeJ.DampingRatio is >= 0) opts["dampingRatio"] = timeJ.DampingRatio.Value;
+        if (studyOptions.WaveHeight is > 0) opts["waveHeight"] = studyOptions.WaveHeight.Value;
+        if (studyOptions.DynamicResponse is { } dyn) opts["dynamic"] = dyn;
+        if (studyOptions.DampingRatio is >= 0) opts["dampingRatio"] = studyOptions.DampingRatio.Value;
         // Offset run's bounds.
-        if (timeJ.MaxOffset is > 0) opts["maxOffset"] = timeJ.MaxOffset.Value;
-        if (timeJ.OffsetSteps is > 0) opts["offsetSteps"] = timeJ.OffsetSteps.Value;
-        if (timeJ.ForceHistory is { } fh) opts["forceHistory"] = fh;
+        if (studyOptions.MaxOffset is > 0) opts["maxOffset"] = studyOptions.MaxOffset.Value;
+        if (studyOptions.OffsetSteps is > 0) opts["offsetSteps"] = studyOptions.OffsetSteps.Value;
+        if (studyOptions.ForceHistory is { } fh) opts["forceHistory"] = fh;
         if (studyType == "Spectrum")
         {
             // The response spectrum as period and spectral acceleration columns of equal length,
             // with the optional directions, combination rule and base-shear targets.
-            if (timeJ.Spectrum is not { T.Count: >= 2, Sa.Count: var m } s || s.T.Count != m)
+            if (studyOptions.Spectrum is not { T.Count: >= 2, Sa.Count: var m } s || s.T.Count != m)
                 errors.Add("The Spectrum study needs a response spectrum (Assign → Generate → Response Spectrum, or Offshore Design → Seismic → Spectrum).");
             else opts["spectrum"] = new JsonObject
             {
                 ["T"] = new JsonArray([.. s.T.Select(x => (JsonNode)x)]),
                 ["Sa"] = new JsonArray([.. s.Sa.Select(x => (JsonNode)x)]),
             };
-            if (timeJ.Directions is { Count: 3 } dirs)
+            if (studyOptions.Directions is { Count: 3 } dirs)
                 opts["directions"] = new JsonArray([.. dirs.Select(x => (JsonNode)x)]);
-            if (timeJ.Combination is "srss" or "100-30") opts["combination"] = timeJ.Combination;
-            if (timeJ.BaseShearTarget is { Count: > 0 } tgts)
+            if (studyOptions.Combination is "srss" or "100-30") opts["combination"] = studyOptions.Combination;
+            if (studyOptions.BaseShearTarget is { Count: > 0 } tgts)
                 opts["baseShearTarget"] = new JsonArray([.. tgts.Select(x => (JsonNode)x)]);
-            if (timeJ.SpectrumDesign is { } sd) opts["spectrumDesign"] = sd;
+            if (studyOptions.SpectrumDesign is { } sd) opts["spectrumDesign"] = sd;
         }
         // Ground acceleration records: a time step, a scale (1 when unset) and one record per axis.
-        if (timeJ.GroundMotion is { Dt: > 0 } gm)
+        if (studyOptions.GroundMotion is { Dt: > 0 } gm)
         {
             var gmJ = new JsonObject { ["dt"] = gm.Dt, ["scale"] = gm.Scale ?? 1.0 };
             if (gm.X is { Count: > 0 } gmx) gmJ["x"] = new JsonArray([.. gmx.Select(v => (JsonNode)v)]);
@@ -590,9 +589,9 @@ public static class ModelTranslator
             if (gm.Z is { Count: > 0 } gmz) gmJ["z"] = new JsonArray([.. gmz.Select(v => (JsonNode)v)]);
             opts["groundMotion"] = gmJ;
         }
-        if (timeJ.BreakLine is { } bl)   // forced line failure: nodes where this line meets a floating body
+        if (studyOptions.BreakLine is { } bl)   // forced line failure: nodes where this line meets a floating body
         {
-            if (timeJ.BreakTime is { } bt and >= 0)
+            if (studyOptions.BreakTime is { } bt and >= 0)
             {
                 var att = p.Offshore?.Bodies.SelectMany(b => b.Attach).ToHashSet() ?? [];
                 var brk = p.Mesh.Elements.Where(e => e.Source is { Kind: "curve" } es && es.Id == bl)
@@ -608,7 +607,7 @@ public static class ModelTranslator
             ["analysis"] = studyType.ToLowerInvariant(),
             ["options"] = opts,
             ["gravity"] = studyType == "Modal" || gravity.Length == 0 ? null : gravity.ToJson(),
-            ["materials"] = materials, ["nodes"] = nodesJ2,
+            ["materials"] = materials, ["nodes"] = usedNodesJ,
             ["beams"] = beams, ["bars"] = bars, ["cables"] = cables,
             ["shells"] = shells, ["tetras"] = tetras, ["hexas"] = hexas,
             ["supports"] = supportsJ, ["rigidLinks"] = rigid,
@@ -617,7 +616,7 @@ public static class ModelTranslator
         if (mfem)
         {
             root["solver"] = "mfem";
-            opts["order"] = Math.Clamp(timeJ.Order ?? 2, 1, 4);
+            opts["order"] = Math.Clamp(studyOptions.Order ?? 2, 1, 4);
             // MFEM takes pressures as face loads of its own, in a Static study.
             if (studyType == "Static") root["pressures"] = pressuresJ;
         }
@@ -634,10 +633,10 @@ public static class ModelTranslator
         // its factor. Only for the studies that use mass, not in a per-case run, and only when the
         // model translated cleanly.
         if (studyType is "Modal" or "Spectrum" or "Dynamic" && onlyCase is null &&
-            timeJ.MassCases is { Count: > 0 } maps && errors.Count == 0)
+            studyOptions.MassCases is { Count: > 0 } massCases && errors.Count == 0)
         {
             var extra = new Dictionary<int, double>();
-            foreach (var (caseName, factor) in maps)
+            foreach (var (caseName, factor) in massCases)
             {
                 if (factor == 0 || !LoadCases.HasLoads(p, caseName)) continue;
                 var f = Translate(p, "Static", studyId, onlyCase: caseName);
@@ -646,7 +645,7 @@ public static class ModelTranslator
                     double fz = fj!["f"]![2]!.GetValue<double>();
                     if (!(fz < 0)) continue;   // only a gravitating load adds mass
                     int node = fj["node"]!.GetValue<int>();
-                    extra[node] = extra.GetValueOrDefault(node) + factor * -fz / 9.81;
+                    extra[node] = extra.GetValueOrDefault(node) + factor * -fz / LoadCases.SelfWeightGravity;
                 }
             }
             if (extra.Count > 0)
@@ -656,7 +655,7 @@ public static class ModelTranslator
 
         // Imposed load histories sit in options, where the bridge looks for them. Nodes that
         // miss the mesh are dropped.
-        if (timeJ.LoadHistories is { Count: > 0 } histories)
+        if (studyOptions.LoadHistories is { Count: > 0 } histories)
             opts["loadHistories"] = new JsonArray([.. histories
                 .Where(h => h.Nodes.Count > 0 && h.T.Count == h.V.Count && h.T.Count > 0)
                 .Select(h =>
@@ -672,17 +671,17 @@ public static class ModelTranslator
                     return (JsonNode)hj;
                 })]);
 
-        if (studyType == "RAO" && timeJ.BodyInteraction == false)
+        if (studyType == "RAO" && studyOptions.BodyInteraction == false)
             opts["bodyInteraction"] = false;
 
         // Dynamic: a nodal displacement past this stops the run.
-        if (studyType == "Dynamic" && timeJ.CollapseDisplacement is > 0)
-            opts["collapseDisplacement"] = timeJ.CollapseDisplacement.Value;
+        if (studyType == "Dynamic" && studyOptions.CollapseDisplacement is > 0)
+            opts["collapseDisplacement"] = studyOptions.CollapseDisplacement.Value;
 
         if (studyType == "Pushover")
         {
-            opts["maxFactor"] = timeJ.MaxFactor is > 0 ? (double)timeJ.MaxFactor : 5.0;
-            opts["loadIncrement"] = timeJ.LoadIncrement is > 0 ? (double)timeJ.LoadIncrement : 0.1;
+            opts["maxFactor"] = studyOptions.MaxFactor is > 0 ? (double)studyOptions.MaxFactor : 5.0;
+            opts["loadIncrement"] = studyOptions.LoadIncrement is > 0 ? (double)studyOptions.LoadIncrement : 0.1;
         }
         return new Translation(root, errors, warnings, info);
     }
@@ -690,7 +689,7 @@ public static class ModelTranslator
     /// <summary>Faces a pressure can act on: the shell elements meshed from a surface, and the
     /// boundary faces of the solids that lie flat inside a surface's outline. The flag marks the
     /// solid faces.</summary>
-    private static List<(int Surface, int[] Nodes, bool Added)> PressureFaces(
+    private static List<(int Surface, int[] Nodes, bool Solid)> PressureFaces(
         FeaProject p, Dictionary<int, FeaSurface> surfaces, List<FeaElement> solids,
         Func<int, V3> pos)
     {
