@@ -56,8 +56,8 @@ public static class OffshoreTranslator
                 ["name"] = d.Name,
                 ["zBottom"] = Math.Min(d.ZBottom, d.ZTop),
                 ["zTop"] = Math.Max(d.ZBottom, d.ZTop),
-                ["x"] = new JsonArray((JsonNode)Math.Min(d.XMin, d.XMax), (JsonNode)Math.Max(d.XMin, d.XMax)),
-                ["y"] = new JsonArray((JsonNode)Math.Min(d.YMin, d.YMax), (JsonNode)Math.Max(d.YMin, d.YMax)),
+                ["x"] = new JsonArray(Math.Min(d.XMin, d.XMax), Math.Max(d.XMin, d.XMax)),
+                ["y"] = new JsonArray(Math.Min(d.YMin, d.YMax), Math.Max(d.YMin, d.YMax)),
                 ["nodes"] = new JsonArray(d.Nodes.Select(n => (JsonNode)n).ToArray()),
                 ["equipment"] = d.Equipment,
             }).ToArray());
@@ -78,10 +78,10 @@ public static class OffshoreTranslator
 
         // Wave study: the chosen design cases, each with its sea, heading, current and wind,
         // in the study's order.
-        if (studyType == "Wave" && study?.Options?.Cases is { Count: > 0 } ccs)
+        if (studyType == "Wave" && study?.Options?.Cases is { Count: > 0 } caseIds)
         {
             var casesJson = new JsonArray();
-            foreach (var cid in ccs)
+            foreach (var cid in caseIds)
             {
                 var c = o.DesignCases.FirstOrDefault(x => x.Id == cid);
                 if (c == null) { errors.Add($"Study \"{study.Name}\": design case {cid} does not exist."); continue; }
@@ -114,19 +114,19 @@ public static class OffshoreTranslator
 
         // Pushover: the first chosen case's regular sea at that case's heading, with the
         // current profile scaled and rotated along.
-        if (studyType == "Pushover" && study?.Options?.Cases is { Count: > 0 } pp)
-            if (o.DesignCases.FirstOrDefault(x => x.Id == pp[0]) is { } pc)
+        if (studyType == "Pushover" && study?.Options?.Cases is { Count: > 0 } pushCases)
+            if (o.DesignCases.FirstOrDefault(x => x.Id == pushCases[0]) is { } pc)
             {
                 var ss = o.SeaStates.FirstOrDefault(x => x.Id == pc.SeaState);
                 if (ss != null && ss.Kind == "regular" && SeaJson(ss, errors) is { } sj)
                 {
                     sj["heading"] = pc.Heading;
                     oj["sea"] = sj;
-                    double prot = pc.Heading - ss.Heading;
+                    double rotation = pc.Heading - ss.Heading;
                     oj["current"] = new JsonArray(o.Current.Select(x => (JsonNode)new JsonObject
                     {
                         ["z"] = x.Z, ["speed"] = x.Speed * (pc.CurrentFactor ?? 1.0),
-                        ["heading"] = x.Heading + prot,
+                        ["heading"] = x.Heading + rotation,
                     }).ToArray());
                 }
             }
@@ -169,18 +169,18 @@ public static class OffshoreTranslator
             // Outside area: a box's or rectangle's full rectangle, else the circle of the diameter;
             // solid circles and rectangles displace it, other shapes their section area. A hollow
             // member displaces the outside area, or only its steel when flooded.
-            double boxArea = prof.Shape is "Box" or "Rectangle" && prof.Dims.Length >= 2 ? prof.Dims[0] * prof.Dims[1] : 0.7853981633974483 * D * D;
+            double boxArea = prof.Shape is "Box" or "Rectangle" && prof.Dims.Length >= 2 ? prof.Dims[0] * prof.Dims[1] : Math.PI / 4 * D * D;
             double wet = prof.Shape is "Circle" or "Rectangle" ? boxArea : prof.A;
-            double boyArea = mh?.BuoyancyArea is > 0 ? mh.BuoyancyArea.Value
+            double buoyancyArea = mh?.BuoyancyArea is > 0 ? mh.BuoyancyArea.Value
                            : hollow ? (flooded ? prof.A : boxArea) : wet;
             // The "Am" area: the given buoyancy area, else the circle of the diameter.
-            double airArea = mh?.BuoyancyArea is > 0 ? mh.BuoyancyArea.Value : 0.7853981633974483 * D * D;
+            double airArea = mh?.BuoyancyArea is > 0 ? mh.BuoyancyArea.Value : Math.PI / 4 * D * D;
             double inner = flooded ? Math.Max(0, boxArea - prof.A) : 0.0;
             bool round = prof.Shape is "Pipe" or "Circle";
             var mo = new JsonObject
             {
                 ["id"] = m.Element.Id,
-                ["D"] = D, ["Am"] = airArea, ["Ab"] = boyArea, ["Ai"] = inner,
+                ["D"] = D, ["Am"] = airArea, ["Ab"] = buoyancyArea, ["Ai"] = inner,
                 ["shielded"] = mh?.Shielded == true,
                 ["growth"] = mh?.Growth != false,                    // the zone's marine growth
                 ["wet"] = mh?.Wet != false,
@@ -324,15 +324,15 @@ public static class OffshoreTranslator
                         baseIdx = bb;
                     }
                     if (!(po.Damping >= 0) || !(po.Stiffness >= 0)) errors.Add($"Power take-off {po.Name}: damping and stiffness must not be negative.");
-                    var pj2 = new JsonObject
+                    var ptoJ = new JsonObject
                     {
                         ["name"] = string.IsNullOrEmpty(po.Name) ? $"PTO {po.Id}" : po.Name,
                         ["body"] = bi, ["point"] = Arr(po.Point), ["axis"] = Arr(po.Axis),
                         ["kind"] = po.Kind, ["damping"] = po.Damping, ["stiffness"] = po.Stiffness,
                     };
-                    if (baseIdx is int bdx) pj2["base"] = bdx;
-                    if (po.MaxForce is double mf) pj2["maxForce"] = mf;
-                    pj.Add(pj2);
+                    if (baseIdx is int bdx) ptoJ["base"] = bdx;
+                    if (po.MaxForce is double mf) ptoJ["maxForce"] = mf;
+                    pj.Add(ptoJ);
                 }
                 oj["ptos"] = pj;
             }
@@ -360,13 +360,13 @@ public static class OffshoreTranslator
                 if (r.Model == "openfast")
                 {
                     var of = r.OpenFast ?? new RotorOpenFast();
-                    string? adyn = ResolveOpenFastFile(of.AeroDyn);
-                    string? adl = AeroDynLibrary();
-                    if (adyn == null) errors.Add($"Rotor {r.Name}: AeroDyn input \"{of.AeroDyn}\" not found.");
-                    if (adl == null) errors.Add($"Rotor {r.Name}: OpenFAST's AeroDyn_Inflow_C_Binding.dll was not found (native/build.ps1 downloads it; or set FEA_ADI_LIBRARY).");
+                    string? aeroDynFile = ResolveOpenFastFile(of.AeroDyn);
+                    string? aeroDynLibrary = AeroDynLibrary();
+                    if (aeroDynFile == null) errors.Add($"Rotor {r.Name}: AeroDyn input \"{of.AeroDyn}\" not found.");
+                    if (aeroDynLibrary == null) errors.Add($"Rotor {r.Name}: OpenFAST's AeroDyn_Inflow_C_Binding.dll was not found (native/build.ps1 downloads it; or set FEA_ADI_LIBRARY).");
                     var ofj = new JsonObject
                     {
-                        ["aeroDyn"] = adyn ?? "", ["library"] = adl ?? "",
+                        ["aeroDyn"] = aeroDynFile ?? "", ["library"] = aeroDynLibrary ?? "",
                         ["hubRadius"] = of.HubRadius, ["bladeLength"] = of.BladeLength,
                         ["precone"] = of.Precone, ["tilt"] = of.Tilt,
                         ["rotorSpeed"] = of.RotorSpeed, ["pitch"] = of.Pitch, ["controller"] = of.Controller,
@@ -433,7 +433,7 @@ public static class OffshoreTranslator
     public static HashSet<int> MoorDynCurves(FeaProject p)
     {
         var attached = p.Offshore?.Bodies.SelectMany(b => b.Attach).ToHashSet() ?? new HashSet<int>();
-        var lines = p.Geometry.Curves.Where(c => c.Section?.Formulation == "ancf").Select(c => (c.Id)).ToHashSet();
+        var lines = p.Geometry.Curves.Where(c => c.Section?.Formulation == "ancf").Select(c => c.Id).ToHashSet();
         var result = new HashSet<int>();
         foreach (var c in p.Mesh.Elements
                      .Where(e => e.Source?.Kind == "curve" && lines.Contains(e.Source.Id)
@@ -478,10 +478,10 @@ public static class OffshoreTranslator
             { errors.Add($"Mooring line curve {cid}: material and profile (with an area) are needed."); continue; }
             var oc = curve.Offshore;
             double dia = oc?.DragDiameter is > 0 ? oc.DragDiameter.Value : ProfileDiameter(prof);
-            string lt = $"L{cid}";
+            string lineType = $"L{cid}";
             lineTypes.Add(new JsonObject
             {
-                ["name"] = lt, ["d"] = dia, ["m"] = mat.Density * prof.A, ["EA"] = mat.E * prof.A,
+                ["name"] = lineType, ["d"] = dia, ["m"] = mat.Density * prof.A, ["EA"] = mat.E * prof.A,
                 ["Cd"] = oc?.Cd ?? 1.2, ["Ca"] = Math.Max(0, (oc?.Cm ?? 2.0) - 1.0),
                 ["CdAx"] = 0.4, ["CaAx"] = 0.5,
             });
@@ -505,7 +505,7 @@ public static class OffshoreTranslator
                         ["Ca"] = 0.5 });
                 lines.Add(new JsonObject
                 {
-                    ["curve"] = cid, ["type"] = lt, ["a"] = anchor, ["b"] = below, ["length"] = len,
+                    ["curve"] = cid, ["type"] = lineType, ["a"] = anchor, ["b"] = below, ["length"] = len,
                     ["segments"] = Math.Max(4, segs), ["fairlead"] = top,
                 });
                 anchor = below; len = 0; segs = 0;
@@ -524,7 +524,7 @@ public static class OffshoreTranslator
     }
 
     internal static JsonArray Coords(FeaNode n) =>
-        new JsonArray((JsonNode)n.X, (JsonNode)n.Y, (JsonNode)n.Z);
+        new JsonArray(n.X, n.Y, n.Z);
 
     private static JsonArray Table(double[][]? t) =>
         new(t!.Select(r => (JsonNode)Arr(r)).ToArray());
