@@ -40,32 +40,32 @@ internal static class Thermal
         // Project onto the mean plane and accumulate [B]·A over the Gauss points.
         V3 e1 = (x[1] - x[0] + x[2] - x[3]).Normalized;
         V3 e2 = V3.Cross(n, e1);
-        double[] lx = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(x, (V3 p) => V3.Dot(p - x[0], e1)));
-        double[] ly = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(x, (V3 p) => V3.Dot(p - x[0], e2)));
-        double r = 1.0 / System.Math.Sqrt(3.0);
-        var cc = new V3[4];
+        double[] lx = x.Select(p => V3.Dot(p - x[0], e1)).ToArray();
+        double[] ly = x.Select(p => V3.Dot(p - x[0], e2)).ToArray();
+        double r = 1.0 / Math.Sqrt(3.0);
+        var integral = new V3[4];
         foreach (double xi in new[] { -r, r })
         {
             foreach (double eta in new[] { -r, r })
             {
                 var dNxi = new[] { -(1 - eta) / 4, (1 - eta) / 4, (1 + eta) / 4, -(1 + eta) / 4 };
                 var dNeta = new[] { -(1 - xi) / 4, -(1 + xi) / 4, (1 + xi) / 4, (1 - xi) / 4 };
-                double pxi = 0, pet = 0, qxi = 0, qet = 0;
+                double dxdxi = 0, dydxi = 0, dxdeta = 0, dydeta = 0;
                 for (int a = 0; a < 4; a++)
                 {
-                    pxi += dNxi[a] * lx[a]; pet += dNxi[a] * ly[a];
-                    qxi += dNeta[a] * lx[a]; qet += dNeta[a] * ly[a];
+                    dxdxi += dNxi[a] * lx[a]; dydxi += dNxi[a] * ly[a];
+                    dxdeta += dNeta[a] * lx[a]; dydeta += dNeta[a] * ly[a];
                 }
-                double det = pxi * qet - pet * qxi;
+                double det = dxdxi * dydeta - dydxi * dxdeta;
                 for (int a = 0; a < 4; a++)
                 {
-                    double dLdx = (qet * dNxi[a] - pet * dNeta[a]) / det;
-                    double dLdy = (-qxi * dNxi[a] + pxi * dNeta[a]) / det;
-                    cc[a] += (e1 * dLdx + e2 * dLdy) * det;     // [B]·A = J·(dL/dx, dL/dy)
+                    double dLdx = (dydeta * dNxi[a] - dydxi * dNeta[a]) / det;
+                    double dLdy = (-dxdeta * dNxi[a] + dxdxi * dNeta[a]) / det;
+                    integral[a] += (e1 * dLdx + e2 * dLdy) * det;     // [B]·A = J·(dL/dx, dL/dy)
                 }
             }
         }
-        for (int a = 0; a < 4; a++) add(nodes[a], cc[a] * stressTimesThickness, new V3());
+        for (int a = 0; a < 4; a++) add(nodes[a], integral[a] * stressTimesThickness, new V3());
     }
 
     /// <summary>Constant-strain tet: B·V (gradients fixed over the element).</summary>
@@ -78,7 +78,7 @@ internal static class Thermal
         var c2 = V3.Cross(d3, d1) / det;
         var c3 = V3.Cross(d1, d2) / det;
         var g = new[] { (c1 + c2 + c3) * -1, c1, c2, c3 };
-        double vol = System.Math.Abs(det) / 6.0;
+        double vol = Math.Abs(det) / 6.0;
         for (int i = 0; i < 4; i++)
             add(nodes[i], g[i] * (s0 * vol), new V3());
     }
@@ -88,22 +88,22 @@ internal static class Thermal
         int[][] sign ={
             new[]{-1,-1,-1}, new[]{1,-1,-1}, new[]{1,1,-1}, new[]{-1,1,-1},
             new[]{-1,-1, 1}, new[]{1,-1, 1}, new[]{1,1, 1}, new[]{-1,1, 1} };
-        double r = 1.0 / System.Math.Sqrt(3.0);
-        var cc = new V3[8];
+        double r = 1.0 / Math.Sqrt(3.0);
+        var integral = new V3[8];
         foreach (double xi in new[] { -r, r })
         {
-            foreach (double y in new[] { -r, r })
+            foreach (double eta in new[] { -r, r })
             {
-                foreach (double z in new[] { -r, r })
+                foreach (double zeta in new[] { -r, r })
                 {
                     var dLdxi = new V3[8]; // ∂L/∂ξ (divide by 8)
                     for (int i = 0; i < 8; i++)
                     {
                         int xs = sign[i][0], ys = sign[i][1], zs = sign[i][2];
                         dLdxi[i] = new V3(
-                            xs * (1 + ys * y) * (1 + zs * z),
-                            ys * (1 + xs * xi) * (1 + zs * z),
-                            zs * (1 + xs * xi) * (1 + ys * y)) / 8.0;
+                            xs * (1 + ys * eta) * (1 + zs * zeta),
+                            ys * (1 + xs * xi) * (1 + zs * zeta),
+                            zs * (1 + xs * xi) * (1 + ys * eta)) / 8.0;
                     }
                     // J = Σ x·(∂L/∂ξ); dL/dx = J⁻¹·∂L/∂ξ; [B]·V = (dL/dx)·|J|
                     V3 j0 = new V3(0, 0, 0), j1 = new V3(0, 0, 0), j2 = new V3(0, 0, 0);
@@ -117,11 +117,11 @@ internal static class Thermal
                     if (det == 0) continue;
                     V3 d0 = V3.Cross(j1, j2) / det, d1 = V3.Cross(j2, j0) / det, d2 = V3.Cross(j0, j1) / det;
                     for (int i = 0; i < 8; i++)
-                        cc[i] += (d0 * dLdxi[i].X + d1 * dLdxi[i].Y + d2 * dLdxi[i].Z) * System.Math.Abs(det);
+                        integral[i] += (d0 * dLdxi[i].X + d1 * dLdxi[i].Y + d2 * dLdxi[i].Z) * Math.Abs(det);
                 }
             }
         }
         for (int i = 0; i < 8; i++)
-            add(nodes[i], cc[i] * s0, new V3());
+            add(nodes[i], integral[i] * s0, new V3());
     }
 }
