@@ -1,8 +1,6 @@
-using GalveRix.Analysis;
-
 namespace GalveRix.Analysis;
 
-/// Assembler's view of an area load.
+/// <summary>Nodal loads equivalent to an area load on a surface.</summary>
 internal static class AreaLoad
 {
     /// <summary>
@@ -68,11 +66,11 @@ internal static class AreaLoad
                 add(pb, dir * (qEnd * (mean - s0) / (s1 - s0)), default);
                 if (m.Element.Type == "Beam")                  // moment the opposite way at the two ends
                 {
-                    var L = (vb - va);
+                    var L = vb - va;
                     double Lm = L.Length;
-                    var torque = V3.Cross(L / Lm, dir * (qEnd / Lm)) * (Lm * Lm / 12.0);
-                    add(pa, default, torque);
-                    add(pb, default, torque * -1.0);
+                    var endMoment = V3.Cross(L / Lm, dir * (qEnd / Lm)) * (Lm * Lm / 12.0);
+                    add(pa, default, endMoment);
+                    add(pb, default, endMoment * -1.0);
                 }
                 onMembers += qEnd;
             }

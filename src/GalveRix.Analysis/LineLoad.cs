@@ -1,12 +1,10 @@
-using GalveRix.Analysis;
-
 namespace GalveRix.Analysis;
 
-/// Assembler's view of a line load.
+/// <summary>Nodal loads equivalent to a line load on a member.</summary>
 internal static class LineLoad
 {
     /// <summary>
-    /// Linear load on an element of intrinsic length: the fixed-end forces (q·L/2 each node);
+    /// A load per unit length on a two-node element: the fixed-end forces (q·L/2 each node);
     /// a beam element also gets the fixed-end moments (q·L²/12). <paramref name="projected"/>
     /// converts the plain-length load to its projection on the member.
     /// </summary>
@@ -18,13 +16,12 @@ internal static class LineLoad
         if (lm <= 0) return;
         if (projected && q.Length > 0)
         {
-            var qu = q;
             var sinb = V3.Cross(axis / lm, q.Normalized);         // sine factor between them
-            q = qu * sinb.Length;
+            q = q * sinb.Length;
         }
         var half = q * (lm / 2.0);
-        var torque = beam ? V3.Cross(axis / lm, q) * (lm * lm / 12.0) : default;
-        add(nodeA, half, torque);
-        add(nodeB, half, torque * -1.0);
+        var moment = beam ? V3.Cross(axis / lm, q) * (lm * lm / 12.0) : default;
+        add(nodeA, half, moment);
+        add(nodeB, half, moment * -1.0);
     }
 }

@@ -18,8 +18,8 @@ public static class MemberAxes
         z0 = z0.Normalized;
 
         V3 y0 = V3.Cross(z0, axis);
-        double a0 = rollDeg * Math.PI / 180.0;
-        return z0 * Math.Cos(a0) - y0 * Math.Sin(a0);
+        double roll = rollDeg * Math.PI / 180.0;
+        return z0 * Math.Cos(roll) - y0 * Math.Sin(roll);
     }
 
     /// <summary>Global offset of a section point given in local (y, z).</summary>
