@@ -55,7 +55,7 @@ public static class ToolHost
         // A development build in the executable's folder or any folder above it.
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
         {
-            var source = Resolve(Path.Combine(d.FullName, "native", "build", "nemoh", "bin").ToString(), IsNemohFolder);
+            var source = Resolve(Path.Combine(d.FullName, "native", "build", "nemoh", "bin"), IsNemohFolder);
             if (source != null)
                 return source;
         }
@@ -79,9 +79,9 @@ public static class ToolHost
         static bool IsExe(string r) => File.Exists(r) && Path.GetFileName(r).StartsWith("gmsh", StringComparison.OrdinalIgnoreCase);
 
         // A chosen folder is searched for gmsh.exe.
-        var bychosen = Resolve(chosen, IsExe) ?? (chosen != null && Directory.Exists(chosen.Trim('"')) ? ExecutableIn(chosen.Trim('"')) : null);
-        if (bychosen != null)
-            return bychosen;
+        var byChosen = Resolve(chosen, IsExe) ?? (chosen != null && Directory.Exists(chosen.Trim('"')) ? ExecutableIn(chosen.Trim('"')) : null);
+        if (byChosen != null)
+            return byChosen;
 
         var byEnv = Resolve(Environment.GetEnvironmentVariable("FEA_GMSH"), IsExe);
         if (byEnv != null)
