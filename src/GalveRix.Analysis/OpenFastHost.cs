@@ -15,7 +15,7 @@ namespace GalveRix.Analysis;
 /// openfast.exe, and turbsim.exe beside it, run as a separate process per run. Whatever
 /// DISCON*.dll sits beside openfast.exe is reported as an available controller.
 ///
-/// Nothing here is held resident; the control is launch, read the output, show it.
+/// Nothing here stays resident: each run is launched, and its output read and shown.
 /// </summary>
 public static class OpenFastHost
 {
@@ -86,10 +86,10 @@ public static class OpenFastHost
                 : txt.Split('\n').Select(l=>l.Trim()).FirstOrDefault(l=>l.StartsWith("OpenFAST", StringComparison.Ordinal) && l.Length>8);
         }
         catch { }
-        var dirn = Path.GetDirectoryName(exe);
+        var folder = Path.GetDirectoryName(exe);
         // DISCON*.dll beside openfast.exe are the controllers available; reported, nothing hardcoded.
-        var dlls = Directory.GetFiles(dirn, "DISCON*.dll").Select(Path.GetFileName).OfType<string>().ToArray();
-        return info = new OpenFastInfo(true, exe, version ?? "OpenFAST", dirn, dlls);
+        var controllers = Directory.GetFiles(folder, "DISCON*.dll").Select(Path.GetFileName).OfType<string>().ToArray();
+        return info = new OpenFastInfo(true, exe, version ?? "OpenFAST", folder, controllers);
     }
 
     // --- files ----------------------------------------------------------------
@@ -317,8 +317,7 @@ public static class OpenFastHost
                 var buf = new char[4096]; int n;
                 while ((n = await r.ReadAsync(buf, 0, buf.Length)) > 0) output(new string(buf, 0, n));
             }
-            var out_ = Pump(proc.StandardOutput); var err = Pump(proc.StandardError);
-            await Task.WhenAll(out_, err, proc.WaitForExitAsync(CancellationToken.None));
+            await Task.WhenAll(Pump(proc.StandardOutput), Pump(proc.StandardError), proc.WaitForExitAsync(CancellationToken.None));
 
             var sec = watch.Elapsed.TotalSeconds;
             if (cts.IsCancellationRequested) return new OpenFastRunResult(false, true, proc.ExitCode, "The run was stopped.", sec);
