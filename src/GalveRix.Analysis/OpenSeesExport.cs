@@ -235,7 +235,7 @@ public static class OpenSeesExport {
         StringBuilder sb = new();
         // The material names in order: material k is the k-th of the input.
         JsonArray mats = input["materials"] as JsonArray ?? new();
-        List<string> mnames = mats.Select(m => m?["name"]?.GetValue<string>() ?? "").ToList();
+        List<string> materialNames = mats.Select(m => m?["name"]?.GetValue<string>() ?? "").ToList();
         foreach (Tcl.Command c in cmds)
         {
             if (!st.External)
@@ -254,8 +254,8 @@ public static class OpenSeesExport {
             {
                 case "uniaxialMaterial" or "nDMaterial" when c.Words.Count > 3 &&
                     (c.Words[1] == "Elastic" || c.Words[1] == "ElasticIsotropic") &&
-                    int.TryParse(c.Words[2], out int m) && m >= 1 && m <= mnames.Count:
-                    sb.AppendLine($"{c.Text} ;# {mnames[m - 1]}");
+                    int.TryParse(c.Words[2], out int m) && m >= 1 && m <= materialNames.Count:
+                    sb.AppendLine($"{c.Text} ;# {materialNames[m - 1]}");
                     continue;
                 case "element" when c.Words.Count > 2 && int.TryParse(c.Words[2], out int el):
                     string? label = st.Info.Elements.TryGetValue(el, out string? lbl) ? lbl : null;
@@ -312,32 +312,32 @@ public static class OpenSeesExport {
         {
             // One eigenvector recorder per mode, at every node.
             for (int i = 1; i <= plan.Modes; i++)
-                tx($"mode{i}{suffix}.out", $"mode shape {i} (eigenvector at every node, {dofs.Replace(" ", ", ")})",
-                    $"recorder Node -file mode{i}{suffix}.out -node {Ids(plan.NodeIds)} -dof {dofs} \"eigen {i}\"", ref sb, st);
+                AddRecorder($"mode{i}{suffix}.out", $"mode shape {i} (eigenvector at every node, {dofs.Replace(" ", ", ")})",
+                    $"recorder Node -file mode{i}{suffix}.out -node {Ids(plan.NodeIds)} -dof {dofs} \"eigen {i}\"", sb, st);
         }
         else
         {
-            tx("disp" + suffix + ".out", $"displacements of every node (m, rad), in the order of the nodes",
-                $"recorder Node -file disp{suffix}.out -time -node {Ids(plan.NodeIds)} -dof {dofs} disp", ref sb, st);
+            AddRecorder("disp" + suffix + ".out", $"displacements of every node (m, rad), in the order of the nodes",
+                $"recorder Node -file disp{suffix}.out -time -node {Ids(plan.NodeIds)} -dof {dofs} disp", sb, st);
             // A pushover records the reactions of its base nodes.
             List<int> supports = plan.Pushover?.BaseNodes ?? plan.SupportNodes;
             if (supports.Count > 0)
-                tx("reactions" + suffix + ".out", "support reactions (N, N·m)",
-                    $"recorder Node -file reactions{suffix}.out -time -node {Ids(supports)} -dof {dofs} reaction", ref sb, st);
+                AddRecorder("reactions" + suffix + ".out", "support reactions (N, N·m)",
+                    $"recorder Node -file reactions{suffix}.out -time -node {Ids(supports)} -dof {dofs} reaction", sb, st);
             if (beams.Count > 0)
-                tx("beam_forces" + suffix + ".out", "beam end forces in local axes, 12 per beam: N Vy Vz T My Mz at end i, then end j " +
+                AddRecorder("beam_forces" + suffix + ".out", "beam end forces in local axes, 12 per beam: N Vy Vz T My Mz at end i, then end j " +
                     "(OpenSees' sign: forces on the element)",
-                    $"recorder Element -file beam_forces{suffix}.out -time -ele {Ids(beams)} localForce", ref sb, st);
+                    $"recorder Element -file beam_forces{suffix}.out -time -ele {Ids(beams)} localForce", sb, st);
             if (bars.Count > 0)
-                tx("truss_forces" + suffix + ".out", "truss axial forces (N, tension positive)",
-                    $"recorder Element -file truss_forces{suffix}.out -time -ele {Ids(bars)} axialForce", ref sb, st);
+                AddRecorder("truss_forces" + suffix + ".out", "truss axial forces (N, tension positive)",
+                    $"recorder Element -file truss_forces{suffix}.out -time -ele {Ids(bars)} axialForce", sb, st);
             if (shells.Count > 0 && plan.Analysis == "static")
-                tx("shell_forces" + suffix + ".out", $"shell nodal forces in global axes (6 per node)",
-                    $"recorder Element -file shell_forces{suffix}.out -time -ele {Ids(shells)} forces", ref sb, st);
+                AddRecorder("shell_forces" + suffix + ".out", $"shell nodal forces in global axes (6 per node)",
+                    $"recorder Element -file shell_forces{suffix}.out -time -ele {Ids(shells)} forces", sb, st);
         }
     }
 
-    private static void tx(string file, string what, string command, ref StringBuilder sb, State st)
+    private static void AddRecorder(string file, string what, string command, StringBuilder sb, State st)
     {
         sb.AppendLine(command);
         st.Recorders.Add((file, what));
