@@ -283,15 +283,15 @@ public static class OffshoreTranslator
                 // Wind and current force coefficient tables and the wave drift tables, when given.
                 if (b.WindCoefficients is { } wc) body["wind"] = CoefficientJson(wc);
                 if (b.CurrentCoefficients is { } cc) body["current"] = CoefficientJson(cc);
-                if (b.Drift is { } dt && (dt.Omega?.Length ?? 0) > 0)
+                if (b.Drift is { } drift && (drift.Omega?.Length ?? 0) > 0)
                 {
                     var dj = new JsonObject
                     {
-                        ["omega"] = Arr(dt.Omega!), ["headings"] = Arr(dt.Headings!),
-                        ["fx"] = Table(dt.Fx),
+                        ["omega"] = Arr(drift.Omega!), ["headings"] = Arr(drift.Headings!),
+                        ["fx"] = Table(drift.Fx),
                     };
-                    if (dt.Fy != null) dj["fy"] = Table(dt.Fy);
-                    if (dt.Mz != null) dj["mz"] = Table(dt.Mz);
+                    if (drift.Fy != null) dj["fy"] = Table(drift.Fy);
+                    if (drift.Mz != null) dj["mz"] = Table(drift.Mz);
                     body["drift"] = dj;
                 }
                 if (b.SlowDrift is { } sd) body["slowDrift"] = sd;
