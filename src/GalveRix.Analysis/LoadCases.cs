@@ -42,8 +42,8 @@ public static class LoadCases
         string.IsNullOrWhiteSpace(l.Case) ? Default : l.Case!.Trim();
 
     /// <summary>
-    /// Every known load-case name: the designations first (in the project's
-    /// case-table order), then any case a load names that has none.
+    /// Every known load-case name: the project's case table first (in its
+    /// order), then any case a load names that the table lacks.
     /// </summary>
     public static List<string> Names(FeaProject p)
     {
@@ -55,7 +55,7 @@ public static class LoadCases
     }
 
     /// <summary>
-    /// Whether the case has loads — its own loads, or a self-weight designation.
+    /// Whether the case has loads — its own loads, or the self-weight flag in the case table.
     /// </summary>
     public static bool HasLoads(FeaProject p, string name) =>
         p.Loads.Any(l => string.Equals(CaseOf(l), name, StringComparison.OrdinalIgnoreCase)) ||

@@ -25,7 +25,7 @@ public static class OpenFastHost
 
     /// <summary>
     /// Env FEA_OPENFAST may name openfast.exe or the folder holding it. Otherwise the
-    /// local override file, then a folder next to the bridge (how published installs sit),
+    /// local override file, then an openfast folder beside the app (how published installs sit),
     /// then the native/build/openfast/bin build folder, then PATH.
     /// </summary>
     public static string FindExecutable()
