@@ -385,9 +385,9 @@ public sealed class StudyOptions
     public GroundMotion? GroundMotion { get; set; }
     public string? PushoverPattern { get; set; }
     public PointLoad? PointLoad { get; set; }
-    public double? Fy { get; set; }               // pushover capacity yield strength (N)
+    public double? Fy { get; set; }               // pushover yield strength (Pa)
     public double? Imperfection { get; set; }     // overall geometric amplitude
-    public bool? MidSpanHinges { get; set; }      // buckling hinge refinement
+    public bool? MidSpanHinges { get; set; }      // pushover: hinges at mid-span too (default on)
     public double? MaxFactor { get; set; }        // pushover: largest load factor
     public double? LoadIncrement { get; set; }    // pushover load factor per step
     /// <summary>Time-varying loads sampled each solver step</summary>
