@@ -22,18 +22,18 @@ public static partial class OpenSeesRunner
     private sealed class CondenseScope
     {
         public bool hinged;
-        public JsonObject inp = null!;
-        public Condensed res = null!;
+        public JsonObject input = null!;
+        public Condensed result = null!;
         public Dictionary<int, double[]> pos = null!;
         public Dictionary<int, double[]> forces = null!;
         public HashSet<int> keep = null!;
         public HashSet<int> written = null!;
         public Dictionary<int, int> refs = null!;
         public Dictionary<int, int> parent = null!;
-        public Dictionary<int, int> fiberOf = null!;
-        public JsonArray secs = null!;
+        public Dictionary<int, int> sectionOf = null!;
+        public JsonArray sections = null!;
 
-        public IEnumerable<JsonNode> ElementsOf(string collection) => (inp[collection] as JsonArray ?? new JsonArray()).Select(e => e!);
+        public IEnumerable<JsonNode> ElementsOf(string collection) => (input[collection] as JsonArray ?? new JsonArray()).Select(e => e!);
 
         public void AddForce(int node, double[] f, double[]? m)
         {
@@ -68,9 +68,9 @@ public static partial class OpenSeesRunner
         // next to the inner node of a merged beam) goes on through that node's own weights.
         public IEnumerable<(int, double)> ResolveInterp(int key, int depth)
         {
-            foreach (var (node, weight) in res.Interp[key])
+            foreach (var (node, weight) in result.Interp[key])
             {
-                if (written.Contains(node) || depth >= 8 || !res.Interp.ContainsKey(node)) yield return (node, weight);
+                if (written.Contains(node) || depth >= 8 || !result.Interp.ContainsKey(node)) yield return (node, weight);
                 else foreach (var (inner, w) in ResolveInterp(node, depth + 1)) yield return (inner, weight * w);
             }
         }
@@ -131,10 +131,10 @@ public static partial class OpenSeesRunner
     private sealed class RunScope
     {
         public BeamScope outer = null!;
-        public double[] a0 = null!;
-        public double[] x = null!;
+        public double[] origin = null!;
+        public double[] axis = null!;
 
-        public double StationOf(int node) => Dot(Sub(outer.outer.pos[node], a0), x);
+        public double StationOf(int node) => Dot(Sub(outer.outer.pos[node], origin), axis);
     }
 
     // The slabs of one floor joined into groups (union-find).
