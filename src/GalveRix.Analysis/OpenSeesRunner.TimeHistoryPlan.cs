@@ -6,20 +6,20 @@ public static partial class OpenSeesRunner
 {
     internal sealed partial record SolverSettings
     {
-        public double RhoInf        // Bathe2p rho
+        public double RhoInf        // the spectral radius at infinite frequency (rhoInf)
         {
-            get => bmy;
-            init => bmy = value;
+            get => rhoInf;
+            init => rhoInf = value;
         }
 
         public bool ArcLength       // arc-length control
         {
-            get => bmz;
-            init => bmz = value;
+            get => arcLength;
+            init => arcLength = value;
         }
 
-        private double bmy = RhoInf;
-        private bool bmz = ArcLength;
+        private double rhoInf = RhoInf;
+        private bool arcLength = ArcLength;
 
         public bool Explicit => Integrator is "CentralDifference" or "ExplicitDifference";
     }
