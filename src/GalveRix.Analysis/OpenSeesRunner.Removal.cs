@@ -11,7 +11,7 @@ namespace GalveRix.Analysis;
 
 public static partial class OpenSeesRunner
 {
-    // The element-removal procedures of the generated Tcl (OpenSeesRunner.Removal.cs), appended to the model:
+    // The element-removal procedures of the generated Tcl, appended to the model:
     // the failure detection declares the members to remove, and the time-stepping loop removes their elements;
     // a part left without a support or a mass loses its elements and has its nodes fixed.
     private static void AppendRemoval(StringBuilder sb, Plan plan, PushoverPlan po, RemovalPlan rm,
@@ -209,7 +209,7 @@ proc fea_rm_ground {} {
         return loop;
     }
 
-    // ===== Equilibrium options =====
+    // ===== The analysis settings =====
     // The Tcl commands the builder emits are fixed, so the options edit the generated script
     // once it exists (ApplySettings).
     internal static SolverSettings? ReadSolverSettings(JsonNode? os)
@@ -219,7 +219,7 @@ proc fea_rm_ground {} {
         string Pick(string key, string[] allowed, string fallback) =>
             s[key] is JsonValue v && v.TryGetValue<string>(out var x) && allowed.Contains(x) ? x : fallback;
         var algs = (s["algorithms"] as JsonArray)?.Select(a => a?.GetValue<string>() ?? "").Where(a => Algorithms.Contains(a)).ToArray();
-        var hhtRho = s["rhoInf"] is not null ? 2 * Num(s["rhoInf"], 0) / (1 + Num(s["rhoInf"], 0)) : Num(s["hhtAlpha"], 0.9);
+        var hhtAlpha = s["rhoInf"] is not null ? 2 * Num(s["rhoInf"], 0) / (1 + Num(s["rhoInf"], 0)) : Num(s["hhtAlpha"], 0.9);
         var tolS = Num(s["tolStatic"], 1e-8); var tolD = Num(s["tolDynamic"], 1e-6);
         return new SolverSettings(
             Test: Pick("test", TestTypes, "NormDispIncr"),
@@ -231,7 +231,7 @@ proc fea_rm_ground {} {
             Numberer: Pick("numberer", Numberers, "RCM"),
             Constraints: Pick("constraints", Handlers, "Transformation"),
             Integrator: Pick("integrator", Integrators, "Newmark"),
-            HhtAlpha: Math.Clamp(hhtRho, 2.0 / 3.0, 1.0),
+            HhtAlpha: Math.Clamp(hhtAlpha, 2.0 / 3.0, 1.0),
             RhoInf: Math.Clamp(Num(s["rhoInf"], 0.8), 0, 1),
             ArcLength: s["arcLength"]?.GetValue<bool>() ?? false);
     }
@@ -250,7 +250,7 @@ proc fea_rm_ground {} {
         };
         var algs = s.Explicit ? "{Linear}" : s.Algorithms is null ? "" : string.Join(' ', s.Algorithms.Select(a => "{" + a + "}"));
         return new StringBuilder()
-            .AppendLine("# --- analysis settings of the study (OpenSeesRunner.Settings.cs)")
+            .AppendLine("# --- analysis settings of the study")
             .AppendLine($"set feaTest {s.Test}; set feaTolS {D(s.TolStatic)}; set feaTolD {D(s.TolDynamic)}; set feaIterF {D(s.IterFactor)}; set feaPhase S")
             .AppendLine("set feaAlgs {" + algs + "}")
             .AppendLine($"set feaSystem {s.System}; set feaNumberer {s.Numberer}; set feaArc {(s.ArcLength ? 1 : 0)}")
@@ -275,8 +275,8 @@ proc fea_integrator {} { global feaIntegrator; integrator {*}$feaIntegrator }
     /// the wrapper procs, and the settings block goes before their first use.</summary>
     internal static string ApplySettings(string script, JsonNode? os)
     {
-        var stg = ReadSolverSettings(os);
-        if (stg is null)
+        var settings = ReadSolverSettings(os);
+        if (settings is null)
             return script.Replace("integrator Newmark 0.5 0.25",
                 "integrator Newmark " + D(P("newmarkGamma", 0.5)) + " " + D(P("newmarkBeta", 0.25)));
 
@@ -292,7 +292,7 @@ proc fea_integrator {} { global feaIntegrator; integrator {*}$feaIntegrator }
         src = Regex.Replace(src, @"\banalysis Transient\b", "analysis Transient; set feaPhase D");
         src = Regex.Replace(src, @"\banalysis Static\b", "analysis Static; set feaPhase S");
 
-        var defs = SettingsHeader(stg);
+        var defs = SettingsHeader(settings);
         var firstUse = Regex.Match(src, @"\bfea_test\b|\bfea_system\b|\bfea_alg0\b|\bfea_integrator\b|\bfea_algs\b|\$feaNumberer|\$feaConstraints|\bfeaPhase\b|\bfeaArc\b");
         var wipeStart = Regex.Match(src, @"^wipe\s*$", RegexOptions.Multiline);
         if (!firstUse.Success || !wipeStart.Success) return defs + src;
