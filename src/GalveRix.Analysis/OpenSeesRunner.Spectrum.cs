@@ -14,24 +14,24 @@ public static partial class OpenSeesRunner
     {
         var clone = shape.DeepClone().AsObject();
         int index = 0;
-        void vec(JsonNode? node)
+        void Fill(JsonNode? node)
         {
             if (node is null) return;
             var array = node.AsArray();
             for (int i = 0; i < array.Count; i++) array[i] = v[index++];
         }
-        double next() => v[index++];
-        vec(clone["u"]);
-        vec(clone["r"]);
+        double Next() => v[index++];
+        Fill(clone["u"]);
+        Fill(clone["r"]);
         var elements = clone["elements"];
         foreach (var beam in (elements?["beams"] as JsonArray ?? new JsonArray()))
-            vec(beam!["f"]);
+            Fill(beam!["f"]);
         foreach (var bar in (elements?["bars"] as JsonArray ?? new JsonArray()))
-            bar!["N"] = next();
+            bar!["N"] = Next();
         foreach (var spring in (elements?["t"] as JsonArray ?? new JsonArray()))
-            vec(spring);
+            Fill(spring);
         foreach (var reaction in (clone["reactions"] as JsonArray ?? new JsonArray()))
-        { vec(reaction!["f"]); vec(reaction["m"]); }
+        { Fill(reaction!["f"]); Fill(reaction["m"]); }
         return clone;
     }
 
@@ -50,7 +50,7 @@ public static partial class OpenSeesRunner
         var dirs = options?["directions"] as JsonArray is { Count: 3 } dArr
             ? dArr.Select(x => Num(x)).ToArray() : [1.0, 1.0, 0.5];
         double zeta = options?["dampingRatio"] is JsonValue ? Num(options["dampingRatio"], 0.05) : 0.05;
-        bool cqc = options?["combination"]?.GetValue<string>() != "100-30";
+        bool srss = options?["combination"]?.GetValue<string>() != "100-30";
         // The spectral acceleration at a period: linear between the points, the end values outside them.
         double SpectrumAt(double T)
         {
@@ -63,9 +63,9 @@ public static partial class OpenSeesRunner
         var perm = states.FirstOrDefault(s => s.Kind == "F")
             ?? throw new InvalidOperationException("OpenSees returned no permanent-load solution.");
         var permFrame = StateFrame(plan, perm, "Permanent loads", 0, true, true);
-        var pson = Flatten(permFrame);
-        int n = pson.Count;
-        int nu = (permFrame["u"] as JsonArray)!.Count;
+        var permValues = Flatten(permFrame);
+        int n = permValues.Count;
+        int uCount = (permFrame["u"] as JsonArray)!.Count;
         // Zeroed permanent shape, subtracted from each modal frame.
         var zero = new LinearState { Kind = "S" };
         foreach (int key in perm.BeamF.Keys) zero.BeamF[key] = new double[12];
@@ -99,8 +99,8 @@ public static partial class OpenSeesRunner
             perFrames[k] = new double[n];
             // Modes at essential-null frequency (DOFs not connected to the model, no mass
             // there) carry no response: their unit displacement is meaningless.
-            bool solid = Math.Abs(eigenMax) * w[k] * w[k] * Math.Abs(eigenMax) * w[k] * w[k] > 1e-14 * Math.Max(1, freeMass.Max());
-            if (solid)
+            bool responds = Math.Abs(eigenMax) * w[k] * w[k] * Math.Abs(eigenMax) * w[k] * w[k] > 1e-14 * Math.Max(1, freeMass.Max());
+            if (responds)
                 for (int i = 0; i < n && i < modal.Count; i++)
                     perFrames[k][i] = (modal[i] - zeroed[i]) / eigenMax;
             shears[k] = new double[3];
@@ -113,7 +113,7 @@ public static partial class OpenSeesRunner
             var ratios = new JsonArray();
             for (int d = 0; d < 3; d++)
             {
-                double r = solid ? ratio.GetValueOrDefault((mode, d + 1)) : 0;
+                double r = responds ? ratio.GetValueOrDefault((mode, d + 1)) : 0;
                 mass[k][d] = r * w[k] * w[k];
                 double eff0 = Math.Abs(mass[k][d] * shears[k][d]) / (w[k] * w[k]);
                 eff[d] += eff0; // CQC-independent estimate of the effective mass
@@ -148,7 +148,7 @@ public static partial class OpenSeesRunner
                     rho[k, l] = 8 * zeta * zeta * (1 + r) * Math.Pow(r, 1.5)
                         / (Math.Pow(1 - r * r, 2) + 4 * zeta * zeta * r * Math.Pow(1 + r, 2));
                 }
-            int displacements = plan.Ndf == 6 ? 2 * nu : nu;
+            int displacements = plan.Ndf == 6 ? 2 * uCount : uCount;
             var result = new double[n];
             for (int i = 0; i < n; i++)
             {
@@ -177,13 +177,13 @@ public static partial class OpenSeesRunner
         for (int i = 0; i < n; i++)
         {
             double rx = spec[0][i], ry = spec[1][i], rz = spec[2][i];
-            combined[i] = cqc ? Math.Sqrt(rx * rx + ry * ry + rz * rz)
+            combined[i] = srss ? Math.Sqrt(rx * rx + ry * ry + rz * rz)
                 : Math.Max(rx + 0.3 * ry + 0.3 * rz, Math.Max(0.3 * rx + ry + 0.3 * rz, 0.3 * rx + 0.3 * ry + rz));
         }
         var magnitudes = Unflatten(permFrame, combined);
-        magnitudes["label"] = $"Seismic response ({(cqc ? "CQC, SRSS of directions" : "CQC, 100-30-30")})";
+        magnitudes["label"] = $"Seismic response ({(srss ? "CQC, SRSS of directions" : "CQC, 100-30-30")})";
         magnitudes["magnitudes"] = true;
-        var signed = pson.ToArray();
+        var signed = permValues.ToArray();
         for (int i = 0; i < signed.Length && i < combined.Length; i++)
             signed[i] += (signed[i] < 0 ? -1 : 1) * combined[i]; // sign of the permanent response, magnitude of the spectrum
         var envelope = Unflatten(permFrame, signed);
@@ -227,7 +227,7 @@ public static partial class OpenSeesRunner
             {
                 ["modes"] = modes,
                 ["massRatio"] = new JsonArray(CumulativeMass(0), CumulativeMass(1), CumulativeMass(2)),
-                ["combination"] = cqc ? "srss" : "100-30",
+                ["combination"] = srss ? "srss" : "100-30",
                 ["dampingRatio"] = zeta,
                 ["baseShear"] = new JsonArray(baseShear[0], baseShear[1], baseShear[2]),
                 ["scale"] = new JsonArray(scale[0], scale[1], scale[2])
