@@ -27,7 +27,7 @@ public static partial class OpenSeesRunner
         bool forceHistory = opts["forceHistory"]?.GetValue<bool>() ?? false;
         double damping = Num(opts["damping"], 0);
         if (damping > 0) sb.AppendLine($"rayleigh 0.0 {D(damping)} 0.0 0.0");
-        int ts = 900000;
+        int seriesTag = 900000;
         if (opts["groundMotion"] is JsonObject motion && Num(motion["dt"], 0) > 0)
         {
             double s = Num(motion["scale"], 1);
@@ -35,27 +35,27 @@ public static partial class OpenSeesRunner
             for (int i = 0; i < 3; i++)
                 if (motion[comp[i]] is JsonArray g && g.Count > 0 && i < plan.Ndf)
                 {
-                    int id = ++ts;
+                    int id = ++seriesTag;
                     sb.AppendLine($"timeSeries Path {id} -dt {D(Num(motion["dt"], 0))} -values {{{string.Join(' ', g.Select(a => D(Num(a, 0))))}}} -factor {D(s)}");
-                    sb.AppendLine($"pattern UniformExcitation {++ts} {i + 1} -accel {id}");
+                    sb.AppendLine($"pattern UniformExcitation {++seriesTag} {i + 1} -accel {id}");
                 }
         }
         foreach (var item in (opts["loadHistories"] as JsonArray) ?? new JsonArray())
         {
-            var ht = (item?["t"] as JsonArray)?.Select(x => Num(x, 0)).ToList() ?? new List<double>();
-            var hv = (item?["v"] as JsonArray)?.Select(x => Num(x, 0)).ToList() ?? new List<double>();
-            if (ht.Count == 0 || ht.Count != hv.Count) throw new NotSupportedException("A load history needs as many values as times.");
-            if (ht[^1] < 1e30) { ht.Add(1e30); hv.Add(hv[^1]); }
+            var times = (item?["t"] as JsonArray)?.Select(x => Num(x, 0)).ToList() ?? new List<double>();
+            var values = (item?["v"] as JsonArray)?.Select(x => Num(x, 0)).ToList() ?? new List<double>();
+            if (times.Count == 0 || times.Count != values.Count) throw new NotSupportedException("A load history needs as many values as times.");
+            if (times[^1] < 1e30) { times.Add(1e30); values.Add(values[^1]); }
             var f = (item?["f"] is JsonArray) ? Vec(item!["f"]) : new[] { 0.0, 0.0, 0.0 };
             var m = (item?["m"] is JsonArray) ? Vec(item!["m"]) : new[] { 0.0, 0.0, 0.0 };
-            int id = ++ts;
-            sb.AppendLine($"timeSeries Path {id} -time {{{string.Join(' ', ht.Select(D))}}} -values {{{string.Join(' ', hv.Select(D))}}}");
-            sb.AppendLine($"pattern Plain {++ts} {id} {{");
+            int id = ++seriesTag;
+            sb.AppendLine($"timeSeries Path {id} -time {{{string.Join(' ', times.Select(D))}}} -values {{{string.Join(' ', values.Select(D))}}}");
+            sb.AppendLine($"pattern Plain {++seriesTag} {id} {{");
             foreach (var nn in (item?["nodes"] as JsonArray) ?? new JsonArray())
             {
-                int id2 = nn!.GetValue<int>();
-                if (!plan.Positions.ContainsKey(id2)) continue;
-                sb.AppendLine($"  load {id2} {string.Join(' ', f.Concat(m).Take(plan.NdfOf(id2)).Select(D))}");
+                int node = nn!.GetValue<int>();
+                if (!plan.Positions.ContainsKey(node)) continue;
+                sb.AppendLine($"  load {node} {string.Join(' ', f.Concat(m).Take(plan.NdfOf(node)).Select(D))}");
             }
             sb.AppendLine("}");
         }
@@ -81,7 +81,7 @@ public static partial class OpenSeesRunner
     /// direction, the governing direction of each mode being saved as a state.</summary>
     private static void AppendSpectrum(StringBuilder sb, Plan plan)
     {
-        int Modes = Math.Max(1, Math.Min(plan.Modes, Math.Max(1, plan.NodeIds.Count * plan.Ndf / 2)));
+        int modes = Math.Max(1, Math.Min(plan.Modes, Math.Max(1, plan.NodeIds.Count * plan.Ndf / 2)));
         sb.AppendLine(
             "test NormDispIncr 1.0e-8 10 0\n" +
             "algorithm Linear\n" +
@@ -94,9 +94,9 @@ public static partial class OpenSeesRunner
             "if {[analyze 1] != 0} {error \"the linear static solution failed (singular stiffness)\"}\n" +
             "wipeAnalysis\n" +
             "constraints Transformation; numberer RCM; system FullGeneral\n" +
-            $"if {{[catch {{set lam [eigen {Modes}]}}]}} {{\n" +
+            $"if {{[catch {{set lam [eigen {modes}]}}]}} {{\n" +
             "  wipeAnalysis; constraints Transformation; numberer RCM; system FullGeneral\n" +
-            $"  set lam [eigen -fullGenLapack {Modes}]\n" +
+            $"  set lam [eigen -fullGenLapack {modes}]\n" +
             "}\n" +
             "modalProperties\n" +
             "timeSeries Constant 990001 -factor 1.0\n" +
@@ -203,7 +203,7 @@ public static partial class OpenSeesRunner
 
     private static JsonObject ParseLinearFamily(string text, JsonObject input, Plan plan)
     {
-        double P(string q) => double.Parse(q, NumberStyles.Float, CultureInfo.InvariantCulture);
+        double Parse(string q) => double.Parse(q, NumberStyles.Float, CultureInfo.InvariantCulture);
         int ndf = plan.Ndf;
         var states = new List<LinearState>();
         LinearState? cur = null;
@@ -215,15 +215,15 @@ public static partial class OpenSeesRunner
             var t = raw.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries); if (t.Length < 2) continue;
             switch (t[0])
             {
-                case "F": states.Add(cur = new LinearState { Kind = "F", Index = int.Parse(t[1], CultureInfo.InvariantCulture), Value = P(t[2]) }); cur.Flag = t.Length > 3 ? int.Parse(t[3], CultureInfo.InvariantCulture) : 1; break;
-                case "S": states.Add(cur = new LinearState { Kind = "S", Index = int.Parse(t[1], CultureInfo.InvariantCulture), Value = P(t[2]), Flag = 1 }); break;
+                case "F": states.Add(cur = new LinearState { Kind = "F", Index = int.Parse(t[1], CultureInfo.InvariantCulture), Value = Parse(t[2]) }); cur.Flag = t.Length > 3 ? int.Parse(t[3], CultureInfo.InvariantCulture) : 1; break;
+                case "S": states.Add(cur = new LinearState { Kind = "S", Index = int.Parse(t[1], CultureInfo.InvariantCulture), Value = Parse(t[2]), Flag = 1 }); break;
                 case "U": if (cur != null) cur.Disp[int.Parse(t[1], CultureInfo.InvariantCulture)] = Pad(Numbers(t, 2), ndf); break;
                 case "R": if (cur != null) cur.React[int.Parse(t[1], CultureInfo.InvariantCulture)] = Pad(Numbers(t, 2), ndf); break;
                 case "B": if (cur != null) cur.BeamF[int.Parse(t[1], CultureInfo.InvariantCulture)] = Numbers(t, 2); break;
                 case "T": if (cur != null) cur.BarN[int.Parse(t[1], CultureInfo.InvariantCulture)] = Number(t[2]).First(); break;
-                case "M": modes[int.Parse(t[1], CultureInfo.InvariantCulture)] = P(t[2]); break;
+                case "M": modes[int.Parse(t[1], CultureInfo.InvariantCulture)] = Parse(t[2]); break;
                 case "G": grid[(int.Parse(t[1], CultureInfo.InvariantCulture), int.Parse(t[2], CultureInfo.InvariantCulture))] = Number(t[3]).First(); break;
-                case "STOP": stop = P(t[1]); break;
+                case "STOP": stop = Parse(t[1]); break;
                 case "CUT": cuts++; break;
             }
         }
@@ -270,18 +270,18 @@ public static partial class OpenSeesRunner
         return result;
     }
 
-    // ---------- checks ----------
+    // ---------- a frame as one list of values (Unflatten puts it back) ----------
 
     private static List<double> Flatten(JsonObject fr)
     {
         var v = new List<double>();
-        static void A(JsonNode? n, List<double> o) { if (n is JsonArray a) foreach (var x in a) o.Add(Num(x, 0)); else o.Add(Num(n, 0)); }
-        A(fr["u"], v); A(fr["r"], v);
+        static void Append(JsonNode? n, List<double> o) { if (n is JsonArray a) foreach (var x in a) o.Add(Num(x, 0)); else o.Add(Num(n, 0)); }
+        Append(fr["u"], v); Append(fr["r"], v);
         var el = fr["elements"];
-        foreach (var x in (el?["beams"] as JsonArray) ?? new JsonArray()) A(x!["f"], v);
+        foreach (var x in (el?["beams"] as JsonArray) ?? new JsonArray()) Append(x!["f"], v);
         foreach (var x in (el?["bars"] as JsonArray) ?? new JsonArray()) v.Add(Num(x!["N"], 0));
-        foreach (var x in (el?["t"] as JsonArray) ?? new JsonArray()) A(x, v);
-        foreach (var x in (fr["reactions"] as JsonArray) ?? new JsonArray()) { A(x!["f"], v); A(x["m"], v); }
+        foreach (var x in (el?["t"] as JsonArray) ?? new JsonArray()) Append(x, v);
+        foreach (var x in (fr["reactions"] as JsonArray) ?? new JsonArray()) { Append(x!["f"], v); Append(x["m"], v); }
         return v;
     }
 }
