@@ -30,17 +30,17 @@ public static partial class OpenSeesRunner
         var hingeLimit = new Dictionary<(int Element, int End), double>();
         var phi = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var vShear = new Dictionary<(int, int), SortedDictionary<int, double>>();
-        var hm = new Dictionary<(int, int), (double My, double Mz)>();
+        var hingePeak = new Dictionary<(int, int), (double Phi, double V)>();
         var modes = new List<(int n, double f, double mass, double area)>();
         var columns = new JsonArray();
         var verticalMode = Array.Empty<double>();
         int omegaStep = -1, stopStep = -1, collapseStep = -1, removed = -1;
         double removalArea = 0;
         var steps = new List<int>();
-        var MsBy = new Dictionary<int, Dictionary<int, double[]>>();
-        var RsBy = new Dictionary<int, Dictionary<int, double[]>>();
-        var PsBy = new Dictionary<int, Dictionary<int, (double Mz, double My)>>();
-        var BsBy = new Dictionary<int, Dictionary<int, double[]>>();
+        var dispBy = new Dictionary<int, Dictionary<int, double[]>>();
+        var reactionBy = new Dictionary<int, Dictionary<int, double[]>>();
+        var strainBy = new Dictionary<int, Dictionary<int, (double Strain, double Stress)>>();
+        var forceBy = new Dictionary<int, Dictionary<int, double[]>>();
 
         var lines = text.Split('\n');
         for (var i = 0; i < lines.Length; i++)
@@ -97,22 +97,22 @@ public static partial class OpenSeesRunner
                     }
                     break;
                 case "HM":
-                    hm[(Int(f[1]), Int(f[2]))] = (Dbl(f[3]), Dbl(f[4]));
+                    hingePeak[(Int(f[1]), Int(f[2]))] = (Dbl(f[3]), Dbl(f[4]));
                     break;
                 case "F":
                     steps.Add(Int(f[1]));
                     break;
                 case "U":
-                    CollapseSlot(MsBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    CollapseSlot(dispBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
                     break;
                 case "R":
-                    CollapseSlot(RsBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    CollapseSlot(reactionBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
                     break;
                 case "B":
-                    CollapseSlot(BsBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    CollapseSlot(forceBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
                     break;
                 case "S":
-                    CollapseSlot(PsBy, Int(f[1]))[Int(f[2])] = (Dbl(f[3]), Dbl(f[4]));
+                    CollapseSlot(strainBy, Int(f[1]))[Int(f[2])] = (Dbl(f[3]), Dbl(f[4]));
                     break;
             }
         }
@@ -123,7 +123,7 @@ public static partial class OpenSeesRunner
         steps = steps.Distinct().OrderBy(s => s).ToList();
 
         // One frame set per step that was recorded, each with its own moments.
-        var frames = BuildFrames(plan, steps, MsBy, RsBy, PsBy, BsBy,
+        var frames = BuildFrames(plan, steps, dispBy, reactionBy, strainBy, forceBy,
             s => s == 0 ? "Gravity loads, intact frame" :
                  dynamic ? $"t = {X(x, s):0.000} s · drop {X(disp, s) * -1000:0.0} mm" :
                            $"load factor {X(factor, s):0.00} · drop {X(disp, s) * -1000:0.0} mm",
@@ -137,21 +137,21 @@ public static partial class OpenSeesRunner
         foreach (var (key, rot) in phi.Where(h => plan.HingeEnds?.Contains(h.Key) ?? true).OrderBy(h => h.Key.Item1).ThenBy(h => h.Key.Item2))
         {
             var (e, n) = key;
-            var limit = hm.GetValueOrDefault((e, n));
+            var peak = hingePeak.GetValueOrDefault((e, n));
             hinges.Add(new JsonObject
             {
                 ["element"] = e, ["end"] = n,
                 ["phiY"] = hingeLimit.TryGetValue((e, n), out var yield) ? yield : null,
                 ["phi"] = new JsonArray(rot.Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
-                ["phiMax"] = Math.Max(limit.My, rot.Values.Max()),
+                ["phiMax"] = Math.Max(peak.Phi, rot.Values.Max()),
                 ["v"] = new JsonArray((vShear.GetValueOrDefault((e, n)) ?? new SortedDictionary<int, double>()).Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
-                ["vMax"] = limit.Mz,
+                ["vMax"] = peak.V,
             });
         }
 
-        var events2 = new JsonArray();
+        var eventList = new JsonArray();
         foreach (var (s, e, n, kind) in events)
-            events2.Add(new JsonObject { ["step"] = s, ["x"] = X(x, s), ["element"] = e, ["end"] = n, ["kind"] = kind });
+            eventList.Add(new JsonObject { ["step"] = s, ["x"] = X(x, s), ["element"] = e, ["end"] = n, ["kind"] = kind });
 
         var sc = plan.Collapse;
         var scenario = sc.Scenario;
@@ -173,7 +173,7 @@ public static partial class OpenSeesRunner
             ["final"] = disp[^1],
             ["removedStep"] = removed,
             ["columnForces"] = columns,
-            ["events"] = events2,
+            ["events"] = eventList,
             ["hinges"] = hinges,
             ["collapsed"] = collapsed,
             ["stopped"] = stopped,
