@@ -332,16 +332,16 @@ public static partial class OpenSeesRunner
     internal const int MaxLinks = 300;
     private static JsonObject? BridgeOf(JsonObject input) => input["framePushover"]?["bridge"] as JsonObject;
 
-    /// <summary>Nodes whose dropped bars the declared bearings take away (bridge.bearings, each with drop: [node…]).</summary>
+    /// <summary>The bars the declared bearings take out of the model (bridge.bearings, each with drop: [bar…]).</summary>
     private static HashSet<int> BridgeDroppedBars(JsonObject? bridge)
     {
         if (bridge?["bearings"] is not JsonArray a) return [];
         return a.SelectMany(b => ((b!["drop"] as JsonArray) ?? new JsonArray()).Select(x => x!.GetValue<int>())).ToHashSet();
     }
 
-    /// <summary>bridge.stiffness.&lt;element&gt; — optional (kInitial, kPostelastic) scale of that model's two springs on the declared spring
-    /// model (1, 1 when absent).</summary>
-    private static (double initial, double postelastic) BridgeStiffness(JsonObject? bridge, int element)
+    /// <summary>bridge.stiffness.&lt;element&gt; — optional factors on that elastic beam's bending (Iy, Iz) and torsion (J)
+    /// stiffness (1, 1 when absent).</summary>
+    private static (double bending, double torsion) BridgeStiffness(JsonObject? bridge, int element)
     {
         if (bridge?["stiffness"]?[element.ToString(CultureInfo.InvariantCulture)] is not JsonArray a || a.Count < 2) return (1, 1);
         return (Num(a[0], 1), Num(a[1], 1));

@@ -17,7 +17,7 @@ public static partial class OpenSeesRunner
         public List<(double y, double z)> Steel { get; } = new();
         public List<(double y, double z)> Core { get; } = new();
         public List<int> Elements { get; } = new();
-        public Dictionary<(int node, int dof), int> SlipElements { get; } = new();
+        public Dictionary<(int element, int end), int> SlipElements { get; } = new();
         public Dictionary<int, List<(int sec, int end)>> Ends { get; } = new();
         public int IntegrationTag { get; init; }
         public int SteelTag { get; init; }
