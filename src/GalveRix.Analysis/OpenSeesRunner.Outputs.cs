@@ -121,7 +121,7 @@ public static partial class OpenSeesRunner
                 }
                 else
                 {
-                    var (rows, count, gravity) = ReadRows(file, 4000, ParseD(f[3]));
+                    var (rows, count, gravity) = ReadRows(file, MaxOutputRows, ParseD(f[3]));
                     if (rows.Count == 0) continue;
                     r["columns"] = Columns(rows[0].Length - 1);
                     r["time"] = JArr(rows.Select(x => x[0]));

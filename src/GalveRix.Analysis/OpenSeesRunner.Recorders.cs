@@ -95,7 +95,7 @@ public static partial class OpenSeesRunner
     /// number of kept rows and the number of sampled rows before the gravity seam. With a timestep
     /// <paramref name="dT"/>, a row whose time does not advance at least dT past the last kept time (a
     /// restart's replayed sample) is dropped; the gravity→analysis seam resets that check.
-    internal static (List<double[]> rows, int rows0, int gRows) ReadRows(string file, int maxRows = 4000, double dT = 0)
+    internal static (List<double[]> rows, int count, int gravityRows) ReadRows(string file, int maxRows = MaxOutputRows, double dT = 0)
     {
         if (!File.Exists(file)) return (new(), 0, 0);
         // Every recording advances by whole timesteps, so a sample at or behind a kept time is a restart replay.
