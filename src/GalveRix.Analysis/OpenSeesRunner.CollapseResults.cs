@@ -21,8 +21,7 @@ public static partial class OpenSeesRunner
         int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
         double X(List<double> v, int step) => v[Math.Min(step, v.Count - 1)];
 
-        var b = plan.Collapse;
-        var dynamic = b.Procedure == "dynamic";
+        var dynamic = plan.Collapse.Procedure == "dynamic";
         var x = new List<double> { 0 };
         var disp = new List<double> { 0 };
         var factor = new List<double> { 1 };                 // pushdown load factor / gravity multiplier
