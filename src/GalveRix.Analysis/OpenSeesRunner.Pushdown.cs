@@ -12,23 +12,23 @@ public static partial class OpenSeesRunner
         // Column-removal pushdown. Picks the downward loads on the bays around the removed column and writes
         // the script that takes the column's forces off over the removal steps (patterns 5 and 6). It then
         // pushes that area down, first with load control up to Ω_N and then with displacement control on
-        // the node up to the capacity. For each step it writes a "P" line to the progress file:
+        // the node up to the capacity. For each step it writes a "P" line to the results file:
         //   P <step> <load factor> <push-down disp> <load factor>
         // Throws when no gravity loads lie inside the area.
     static void AppendCollapsePushdown(StringBuilder sb,
-        Dictionary<int, double[]> loads, Dictionary<int, double[]> pos, JsonNode sc, int node, List<int> orphans)
+        Dictionary<int, double[]> loads, Dictionary<int, double[]> pos, JsonNode scenario, int node, List<int> orphans)
     {
-        var area = sc["area"];
+        var area = scenario["area"];
         double dX0 = Num(area?["x0"], double.NegativeInfinity), dX1 = Num(area?["x1"], double.PositiveInfinity),
                dY0 = Num(area?["y0"], double.NegativeInfinity), dY1 = Num(area?["y1"], double.PositiveInfinity),
                zMin = Num(area?["z"], pos[node][2] - 0.001);
         var skip = orphans.ToHashSet();
-        var pd = loads.Where(kv => kv.Value[2] < 0 && !skip.Contains(kv.Key) && pos.TryGetValue(kv.Key, out var p)
+        var areaLoads = loads.Where(kv => kv.Value[2] < 0 && !skip.Contains(kv.Key) && pos.TryGetValue(kv.Key, out var p)
             && p[0] >= dX0 - 0.001 && p[0] <= dX1 + 0.001 && p[1] >= dY0 - 0.001 && p[1] <= dY1 + 0.001
             && p[2] >= zMin - 0.001).OrderBy(kv => kv.Key).ToList();
-        if (pd.Count == 0) throw new NotSupportedException("The pushdown found no gravity loads on the bays around the removed column.");
+        if (areaLoads.Count == 0) throw new NotSupportedException("The pushdown found no gravity loads on the bays around the removed column.");
         sb.AppendLine($"set cnode {node}");
-        sb.AppendLine($"puts $fh \"AREA {D(pd.Sum(kv => -kv.Value[2]))}\""); // area tributary to the removed column
+        sb.AppendLine($"puts $fh \"AREA {D(areaLoads.Sum(kv => -kv.Value[2]))}\""); // area tributary to the removed column
         // recovery tiers for the load-controlled steps: pairs of substep count and tolerance, the last one looser
         sb.AppendLine($"set cTiers {{{PI("subSteps1", 10, 1)} 1.0e-8 {PI("subSteps2", 100, 1)} 1.0e-8 {PI("subSteps2", 100, 1)} {D(P("lastResortTolStatic", 1e-6))}}}; set cTierIter {PI("lastResortIterations", 100, 1)}; set cRemoval {PI("pushdownRemovalSteps", 10, 1)}");
         // fea_lstep pat dl: one load-controlled step worth dl of the pattern's factor, retried in tiers over the remaining factor gap
@@ -76,7 +76,7 @@ if {!$done} { fea_frame $idx }");
         sb.AppendLine("loadConst -time 0.0");
         sb.AppendLine("timeSeries Linear 7");
         sb.AppendLine("pattern Plain 7 7 {");
-        foreach (var (g, f) in pd) sb.AppendLine($"  load {g} 0.0 0.0 {D(f[2])} 0.0 0.0 0.0"); // gravity only
+        foreach (var (n, f) in areaLoads) sb.AppendLine($"  load {n} 0.0 0.0 {D(f[2])} 0.0 0.0 0.0"); // gravity only
         sb.AppendLine("}");
         sb.AppendLine("# Pushdown: load control to Ω_N, then displacement control on the node to the capacity (the peak load factor).");
         sb.AppendLine("set n1 [expr {max(4, $cSteps / 2)}]");

@@ -71,26 +71,26 @@ public static partial class OpenSeesRunner
     private static void AppendCollapse(StringBuilder sb, Plan plan, JsonObject input, List<FiberWatch> fibers, Dictionary<int, double[]> loads,
         List<(int Node, bool[] Fix)> supports, Dictionary<int, double[]> pos, List<JsonObject> beams)
     {
-        var cp = input["collapse"]!;
-        var sc = cp["scenario"] ?? throw new NotSupportedException("The progressive collapse has no removal scenario.");
+        var collapse = input["collapse"]!;
+        var scenario = collapse["scenario"] ?? throw new NotSupportedException("The progressive collapse has no removal scenario.");
         // The removed column: the scenario's elements, or the columns under its node; the node is the column's top.
         bool Column(JsonObject b) { var n = ElementNodes(b); var d = Sub(pos[n[1]], pos[n[0]]); return Math.Abs(d[2]) > 0.7 * Len(d); }
         int Top(JsonObject b) { var n = ElementNodes(b); return pos[n[1]][2] >= pos[n[0]][2] ? n[1] : n[0]; }
-        var elements = ((sc["elements"] as JsonArray) ?? []).Select(e => e!.GetValue<int>()).ToList();
-        int node = sc["node"] is JsonValue nv ? nv.GetValue<int>() : 0;
+        var elements = ((scenario["elements"] as JsonArray) ?? []).Select(e => e!.GetValue<int>()).ToList();
+        int node = scenario["node"] is JsonValue nv ? nv.GetValue<int>() : 0;
         if (elements.Count == 0 && node != 0)
             elements = beams.Where(b => Column(b) && Top(b) == node).Select(b => b["id"]!.GetValue<int>()).ToList();
         var removed = beams.Where(b => elements.Contains(b["id"]!.GetValue<int>())).ToList();
         if (removed.Count == 0) throw new NotSupportedException("The removal scenario names no column of the frame to remove.");
         if (node == 0) node = removed.Select(Top).MaxBy(n => pos[n][2]);
 
-        var procedure = Text(cp["procedure"]) == "static" ? "static" : "dynamic";
+        var procedure = Text(collapse["procedure"]) == "static" ? "static" : "dynamic";
         plan.Collapse = new CollapsePlan
         {
-            Procedure = procedure, Scenario = sc, Name = Text(sc["name"]), Node = node,
-            Limit = Num(cp["limit"], 0.10), Damping = Num(cp["damping"], 0.05),
+            Procedure = procedure, Scenario = scenario, Name = Text(scenario["name"]), Node = node,
+            Limit = Num(collapse["limit"], 0.10), Damping = Num(collapse["damping"], 0.05),
             // Ω_N: the study's, else the load increase factor 2 of the linear static procedures (GSA 2003, UFC 4-023-03).
-            Omega = Num(cp["omega"], 2.0),
+            Omega = Num(collapse["omega"], 2.0),
         };
 
         // The nodes only the removed column holds: they take no part in the pushdown's loads.
@@ -103,7 +103,7 @@ public static partial class OpenSeesRunner
         var po = PushoverSetup(input["framePushover"]!, loads, supports, pos, plan.Tied);
         AppendFrameSetup(sb, plan, po, fibers, beams.Select(b => b["id"]!.GetValue<int>()).ToList());
         AppendGravityHold(sb);
-        sb.AppendLine($"set cnode {node}; set u0 [nodeDisp {node} 3]; set climit {D(plan.Collapse.Limit)}; set cSteps {Math.Max(4, (int)Num(cp["steps"], 40))}; set cOmega {D(plan.Collapse.Omega)}");
+        sb.AppendLine($"set cnode {node}; set u0 [nodeDisp {node} 3]; set climit {D(plan.Collapse.Limit)}; set cSteps {Math.Max(4, (int)Num(collapse["steps"], 40))}; set cOmega {D(plan.Collapse.Omega)}");
         sb.AppendLine("fea_check 0");
         sb.AppendLine("fea_frame 0");
         // The column out: its elements with their bar-slip and concentrated-hinge springs. The forces they put on the nodes
@@ -133,20 +133,20 @@ foreach nd [lsort -unique -integer $cLoose] { catch {fix $nd 1 1 1 1 1 1} }
 set l {}; foreach id $fibEl { if {![info exists cOut($id)]} { lappend l $id } }; set fibEl $l
 set l {}; foreach id $beamIds { if {![info exists cOut($id)]} { lappend l $id } }; set beamIds $l
 if {[info exists imkEl]} { set l {}; foreach ie $imkEl { if {![info exists cOut([lindex $ie 0])]} { lappend l $ie } }; set imkEl $l }");
-        if (procedure == "static") AppendCollapsePushdown(sb, loads, pos, sc, node, orphans);
-        else AppendCollapseDynamic(sb, plan, input, cp, loads, supports, pos);
+        if (procedure == "static") AppendCollapsePushdown(sb, loads, pos, scenario, node, orphans);
+        else AppendCollapseDynamic(sb, plan, input, collapse, loads, supports, pos);
     }
 
     /// <summary>The dynamic removal (GSA 2016, UFC 4-023-03): the column's forces held, then taken off over a ramp of a
     /// tenth of the damaged frame's vertical period with Rayleigh damping at that mode, the run lasting a number of such
     /// periods. Writes the modes (M mode ω vertical-mass area-mass), the vertical mode (VERT mode period ramp α β) and
     /// a P line a step (P step time drop 1).</summary>
-    private static void AppendCollapseDynamic(StringBuilder sb, Plan plan, JsonObject input, JsonNode cp,
+    private static void AppendCollapseDynamic(StringBuilder sb, Plan plan, JsonObject input, JsonNode collapse,
         Dictionary<int, double[]> loads, List<(int Node, bool[] Fix)> supports, Dictionary<int, double[]> pos)
     {
         var mass = LumpedMass(loads, input, supports.Select(s => s.Node).ToHashSet(), plan.Warnings);
         if (mass.Count == 0) throw new NotSupportedException(NoMassMessage("progressive collapse", null));
-        var area = cp["scenario"]!["area"];
+        var area = collapse["scenario"]!["area"];
         double zMin = Num(area?["z"], pos[plan.Collapse!.Node][2] - 0.001);
         bool InArea(double[] p) => p[0] >= Num(area?["x0"], double.NegativeInfinity) - 0.001 && p[0] <= Num(area?["x1"], double.PositiveInfinity) + 0.001
             && p[1] >= Num(area?["y0"], double.NegativeInfinity) - 0.001 && p[1] <= Num(area?["y1"], double.PositiveInfinity) + 0.001 && p[2] >= zMin - 0.001;
@@ -154,7 +154,7 @@ if {[info exists imkEl]} { set l {}; foreach ie $imkEl { if {![info exists cOut(
         foreach (var (n, m) in mass) sb.AppendLine($"mass {n} {D(m)} {D(m)} {D(m)} {D(rot * m)} {D(rot * m)} {D(rot * m)}");
         sb.AppendLine($"set massNodes {{{string.Join(' ', mass.Keys)}}}");
         foreach (var (n, m) in mass) sb.AppendLine($"set nmass({n}) {D(m)}; set inArea({n}) {(pos.TryGetValue(n, out var p) && InArea(p) ? 1 : 0)}");
-        sb.AppendLine($"set cXi {D(plan.Collapse.Damping)}; set cRamp {D(Num(cp["rampFraction"], 0.1))}; set cPeriods {D(Num(cp["periods"], 6))}; set cMaxSteps {Math.Max(1, (int)Num(cp["maxSteps"], 3000))}; set feaModeCap {PI("thModes", 12, 1)}");
+        sb.AppendLine($"set cXi {D(plan.Collapse.Damping)}; set cRamp {D(Num(collapse["rampFraction"], 0.1))}; set cPeriods {D(Num(collapse["periods"], 6))}; set cMaxSteps {Math.Max(1, (int)Num(collapse["maxSteps"], 3000))}; set feaModeCap {PI("thModes", 12, 1)}");
         sb.AppendLine(@"timeSeries Constant 5
 pattern Plain 5 5 { foreach n $bnodes { load $n {*}$rf($n) } }
 # The vertical modes of the damaged frame: the one with the most vertical mass over the removal area sets the period.
