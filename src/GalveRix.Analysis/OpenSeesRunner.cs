@@ -38,11 +38,11 @@ public static partial class OpenSeesRunner
                 "The OpenSees solver takes cables in Static and Nonlinear studies only (tension-only lines solved with large displacements). Use Project Chrono for the modal, dynamic or spectrum study.");
 
         // --- the model ---
-        var np = (input["nodes"] as JsonArray) ?? [];
-        var nodes = np.Select(n => (Id: n!["id"]!.GetValue<int>(), P: Vec(n!["p"]))).ToList();
+        var nodeArray = (input["nodes"] as JsonArray) ?? [];
+        var nodes = nodeArray.Select(n => (Id: n!["id"]!.GetValue<int>(), P: Vec(n!["p"]))).ToList();
         var pos = nodes.ToDictionary(n => n.Id, n => n.P);
-        var mp = (input["materials"] as JsonArray) ?? [];
-        var mats = mp.Select(m => (E: Num(m!["E"], 0), Nu: Num(m!["nu"], 0.3), D: Num(m!["density"], 0))).ToList();
+        var materialArray = (input["materials"] as JsonArray) ?? [];
+        var mats = materialArray.Select(m => (E: Num(m!["E"], 0), Nu: Num(m!["nu"], 0.3), D: Num(m!["density"], 0))).ToList();
         var beams = ((input["beams"] as JsonArray) ?? []).Select(b => b!.AsObject()).ToList();
         var bars = ((input["bars"] as JsonArray) ?? []).Select(b => b!.AsObject()).ToList();
         var shells = ((input["shells"] as JsonArray) ?? []).Select(b => b!.AsObject()).ToList();
@@ -108,20 +108,20 @@ public static partial class OpenSeesRunner
         lines.AppendLine("puts \"FEA_VERSION [version]\"");
         lines.AppendLine("wipe");
         lines.AppendLine($"model BasicBuilder -ndm 3 -ndf {ndf}");
-        var nodeIds = new HashSet<int>(beams.Concat(shells).SelectMany(e => e!["n"]!.AsArray().Select(n => n!.GetValue<int>())));
+        var structuralNodes = new HashSet<int>(beams.Concat(shells).SelectMany(e => e!["n"]!.AsArray().Select(n => n!.GetValue<int>())));
         // The structural (six-DOF) nodes: a link that ties rotations carries the structure over to its other end.
         if (framed)
         {
-            bool prop;
+            bool grew;
             do
             {
-                prop = false;
+                grew = false;
                 foreach (var j in rigidLinks)
                 {
-                    if (nodeIds.Contains(j.A) != nodeIds.Contains(j.B) && j.F.Skip(3).Any(f => f))
-                    { nodeIds.Add(j.A); nodeIds.Add(j.B); prop = true; }
+                    if (structuralNodes.Contains(j.A) != structuralNodes.Contains(j.B) && j.F.Skip(3).Any(f => f))
+                    { structuralNodes.Add(j.A); structuralNodes.Add(j.B); grew = true; }
                 }
-            } while (prop);
+            } while (grew);
         }
         var elementNodes = new HashSet<int>(new[] { beams, bars, shells, tetras, hexas, cables }.SelectMany(l => l)
             .SelectMany(e => e!["n"]!.AsArray().Select(n => n!.GetValue<int>())));
@@ -173,7 +173,7 @@ public static partial class OpenSeesRunner
         {
             bool[] f = fixes.TryGetValue(id, out var had) ? had : new bool[6];
             if (!elementNodes.Contains(id)) Array.Fill(f, true);
-            else if (framed && !nodeIds.Contains(id) && !tiedNodes.Contains(id)) f[3] = f[4] = f[5] = true;
+            else if (framed && !structuralNodes.Contains(id) && !tiedNodes.Contains(id)) f[3] = f[4] = f[5] = true;
             if (!f.Take(NdfOf(id)).Any(x => x)) continue;
             if (heldNodes.Contains(id) && !f.Take(ndf).All(x => x))
             {
