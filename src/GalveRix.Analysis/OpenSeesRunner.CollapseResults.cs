@@ -9,17 +9,17 @@ namespace GalveRix.Analysis;
 
 public static partial class OpenSeesRunner
 {
-    // ---- collapse pushdown -------------------------------------------------------------
+    // ---- the collapse results ----------------------------------------------------------
 
     /// <summary>
-    /// Turns the recorder output of the collapse analysis into what the viewer plays: one frame set
+    /// Turns the results of the collapse analysis into what the viewer plays: one frame set
     /// per pushdown step it recorded, each with its own moments, and the timeline between them.
     /// </summary>
     private static JsonObject ParseCollapse(string text, Plan plan)
     {
         double Dbl(string s) => double.Parse(s, CultureInfo.InvariantCulture);
         int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
-        double X(List<double> v, int step) => v[Math.Min(step, v.Count - 1)];
+        double At(List<double> v, int step) => v[Math.Min(step, v.Count - 1)];
 
         var dynamic = plan.Collapse.Procedure == "dynamic";
         var x = new List<double> { 0 };
@@ -124,9 +124,9 @@ public static partial class OpenSeesRunner
         // One frame set per step that was recorded, each with its own moments.
         var frames = BuildFrames(plan, steps, dispBy, reactionBy, strainBy, forceBy,
             s => s == 0 ? "Gravity loads, intact frame" :
-                 dynamic ? $"t = {X(x, s):0.000} s · drop {X(disp, s) * -1000:0.0} mm" :
-                           $"load factor {X(factor, s):0.00} · drop {X(disp, s) * -1000:0.0} mm",
-            s => dynamic ? X(x, s) : s);
+                 dynamic ? $"t = {At(x, s):0.000} s · drop {At(disp, s) * -1000:0.0} mm" :
+                           $"load factor {At(factor, s):0.00} · drop {At(disp, s) * -1000:0.0} mm",
+            s => dynamic ? At(x, s) : s);
 
         // Peak after the removal (step 0 is the intact frame).
         var peakIndex = 0;
@@ -150,22 +150,22 @@ public static partial class OpenSeesRunner
 
         var eventList = new JsonArray();
         foreach (var (s, e, n, kind) in events)
-            eventList.Add(new JsonObject { ["step"] = s, ["x"] = X(x, s), ["element"] = e, ["end"] = n, ["kind"] = kind });
+            eventList.Add(new JsonObject { ["step"] = s, ["x"] = At(x, s), ["element"] = e, ["end"] = n, ["kind"] = kind });
 
-        var sc = plan.Collapse;
-        var scenario = sc.Scenario;
+        var collapse = plan.Collapse;
+        var scenario = collapse.Scenario;
         var collapsed = collapseStep >= 0;
         var stopped = !collapsed && stopStep >= 0;
         var entry = new JsonObject
         {
-            ["name"] = sc.Name,
+            ["name"] = collapse.Name,
             ["location"] = scenario["location"]?.DeepClone(),
             ["storey"] = scenario["storey"]?.DeepClone(),
-            ["node"] = sc.Node,
+            ["node"] = collapse.Node,
             ["elements"] = scenario["elements"]?.DeepClone(),
-            ["procedure"] = sc.Procedure,
+            ["procedure"] = collapse.Procedure,
             ["span"] = scenario["span"]?.DeepClone(),
-            ["limit"] = sc.Limit,
+            ["limit"] = collapse.Limit,
             ["x"] = new JsonArray(x.Select(v => (JsonNode?)Sig(v)).ToArray()),
             ["disp"] = new JsonArray(disp.Select(v => (JsonNode?)Sig(v)).ToArray()),
             ["peak"] = new JsonObject { ["disp"] = disp[peakIndex], ["x"] = x[peakIndex], ["step"] = peakIndex },
@@ -181,7 +181,7 @@ public static partial class OpenSeesRunner
             entry["collapse"] = new JsonObject
             {
                 ["step"] = collapseStep >= 0 ? collapseStep : stopStep,
-                ["x"] = X(x, collapseStep >= 0 ? collapseStep : stopStep),
+                ["x"] = At(x, collapseStep >= 0 ? collapseStep : stopStep),
                 ["reason"] = collapseStep >= 0 ? "displacement" : "convergence",
             };
 
@@ -198,7 +198,7 @@ public static partial class OpenSeesRunner
                 entry["verticalMode"] = (int)verticalMode[0];
                 entry["period"] = verticalMode[1];
                 entry["rampTime"] = verticalMode[2];
-                entry["damping"] = new JsonObject { ["ratio"] = sc.Damping, ["alpha"] = verticalMode[3], ["beta"] = verticalMode[4] };
+                entry["damping"] = new JsonObject { ["ratio"] = collapse.Damping, ["alpha"] = verticalMode[3], ["beta"] = verticalMode[4] };
                 var tail = Enumerable.Range(0, x.Count).Where(i => x[i] >= x[^1] - verticalMode[1]).ToList();
                 if (!collapsed && !stopped && tail.Count > 2)
                     entry["steady"] = tail.Average(i => disp[i]);
@@ -207,11 +207,11 @@ public static partial class OpenSeesRunner
         else
         {
             entry["factor"] = new JsonArray(factor.Select(v => (JsonNode?)Sig(v)).ToArray());
-            entry["omega"] = sc.Omega;
+            entry["omega"] = collapse.Omega;
             entry["omegaStep"] = omegaStep;
             entry["capacity"] = factor.Max();
             entry["areaLoad"] = removalArea;
-            if (removed >= 0) entry["removalDisp"] = X(disp, removed);
+            if (removed >= 0) entry["removalDisp"] = At(disp, removed);
         }
 
         var notes = new JsonArray();
@@ -220,11 +220,11 @@ public static partial class OpenSeesRunner
         if (already > 0)
             notes.Add($"{already} member{(already == 1 ? "" : "s")} already yield under the gravity loads of the intact frame: their reinforcement is not enough for them.");
         if (collapsed)
-            notes.Add($"Collapse: the node above the removed column dropped more than {sc.Limit * 1000:0} mm.");
+            notes.Add($"Collapse: the node above the removed column dropped more than {collapse.Limit * 1000:0} mm.");
         else if (stopped)
             notes.Add("The analysis stopped: it did not converge after the column removal, before the drop reached the collapse limit. Likely a collapse, but not shown by the drop: read the hinges and the drop at the stop.");
         else if (!dynamic && omegaStep < 0)
-            notes.Add($"The pushdown did not reach the dynamic increase factor Ω_N = {sc.Omega:0.00} (capacity {factor.Max():0.00}).");
+            notes.Add($"The pushdown did not reach the dynamic increase factor Ω_N = {collapse.Omega:0.00} (capacity {factor.Max():0.00}).");
 
         return new JsonObject
         {
@@ -232,7 +232,7 @@ public static partial class OpenSeesRunner
             ["analysis"] = plan.Analysis,
             ["nodeIds"] = new JsonArray(plan.NodeIds.Select(n => (JsonNode?)n).ToArray()),
             ["frames"] = frames,
-            ["frameCollapse"] = new JsonObject { ["procedure"] = sc.Procedure, ["scenarios"] = new JsonArray(entry) },
+            ["frameCollapse"] = new JsonObject { ["procedure"] = collapse.Procedure, ["scenarios"] = new JsonArray(entry) },
             ["warnings"] = notes,
         };
     }
