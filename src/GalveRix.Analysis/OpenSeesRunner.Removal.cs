@@ -212,9 +212,9 @@ proc fea_rm_ground {} {
     // ===== The analysis settings =====
     // The Tcl commands the builder emits are fixed, so the options edit the generated script
     // once it exists (ApplySettings).
-    internal static SolverSettings? ReadSolverSettings(JsonNode? os)
+    internal static SolverSettings? ReadSolverSettings(JsonNode? openSees)
     {
-        var s = os?["solver"] as JsonObject;
+        var s = openSees?["solver"] as JsonObject;
         if (s is null || s.Count == 0) return null;
         string Pick(string key, string[] allowed, string fallback) =>
             s[key] is JsonValue v && v.TryGetValue<string>(out var x) && allowed.Contains(x) ? x : fallback;
@@ -273,9 +273,9 @@ proc fea_integrator {} { global feaIntegrator; integrator {*}$feaIntegrator }
 
     /// <summary>The generated script with the study's analysis options: the builder's fixed commands become
     /// the wrapper procs, and the settings block goes before their first use.</summary>
-    internal static string ApplySettings(string script, JsonNode? os)
+    internal static string ApplySettings(string script, JsonNode? openSees)
     {
-        var settings = ReadSolverSettings(os);
+        var settings = ReadSolverSettings(openSees);
         if (settings is null)
             return script.Replace("integrator Newmark 0.5 0.25",
                 "integrator Newmark " + D(P("newmarkGamma", 0.5)) + " " + D(P("newmarkBeta", 0.25)));
@@ -346,9 +346,9 @@ proc fea_integrator {} { global feaIntegrator; integrator {*}$feaIntegrator }
         return info;
     }
 
-    internal static string? DescribeSettings(JsonNode? os)
+    internal static string? DescribeSettings(JsonNode? openSees)
     {
-        var s = ReadSolverSettings(os);
+        var s = ReadSolverSettings(openSees);
         if (s is null) return null;
         var parts = new List<string>
         {
