@@ -1,7 +1,3 @@
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using Microsoft.Web.WebView2.Core;
-
 namespace GalveRix.Desktop.Bridge;
 
 public sealed record AgentServerInfo(bool Enabled, bool Running, int Port, string Url, string Token, string BridgePath, string Product, string Error, string[] Clients);
