@@ -90,8 +90,7 @@ public sealed class AgentHost : IMcpTools, IDisposable
 
     public async Task<JsonArray> ListAsync(CancellationToken ct)
     {
-        JsonNode list = (await WaitForCatalog(ct))["tools"]?.DeepClone() ?? new JsonArray();
-        return (JsonArray)list;
+        return (JsonArray)((await WaitForCatalog(ct))["tools"]?.DeepClone() ?? new JsonArray());
     }
 
     public async Task<JsonObject> CallAsync(string name, JsonObject arguments, CancellationToken ct)

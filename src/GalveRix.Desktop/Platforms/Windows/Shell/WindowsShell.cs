@@ -183,7 +183,6 @@ public sealed class WindowsShell
 
     private void ApplyTheme()
     {
-        _ = Palette;
         var setting = BaseOf(ThemeSetting);
 
         if (Microsoft.Maui.Controls.Application.Current is { } app)
