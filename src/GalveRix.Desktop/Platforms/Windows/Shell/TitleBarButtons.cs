@@ -215,11 +215,11 @@ public sealed class TitleBarButtons
 
     private void ThemeMenu(MenuFlyout menu)
     {
-        var current = MauiPrefs.Default.Get<string>("ui.theme", "system");
+        var current = MauiPrefs.Default.Get<string>(WindowsShell.ThemeSettingKey, "system");
         void Add(string value, string text)
         {
             var item = new RadioMenuFlyoutItem { Text = text, GroupName = "theme", IsChecked = current == value };
-            item.Click += (_, _) => Set("ui.theme", value);
+            item.Click += (_, _) => Set(WindowsShell.ThemeSettingKey, value);
             menu.Items.Add(item);
         }
         Add("system", S("Use system setting", "시스템 설정 사용"));
@@ -308,10 +308,10 @@ public sealed class TitleBarButtons
     private void Set(string key, string value)
     {
         var v = MauiPrefs.Default;
-        if (v.Get(key, key == "ui.theme" ? "system" : "") == value) return;
+        if (v.Get(key, key == WindowsShell.ThemeSettingKey ? "system" : "") == value) return;
         v.Set(key, value);
 
-        if (key == "ui.theme") _shell.ThemeSettingChanged();
+        if (key == WindowsShell.ThemeSettingKey) _shell.ThemeSettingChanged();
         _events.Publish("settingChanged", new { key, value });
     }
 
