@@ -114,20 +114,20 @@ public static class AbaqusRunner
             var errors = new List<string>();
             var err = Task.Run(async () =>
             {
-                while (await proc.StandardError.ReadLineAsync() is { } e)
+                while (await proc.StandardError.ReadLineAsync() is { } errorLine)
                 {
-                    if (e.Trim().Length > 0)
+                    if (errorLine.Trim().Length > 0)
                     {
                         lock (errors)
                         {
-                            errors.Add(e.Trim());
+                            errors.Add(errorLine.Trim());
                         }
                     }
                 }
             });
-            while (await proc.StandardOutput.ReadLineAsync() is { } l)
+            while (await proc.StandardOutput.ReadLineAsync() is { } outputLine)
             {
-                if (l.Trim().Length > 0) line(l);
+                if (outputLine.Trim().Length > 0) line(outputLine);
             }
             await proc.WaitForExitAsync(CancellationToken.None);
             await err;

@@ -27,10 +27,10 @@ public static class OpenSeesScripts
         {
             // The .exe itself, or the folder it sits in (OpenSees.exe ships under bin).
             if (File.Exists(p)) return p;
-            foreach (var e in new[] { "", "bin" })
+            foreach (var subfolder in new[] { "", "bin" })
             {
-                var f = Path.Combine(p, e, "OpenSees.exe");
-                if (File.Exists(f)) return f;
+                var exe = Path.Combine(p, subfolder, "OpenSees.exe");
+                if (File.Exists(exe)) return exe;
             }
         }
         catch { }
@@ -39,9 +39,9 @@ public static class OpenSeesScripts
 
     public static string? FindOpenSees(string? chosen)
     {
-        var c = ExeIn(chosen)
+        var given = ExeIn(chosen)
                 ?? ExeIn(Environment.GetEnvironmentVariable("FEA_OPENSEES"));
-        if (c != null) return c;
+        if (given != null) return given;
 
         // What was chosen with Browse is remembered in a file, so it is still here after a restart.
         try
@@ -149,8 +149,8 @@ public static class OpenSeesScripts
             if (hit.Success)
                 return new OpenSeesProgramInfo(true, exe, hit.Groups[1].Value, "Python " + hit.Groups[2].Value,
                     $"OpenSeesPy {hit.Groups[1].Value} on Python {hit.Groups[2].Value}.", found.ToArray());
-            var v = Probe(exe, new[] { "--version" }, null, 15000);
-            var plain = Regex.Match(v ?? "", @"Python\s+(\S+)").Groups[1].Value;
+            var versionOutput = Probe(exe, new[] { "--version" }, null, 15000);
+            var plain = Regex.Match(versionOutput ?? "", @"Python\s+(\S+)").Groups[1].Value;
             versions.Add(exe + " (Python " + (plain == "" ? "?" : plain) + ")");
         }
         if (found.Count == 0)
@@ -182,10 +182,10 @@ public static class OpenSeesScripts
             if (p == null) return null;
             if (input != null) p.StandardInput.Write(input);
             p.StandardInput.Close();
-            var o = p.StandardOutput.ReadToEndAsync();
-            var e = p.StandardError.ReadToEndAsync();
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(timeoutMs)) { try { p.Kill(true); } catch { } return null; }
-            return o.Result + e.Result;
+            return stdout.Result + stderr.Result;
         }
         catch { return null; }
     }
@@ -235,14 +235,14 @@ public static class OpenSeesScripts
                 while ((n = await r.ReadAsync(buf, 0, buf.Length)) > 0) output(new string(buf, 0, n));
             }
             await Task.WhenAll(Pump(proc.StandardOutput), Pump(proc.StandardError), proc.WaitForExitAsync());
-            var t = watch.Elapsed.TotalSeconds;
-            if (cts.IsCancellationRequested) return new ToolRunResult(false, true, proc.ExitCode, "Stopped.", t);
+            var seconds = watch.Elapsed.TotalSeconds;
+            if (cts.IsCancellationRequested) return new ToolRunResult(false, true, proc.ExitCode, "Stopped.", seconds);
             return new ToolRunResult(proc.ExitCode == 0, false, proc.ExitCode,
-                proc.ExitCode == 0 ? $"{Path.GetFileName(exe)} finished in {t:0.0} s." : $"{Path.GetFileName(exe)} stopped with exit code {proc.ExitCode}.", t);
+                proc.ExitCode == 0 ? $"{Path.GetFileName(exe)} finished in {seconds:0.0} s." : $"{Path.GetFileName(exe)} stopped with exit code {proc.ExitCode}.", seconds);
         }
         catch (Exception ex) { return new ToolRunResult(false, false, -1, ex.Message, watch.Elapsed.TotalSeconds); }
         finally { Runs.TryRemove(runId, out _); }
     }
 
-    public static void Cancel(string runId) { if (Runs.TryGetValue(runId, out var c)) try { c.Cancel(); } catch { } }
+    public static void Cancel(string runId) { if (Runs.TryGetValue(runId, out var run)) try { run.Cancel(); } catch { } }
 }

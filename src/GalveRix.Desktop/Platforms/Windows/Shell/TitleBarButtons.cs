@@ -99,11 +99,11 @@ public sealed class TitleBarButtons
     public void SetForeground(WinColor? color)
     {
         _foreground = color;
-        foreach (var i in _icons)
+        foreach (var icon in _icons)
         {
             // null must CLEAR back to inherited, not set a colour.
-            if (color.HasValue) i.Foreground = new SolidColorBrush(color.Value);
-            else i.ClearValue(IconElement.ForegroundProperty);
+            if (color.HasValue) icon.Foreground = new SolidColorBrush(color.Value);
+            else icon.ClearValue(IconElement.ForegroundProperty);
         }
     }
 
@@ -307,9 +307,9 @@ public sealed class TitleBarButtons
 
     private void Set(string key, string value)
     {
-        var v = MauiPrefs.Default;
-        if (v.Get(key, key == WindowsShell.ThemeSettingKey ? "system" : "") == value) return;
-        v.Set(key, value);
+        var preferences = MauiPrefs.Default;
+        if (preferences.Get(key, key == WindowsShell.ThemeSettingKey ? "system" : "") == value) return;
+        preferences.Set(key, value);
 
         if (key == WindowsShell.ThemeSettingKey) _shell.ThemeSettingChanged();
         _events.Publish("settingChanged", new { key, value });
