@@ -22,7 +22,7 @@ using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace GalveRix.Desktop.Shell;
 
-/// <summary>One host-drawn title-bar button.</summary>
+/// <summary>The host-drawn title-bar buttons: update, theme, language and account.</summary>
 /// <remarks>
 /// Native buttons take ~36 x 28 px of hit area and every pixel they draw is visible; the
 /// flyout is a native WinUI MenuFlyout, so it can never hide behind or repaint above content.
@@ -82,11 +82,11 @@ public sealed class TitleBarButtons
         View = stack;
     }
 
-    /// <summary>The host-drawn view to dock near the network chip.</summary>
+    /// <summary>The buttons' view, which App puts in the title bar's trailing content.</summary>
     public Microsoft.Maui.IView View { get; }
 
     /// <summary>
-    /// Controller calls this after check-for-update. null hides it —
+    /// HostBridge.CheckForUpdate calls this with the newer version it found. null hides it —
     /// "no update" or "offline" both mean nothing to show.
     /// </summary>
     public void ShowUpdate(string? version) => Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
@@ -290,7 +290,7 @@ public sealed class TitleBarButtons
     }
 
     /// <summary>
-    /// Placeholder ACCOUNT MENU for when sign-in is not required.
+    /// The account menu for when sign-in is not required.
     /// </summary>
     private static void PlaceholderAccountMenu(MenuFlyout menu)
     {

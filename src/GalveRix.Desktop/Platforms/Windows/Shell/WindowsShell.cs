@@ -99,8 +99,8 @@ public sealed class WindowsShell
         catch (Exception ex) { _logger.LogDebug(ex, "A system appearance event is not available"); }
     }
 
-    /// <summary>The taskbar groups by the process unless told otherwise; a shortcut alone does
-    /// not decide, and publishing twins. Call before any window — it may not be changed later.</summary>
+    /// <summary>Gives the process the app's AppUserModelID, by which the taskbar groups its windows;
+    /// without it they are grouped by the process. Call before any window — it may not be changed later.</summary>
     public static void SetAppUserModelId()
     {
         try { NativeMethods.SetCurrentProcessExplicitAppUserModelID(ProductInfo.AppUserModelId); }
