@@ -137,8 +137,8 @@ public partial class App : Microsoft.Maui.Controls.Application
     // Inset the title bar's built-in icon and title label.
     private void TightenTitleBar()
     {
-        var children = ((Microsoft.Maui.Controls.Layout?)((Microsoft.Maui.IVisualTreeElement)_titleBar)
-            .GetVisualChildren().OfType<Microsoft.Maui.Controls.Grid>().FirstOrDefault())?.Children;
+        var children = ((Microsoft.Maui.IVisualTreeElement)_titleBar)
+            .GetVisualChildren().OfType<Microsoft.Maui.Controls.Grid>().FirstOrDefault()?.Children;
         if (children is null)
         {
             return;
