@@ -45,12 +45,12 @@ public partial class App : Microsoft.Maui.Controls.Application
     // The bar takes the theme's solid title-bar colour, or falls back to the style's defaults.
     private void ColorTitleBar()
     {
-        var p = _shell.Palette;
-        if (p is not null)
+        var palette = _shell.Palette;
+        if (palette is not null)
         {
-            _titleBar.BackgroundColor = Color.FromRgba(p.TitleBar.R, p.TitleBar.G, p.TitleBar.B, p.TitleBar.A);
-            _titleBar.ForegroundColor = Color.FromRgba(p.TitleText.R, p.TitleText.G, p.TitleText.B, p.TitleText.A);
-            _buttons.SetForeground(p.TitleText);   // buttons/icons are WinUI content, not title-bar foreground
+            _titleBar.BackgroundColor = Color.FromRgba(palette.TitleBar.R, palette.TitleBar.G, palette.TitleBar.B, palette.TitleBar.A);
+            _titleBar.ForegroundColor = Color.FromRgba(palette.TitleText.R, palette.TitleText.G, palette.TitleText.B, palette.TitleText.A);
+            _buttons.SetForeground(palette.TitleText);   // buttons/icons are WinUI content, not title-bar foreground
         }
         else
         {
