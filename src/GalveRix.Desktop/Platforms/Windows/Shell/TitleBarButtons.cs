@@ -22,7 +22,7 @@ using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace GalveRix.Desktop.Shell;
 
-/// <summary>One host-drawn title-bar button.</summary>
+/// <summary>The host-drawn title-bar buttons: update, theme, language and account.</summary>
 /// <remarks>
 /// Native buttons take ~36 x 28 px of hit area and every pixel they draw is visible; the
 /// flyout is a native WinUI MenuFlyout, so it can never hide behind or repaint above content.
@@ -82,11 +82,11 @@ public sealed class TitleBarButtons
         View = stack;
     }
 
-    /// <summary>The host-drawn view to dock near the network chip.</summary>
+    /// <summary>The buttons' view, which App puts in the title bar's trailing content.</summary>
     public Microsoft.Maui.IView View { get; }
 
     /// <summary>
-    /// Controller calls this after check-for-update. null hides it —
+    /// HostBridge.CheckForUpdate calls this with the newer version it found. null hides it —
     /// "no update" or "offline" both mean nothing to show.
     /// </summary>
     public void ShowUpdate(string? version) => Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
@@ -99,11 +99,11 @@ public sealed class TitleBarButtons
     public void SetForeground(WinColor? color)
     {
         _foreground = color;
-        foreach (var i in _icons)
+        foreach (var icon in _icons)
         {
             // null must CLEAR back to inherited, not set a colour.
-            if (color.HasValue) i.Foreground = new SolidColorBrush(color.Value);
-            else i.ClearValue(IconElement.ForegroundProperty);
+            if (color.HasValue) icon.Foreground = new SolidColorBrush(color.Value);
+            else icon.ClearValue(IconElement.ForegroundProperty);
         }
     }
 
@@ -215,11 +215,11 @@ public sealed class TitleBarButtons
 
     private void ThemeMenu(MenuFlyout menu)
     {
-        var current = MauiPrefs.Default.Get<string>("ui.theme", "system");
+        var current = MauiPrefs.Default.Get<string>(WindowsShell.ThemeSettingKey, "system");
         void Add(string value, string text)
         {
             var item = new RadioMenuFlyoutItem { Text = text, GroupName = "theme", IsChecked = current == value };
-            item.Click += (_, _) => Set("ui.theme", value);
+            item.Click += (_, _) => Set(WindowsShell.ThemeSettingKey, value);
             menu.Items.Add(item);
         }
         Add("system", S("Use system setting", "시스템 설정 사용"));
@@ -290,7 +290,7 @@ public sealed class TitleBarButtons
     }
 
     /// <summary>
-    /// Placeholder ACCOUNT MENU for when sign-in is not required.
+    /// The account menu for when sign-in is not required.
     /// </summary>
     private static void PlaceholderAccountMenu(MenuFlyout menu)
     {
@@ -307,11 +307,11 @@ public sealed class TitleBarButtons
 
     private void Set(string key, string value)
     {
-        var v = MauiPrefs.Default;
-        if (v.Get(key, key == "ui.theme" ? "system" : "") == value) return;
-        v.Set(key, value);
+        var preferences = MauiPrefs.Default;
+        if (preferences.Get(key, key == WindowsShell.ThemeSettingKey ? "system" : "") == value) return;
+        preferences.Set(key, value);
 
-        if (key == "ui.theme") _shell.ThemeSettingChanged();
+        if (key == WindowsShell.ThemeSettingKey) _shell.ThemeSettingChanged();
         _events.Publish("settingChanged", new { key, value });
     }
 
