@@ -191,35 +191,35 @@ public static partial class OpenSeesJacket
         var pileCurves = m.Piles.Select(pl => pl.Curve).ToHashSet();
         var elements = new JsonArray();
 
-        foreach (var (f, orig) in byCurve)
+        foreach (var (curve, els) in byCurve)
         {
-            var first = orig[0];
+            var first = els[0];
             var et = first.Fy / first.Mat.E;
             double np = first.Fy * first.Prof.A;
             double r = Math.Sqrt(Math.Max(Math.Min(first.Prof.Iy, first.Prof.Iz), 1e-18)
                                  / Math.Max(first.Prof.A, 1e-12));
-            double lam = orig.Sum(e => e.Length) / (Math.PI * r) * Math.Sqrt(first.Fy / first.Mat.E);
+            double lam = els.Sum(e => e.Length) / (Math.PI * r) * Math.Sqrt(first.Fy / first.Mat.E);
             double crN = np * (lam <= 1.34 ? 1 - 0.278 * lam * lam : 0.9 / (lam * lam));
 
-            int? sy = null, sk = null;
+            int? yieldStep = null, buckleStep = null;
             double n0 = 0, lam0 = 0, maxEps = 0, nMin = 0, nMax = 0;
-            int watchNode = 0;
+            int yieldElement = 0;
             foreach (var st in steps)
             {
                 if (!state.TryGetValue(st, out var frame)) continue;
                 double fMin = double.PositiveInfinity, fMax = double.NegativeInfinity, fEps = 0;
-                foreach (var el in orig)
+                foreach (var el in els)
                 {
                     if (!frame.TryGetValue(el.Id, out var v)) continue;
                     fMin = Math.Min(fMin, v[0]); fMax = Math.Max(fMax, v[0]);
                     if (v[5] > maxEps) maxEps = v[5];
                     fEps = Math.Max(fEps, v[5]);
-                    if (sy == null && v[5] >= et && el.Kind is "fiber" or "pile") { sy = st; watchNode = el.Orig; }
+                    if (yieldStep == null && v[5] >= et && el.Kind is "fiber" or "pile") { yieldStep = st; yieldElement = el.Orig; }
                 }
                 if (double.IsInfinity(fMin)) continue;
                 nMin = Math.Min(nMin, fMin); nMax = Math.Max(nMax, fMax);
                 double lm = Math.Abs(lambdaAt(st));
-                if (!pileCurves.Contains(f) && sk == null && first.Kind == "fiber")
+                if (!pileCurves.Contains(curve) && buckleStep == null && first.Kind == "fiber")
                 {
                     if (fMin < n0) { n0 = fMin; lam0 = lm; }
                     // Dynamic: the strut buckles once its compression passes 0.9 of the buckling
@@ -227,16 +227,16 @@ public static partial class OpenSeesJacket
                     // 85 % of the peak compression it reached, scaled by the load factor.
                     if (dynamic ? fMin < -0.9 * crN && fEps >= et
                                 : n0 < -0.1 * np && lam0 > 0 && fMin > 0.85 * n0 * Math.Min(1, lm / lam0))
-                        sk = st;
+                        buckleStep = st;
                 }
             }
-            if (sy is int s1) ev.Add((s1, Ev(s1, f, watchNode, "yield", lambdaAt, timeAt, dynamic)));
-            if (sk is int s2) ev.Add((s2, Ev(s2, f, orig[orig.Count / 2].Orig, "buckle", lambdaAt, timeAt, dynamic)));
-            if (!pileCurves.Contains(f))
+            if (yieldStep is int s1) ev.Add((s1, EventJson(s1, curve, yieldElement, "yield", lambdaAt, timeAt, dynamic)));
+            if (buckleStep is int s2) ev.Add((s2, EventJson(s2, curve, els[els.Count / 2].Orig, "buckle", lambdaAt, timeAt, dynamic)));
+            if (!pileCurves.Contains(curve))
                 elements.Add(new JsonObject
                 {
-                    ["curve"] = f, ["maxStrain"] = Sig(maxEps), ["ductility"] = Sig(et > 0 ? maxEps / et : 0),
-                    ["state"] = sk != null ? "buckled" : sy != null ? "yield" : "elastic",
+                    ["curve"] = curve, ["maxStrain"] = Sig(maxEps), ["ductility"] = Sig(et > 0 ? maxEps / et : 0),
+                    ["state"] = buckleStep != null ? "buckled" : yieldStep != null ? "yield" : "elastic",
                     ["nMin"] = Sig(nMin), ["nMax"] = Sig(nMax), ["Np"] = Sig(np),
                 });
         }
@@ -250,25 +250,25 @@ public static partial class OpenSeesJacket
                 foreach (var limit in new[] { "plunge", "pullout", "lateral" })
                 {
                     if (!pileFirst.TryGetValue((pl.HeadElement, limit), out var hit)) continue;
-                    ev.Add((hit.Step, Ev(hit.Step, pl.Curve, pl.HeadElement, limit,
+                    ev.Add((hit.Step, EventJson(hit.Step, pl.Curve, pl.HeadElement, limit,
                         lambdaAt, timeAt, dynamic)));
                 }
                 continue;
             }
 
-            bool dd = false, ddp = false, dl = false;
+            bool plunged = false, pulledOut = false, movedSideways = false;
             foreach (var st in steps)
             {
                 if (state.TryGetValue(st, out var frame) && frame.TryGetValue(pl.HeadElement, out var v))
                 {
-                    if (!dd && -v[0] >= 0.95 * pl.CapC) { dd = true; ev.Add((st, Ev(st, pl.Curve, pl.HeadElement, "plunge", lambdaAt, timeAt, dynamic))); }
-                    if (!ddp && v[0] >= 0.95 * pl.CapT) { ddp = true; ev.Add((st, Ev(st, pl.Curve, pl.HeadElement, "pullout", lambdaAt, timeAt, dynamic))); }
+                    if (!plunged && -v[0] >= 0.95 * pl.CapC) { plunged = true; ev.Add((st, EventJson(st, pl.Curve, pl.HeadElement, "plunge", lambdaAt, timeAt, dynamic))); }
+                    if (!pulledOut && v[0] >= 0.95 * pl.CapT) { pulledOut = true; ev.Add((st, EventJson(st, pl.Curve, pl.HeadElement, "pullout", lambdaAt, timeAt, dynamic))); }
                 }
-                if (!dl && watchNodes.TryGetValue(st, out var wf) && wf.TryGetValue(pl.HeadNode, out var wv))
+                if (!movedSideways && watchNodes.TryGetValue(st, out var wf) && wf.TryGetValue(pl.HeadNode, out var wv))
                 {
                     double along = Dot(new[] { wv[0], wv[1], wv[2] }, pl.Up);
                     double lat = Math.Sqrt(Math.Max(0, wv[0]*wv[0] + wv[1]*wv[1] + wv[2]*wv[2] - along*along));
-                    if (lat > 0.1 * pl.D) { dl = true; ev.Add((st, Ev(st, pl.Curve, pl.HeadElement, "lateral", lambdaAt, timeAt, dynamic))); }
+                    if (lat > 0.1 * pl.D) { movedSideways = true; ev.Add((st, EventJson(st, pl.Curve, pl.HeadElement, "lateral", lambdaAt, timeAt, dynamic))); }
                 }
             }
         }
@@ -276,7 +276,7 @@ public static partial class OpenSeesJacket
         return (new JsonArray(ev.OrderBy(e => e.Step).Select(e => (JsonNode)e.Ev).ToArray()), elements);
     }
 
-    private static JsonObject Ev(int step, int curve, int element, string kind, Func<int, double> lambdaAt,
+    private static JsonObject EventJson(int step, int curve, int element, string kind, Func<int, double> lambdaAt,
         Func<int, double> timeAt, bool dynamic)
     {
         var o = new JsonObject

@@ -36,8 +36,8 @@ public static partial class OpenSeesJacket
         {
             double G = e.Mat.E / (2.0 * (1.0 + e.Mat.Nu));
             int tag = e.Id;
-            string GKind = e.Kind == "pile" ? "PDelta" : "Corotational";
-            if (e.Kind != "truss") sb.AppendLine($"geomTransf {GKind} {tag} {F(e.Vecxz[0])} {F(e.Vecxz[1])} {F(e.Vecxz[2])}");
+            string transfType = e.Kind == "pile" ? "PDelta" : "Corotational";
+            if (e.Kind != "truss") sb.AppendLine($"geomTransf {transfType} {tag} {F(e.Vecxz[0])} {F(e.Vecxz[1])} {F(e.Vecxz[2])}");
 
             switch (e.Kind)
             {
@@ -65,9 +65,9 @@ public static partial class OpenSeesJacket
                     sb.AppendLine($"element forceBeamColumn {e.Id} {e.I} {e.J} {tag} {st.sect}");
                     break;
                 case "truss":
-                    int m0 = ++matTag;
-                    sb.AppendLine($"uniaxialMaterial Elastic {m0} {F(e.Mat.E)}");
-                    sb.AppendLine($"element corotTruss {e.Id} {e.I} {e.J} {F(e.Prof.A)} {m0}");
+                    int trussMat = ++matTag;
+                    sb.AppendLine($"uniaxialMaterial Elastic {trussMat} {F(e.Mat.E)}");
+                    sb.AppendLine($"element corotTruss {e.Id} {e.I} {e.J} {F(e.Prof.A)} {trussMat}");
                     break;
                 default:
                     // No torsion constant given: Iy+Iz stands in for it.
@@ -89,8 +89,8 @@ public static partial class OpenSeesJacket
             groundNodes.AddRange(pl.Written.Select(w => w.Ground));
         }
 
-        var galpha = m.Elems.Where(e => e.Kind != "truss").ToList();
-        sb.AppendLine($"set jkEls {{{string.Join(' ', galpha.Select(e => e.Id))}}}");
+        var beams = m.Elems.Where(e => e.Kind != "truss").ToList();
+        sb.AppendLine($"set jkEls {{{string.Join(' ', beams.Select(e => e.Id))}}}");
         foreach (var e in m.Elems.Where(e => e.Kind is "fiber" or "pile"))
             sb.AppendLine($"set jkR({e.Id}) {F(e.Radius)}; set jkN({e.Id}) {(e.Kind == "pile" ? 3 : 4)}");
         sb.AppendLine($"set jkNodes {{{string.Join(' ', m.NodeIds.Where(m.Pos.ContainsKey))}}}");
@@ -285,17 +285,17 @@ public static partial class OpenSeesJacket
                     ct.ThrowIfCancellationRequested();
                 }
             proc.WaitForExit(); // let the reader drain
-            List<string> out_;
-            lock (lines) out_ = [.. lines.Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)];
-            string? version = out_.Select(l => Regex.Match(l, @"Version\s+([\d.]+)")).FirstOrDefault(x => x.Success)?.Groups[1].Value;
+            List<string> output;
+            lock (lines) output = [.. lines.Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)];
+            string? version = output.Select(l => Regex.Match(l, @"Version\s+([\d.]+)")).FirstOrDefault(x => x.Success)?.Groups[1].Value;
             string resultsFile = Path.Combine(dir, "results.txt");
             string data = File.Exists(resultsFile) ? File.ReadAllText(resultsFile) : "";
             // A message the script wrote itself is presented as such, not as a stack trace.
-            string? scriptError = out_.FirstOrDefault(l => l.StartsWith("FEA_ERROR ", StringComparison.Ordinal));
-            if (scriptError != null || !out_.Contains("FEA_DONE"))
+            string? scriptError = output.FirstOrDefault(l => l.StartsWith("FEA_ERROR ", StringComparison.Ordinal));
+            if (scriptError != null || !output.Contains("FEA_DONE"))
                 return new(false, scriptError != null ? scriptError["FEA_ERROR ".Length..]
-                    : out_.LastOrDefault(l => !l.StartsWith("FEA_", StringComparison.Ordinal)) ?? $"exit code {proc.ExitCode}", data, out_, version);
-            return new(true, null, data, out_, version);
+                    : output.LastOrDefault(l => !l.StartsWith("FEA_", StringComparison.Ordinal)) ?? $"exit code {proc.ExitCode}", data, output, version);
+            return new(true, null, data, output, version);
         }
         finally
         {

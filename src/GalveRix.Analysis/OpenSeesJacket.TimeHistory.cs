@@ -180,17 +180,17 @@ public static partial class OpenSeesJacket {
         }.ToJsonString();
     }
 
-    internal static JsonArray PilePeaks(JModel m, IReadOnlyList<int> stSteps, Dictionary<int, Dictionary<int, double[]>> state,
-                                        Dictionary<int, Dictionary<int, double[]>> watchN, ThTrack track) {
+    internal static JsonArray PilePeaks(JModel m, IReadOnlyList<int> steps, Dictionary<int, Dictionary<int, double[]>> state,
+                                        Dictionary<int, Dictionary<int, double[]>> watchNodes, ThTrack track) {
         var peaks = new JsonArray();
         foreach (var pl in m.Piles.Where(pl => pl.Springs.Count > 0)) {
             double low = 0, high = 0, lateral = 0;
-            foreach (var s in stSteps) {
+            foreach (var s in steps) {
                 if (state.TryGetValue(s, out var forces) && forces.TryGetValue(pl.HeadElement, out var force)) {
                     low = Math.Min(low, force[0]);
                     high = Math.Max(high, force[0]);
                 }
-                if (watchN.TryGetValue(s, out var disps) && disps.TryGetValue(pl.HeadNode, out var u)) {
+                if (watchNodes.TryGetValue(s, out var disps) && disps.TryGetValue(pl.HeadNode, out var u)) {
                     var along = Dot(new double[] { u[0], u[1], u[2] }, pl.Up);
                     lateral = Math.Max(lateral, Math.Sqrt(Math.Max(0, u[0] * u[0] + u[1] * u[1] + u[2] * u[2] - along * along)));
                 }
