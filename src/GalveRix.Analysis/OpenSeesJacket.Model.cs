@@ -124,9 +124,9 @@ public static partial class OpenSeesJacket
 
     internal sealed class ThTrack
     {
-        public Dictionary<int, (double Du0, double Dd, double D)> Piles = new();
-        public Dictionary<(int El, string End), (int Dir, double F)> Events = new();
-        public (int Dir, double Du, double F)? Deck, Shear;
+        public Dictionary<int, (double Compression, double Tension, double Lateral)> Piles = new();
+        public Dictionary<(int Head, string Limit), (int Step, double Time)> Events = new();
+        public (int Step, double Time, double Value)? Deck, Shear;
 
         public bool Read(string[] t)
         {

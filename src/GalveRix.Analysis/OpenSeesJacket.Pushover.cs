@@ -183,7 +183,7 @@ public static partial class OpenSeesJacket
         Func<int, double> lambdaAt, Func<int, double> timeAt,
         Dictionary<int, Dictionary<int, double[]>> state,
         Dictionary<int, Dictionary<int, double[]>> watchNodes, JModel m, bool dynamic,
-        IReadOnlyDictionary<(int Head, string Limit), (int Step, double Lambda)>? pileFirst = null)
+        IReadOnlyDictionary<(int Head, string Limit), (int Step, double Time)>? pileFirst = null)
     {
         var ev = new List<(int Step, JsonObject Ev)>();
 

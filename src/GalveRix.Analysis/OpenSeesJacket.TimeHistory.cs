@@ -157,11 +157,11 @@ public static partial class OpenSeesJacket {
                 ["deckY"] = Sigs(deckY),
                 ["baseShear"] = Sigs(shear),
                 ["peak"] = new JsonObject {
-                    ["deck"] = peakDeck.Item3,
-                    ["deckTime"] = peakDeck.Item2,
-                    ["drift"] = m.Height > 0 ? peakDeck.Item3 / m.Height : 0.0,
-                    ["shear"] = peakShear.Item3,
-                    ["shearTime"] = peakShear.Item2,
+                    ["deck"] = peakDeck.Value,
+                    ["deckTime"] = peakDeck.Time,
+                    ["drift"] = m.Height > 0 ? peakDeck.Value / m.Height : 0.0,
+                    ["shear"] = peakShear.Value,
+                    ["shearTime"] = peakShear.Time,
                 },
                 ["residual"] = Residual(time, deck, DominantPeriod(modes, damping)),
                 ["height"] = m.Height,
@@ -196,9 +196,9 @@ public static partial class OpenSeesJacket {
                 }
             }
             if (track.Piles.TryGetValue(pl.HeadElement, out var tracked)) {
-                low = Math.Min(low, tracked.Item1);
-                high = Math.Max(high, tracked.Item2);
-                lateral = Math.Max(lateral, tracked.Item3);
+                low = Math.Min(low, tracked.Compression);
+                high = Math.Max(high, tracked.Tension);
+                lateral = Math.Max(lateral, tracked.Lateral);
             }
             peaks.Add(new JsonObject {
                 ["curve"] = pl.Curve,
@@ -252,6 +252,6 @@ public static partial class OpenSeesJacket {
         public double Heading { get; init; }
         public double Vertical { get; init; }
         public int PhaseSteps { get; init; }
-        public (int, double[])? Point { get; init; }
+        public (int Node, double[] Force)? Point { get; init; }
     }
 }

@@ -170,10 +170,10 @@ public static partial class OpenSeesJacket
 
             if (pushover && o.Point is { } point)
             {
-                double[] v = point.Item2;
+                double[] v = point.Force;
                 directions.Add(Math.Atan2(v[1], v[0]) * 180 / Math.PI);
                 var pointLoad = new NodalLoads();
-                pointLoad.Add(point.Item1, [v[0], v[1], v[2]]);
+                pointLoad.Add(point.Node, [v[0], v[1], v[2]]);
                 environmental.Add(pointLoad);
             }
             else if (pushover)
