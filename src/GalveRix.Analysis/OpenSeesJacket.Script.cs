@@ -150,7 +150,7 @@ public static partial class OpenSeesJacket
         WriteLoads(sb, 1, permanent, m);
         int steps = OpenSeesRunner.PI("gravitySteps", 10);
         sb.AppendLine($"set jkGravSteps {steps}; set jkGravInc {F(1.0 / steps)}; set jkGravTol2 {F(OpenSeesRunner.P("jacketGravityFallbackTol", 1e-5))}; set jkGravIter2 {OpenSeesRunner.PI("jacketGravityFallbackIterations", 200)}");
-        sb.AppendLine(String.Join("\n", [
+        sb.AppendLine(string.Join("\n", [
             "constraints Transformation",
             "numberer RCM",
             "if {[catch {system UmfPack}]} {system BandGeneral}",
@@ -197,7 +197,7 @@ public static partial class OpenSeesJacket
         sb.AppendLine($"set ref {m.RefNode}; set dof {dof}; set du {F(inc)}; set nsteps {o.Steps}; set every {every}; set jkDrop {F(OpenSeesRunner.P("jacketStrengthDrop", 0.8))}; set jkTiers {{{OpenSeesRunner.PI("jacketSub1", 4)} 1.0e-6 {OpenSeesRunner.PI("jacketSub2", 16)} 1.0e-6 {OpenSeesRunner.PI("jacketSub3", 64)} {F(OpenSeesRunner.P("jacketLastTol", 1e-5))}}}; set jkTierIter {OpenSeesRunner.PI("lastResortIterations", 100)}");
         // The step library: each step tries the algorithms from easiest to last resort, then
         // splits what is left of the step into finer tiers, the last with a looser tolerance.
-        sb.AppendLine(String.Join("\n", [
+        sb.AppendLine(string.Join("\n", [
             "proc jk_try {} {",
             "  foreach alg {{Newton} {NewtonLineSearch 0.8} {KrylovNewton} {ModifiedNewton -initial}} {",
             "    algorithm {*}$alg",

@@ -150,7 +150,7 @@ public static partial class OpenSeesJacket {
                 ["record"] = recordName,
                 ["scale"] = scale,
                 ["groundDt"] = recordDt * every,
-                ["groundAccel"] = Sigs(samples.Where((_, i) => i % every == 0).Select(a => a * 9.80665 * scale)),
+                ["groundAccel"] = Sigs(samples.Where((_, i) => i % every == 0).Select(a => a * StandardGravity * scale)),
                 ["time"] = Sigs(time),
                 ["deck"] = Sigs(deck),
                 ["deckX"] = Sigs(deckX),

@@ -32,20 +32,20 @@ namespace GalveRix.Analysis
 
             WriteGravity(b, m, permanent);
 
-            double heading = o.Heading * Math.PI / 180d;
+            double heading = o.Heading * Math.PI / 180.0;
             double cx = Math.Cos(heading);
             double cy = Math.Sin(heading);
-            double xi = so.ThDamping is double damping && damping > 0d && damping < 1d ? damping : 0.05;
-            double scale = so.ThScale is double sc && sc > 0d ? sc : 1d;
-            double tail = so.ThTail is double tl && tl >= 0d ? tl : 5d;
-            double limit = so.ThDriftLimit is double dl && dl > 0d ? dl : 0.1;
+            double xi = so.ThDamping is double damping && damping > 0 && damping < 1 ? damping : 0.05;
+            double scale = so.ThScale is double sc && sc > 0 ? sc : 1.0;
+            double tail = so.ThTail is double tl && tl >= 0 ? tl : 5.0;
+            double limit = so.ThDriftLimit is double dl && dl > 0 ? dl : 0.1;
             int subSteps = so.ThSubSteps is int ss && ss > 0 ? ss : 1;
             double dt = rec.Item2;
 
             steps = (int)Math.Ceiling((rec.Item3.Length * dt + tail) / dt);
-            int sample = Math.Max(1, (int)Math.Ceiling(steps / 2000d));
-            int stateEvery = Math.Max(1, (int)Math.Ceiling(steps / 250d));
-            int frameEvery = Math.Max(1, (int)Math.Ceiling(steps / 20d));
+            int sample = Math.Max(1, (int)Math.Ceiling(steps / 2000.0));
+            int stateEvery = Math.Max(1, (int)Math.Ceiling(steps / 250.0));
+            int frameEvery = Math.Max(1, (int)Math.Ceiling(steps / 20.0));
             List<int> dampModes = so.ThDampModes;
             int modeA = dampModes != null && dampModes.Count == 2 ? dampModes[0] : 0;
             int modeB = dampModes != null && dampModes.Count == 2 ? dampModes[1] : 0;
@@ -56,7 +56,7 @@ namespace GalveRix.Analysis
             string piles = string.Join(' ', m.Piles.Where(pl => pl.Springs.Count > 0).Select(pl =>
                 $"{{{pl.HeadElement} {pl.HeadNode} {F(pl.Up[0])} {F(pl.Up[1])} {F(pl.Up[2])} {F(0.95 * pl.CapC)} {F(0.95 * pl.CapT)} {F(0.1 * pl.D)}}}"));
             b.AppendLine("set jkPiles {" + piles + "}");
-            b.AppendLine($"set jkModeCap {OpenSeesRunner.PI("thModes", 12, 1)};set jkMassTarget {F(OpenSeesRunner.P("thMassTarget", 0.9))}; set jkW2 {F(OpenSeesRunner.P("jacketSecondFreqFactor", 3d))}; set jkHalvings {OpenSeesRunner.PI("thHalvings", 6, 0)}");
+            b.AppendLine($"set jkModeCap {OpenSeesRunner.PI("thModes", 12, 1)};set jkMassTarget {F(OpenSeesRunner.P("thMassTarget", 0.9))}; set jkW2 {F(OpenSeesRunner.P("jacketSecondFreqFactor", 3.0))}; set jkHalvings {OpenSeesRunner.PI("thHalvings", 6, 0)}");
 
             b.AppendLine(
                 "# The vibration modes of the loaded jacket: the damping ratio at the mode that moves most mass along the shaking direction and the\n" +
@@ -100,12 +100,12 @@ namespace GalveRix.Analysis
                 "puts $fh \"RAY $alpha $beta $a $b $totalMass\"\n" +
                 "rayleigh $alpha 0.0 0.0 $beta");
 
-            double accelFactor = 9.80665 * scale;
-            if (Math.Abs(cx) > 1e-09)
+            double accelFactor = OpenSeesRunner.StandardGravity * scale;
+            if (Math.Abs(cx) > 1e-9)
                 b.AppendLine($"timeSeries Path 3 -dt {F(dt)} -filePath accel.txt -factor {F(accelFactor * cx)}\npattern UniformExcitation 3 1 -accel 3");
-            if (Math.Abs(cy) > 1e-09)
+            if (Math.Abs(cy) > 1e-9)
                 b.AppendLine($"timeSeries Path 4 -dt {F(dt)} -filePath accel.txt -factor {F(accelFactor * cy)}\npattern UniformExcitation 4 2 -accel 4");
-            if (o.Vertical > 0d)
+            if (o.Vertical > 0)
                 b.AppendLine($"timeSeries Path 5 -dt {F(dt)} -filePath accel.txt -factor {F(accelFactor * o.Vertical)}\npattern UniformExcitation 5 3 -accel 5");
 
             OpenSeesRunner.AppendTransientAnalysis(b);
