@@ -68,7 +68,7 @@ public static class BemRunner
             return new AnalysisResult(false, "Python was not found. Install Python 3 with \"pip install capytaine h5py\", or set FEA_PYTHON to its python.exe.", null);
 
         // A file on disk keeps the panel coordinates out of the process command line;
-        // an unnamed output is generated under %LocalAppData%\FeaStudio\hydro.
+        // an unnamed output is generated under %LocalAppData%\GalveRix\hydro.
         var request = JsonNode.Parse(requestJson)!.AsObject();
         if (request["output"] == null || string.IsNullOrWhiteSpace(request["output"]!.GetValue<string>()))
         {

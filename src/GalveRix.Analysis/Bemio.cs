@@ -14,7 +14,7 @@ public static class Bemio
 
     public static string Write(string json)
     {
-        // An absent output path gets a generated file under %LocalAppData%\FeaStudio\hydro.
+        // An absent output path gets a generated file under %LocalAppData%\GalveRix\hydro.
         var request = JsonNode.Parse(json)!.AsObject();
         if (request["output"] == null || string.IsNullOrWhiteSpace(request["output"]!.GetValue<string>()))
         {

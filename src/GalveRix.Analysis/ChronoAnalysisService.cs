@@ -91,7 +91,7 @@ public sealed class ChronoAnalysisService : IAnalysisService
                 return new AnalysisResult(false, wasCancelled ? "The analysis was cancelled." : message);
             }
 
-            // Model-building notes (TS-02) travel with the result so the UI can show them.
+            // Model-building notes travel with the result so the UI can show them.
             var notes = new JsonArray(translation.Warnings.Select(w => (JsonNode?)w).ToArray());
             var solverNotes = root["warnings"]?.AsArray() ?? [];
             foreach (JsonNode? note in solverNotes) notes.Add(note?.GetValue<string>());
@@ -209,7 +209,7 @@ public sealed class ChronoAnalysisService : IAnalysisService
     /// <summary>
     /// Run each load case of a case settings list and return the cases as one result, each
     /// marked with the case's name. Cases share the solve sequentially: several model loops
-    /// at once would each want the cores and the jacket pier cache.
+    /// at once would each want the cores and the run cache.
     /// </summary>
     private async Task<AnalysisResult> RunCasesAsync(FeaProject project, int? studyId,
         IProgress<AnalysisProgress>? progress, CancellationToken cancellation)
@@ -334,7 +334,7 @@ public sealed class ChronoAnalysisService : IAnalysisService
         }
     }
 
-    /// <summary>Create the meshes of the body study by Netgen (MESH-01).</summary>
+    /// <summary>Create the meshes of the body study by Netgen.</summary>
     public async Task<AnalysisResult> RunNetgenAsync(string inputJson, IProgress<AnalysisProgress>? progress,
         CancellationToken cancellation)
     {

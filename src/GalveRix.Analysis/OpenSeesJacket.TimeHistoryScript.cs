@@ -5,7 +5,7 @@ using System.Text;
 
 namespace GalveRix.Analysis
 {
-    // An "EARTHQUAKE" study writes "M mode omega meff" and "RAY alpha beta modeA modeB mass" lines, then
+    // The jacket earthquake script writes "M mode omega meff" and "RAY alpha beta modeA modeB mass" lines, then
     // "T step time dux duy uz shearX shearY" lines and ends with "PK deck step time value",
     // "PK shear step time |V|", "PP pile compression tension lateral" and "PE plunge|pullout|lateral pile step time".
     public static partial class OpenSeesJacket
