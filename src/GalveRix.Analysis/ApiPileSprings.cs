@@ -82,7 +82,7 @@ public static class ApiPileSprings
         if (hit.Name == null) hit = SandClasses[Math.Clamp((int)Math.Round(((l.Phi ?? 30) - 20) / 5), 0, 4)];
         return (hit.Phi, hit.K, hit.Qk, hit.Fmax);
     }
-    public static (int Type, double U, double Y50) PY(IReadOnlyList<SoilLayer> layers, double z, double D, bool cyclic)
+    public static (int Type, double Ult, double Y50) PY(IReadOnlyList<SoilLayer> layers, double z, double D, bool cyclic)
     {
         var l = LayerAt(layers, z);
         if (l == null || z <= 0) return (1, 0, 1);
@@ -92,24 +92,24 @@ public static class ApiPileSprings
         {
             // API Eq. 43, with J defaulting to 0.5.
             double cu = Cu(layers, z), J = l.J ?? OpenSeesRunner.P("pileClayJ", 0.5);
-            double cup = Math.Min(3 * cu + pv + J * cu * z / D, 9 * cu) * D;
+            double puClay = Math.Min(3 * cu + pv + J * cu * z / D, 9 * cu) * D;
             if (cyclic)
             {
                 // x* of API Eq. 45: the depth at and below which the clay loses its
                 // initial stiffness under cyclic loading.
                 double xstar = cu > 0 ? 6 * D / (l.Gamma * D / cu + J) : 0;
                 double red = OpenSeesRunner.P("pileCyclicClay", 0.72);
-                cup *= z >= xstar ? red : red * z / Math.Max(xstar, 1e-9);
+                puClay *= z >= xstar ? red : red * z / Math.Max(xstar, 1e-9);
             }
-            return (1, cup, OpenSeesRunner.P("pileY50Factor", 2.5) * (l.Eps50 ?? OpenSeesRunner.P("pileEps50", 0.01)) * D);   // API Eq. 46
+            return (1, puClay, OpenSeesRunner.P("pileY50Factor", 2.5) * (l.Eps50 ?? OpenSeesRunner.P("pileEps50", 0.01)) * D);   // API Eq. 46
         }
 
         var (A, B, C) = SandCoefficients(l.Phi ?? 30);
-        double cud = Math.Min((A * z + B * D) * pv, C * D * pv);                            // API Eq. 31
+        double puSand = Math.Min((A * z + B * D) * pv, C * D * pv);                            // API Eq. 31
         double s = cyclic ? OpenSeesRunner.P("pileCyclicSandA", 0.9) : Math.Max(OpenSeesRunner.P("pileCyclicSandA", 0.9), 3 - SandK * z / D);  // API Eq. 32
         double k = l.K > 0 ? l.K.Value : SandSubgrade(l.Phi ?? 30);
-        if (!(cud > 0)) return (2, 0, 1);
-        return (2, s * cud, Math.Atanh(0.5) * s * cud / (k * z));                           // API Eq. 33-35
+        if (!(puSand > 0)) return (2, 0, 1);
+        return (2, s * puSand, Math.Atanh(0.5) * s * puSand / (k * z));                           // API Eq. 33-35
     }
 
     public static (double Ult, double Z50) TZ(IReadOnlyList<SoilLayer> layers, double z, double D)
@@ -163,19 +163,19 @@ public static class ApiPileSprings
             var (tult, z50) = TZ(layers, z, D);
             // The t–z spring acts over the outer shaft; the inner wall friction is accumulated
             // for the plug check at the pile tip.
-            double Atz = tult * Math.PI * D * len;
+            double shaftFriction = tult * Math.PI * D * len;
             shaft += tult * Math.PI * Math.Max(0, D - 2 * t) * len;
             double qu = 0, q50 = 0;
             if (i == nodes.Count - 1)
             {
                 // An open pipe bears the lesser of the plugged base and the inner wall
                 // friction plus the annulus.
-                double Abase = QZ(layers, nodes[i].Elev) * Math.PI * D * D / 4;
-                double Aplug = QZ(layers, nodes[i].Elev) * Math.PI / 4 * (D * D - Math.Pow(Math.Max(0, D - 2 * t), 2));
-                qu = (t > 0 && t < D / 2) ? Math.Min(Abase, shaft + Aplug) : Abase;
+                double pluggedBase = QZ(layers, nodes[i].Elev) * Math.PI * D * D / 4;
+                double annulus = QZ(layers, nodes[i].Elev) * Math.PI / 4 * (D * D - Math.Pow(Math.Max(0, D - 2 * t), 2));
+                qu = (t > 0 && t < D / 2) ? Math.Min(pluggedBase, shaft + annulus) : pluggedBase;
                 q50 = OpenSeesRunner.P("pileQz50", 0.013) * D;
             }
-            list.Add(new PileSpring(node, z, len, layer.Type, pyType, pult * len, y50, Atz, z50, qu, q50));
+            list.Add(new PileSpring(node, z, len, layer.Type, pyType, pult * len, y50, shaftFriction, z50, qu, q50));
         }
         return list;
     }
@@ -194,10 +194,10 @@ public static class ApiPileSprings
         foreach (var s in springs)
         {
             if (s.Pult <= 1e-6 && s.Tult <= 1e-6 && s.Qult <= 1e-6) continue;
-            var xy = pos[s.Node];
-            int grnd = newNode();
-            sb.AppendLine($"node {grnd} {D(xy[0])} {D(xy[1])} {D(xy[2])}");
-            sb.AppendLine($"fix {grnd} 1 1 1 1 1 1");
+            var xyz = pos[s.Node];
+            int ground = newNode();
+            sb.AppendLine($"node {ground} {D(xyz[0])} {D(xyz[1])} {D(xyz[2])}");
+            sb.AppendLine($"fix {ground} 1 1 1 1 1 1");
             var mats = new List<string>(); var dofs = new List<string>();
             if (s.Tult > 1e-6)
             {
@@ -218,22 +218,22 @@ public static class ApiPileSprings
                 sb.AppendLine($"uniaxialMaterial Elastic {ma} {D(s.Tult * diameter * diameter / 4 / Math.Max(s.Z50, 1e-6))}");
                 mats.Add($"{ma}"); dofs.Add("4");
             }
-            int etz = 0;
+            int tzElement = 0;
             if (mats.Count > 0)
             {
-                etz = newElement();
-                sb.AppendLine($"element zeroLength {etz} {grnd} {s.Node} -mat {string.Join(' ', mats)} -dir {string.Join(' ', dofs)} {orient}");
+                tzElement = newElement();
+                sb.AppendLine($"element zeroLength {tzElement} {ground} {s.Node} -mat {string.Join(' ', mats)} -dir {string.Join(' ', dofs)} {orient}");
             }
-            int eqz = 0;
+            int qzElement = 0;
             if (s.Qult > 1e-6)
             {
                 int mq = newMaterial();
                 sb.AppendLine($"uniaxialMaterial QzSimple1 {mq} 1 {D(s.Qult)} {D(s.Qz50)} 0.0 0.0");
-                eqz = newElement();
-                sb.AppendLine($"element zeroLength {eqz} {grnd} {s.Node} -mat {mq} -dir 1 {orient}");
+                qzElement = newElement();
+                sb.AppendLine($"element zeroLength {qzElement} {ground} {s.Node} -mat {mq} -dir 1 {orient}");
             }
-            pos[grnd] = xy;
-            rows.Add((s.Node, grnd, etz, eqz));
+            pos[ground] = xyz;
+            rows.Add((s.Node, ground, tzElement, qzElement));
         }
         return rows;
     }

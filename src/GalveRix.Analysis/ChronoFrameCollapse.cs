@@ -9,7 +9,7 @@ namespace GalveRix.Analysis;
 /// action of the beams over the removed column is not modelled.
 public static class ChronoFrameCollapse
 {
-    private static double Pos(JsonNode? node, double fallback) =>
+    private static double Positive(JsonNode? node, double fallback) =>
         node is JsonValue v && v.TryGetValue(out double d) && d > 0 ? d : fallback;
 
     public static Translation Translate(FeaProject project, int? studyId)
@@ -39,15 +39,15 @@ public static class ChronoFrameCollapse
         var request = new JsonObject
         {
             ["procedure"] = (string?)collapse["procedure"] == "static" ? "static" : "dynamic",
-            ["rampFraction"] = Pos(collapse["rampFraction"], 0.1),
-            ["damping"] = Pos(collapse["damping"], 0.05),
-            ["periods"] = Pos(collapse["periods"], 6),
-            ["limit"] = Pos(collapse["limit"], 0.1),
-            ["steps"] = Pos(collapse["steps"], 40),
-            ["maxSteps"] = Pos(collapse["maxSteps"], 3000),
+            ["rampFraction"] = Positive(collapse["rampFraction"], 0.1),
+            ["damping"] = Positive(collapse["damping"], 0.05),
+            ["periods"] = Positive(collapse["periods"], 6),
+            ["limit"] = Positive(collapse["limit"], 0.1),
+            ["steps"] = Positive(collapse["steps"], 40),
+            ["maxSteps"] = Positive(collapse["maxSteps"], 3000),
             ["scenarios"] = scenarios.DeepClone(),
         };
-        if (Pos(collapse["omega"], 0) > 0) request["omega"] = Pos(collapse["omega"], 0); // override
+        if (Positive(collapse["omega"], 0) > 0) request["omega"] = Positive(collapse["omega"], 0); // override
         input["collapse"] = request;
 
         // Plastic hinges at the members that have a plastic capacity.
@@ -60,7 +60,7 @@ public static class ChronoFrameCollapse
             warnings.Add("Chrono's frame collapse uses small-displacement beams with P-Δ: catenary (tie) action of the beams over the removed column is not modelled, so the capacity is the flexural one (conservative). The OpenSees solver models it.");
         if (options.Fiber?["walls"] != null)
             warnings.Add("Chrono models the walls as elastic shells: their fibre (MVLEM) panels need the OpenSees solver.");
-        if (Pos(collapse["rampFraction"], 0.1) > 0.1)
+        if (Positive(collapse["rampFraction"], 0.1) > 0.1)
             warnings.Add("The column is removed over more than a tenth of the vertical period: GSA 2016 and UFC 4-023-03 ask for at most a tenth.");
 
         return baseTranslation with { Warnings = warnings, Study = info };

@@ -71,12 +71,12 @@ public static class ChronoFrameHinges
             if (prof.Shape is "Rectangle" or "Circle" && mat != null && mat.E < 1e11)
             { skipped.Add(prof.Name + " (concrete without reinforcement: design it, or give the study its fibre sections)"); return null; }
             double fy = PushoverTranslator.YieldStrength(mat?.Grade, fyDefault);
-            string label0 = $"profile:{prof.Name}:{fy}";
-            if (sectionIndex.TryGetValue(label0, out int idx0)) return idx0;
-            var cap0 = SectionCapacity.SteelProfile(prof.Shape, prof.Dims, fy);
-            if (cap0 == null) { skipped.Add(prof.Name + " (" + prof.Shape + ")"); return null; } // no capacity model
-            sections.Add(cap0.ToJson(prof.Name));
-            return sectionIndex[label0] = sections.Count - 1;
+            string profileLabel = $"profile:{prof.Name}:{fy}";
+            if (sectionIndex.TryGetValue(profileLabel, out int profileIndex)) return profileIndex;
+            var profileCap = SectionCapacity.SteelProfile(prof.Shape, prof.Dims, fy);
+            if (profileCap == null) { skipped.Add(prof.Name + " (" + prof.Shape + ")"); return null; } // no capacity model
+            sections.Add(profileCap.ToJson(prof.Name));
+            return sectionIndex[profileLabel] = sections.Count - 1;
         }
         void addEnd(FeaElement e, int end, bool mid)
         {

@@ -50,20 +50,20 @@ public static class OpenSeesCollapse
         if (o.Fiber["hinges"] is JsonObject hingesBlock && hingesBlock.Count > 0) frame["hinges"] = hingesBlock.DeepClone();
         OpenSeesRunner.CopyFiberExtras(o.Fiber, frame);
         t.Input["framePushover"] = frame;
-        var cp = new JsonObject
+        var request = new JsonObject
         {
             ["procedure"] = collapse["procedure"]?.GetValue<string>() == "static" ? "static" : "dynamic",
-            ["rampFraction"] = Pos(collapse["rampFraction"], 0.1), ["damping"] = Pos(collapse["damping"], 0.05),
-            ["periods"] = Pos(collapse["periods"], 6), ["limit"] = Pos(collapse["limit"], 0.10),
-            ["steps"] = Pos(collapse["steps"], 40), ["maxSteps"] = Pos(collapse["maxSteps"], 3000),
+            ["rampFraction"] = Positive(collapse["rampFraction"], 0.1), ["damping"] = Positive(collapse["damping"], 0.05),
+            ["periods"] = Positive(collapse["periods"], 6), ["limit"] = Positive(collapse["limit"], 0.10),
+            ["steps"] = Positive(collapse["steps"], 40), ["maxSteps"] = Positive(collapse["maxSteps"], 3000),
             ["scenarios"] = scenarios.DeepClone()
         };
-        if (collapse["omega"] is { } om && om.GetValue<double>() > 0) cp["omega"] = om.GetValue<double>();
-        if (collapse["catenary"] is { } ca && !ca.GetValue<bool>()) cp["catenary"] = false;
-        t.Input["collapse"] = cp;
+        if (collapse["omega"] is { } om && om.GetValue<double>() > 0) request["omega"] = om.GetValue<double>();
+        if (collapse["catenary"] is { } ca && !ca.GetValue<bool>()) request["catenary"] = false;
+        t.Input["collapse"] = request;
 
         var warnings = t.Warnings.ToList();
-        if (Pos(collapse["rampFraction"], 0.1) > 0.1)
+        if (Positive(collapse["rampFraction"], 0.1) > 0.1)
             warnings.Add("The column is removed over more than a tenth of the vertical period: GSA 2016 and UFC 4-023-03 ask for at most a tenth.");
         return t with { Warnings = warnings, Study = info };
     }
@@ -77,7 +77,7 @@ public static class OpenSeesCollapse
         return input;
     }
 
-    private static double Pos(JsonNode? n, double fallback) => n is not null && n.GetValue<double>() > 0 ? n.GetValue<double>() : fallback;
+    private static double Positive(JsonNode? n, double fallback) => n is not null && n.GetValue<double>() > 0 ? n.GetValue<double>() : fallback;
 
     /// <summary>
     /// Runs the progressive-collapse study: each removal scenario is its own
@@ -113,7 +113,7 @@ public static class OpenSeesCollapse
 
         var first = results.First(r => r != null)!;
         var frames = new JsonArray();
-        var done2 = new JsonArray();
+        var scenarioOut = new JsonArray();
         var warnings = new JsonArray();
         var log = new JsonArray();
         double total = 0;
@@ -123,7 +123,7 @@ public static class OpenSeesCollapse
             var r = results[i];
             if (r == null)
             {
-                done2.Add(new JsonObject { ["name"] = name, ["ok"] = false, ["message"] = failures[i],
+                scenarioOut.Add(new JsonObject { ["name"] = name, ["ok"] = false, ["message"] = failures[i],
                     ["node"] = scenarios[i]!["node"]?.DeepClone(), ["elements"] = scenarios[i]!["elements"]?.DeepClone() });
                 warnings.Add($"{name}: {failures[i]}");
                 continue;
@@ -138,7 +138,7 @@ public static class OpenSeesCollapse
                 fo["label"] = name + " · " + fo["label"]?.GetValue<string>();
                 frames.Add(fo);
             }
-            done2.Add(fc);
+            scenarioOut.Add(fc);
             foreach (var x in (r["warnings"] as JsonArray) ?? new JsonArray()) warnings.Add($"{name}: {x?.GetValue<string>()}");
             foreach (var l in (r["log"] as JsonArray) ?? new JsonArray()) { if (log.Count < 12) log.Add(l?.GetValue<string>()); }
             total += r["stats"]?["ms"]?.GetValue<double>() ?? 0;
@@ -155,7 +155,7 @@ public static class OpenSeesCollapse
             ["procedure"] = translation.Input["collapse"]!["procedure"]!.DeepClone(),
             ["damping"] = translation.Input["collapse"]!["damping"]!.DeepClone(),
             ["rampFraction"] = translation.Input["collapse"]!["rampFraction"]!.DeepClone(),
-            ["scenarios"] = done2
+            ["scenarios"] = scenarioOut
         };
         obj["warnings"] = warnings;
         obj["log"] = log;

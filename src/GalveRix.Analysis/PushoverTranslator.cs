@@ -62,19 +62,19 @@ public static class PushoverTranslator
                     int cur = first.Element.Nodes[0] == start ? first.Element.Nodes[1] : first.Element.Nodes[0]; chain.Add(cur);
                     while (!(GeomEnd(cur) || byNode[cur].Count != 2))
                     {
-                        var nxt = byNode[cur].FirstOrDefault(c => !used.Contains(c.Element.Id)); if (nxt == null) break;
-                        used.Add(nxt.Element.Id); unit.Add(nxt);
-                        cur = nxt.Element.Nodes[0] == cur ? nxt.Element.Nodes[1] : nxt.Element.Nodes[0]; chain.Add(cur);
+                        var next = byNode[cur].FirstOrDefault(c => !used.Contains(c.Element.Id)); if (next == null) break;
+                        used.Add(next.Element.Id); unit.Add(next);
+                        cur = next.Element.Nodes[0] == cur ? next.Element.Nodes[1] : next.Element.Nodes[0]; chain.Add(cur);
                     }
                     var prof = unit[0].Profile;
                     double dOut = prof.Dims[0], t = prof.Dims[1];
-                    double fuUnit = YieldStrength(materials.GetValueOrDefault(unit[0].Element.Material)?.Grade, fy);
+                    double fyUnit = YieldStrength(materials.GetValueOrDefault(unit[0].Element.Material)?.Grade, fy);
                     double area = Math.PI / 4 * (dOut * dOut - Math.Pow(dOut - 2 * t, 2));
                     double zp = (Math.Pow(dOut, 3) - Math.Pow(dOut - 2 * t, 3)) / 6;
                     var c0 = Pos(chain[0]); var c1 = Pos(chain[^1]);
                     double unitLength = Math.Sqrt((c1.x - c0.x) * (c1.x - c0.x) + (c1.y - c0.y) * (c1.y - c0.y) + (c1.z - c0.z) * (c1.z - c0.z));
                     int mid = unit.Count / 2, midNode = chain[mid];
-                    var joint = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fuUnit * zp, ["Np"] = fuUnit * area,
+                    var joint = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fyUnit * zp, ["Np"] = fyUnit * area,
                         ["startEnd"] = unit[0].Element.Nodes[0] == chain[0] ? 0 : 1, ["endEnd"] = unit[^1].Element.Nodes[1] == chain[^1] ? 1 : 0,
                         ["midHinge"] = unit.Count >= 2 && !((options.MidSpanHinges ?? true) == false), ["midEnd"] = unit.Count >= 2 && unit[mid].Element.Nodes[0] == midNode ? 0 : 1,
                         ["length"] = unitLength };

@@ -99,20 +99,20 @@ public static class SectionCapacity
     public static PmTable? FromFiberSection(JsonNode s)
     {
         var kind = s["kind"]?.GetValue<string>() ?? "rect";
-        var b = Q(s["b"]);
-        var h = Q(s["h"], b);
-        var fy = Q(s["fy"], 400e6);
+        var b = Num(s["b"]);
+        var h = Num(s["h"], b);
+        var fy = Num(s["fy"], 400e6);
         if (s["steel"] is JsonObject st && (kind == "I" || kind == "box" || kind == "pipe"))
         {
-            var d = kind == "I" ? [h, b, Q(st["tw"]), Q(st["tf"])]
-                  : kind == "box" ? [b, h, Q(st["t"], Q(st["tw"]))]
-                  : new[] { b > 0 ? b : h, Q(st["t"], Q(st["tw"])) };
+            var d = kind == "I" ? [h, b, Num(st["tw"]), Num(st["tf"])]
+                  : kind == "box" ? [b, h, Num(st["t"], Num(st["tw"]))]
+                  : new[] { b > 0 ? b : h, Num(st["t"], Num(st["tw"])) };
             return SteelProfile(kind == "I" ? "I-Section" : kind == "box" ? "Box" : "Pipe", d, fy);
         }
 
         var bars = (s["bars"] as JsonArray ?? [])
             .Select(q => q as JsonArray).Where(q => q is { Count: >= 3 })
-            .Select(q => (y: Q(q![0]), z: Q(q[1]), a: Q(q[2])))
+            .Select(q => (y: Num(q![0]), z: Num(q[1]), a: Num(q[2])))
             .Where(q => q.a > 0).ToList();
         if (bars.Count == 0 || b <= 0) return null;
 
@@ -123,7 +123,7 @@ public static class SectionCapacity
             Plate(f, -b / 2, b / 2, -h / 2, h / 2, 40, false);
             if (s["flange"] is JsonObject fl)
             {
-                var bf = Q(fl["bf"]); var hf = Math.Min(Q(fl["hf"]), h);
+                var bf = Num(fl["bf"]); var hf = Math.Min(Num(fl["hf"]), h);
                 if (bf > b && hf > 0)
                 {
                     Plate(f, -bf / 2, -b / 2, h / 2 - hf, h / 2, 20, false);
@@ -133,7 +133,7 @@ public static class SectionCapacity
         }
         foreach (var (y, z, a) in bars) f.Add(new Fibre(y, z, 0, 0, a, true));
 
-        return Reinforced(f, Q(s["fc"], 30e6), fy, Q(s["Es"], 200e9));
+        return Reinforced(f, Num(s["fc"], 30e6), fy, Num(s["Es"], 200e9));
     }
 
     // ------------------------------------------------------------ solvers
@@ -258,11 +258,11 @@ public static class SectionCapacity
         var w = y1 - y0; var h = z1 - z0;
         if (w <= 0 || h <= 0) return;
         var k = Math.Max(w, h);
-        var nz = Math.Clamp((int)Math.Ceiling(max * w / k), 4, max);
-        var ny = Math.Clamp((int)Math.Ceiling(max * h / k), 4, max);
-        var dy = w / nz; var dz = h / ny;
-        for (var i = 0; i < nz; i++)
-            for (var j = 0; j < ny; j++)
+        var ny = Math.Clamp((int)Math.Ceiling(max * w / k), 4, max);
+        var nz = Math.Clamp((int)Math.Ceiling(max * h / k), 4, max);
+        var dy = w / ny; var dz = h / nz;
+        for (var i = 0; i < ny; i++)
+            for (var j = 0; j < nz; j++)
                 f.Add(new Fibre(y0 + (i + 0.5) * dy, z0 + (j + 0.5) * dz, dy, dz, dy * dz, steel));
     }
 
@@ -297,6 +297,6 @@ public static class SectionCapacity
         }
     }
 
-    internal static double Q(JsonNode? n, double fallback = 0) =>
+    internal static double Num(JsonNode? n, double fallback = 0) =>
         n is JsonValue v && v.TryGetValue<double>(out var d) ? d : fallback;
 }
