@@ -6,11 +6,8 @@ namespace GalveRix.Analysis;
 /// Reads and writes hydrodynamic HDF5 files through the native solver library.
 public static class Bemio
 {
-    public static string Read(string path) => Safe(() =>
-    {
-        var resolved = ChronoNative.BemioRead(OffshoreTranslator.ResolveHydroFile(path) ?? path);
-        return resolved;
-    });
+    public static string Read(string path) =>
+        Safe(() => ChronoNative.BemioRead(OffshoreTranslator.ResolveHydroFile(path) ?? path));
 
     public static string Write(string json)
     {

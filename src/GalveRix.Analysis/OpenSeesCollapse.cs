@@ -161,7 +161,7 @@ public static class OpenSeesCollapse
         obj["log"] = log;
         obj["solver"] = first["solver"]?.DeepClone();
         obj["stats"] = (first["stats"]?.DeepClone() as JsonObject) ?? new JsonObject();
-        (obj["stats"]!)["ms"] = total;
+        obj["stats"]!["ms"] = total;
         return obj.ToJsonString();
     }
 }

@@ -76,7 +76,7 @@ public static class PushoverTranslator
                     int mid = unit.Count / 2, midNode = chain[mid];
                     var joint = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fyUnit * zp, ["Np"] = fyUnit * area,
                         ["startEnd"] = unit[0].Element.Nodes[0] == chain[0] ? 0 : 1, ["endEnd"] = unit[^1].Element.Nodes[1] == chain[^1] ? 1 : 0,
-                        ["midHinge"] = unit.Count >= 2 && !((options.MidSpanHinges ?? true) == false), ["midEnd"] = unit.Count >= 2 && unit[mid].Element.Nodes[0] == midNode ? 0 : 1,
+                        ["midHinge"] = unit.Count >= 2 && options.MidSpanHinges != false, ["midEnd"] = unit.Count >= 2 && unit[mid].Element.Nodes[0] == midNode ? 0 : 1,
                         ["length"] = unitLength };
                     memberArray.Add(joint);
                     if (a0 > 0 && unit.Count >= 2 && unitLength > 0)
@@ -103,7 +103,7 @@ public static class PushoverTranslator
             }
         }
         if (bowed > 0) warnings.Add($"Pushover: bow imperfections of L·{a0:G3} applied to {bowed} members (ISO 19902 §12.4).");
-        var j = new JsonObject { ["members"] = memberArray, ["midSpan"] = !((options.MidSpanHinges ?? true) == false), ["pattern"] = options.PushoverPattern ?? "wave" };
+        var j = new JsonObject { ["members"] = memberArray, ["midSpan"] = options.MidSpanHinges != false, ["pattern"] = options.PushoverPattern ?? "wave" };
         if (dynamic) { j.Remove("pattern"); return j; } // dynamic: no Pushover load pattern
         if (options.PushoverPattern == "point" && options.PointLoad is { Node: > 0 } pl)
             j["pointLoads"] = new JsonArray(new JsonObject { ["node"] = pl.Node, ["f"] = new JsonArray(pl.Force.Select(x => (JsonNode)x).ToArray()) });
