@@ -3,9 +3,9 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static GalveRix.Analysis.OpenSeesExport.Tcl;
 
-namespace GalveRix.Analysis {
+namespace GalveRix.Analysis;
+
 /// <summary>
 /// Jacket gravity and pushover in OpenSees. The model is written once: nodes, supports, rigid
 /// links, steel members as fibre cross-sections, trusses or elastic beams, and the pile soil
@@ -336,5 +336,4 @@ public static partial class OpenSeesJacket
                 P(t[i + 3]), P(t[i + 4]), P(t[i + 5]), P(t[i + 6]) };
         return res;
     }
-}
 }
