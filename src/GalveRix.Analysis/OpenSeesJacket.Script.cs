@@ -49,14 +49,14 @@ public static partial class OpenSeesJacket
                         staticMats[(e.Fy, e.Mat.E)] = fiberMat;
                         sb.AppendLine(OpenSeesRunner.SteelMaterial("steelModel", fiberMat, e.Fy, e.Mat.E, OpenSeesRunner.P("steelHardening", 0.01)));
                     }
-                    var (outer, tube) = Pipe(e.Prof);
-                    var ss = (outer, tube, e.Fy, e.Mat.E, e.Kind);
+                    var (outer, wall) = Pipe(e.Prof);
+                    var ss = (outer, wall, e.Fy, e.Mat.E, e.Kind);
                     if (!sects.TryGetValue(ss, out var st))
                     {
                         int s = sects.Count + 1;
                         st = (s, s);
                         sects[ss] = st;
-                        double ro = outer / 2, ri = Math.Max(0.0, ro - tube), J = Math.PI / 2.0 * (Math.Pow(ro, 4) - Math.Pow(ri, 4));
+                        double ro = outer / 2, ri = Math.Max(0.0, ro - wall), J = Math.PI / 2.0 * (Math.Pow(ro, 4) - Math.Pow(ri, 4));
                         sb.AppendLine($"section Fiber {s} -GJ {F(G * J)} {{");
                         sb.AppendLine($"  patch circ {fiberMat} {OpenSeesRunner.PI("fiberCircSectors", 16)} {OpenSeesRunner.PI("jacketTubeRings", 2)} 0 0 {F(ri)} {F(ro)} 0 360");
                         sb.AppendLine("}");

@@ -11,10 +11,10 @@ namespace GalveRix.Analysis
     public static partial class OpenSeesJacket
     {
         internal static string TimeHistoryScript(JModel m, NodalLoads permanent, JacketOptions o, StudyOptions so,
-                                                 (string, double, double[]) rec, out int steps)
+                                                 (string Name, double Dt, double[] Accel) rec, out int steps)
         {
             var b = new StringBuilder();
-            b.AppendLine($"# FEA jacket earthquake: {rec.Item1}");
+            b.AppendLine($"# FEA jacket earthquake: {rec.Name}");
             WriteModel(b, m, out List<int> _);
 
             // Nodal masses, with the rotational inertias taken as OpenSeesRunner.P("rotInertia") times the
@@ -40,9 +40,9 @@ namespace GalveRix.Analysis
             double tail = so.ThTail is double tl && tl >= 0 ? tl : 5.0;
             double limit = so.ThDriftLimit is double dl && dl > 0 ? dl : 0.1;
             int subSteps = so.ThSubSteps is int ss && ss > 0 ? ss : 1;
-            double dt = rec.Item2;
+            double dt = rec.Dt;
 
-            steps = (int)Math.Ceiling((rec.Item3.Length * dt + tail) / dt);
+            steps = (int)Math.Ceiling((rec.Accel.Length * dt + tail) / dt);
             int sample = Math.Max(1, (int)Math.Ceiling(steps / 2000.0));
             int stateEvery = Math.Max(1, (int)Math.Ceiling(steps / 250.0));
             int frameEvery = Math.Max(1, (int)Math.Ceiling(steps / 20.0));

@@ -76,7 +76,7 @@ public static partial class OpenSeesJacket
     /// <summary>The ground-motion records from the study options: name, time step and the
     /// ground acceleration per step. Records without a positive time step or with fewer than
     /// two steps are skipped.</summary>
-    internal static List<(string Name, double Dt, double[] G)> Records(StudyOptions? o)
+    internal static List<(string Name, double Dt, double[] Accel)> Records(StudyOptions? o)
     {
         if (o?.ThRecords is not JsonArray arr) return new();
         return arr.OfType<JsonObject>().Select(r =>

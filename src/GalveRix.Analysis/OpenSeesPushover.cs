@@ -9,17 +9,17 @@ public static class OpenSeesPushover
 {
     public static Translation Translate(FeaProject project, int? studyId)
     {
-        var s = ModelTranslator.FindStudy(project, "FramePushover", studyId);
-        if (s is null) return new Translation(new JsonObject(), new[] { "The model has no Frame Pushover study." }, Array.Empty<string>(), new StudyInfo(null, "Frame pushover", "FramePushover"));
+        var study = ModelTranslator.FindStudy(project, "FramePushover", studyId);
+        if (study is null) return new Translation(new JsonObject(), new[] { "The model has no Frame Pushover study." }, Array.Empty<string>(), new StudyInfo(null, "Frame pushover", "FramePushover"));
 
-        var study = new StudyInfo(s.Id, s.Name, "FramePushover");
-        var tr = ModelTranslator.Translate(project, "Static", s.Id);
+        var info = new StudyInfo(study.Id, study.Name, "FramePushover");
+        var tr = ModelTranslator.Translate(project, "Static", study.Id);
         var errors = tr.Errors.ToList();
-        var o = s.Options ?? new StudyOptions();
+        var o = study.Options ?? new StudyOptions();
         var sections = o.Fiber?["sections"] as JsonArray;
         if (sections is null || sections.Count == 0)
             if (o.Fiber?["walls"] is null) errors.Add("The frame pushover has no fibre sections: design the RC beams and columns (RC Beams, RC Columns) or give the steel members I, box or pipe profiles.");
-        if (errors.Count > 0) return tr with { Errors = errors, Study = study };
+        if (errors.Count > 0) return tr with { Errors = errors, Study = info };
 
         var input = tr.Input;
         input["analysis"] = "framepushover";
@@ -51,6 +51,6 @@ public static class OpenSeesPushover
         if (o.Fiber["bridge"] is JsonObject br) input["framePushover"]!["bridge"] = br.DeepClone();
         if (o.Fiber["controlNode"] is JsonValue cn && cn.TryGetValue(out int controlNode)) input["framePushover"]!["controlNode"] = controlNode;
         OpenSeesRunner.CopyFiberExtras(o.Fiber, input["framePushover"]!.AsObject());
-        return tr with { Study = study };
+        return tr with { Study = info };
     }
 }
