@@ -70,17 +70,17 @@ public static class ApiPileSprings
         return 34.0e6;
     }
 
-    static readonly (string Name, double Phi, double K, double Qk, double Fmax)[] SandClasses =
+    static readonly (string Name, double Delta, double FMax, double Nq, double QMax)[] SandClasses =
     {
         ("very loose", 15, 47800, 8, 1.9e6), ("loose", 20, 67000, 12, 2.9e6), ("medium", 25, 81300, 20, 4.8e6),
         ("dense", 30, 95700, 40, 9.6e6), ("very dense", 35, 114800, 50, 1.2e7),
     };
 
-    public static (double Phi, double K, double Qk, double Fmax) SandClass(SoilLayer l)
+    public static (double Delta, double FMax, double Nq, double QMax) SandClass(SoilLayer l)
     {
         var hit = SandClasses.FirstOrDefault(k => k.Name == l.Density);
         if (hit.Name == null) hit = SandClasses[Math.Clamp((int)Math.Round(((l.Phi ?? 30) - 20) / 5), 0, 4)];
-        return (hit.Phi, hit.K, hit.Qk, hit.Fmax);
+        return (hit.Delta, hit.FMax, hit.Nq, hit.QMax);
     }
     public static (int Type, double Ult, double Y50) PY(IReadOnlyList<SoilLayer> layers, double z, double D, bool cyclic)
     {
@@ -125,8 +125,8 @@ public static class ApiPileSprings
             return (psi * cu, OpenSeesRunner.P("pileTzClay", 0.0031) * D);                   // API Eq. 39
         }
 
-        var (phi, K, _, _) = SandClass(l);
-        return (Math.Min(OpenSeesRunner.P("pileSandK", SandK) * pv * Math.Tan(phi * Math.PI / 180), K), OpenSeesRunner.P("pileTzSand", 0.0254 / 3));  // API Eq. 38
+        var (delta, fMax, _, _) = SandClass(l);
+        return (Math.Min(OpenSeesRunner.P("pileSandK", SandK) * pv * Math.Tan(delta * Math.PI / 180), fMax), OpenSeesRunner.P("pileTzSand", 0.0254 / 3));  // API Eq. 38
     }
 
     public static double QZ(IReadOnlyList<SoilLayer> layers, double z)
@@ -134,8 +134,8 @@ public static class ApiPileSprings
         var l = LayerAt(layers, z);
         if (l == null || z <= 0) return 0;
         if (l.Type == "clay") return 9 * Cu(layers, z);                                     // API Eq. 42
-        var (_, _, qk, fmax) = SandClass(l);                                                // API Eq. 37
-        return Math.Min(qk * SigmaV(layers, z), fmax);
+        var (_, _, nq, qMax) = SandClass(l);                                                // API Eq. 37
+        return Math.Min(nq * SigmaV(layers, z), qMax);
     }
 
     static string D(double x) => OpenSeesRunner.D(x);
