@@ -17,19 +17,19 @@ public static class ChronoFrameHinges
         if (beams.Count == 0) return null;
         double fyDefault = o.Fy is > 0 and var fy ? fy : 355e6;
 
-        // model side: curve sources and their beams, so a beam and its fibre twin check as one
+        // model side: the materials and profiles by name, the curves by id
         var materials = p.Materials.GroupBy(m => m.Name).ToDictionary(g => g.Key, g => g.First());
         var profiles = p.Profiles.GroupBy(x => x.Name).ToDictionary(g => g.Key, g => g.First());
         var curves = p.Geometry.Curves.ToDictionary(c => c.Id);
 
-        // fibre side: the fibre_section hands the group a ready profile per member
+        // fibre side: the study's fibre section of each element that has one
         var fiberOf = new Dictionary<int, (int section, JsonNode spec)>();      // element → (fibre section index, spec)
         var secs = ((o.Fiber?["sections"]) as JsonArray) ?? new JsonArray();
         for (int k = 0; k < secs.Count; k++)
             foreach (var e in (secs[k]?["elements"] as JsonArray) ?? new JsonArray())
                 if (e is JsonValue v && v.TryGetValue<int>(out var id)) fiberOf.TryAdd(id, (k, secs[k]!));
 
-        // the beam elements the extract carries
+        // the beam elements the input carries
         var candidate = p.Mesh.Elements.Where(e => e.Type == "Beam" && beams.ContainsKey(e.Id)).ToList();
         // node → the curves (or, for un-swept elements, the negative element ids) of the bars that meet there
         var curvesAt = new Dictionary<int, HashSet<int>>();
