@@ -5,7 +5,8 @@ using static GalveRix.Analysis.OpenSeesRunner;
 namespace GalveRix.Analysis;
 
 /// <summary>
-/// Jacket two-way pushover: turns finished direction runs into result JSON and displaced-shape frames.
+/// Jacket results: turns finished push-over direction runs into result JSON, and the recorded steps of
+/// either study into displaced-shape frames.
 /// </summary>
 public static partial class OpenSeesJacket
 {
