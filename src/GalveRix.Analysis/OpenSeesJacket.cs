@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace GalveRix.Analysis;
 
 /// <summary>
-/// The jacket-design studies: a static push-over and a transient wave history.
+/// The jacket-design studies: a static push-over and an earthquake time history.
 /// </summary>
 public static partial class OpenSeesJacket
 {
@@ -143,7 +143,7 @@ public static partial class OpenSeesJacket
 
     /// <summary>
     /// Run a jacket study: build the model, take the loads from Chrono when there is a regular
-    /// design wave (otherwise the self-weight and point loads), then the push-over or the wave history.
+    /// design wave (otherwise the self-weight and point loads), then the push-over or the earthquake time history.
     /// </summary>
     public static string Run(FeaProject p, string studyType, int? studyId, Translation translation,
         Action<double, string> report, CancellationToken ct)
