@@ -20,14 +20,14 @@ public static partial class OpenSeesJacket
         if (!ChronoNative.TryLoad(out string why))
             throw new InvalidOperationException("The jacket studies take the wave and buoyancy loads from the Chrono solver, which is not available (" + why + ").");
 
-        FeaProject a = FeaProject.Parse(JsonSerializer.Serialize(p, FeaProject.Json));
-        List<int> ground = a.Mesh.Elements.Where(el => el.Type == "Spring").SelectMany(el => el.Nodes).Distinct().ToList();
-        a.Constraints = [new FeaConstraint { Id = 1, Type = "Fixed", Targets = ground }];
-        a.RigidLinks = [];
-        a.Mesh.Elements.RemoveAll(el => el.Type == "Spring");
-        OffshoreSettings off = a.Offshore;
+        FeaProject copy = FeaProject.Parse(JsonSerializer.Serialize(p, FeaProject.Json));
+        List<int> ground = copy.Mesh.Elements.Where(el => el.Type == "Spring").SelectMany(el => el.Nodes).Distinct().ToList();
+        copy.Constraints = [new FeaConstraint { Id = 1, Type = "Fixed", Targets = ground }];
+        copy.RigidLinks = [];
+        copy.Mesh.Elements.RemoveAll(el => el.Type == "Spring");
+        OffshoreSettings off = copy.Offshore;
         off.Bodies = [];
-        foreach (FeaCurve curve in a.Geometry.Curves.Where(cv => cv.Offshore?.Pile == true))
+        foreach (FeaCurve curve in copy.Geometry.Curves.Where(cv => cv.Offshore?.Pile == true))
         {
             curve.Offshore.Pile = false;
             curve.Offshore.Wet = false;
@@ -50,25 +50,25 @@ public static partial class OpenSeesJacket
         };
         if (environmental)
         {
-            for (int y = 0; y < headings.Count; y++)
+            for (int k = 0; k < headings.Count; k++)
             {
                 cases.Add(new DesignCase
                 {
-                    Id = y + 2,
-                    Name = $"{headings[y]:0.#}°",
+                    Id = k + 2,
+                    Name = $"{headings[k]:0.#}°",
                     Category = "extreme",
                     SeaState = sea.Id,
-                    Heading = headings[y],
+                    Heading = headings[k],
                     CurrentFactor = designCase?.CurrentFactor ?? 1,
                     WindSpeed = designCase?.WindSpeed ?? off.Wind?.Speed,
-                    WindHeading = headings[y],
+                    WindHeading = headings[k],
                     PermanentFactor = 0,
                     EnvironmentalFactor = 1,
                 });
             }
         }
         off.DesignCases = cases;
-        a.Studies =
+        copy.Studies =
         [
             new FeaStudy
             {
@@ -77,13 +77,13 @@ public static partial class OpenSeesJacket
             },
         ];
 
-        Translation translation = ModelTranslator.Translate(a, "Wave", 1, null);
+        Translation translation = ModelTranslator.Translate(copy, "Wave", 1, null);
         if (translation.Errors.Count > 0)
             throw new InvalidOperationException(string.Join(" ", translation.Errors.Take(4)));
 
         string json;
         using (ct.Register(ChronoNative.Cancel))
-            json = ChronoNative.Run(translation.Input.ToJsonString(), (f, s) => report(f, s));
+            json = ChronoNative.Run(translation.Input.ToJsonString(), report);
         ct.ThrowIfCancellationRequested();
 
         string? dump = Environment.GetEnvironmentVariable("FEA_JACKET_DUMP");
