@@ -285,7 +285,7 @@ public static partial class OpenSeesJacket
             if (f >= 0) continue;
             var hit = ld.Targets.Where(m.Pos.ContainsKey).ToList();
             if (hit.Count == 0) continue;
-            var total = -f / 9.81 / (ld.IsTotal ? hit.Count : 1);
+            var total = -f / LoadCases.SelfWeightGravity / (ld.IsTotal ? hit.Count : 1);
             foreach (var n in hit) Add(n, total, total, total);
         }
     }
