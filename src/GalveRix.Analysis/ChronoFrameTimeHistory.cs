@@ -206,21 +206,21 @@ public static class ChronoFrameTimeHistory
 
         var results = new JsonObject?[jobs.Count];
         string? firstError = null;
-        for (int w = 0; w < jobs.Count; w++)
+        for (int k = 0; k < jobs.Count; k++)
         {
             ct.ThrowIfCancellationRequested();
-            (int rec, double scale, _) = jobs[w];
+            (int rec, double scale, _) = jobs[k];
             var input = (JsonObject)baseTranslation.Input.DeepClone();
             JsonObject th = input["timeHistory"]!.AsObject();
             SetMotion(th, records[rec], scale, Components(records[rec], o));
-            if (w != main) th["summaryOnly"] = true;
+            if (k != main) th["summaryOnly"] = true;
             if (timeLimit > 0) th["timeLimit"] = timeLimit;
-            int index = w, count = jobs.Count;
+            int index = k, count = jobs.Count;
             JsonObject result = JsonNode.Parse(solve(input, (f, stage) =>
                 report?.Invoke(0.02 + 0.96 * (index + Math.Clamp(f, 0, 1)) / count,
                     $"{solver} · {what} · run {index + 1} of {count} · {stage}"), ct))!.AsObject();
             if (result["cancelled"]?.GetValue<bool>() ?? false) throw new OperationCanceledException();
-            if (result["ok"]?.GetValue<bool>() ?? false) results[w] = result;
+            if (result["ok"]?.GetValue<bool>() ?? false) results[k] = result;
             else firstError ??= result["message"]?.GetValue<string>() ?? $"{solver} failed.";
         }
         if (results.All(r => r is null)) return Failure(firstError ?? $"{solver} failed.");

@@ -89,13 +89,13 @@ public static class PushoverTranslator
                         double nl = Math.Sqrt(nx * nx + ny * ny);
                         if (nl < 1e-6) { nx = 1; ny = 0; nz = 0; nl = 1; } // column along z: bow in x
                         nx /= nl; ny /= nl;
-                        for (int t2 = 1; t2 < chain.Count - 1; t2++)
+                        for (int k = 1; k < chain.Count - 1; k++)
                         {
-                            var pn = Pos(chain[t2]);
+                            var pn = Pos(chain[k]);
                             double s = ((pn.x - c0.x) * ux + (pn.y - c0.y) * uy + (pn.z - c0.z) * uz) / unitLength;
                             double dev = a0 * unitLength * Math.Sin(Math.PI * Math.Clamp(s, 0, 1));
-                            var n = nodes[chain[t2]];
-                            nodes[chain[t2]] = new FeaNode { Id = n.Id, X = pn.x + dev * nx, Y = pn.y + dev * ny, Z = pn.z + dev * nz };
+                            var n = nodes[chain[k]];
+                            nodes[chain[k]] = new FeaNode { Id = n.Id, X = pn.x + dev * nx, Y = pn.y + dev * ny, Z = pn.z + dev * nz };
                         }
                         bowed++;
                     }
