@@ -134,15 +134,15 @@ public static partial class OpenSeesJacket
             {
                 case "PK" when t.Length >= 5:
                 {
-                    var v = (int.Parse(t[2], CultureInfo.InvariantCulture), P(t[3]), P(t[4]));
+                    var v = (int.Parse(t[2], CultureInfo.InvariantCulture), ParseDouble(t[3]), ParseDouble(t[4]));
                     if (t[1] == "deck") Deck = v; else if (t[1] == "shear") Shear = v;
                     return true;
                 }
                 case "PP" when t.Length >= 5:
-                    Piles[int.Parse(t[1], CultureInfo.InvariantCulture)] = (P(t[2]), P(t[3]), P(t[4])); return true;
+                    Piles[int.Parse(t[1], CultureInfo.InvariantCulture)] = (ParseDouble(t[2]), ParseDouble(t[3]), ParseDouble(t[4])); return true;
                 case "PE" when t.Length >= 5:
                     Events[(int.Parse(t[2], CultureInfo.InvariantCulture), t[1])] =
-                        (int.Parse(t[3], CultureInfo.InvariantCulture), P(t[4])); return true;
+                        (int.Parse(t[3], CultureInfo.InvariantCulture), ParseDouble(t[4])); return true;
             }
             return false;
         }

@@ -155,13 +155,13 @@ public static partial class OpenSeesJacket
             switch (t[0])
             {
                 case "G":
-                    r.Ref0 = new[] { P(t[1]), P(t[2]), P(t[3]) };
+                    r.Ref0 = new[] { ParseDouble(t[1]), ParseDouble(t[2]), ParseDouble(t[3]) };
                     r.Ref.Add(new double[3]);
                     break;
                 case "S":
                     r.Steps.Add(int.Parse(t[1], System.Globalization.CultureInfo.InvariantCulture));
-                    r.Lambda.Add(P(t[2]));
-                    r.Ref.Add(new[] { P(t[3]) - r.Ref0[0], P(t[4]) - r.Ref0[1], P(t[5]) - r.Ref0[2] });
+                    r.Lambda.Add(ParseDouble(t[2]));
+                    r.Ref.Add(new[] { ParseDouble(t[3]) - r.Ref0[0], ParseDouble(t[4]) - r.Ref0[1], ParseDouble(t[5]) - r.Ref0[2] });
                     break;
                 case "N": r.State[int.Parse(t[1], System.Globalization.CultureInfo.InvariantCulture)] = ParseState(t); break;
                 case "W": r.Watch[int.Parse(t[1], System.Globalization.CultureInfo.InvariantCulture)] = ParseNodes(t); break;

@@ -311,7 +311,7 @@ public static partial class OpenSeesJacket
         else Console.Error.WriteLine("OpenSees files kept in " + dir);
     }
 
-    private static double P(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+    private static double ParseDouble(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
     /// <summary>
     /// One element-state record, by element tag.
@@ -322,8 +322,8 @@ public static partial class OpenSeesJacket
         // at j, and the peak section strain (-1 for an element without fibres).
         var res = new Dictionary<int, double[]>();
         for (int i = 2; i + 6 < t.Length; i += 7)
-            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { P(t[i + 1]), P(t[i + 2]), P(t[i + 3]),
-                P(t[i + 4]), P(t[i + 5]), P(t[i + 6]) };
+            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { ParseDouble(t[i + 1]), ParseDouble(t[i + 2]), ParseDouble(t[i + 3]),
+                ParseDouble(t[i + 4]), ParseDouble(t[i + 5]), ParseDouble(t[i + 6]) };
         return res;
     }
 
@@ -332,8 +332,8 @@ public static partial class OpenSeesJacket
     {
         var res = new Dictionary<int, double[]>();
         for (int i = 2; i + 6 < t.Length; i += 7)
-            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { P(t[i + 1]), P(t[i + 2]),
-                P(t[i + 3]), P(t[i + 4]), P(t[i + 5]), P(t[i + 6]) };
+            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { ParseDouble(t[i + 1]), ParseDouble(t[i + 2]),
+                ParseDouble(t[i + 3]), ParseDouble(t[i + 4]), ParseDouble(t[i + 5]), ParseDouble(t[i + 6]) };
         return res;
     }
 }

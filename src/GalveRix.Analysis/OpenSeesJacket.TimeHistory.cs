@@ -52,33 +52,33 @@ public static partial class OpenSeesJacket {
             if (f.Length == 0) continue;
             switch (f[0]) {
                 case "G":
-                    ground = [P(f[1]), P(f[2]), P(f[3])];
+                    ground = [ParseDouble(f[1]), ParseDouble(f[2]), ParseDouble(f[3])];
                     break;
                 case "M":
                     modes.Add(new JsonObject {
                         ["mode"] = int.Parse(f[1], CultureInfo.InvariantCulture),
-                        ["period"] = OpenSeesRunner.Sig(2 * Math.PI / Math.Max(P(f[2]), 1e-12)),
-                        ["effectiveMass"] = OpenSeesRunner.Sig(P(f[3])),
+                        ["period"] = OpenSeesRunner.Sig(2 * Math.PI / Math.Max(ParseDouble(f[2]), 1e-12)),
+                        ["effectiveMass"] = OpenSeesRunner.Sig(ParseDouble(f[3])),
                     });
                     break;
                 case "RAY":
-                    totalMass = P(f[5]);
+                    totalMass = ParseDouble(f[5]);
                     damping = new JsonObject {
                         ["ratio"] = options.ThDamping is double ratio and > 0 and < 1 ? ratio : 0.05,
-                        ["alpha"] = P(f[1]),
-                        ["beta"] = P(f[2]),
+                        ["alpha"] = ParseDouble(f[1]),
+                        ["beta"] = ParseDouble(f[2]),
                         ["modeA"] = int.Parse(f[3], CultureInfo.InvariantCulture),
                         ["modeB"] = int.Parse(f[4], CultureInfo.InvariantCulture),
                     };
                     break;
                 case "T":
                     var step = int.Parse(f[1], CultureInfo.InvariantCulture);
-                    stepTime[step] = P(f[2]);
-                    time.Add(P(f[2]));
-                    deckX.Add(P(f[3]) - ground[0]);
-                    deckY.Add(P(f[4]) - ground[1]);
-                    shearX.Add(-P(f[6]));
-                    shearY.Add(-P(f[7]));
+                    stepTime[step] = ParseDouble(f[2]);
+                    time.Add(ParseDouble(f[2]));
+                    deckX.Add(ParseDouble(f[3]) - ground[0]);
+                    deckY.Add(ParseDouble(f[4]) - ground[1]);
+                    shearX.Add(-ParseDouble(f[6]));
+                    shearY.Add(-ParseDouble(f[7]));
                     break;
                 case "N":
                     state[int.Parse(f[1], CultureInfo.InvariantCulture)] = ParseState(f);
@@ -94,7 +94,7 @@ public static partial class OpenSeesJacket {
                     break;
                 case "COLLAPSE":
                     collapsed = true;
-                    collapseTime = P(f[2]);
+                    collapseTime = ParseDouble(f[2]);
                     break;
                 default:
                     track.Read(f);
