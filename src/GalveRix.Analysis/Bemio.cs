@@ -6,15 +6,12 @@ namespace GalveRix.Analysis;
 /// Reads and writes hydrodynamic HDF5 files through the native solver library.
 public static class Bemio
 {
-    public static string Read(string path) => Safe(() =>
-    {
-        var resolved = ChronoNative.BemioRead(OffshoreTranslator.ResolveHydroFile(path) ?? path);
-        return resolved;
-    });
+    public static string Read(string path) =>
+        Safe(() => ChronoNative.BemioRead(OffshoreTranslator.ResolveHydroFile(path) ?? path));
 
     public static string Write(string json)
     {
-        // An absent output path gets a generated file under %LocalAppData%\FeaStudio\hydro.
+        // An absent output path gets a generated file under %LocalAppData%\GalveRix\hydro.
         var request = JsonNode.Parse(json)!.AsObject();
         if (request["output"] == null || string.IsNullOrWhiteSpace(request["output"]!.GetValue<string>()))
         {

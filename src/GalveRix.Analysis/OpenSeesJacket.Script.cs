@@ -3,9 +3,9 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static GalveRix.Analysis.OpenSeesExport.Tcl;
 
-namespace GalveRix.Analysis {
+namespace GalveRix.Analysis;
+
 /// <summary>
 /// Jacket gravity and pushover in OpenSees. The model is written once: nodes, supports, rigid
 /// links, steel members as fibre cross-sections, trusses or elastic beams, and the pile soil
@@ -36,8 +36,8 @@ public static partial class OpenSeesJacket
         {
             double G = e.Mat.E / (2.0 * (1.0 + e.Mat.Nu));
             int tag = e.Id;
-            string GKind = e.Kind == "pile" ? "PDelta" : "Corotational";
-            if (e.Kind != "truss") sb.AppendLine($"geomTransf {GKind} {tag} {F(e.Vecxz[0])} {F(e.Vecxz[1])} {F(e.Vecxz[2])}");
+            string transfType = e.Kind == "pile" ? "PDelta" : "Corotational";
+            if (e.Kind != "truss") sb.AppendLine($"geomTransf {transfType} {tag} {F(e.Vecxz[0])} {F(e.Vecxz[1])} {F(e.Vecxz[2])}");
 
             switch (e.Kind)
             {
@@ -49,14 +49,14 @@ public static partial class OpenSeesJacket
                         staticMats[(e.Fy, e.Mat.E)] = fiberMat;
                         sb.AppendLine(OpenSeesRunner.SteelMaterial("steelModel", fiberMat, e.Fy, e.Mat.E, OpenSeesRunner.P("steelHardening", 0.01)));
                     }
-                    var (outer, tube) = Pipe(e.Prof);
-                    var ss = (outer, tube, e.Fy, e.Mat.E, e.Kind);
+                    var (outer, wall) = Pipe(e.Prof);
+                    var ss = (outer, wall, e.Fy, e.Mat.E, e.Kind);
                     if (!sects.TryGetValue(ss, out var st))
                     {
                         int s = sects.Count + 1;
                         st = (s, s);
                         sects[ss] = st;
-                        double ro = outer / 2, ri = Math.Max(0.0, ro - tube), J = Math.PI / 2.0 * (Math.Pow(ro, 4) - Math.Pow(ri, 4));
+                        double ro = outer / 2, ri = Math.Max(0.0, ro - wall), J = Math.PI / 2.0 * (Math.Pow(ro, 4) - Math.Pow(ri, 4));
                         sb.AppendLine($"section Fiber {s} -GJ {F(G * J)} {{");
                         sb.AppendLine($"  patch circ {fiberMat} {OpenSeesRunner.PI("fiberCircSectors", 16)} {OpenSeesRunner.PI("jacketTubeRings", 2)} 0 0 {F(ri)} {F(ro)} 0 360");
                         sb.AppendLine("}");
@@ -65,9 +65,9 @@ public static partial class OpenSeesJacket
                     sb.AppendLine($"element forceBeamColumn {e.Id} {e.I} {e.J} {tag} {st.sect}");
                     break;
                 case "truss":
-                    int m0 = ++matTag;
-                    sb.AppendLine($"uniaxialMaterial Elastic {m0} {F(e.Mat.E)}");
-                    sb.AppendLine($"element corotTruss {e.Id} {e.I} {e.J} {F(e.Prof.A)} {m0}");
+                    int trussMat = ++matTag;
+                    sb.AppendLine($"uniaxialMaterial Elastic {trussMat} {F(e.Mat.E)}");
+                    sb.AppendLine($"element corotTruss {e.Id} {e.I} {e.J} {F(e.Prof.A)} {trussMat}");
                     break;
                 default:
                     // No torsion constant given: Iy+Iz stands in for it.
@@ -89,8 +89,8 @@ public static partial class OpenSeesJacket
             groundNodes.AddRange(pl.Written.Select(w => w.Ground));
         }
 
-        var galpha = m.Elems.Where(e => e.Kind != "truss").ToList();
-        sb.AppendLine($"set jkEls {{{string.Join(' ', galpha.Select(e => e.Id))}}}");
+        var beams = m.Elems.Where(e => e.Kind != "truss").ToList();
+        sb.AppendLine($"set jkEls {{{string.Join(' ', beams.Select(e => e.Id))}}}");
         foreach (var e in m.Elems.Where(e => e.Kind is "fiber" or "pile"))
             sb.AppendLine($"set jkR({e.Id}) {F(e.Radius)}; set jkN({e.Id}) {(e.Kind == "pile" ? 3 : 4)}");
         sb.AppendLine($"set jkNodes {{{string.Join(' ', m.NodeIds.Where(m.Pos.ContainsKey))}}}");
@@ -150,7 +150,7 @@ public static partial class OpenSeesJacket
         WriteLoads(sb, 1, permanent, m);
         int steps = OpenSeesRunner.PI("gravitySteps", 10);
         sb.AppendLine($"set jkGravSteps {steps}; set jkGravInc {F(1.0 / steps)}; set jkGravTol2 {F(OpenSeesRunner.P("jacketGravityFallbackTol", 1e-5))}; set jkGravIter2 {OpenSeesRunner.PI("jacketGravityFallbackIterations", 200)}");
-        sb.AppendLine(String.Join("\n", [
+        sb.AppendLine(string.Join("\n", [
             "constraints Transformation",
             "numberer RCM",
             "if {[catch {system UmfPack}]} {system BandGeneral}",
@@ -197,7 +197,7 @@ public static partial class OpenSeesJacket
         sb.AppendLine($"set ref {m.RefNode}; set dof {dof}; set du {F(inc)}; set nsteps {o.Steps}; set every {every}; set jkDrop {F(OpenSeesRunner.P("jacketStrengthDrop", 0.8))}; set jkTiers {{{OpenSeesRunner.PI("jacketSub1", 4)} 1.0e-6 {OpenSeesRunner.PI("jacketSub2", 16)} 1.0e-6 {OpenSeesRunner.PI("jacketSub3", 64)} {F(OpenSeesRunner.P("jacketLastTol", 1e-5))}}}; set jkTierIter {OpenSeesRunner.PI("lastResortIterations", 100)}");
         // The step library: each step tries the algorithms from easiest to last resort, then
         // splits what is left of the step into finer tiers, the last with a looser tolerance.
-        sb.AppendLine(String.Join("\n", [
+        sb.AppendLine(string.Join("\n", [
             "proc jk_try {} {",
             "  foreach alg {{Newton} {NewtonLineSearch 0.8} {KrylovNewton} {ModifiedNewton -initial}} {",
             "    algorithm {*}$alg",
@@ -285,17 +285,17 @@ public static partial class OpenSeesJacket
                     ct.ThrowIfCancellationRequested();
                 }
             proc.WaitForExit(); // let the reader drain
-            List<string> out_;
-            lock (lines) out_ = [.. lines.Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)];
-            string? version = out_.Select(l => Regex.Match(l, @"Version\s+([\d.]+)")).FirstOrDefault(x => x.Success)?.Groups[1].Value;
+            List<string> output;
+            lock (lines) output = [.. lines.Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)];
+            string? version = output.Select(l => Regex.Match(l, @"Version\s+([\d.]+)")).FirstOrDefault(x => x.Success)?.Groups[1].Value;
             string resultsFile = Path.Combine(dir, "results.txt");
             string data = File.Exists(resultsFile) ? File.ReadAllText(resultsFile) : "";
             // A message the script wrote itself is presented as such, not as a stack trace.
-            string? scriptError = out_.FirstOrDefault(l => l.StartsWith("FEA_ERROR ", StringComparison.Ordinal));
-            if (scriptError != null || !out_.Contains("FEA_DONE"))
+            string? scriptError = output.FirstOrDefault(l => l.StartsWith("FEA_ERROR ", StringComparison.Ordinal));
+            if (scriptError != null || !output.Contains("FEA_DONE"))
                 return new(false, scriptError != null ? scriptError["FEA_ERROR ".Length..]
-                    : out_.LastOrDefault(l => !l.StartsWith("FEA_", StringComparison.Ordinal)) ?? $"exit code {proc.ExitCode}", data, out_, version);
-            return new(true, null, data, out_, version);
+                    : output.LastOrDefault(l => !l.StartsWith("FEA_", StringComparison.Ordinal)) ?? $"exit code {proc.ExitCode}", data, output, version);
+            return new(true, null, data, output, version);
         }
         finally
         {
@@ -311,7 +311,7 @@ public static partial class OpenSeesJacket
         else Console.Error.WriteLine("OpenSees files kept in " + dir);
     }
 
-    private static double P(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+    private static double ParseDouble(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
     /// <summary>
     /// One element-state record, by element tag.
@@ -322,8 +322,8 @@ public static partial class OpenSeesJacket
         // at j, and the peak section strain (-1 for an element without fibres).
         var res = new Dictionary<int, double[]>();
         for (int i = 2; i + 6 < t.Length; i += 7)
-            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { P(t[i + 1]), P(t[i + 2]), P(t[i + 3]),
-                P(t[i + 4]), P(t[i + 5]), P(t[i + 6]) };
+            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { ParseDouble(t[i + 1]), ParseDouble(t[i + 2]), ParseDouble(t[i + 3]),
+                ParseDouble(t[i + 4]), ParseDouble(t[i + 5]), ParseDouble(t[i + 6]) };
         return res;
     }
 
@@ -332,9 +332,8 @@ public static partial class OpenSeesJacket
     {
         var res = new Dictionary<int, double[]>();
         for (int i = 2; i + 6 < t.Length; i += 7)
-            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { P(t[i + 1]), P(t[i + 2]),
-                P(t[i + 3]), P(t[i + 4]), P(t[i + 5]), P(t[i + 6]) };
+            res[int.Parse(t[i], CultureInfo.InvariantCulture)] = new[] { ParseDouble(t[i + 1]), ParseDouble(t[i + 2]),
+                ParseDouble(t[i + 3]), ParseDouble(t[i + 4]), ParseDouble(t[i + 5]), ParseDouble(t[i + 6]) };
         return res;
     }
-}
 }

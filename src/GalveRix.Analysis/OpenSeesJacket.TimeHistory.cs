@@ -52,33 +52,33 @@ public static partial class OpenSeesJacket {
             if (f.Length == 0) continue;
             switch (f[0]) {
                 case "G":
-                    ground = [P(f[1]), P(f[2]), P(f[3])];
+                    ground = [ParseDouble(f[1]), ParseDouble(f[2]), ParseDouble(f[3])];
                     break;
                 case "M":
                     modes.Add(new JsonObject {
                         ["mode"] = int.Parse(f[1], CultureInfo.InvariantCulture),
-                        ["period"] = OpenSeesRunner.Sig(2 * Math.PI / Math.Max(P(f[2]), 1e-12)),
-                        ["effectiveMass"] = OpenSeesRunner.Sig(P(f[3])),
+                        ["period"] = OpenSeesRunner.Sig(2 * Math.PI / Math.Max(ParseDouble(f[2]), 1e-12)),
+                        ["effectiveMass"] = OpenSeesRunner.Sig(ParseDouble(f[3])),
                     });
                     break;
                 case "RAY":
-                    totalMass = P(f[5]);
+                    totalMass = ParseDouble(f[5]);
                     damping = new JsonObject {
                         ["ratio"] = options.ThDamping is double ratio and > 0 and < 1 ? ratio : 0.05,
-                        ["alpha"] = P(f[1]),
-                        ["beta"] = P(f[2]),
+                        ["alpha"] = ParseDouble(f[1]),
+                        ["beta"] = ParseDouble(f[2]),
                         ["modeA"] = int.Parse(f[3], CultureInfo.InvariantCulture),
                         ["modeB"] = int.Parse(f[4], CultureInfo.InvariantCulture),
                     };
                     break;
                 case "T":
                     var step = int.Parse(f[1], CultureInfo.InvariantCulture);
-                    stepTime[step] = P(f[2]);
-                    time.Add(P(f[2]));
-                    deckX.Add(P(f[3]) - ground[0]);
-                    deckY.Add(P(f[4]) - ground[1]);
-                    shearX.Add(-P(f[6]));
-                    shearY.Add(-P(f[7]));
+                    stepTime[step] = ParseDouble(f[2]);
+                    time.Add(ParseDouble(f[2]));
+                    deckX.Add(ParseDouble(f[3]) - ground[0]);
+                    deckY.Add(ParseDouble(f[4]) - ground[1]);
+                    shearX.Add(-ParseDouble(f[6]));
+                    shearY.Add(-ParseDouble(f[7]));
                     break;
                 case "N":
                     state[int.Parse(f[1], CultureInfo.InvariantCulture)] = ParseState(f);
@@ -94,7 +94,7 @@ public static partial class OpenSeesJacket {
                     break;
                 case "COLLAPSE":
                     collapsed = true;
-                    collapseTime = P(f[2]);
+                    collapseTime = ParseDouble(f[2]);
                     break;
                 default:
                     track.Read(f);
@@ -150,18 +150,18 @@ public static partial class OpenSeesJacket {
                 ["record"] = recordName,
                 ["scale"] = scale,
                 ["groundDt"] = recordDt * every,
-                ["groundAccel"] = Sigs(samples.Where((_, i) => i % every == 0).Select(a => a * 9.80665 * scale)),
+                ["groundAccel"] = Sigs(samples.Where((_, i) => i % every == 0).Select(a => a * StandardGravity * scale)),
                 ["time"] = Sigs(time),
                 ["deck"] = Sigs(deck),
                 ["deckX"] = Sigs(deckX),
                 ["deckY"] = Sigs(deckY),
                 ["baseShear"] = Sigs(shear),
                 ["peak"] = new JsonObject {
-                    ["deck"] = peakDeck.Item3,
-                    ["deckTime"] = peakDeck.Item2,
-                    ["drift"] = m.Height > 0 ? peakDeck.Item3 / m.Height : 0.0,
-                    ["shear"] = peakShear.Item3,
-                    ["shearTime"] = peakShear.Item2,
+                    ["deck"] = peakDeck.Value,
+                    ["deckTime"] = peakDeck.Time,
+                    ["drift"] = m.Height > 0 ? peakDeck.Value / m.Height : 0.0,
+                    ["shear"] = peakShear.Value,
+                    ["shearTime"] = peakShear.Time,
                 },
                 ["residual"] = Residual(time, deck, DominantPeriod(modes, damping)),
                 ["height"] = m.Height,
@@ -180,25 +180,25 @@ public static partial class OpenSeesJacket {
         }.ToJsonString();
     }
 
-    internal static JsonArray PilePeaks(JModel m, IReadOnlyList<int> stSteps, Dictionary<int, Dictionary<int, double[]>> state,
-                                        Dictionary<int, Dictionary<int, double[]>> watchN, ThTrack track) {
+    internal static JsonArray PilePeaks(JModel m, IReadOnlyList<int> steps, Dictionary<int, Dictionary<int, double[]>> state,
+                                        Dictionary<int, Dictionary<int, double[]>> watchNodes, ThTrack track) {
         var peaks = new JsonArray();
         foreach (var pl in m.Piles.Where(pl => pl.Springs.Count > 0)) {
             double low = 0, high = 0, lateral = 0;
-            foreach (var s in stSteps) {
+            foreach (var s in steps) {
                 if (state.TryGetValue(s, out var forces) && forces.TryGetValue(pl.HeadElement, out var force)) {
                     low = Math.Min(low, force[0]);
                     high = Math.Max(high, force[0]);
                 }
-                if (watchN.TryGetValue(s, out var disps) && disps.TryGetValue(pl.HeadNode, out var u)) {
+                if (watchNodes.TryGetValue(s, out var disps) && disps.TryGetValue(pl.HeadNode, out var u)) {
                     var along = Dot(new double[] { u[0], u[1], u[2] }, pl.Up);
                     lateral = Math.Max(lateral, Math.Sqrt(Math.Max(0, u[0] * u[0] + u[1] * u[1] + u[2] * u[2] - along * along)));
                 }
             }
             if (track.Piles.TryGetValue(pl.HeadElement, out var tracked)) {
-                low = Math.Min(low, tracked.Item1);
-                high = Math.Max(high, tracked.Item2);
-                lateral = Math.Max(lateral, tracked.Item3);
+                low = Math.Min(low, tracked.Compression);
+                high = Math.Max(high, tracked.Tension);
+                lateral = Math.Max(lateral, tracked.Lateral);
             }
             peaks.Add(new JsonObject {
                 ["curve"] = pl.Curve,
@@ -252,6 +252,6 @@ public static partial class OpenSeesJacket {
         public double Heading { get; init; }
         public double Vertical { get; init; }
         public int PhaseSteps { get; init; }
-        public (int, double[])? Point { get; init; }
+        public (int Node, double[] Force)? Point { get; init; }
     }
 }
