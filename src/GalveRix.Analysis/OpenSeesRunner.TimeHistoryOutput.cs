@@ -4,9 +4,10 @@ namespace GalveRix.Analysis;
 
 public static partial class OpenSeesRunner
 {
-    /// <summary>任程响应协议：协议块追加规则。</summary>
+    /// <summary>The end of the time-history script: writes the peaks of the roof and base shear, the storeys' peak drifts, the
+    /// hinges' peaks and the wall gauges' peaks, then copies the recorders' files into the results.</summary>
     internal static void AppendTimeHistoryOutput(System.Text.StringBuilder sb) {
-        // 两自由度分别回信：双向地震的峰值不是各分量峰值的包络。
+        // Both directions are written apart: the peaks of a bidirectional shaking are not the envelope of its components' peaks.
         sb.AppendLine(
             "puts $fh \"PK $pkU $pkUt $pkV $pkVt $pkU2 $pkU2t $pkV2 $pkV2t\"\r\n" +
             "for {set i 1} {$i <= $nlev} {incr i} {\r\n" +
@@ -14,7 +15,7 @@ public static partial class OpenSeesRunner
             "  puts $fh \"ST2 $i $dmax($i,$dof2) $dtime($i,$dof2) $dcur($i,$dof2)\"\r\n" +
             "}\r\n" +
             "foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info exists phiMax($id,$end)]} { puts $fh \"HM $id $end $phiMax($id,$end) $vMax($id,$end)\" } } }\r\n" +
-            // 井架 AX-T1.4：必须在 remove recorders 之前读结果。
+            // The wall gauges' peaks are written before the recorders are removed.
             "if {[llength [info procs fea_wg_peaks]]} { fea_wg_peaks }\r\n" +
             "remove recorders\r\n" +
             "foreach {tag name} {FA floors.out EU envU.out EB envB.out} {\r\n" +
@@ -27,9 +28,9 @@ public static partial class OpenSeesRunner
     }
 
     /// <summary>
-    /// 线弹性加速度反应谱（完全对口 IOPS.acceration_response_spectrum → response.py，
-    /// AX-T1.2 #25）：线性加速度法在 m=1, u0=u'0=0 下的等效求解，每周期 O(1)。
-    /// 地面加速度 mm/s² —— 需要 g 的场合由调用方换算。
+    /// The elastic pseudo-acceleration response spectrum of a ground motion at the given periods: the exact step-by-step
+    /// response of a unit mass from rest to a record linear between its samples, with two components the peak of their
+    /// vector sum; a zero period gives the peak ground acceleration. The spectrum is in the units of the accelerations.
     /// </summary>
     public static double[] ResponseSpectrum(
         double dt, double[] a1, double[]? a2, double[] periods, double xi = 0.05)
@@ -81,7 +82,7 @@ public static partial class OpenSeesRunner
         return sa;
     }
 
-    /// <summary>理想均匀地震波按常时步 dt 重采样（线性插值）。</summary>
+    /// <summary>Resamples a series (t, y) at the constant time step dt, by linear interpolation.</summary>
     private static double[] Resample(List<double> t, List<double> y, double dt)
     {
         if (t.Count == 0) return Array.Empty<double>();
@@ -102,7 +103,7 @@ public static partial class OpenSeesRunner
         return r;
     }
 
-    /// <summary>指定地面分量在 t 时刻（分量端已由调用方换至结构轴）。</summary>
+    /// <summary>A ground acceleration component at the time t, interpolated between its samples; 0 outside the record.</summary>
     private static double GroundAt(double[]? a, double dt, double t)
     {
         if (a == null || a.Length == 0) return 0.0;
@@ -113,7 +114,8 @@ public static partial class OpenSeesRunner
     }
 
     /// <summary>
-    /// 任程层结果：重采样到常时步波 + 线弹性反应谱（IOPS.response.response_spectrum_acc）。
+    /// The floors' results: each floor's absolute acceleration along and across the shaking (in g), resampled at the record's
+    /// time step, its peaks and its elastic response spectra.
     /// </summary>
     private static JsonArray FloorResults(
         TimeHistoryPlan th, List<double[]> rows, PushoverPlan po, double[] periods)
@@ -130,11 +132,11 @@ public static partial class OpenSeesRunner
         {
             var (z, nodes, mass) = th.Floors[k];
             double total = mass.Sum();
-            var ax = new List<double> { 0.0 };     // IOPS.response 自续在首个守卫处写 0
+            var ax = new List<double> { 0.0 };     // the run starts at rest
             var ay = new List<double> { 0.0 };
             foreach (var r in rows)
             {
-                // 结构轴投影；加速度绝对化须地面分量换至同一结构轴（AX-T1.4）
+                // The floor's mass-weighted acceleration along and across the shaking; made absolute with the ground's components.
                 var sum = 0.0; var sumn = 0.0;
                 for (var q = 0; q < nodes.Length; q++)
                 {
@@ -168,7 +170,7 @@ public static partial class OpenSeesRunner
     }
 
     /// <summary>
-    /// 模态层结果：周期 + 有效质量比系数（IOPS.response.main_modal_response）。
+    /// The modes' results: each mode's period and its effective mass along and across the shaking as shares of the total mass.
     /// </summary>
     private static JsonArray ModeResults(
         List<(int Mode, double Omega, double Pf1, double Pf2)> modes, double totalMass)
