@@ -21,21 +21,21 @@ public static partial class OpenSeesRunner
       note = null;
       var columns = new List<JsonNode?>(bent["columns"] as JsonArray ?? new JsonArray());
       if (columns.Count == 0) return null;
-      var monolith = columns[0]!;
-      int k0 = (int)Num(monolith["section"], 0);
+      var column = columns[0]!;
+      int k0 = (int)Num(column["section"], 0);
       var section = sections[k0]!;
-      bool aboutY = BendsAboutY(monolith, bent, dir);
-      var (cover, core) = SectionPoints(section);
+      bool aboutY = BendsAboutY(column, bent, dir);
+      var (bars, core) = SectionPoints(section);
       var barsList = section["bars"] as JsonArray ?? new JsonArray();
-      double diameter = barsList.Select(x => Num(x![2], 0)).DefaultIfEmpty(0).Max();
-      double area = diameter > 0 ? Math.Sqrt(4 * diameter / Math.PI) : 0.032;
+      double barArea = barsList.Select(x => Num(x![2], 0)).DefaultIfEmpty(0).Max();
+      double barDiameter = barArea > 0 ? Math.Sqrt(4 * barArea / Math.PI) : 0.032;
       double esu = Num(section["esuR"],
-        area * 1000 <= 33 ? P("fractureEsuSmall", 0.09) : P("fractureEsuLarge", 0.06));
+        barDiameter * 1000 <= 33 ? P("fractureEsuSmall", 0.09) : P("fractureEsuLarge", 0.06));
       var core1 = section["core"];
       double ecu = core1 != null ? Num(core1["ecu"], P("concEcuCore", 0.004)) : P("concEcuCore", 0.004);
       double epsY = Num(section["fy"], 0) / Num(section["Es"], 2e11);
-      double n = ColumnAxial(monolith, axial, bent, columns.Count);
-      double depth = SectionDepth(section, monolith, bent, dir);
+      double n = ColumnAxial(column, axial, bent, columns.Count);
+      double depth = SectionDepth(section, column, bent, dir);
 
       // ---- moment–curvature: one fiber section, the axial load held as a
       // force on node 2 with node 1 fixed against everything. -------------
@@ -75,7 +75,7 @@ public static partial class OpenSeesRunner
         if (f.Length < 6 || f[0] != "MC") continue;
         var vals = f.Skip(1).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
         double phiNow = Math.Abs(vals[0]), mom = Math.Abs(vals[1]);
-        var (ec, econ, eeps) = StrainRatios(vals[2], vals[3], vals[4], cover, core, esu, ecu);
+        var (ec, econ, eeps) = StrainRatios(vals[2], vals[3], vals[4], bars, core, esu, ecu);
         if (phiY1 == 0 && eeps >= epsY)
         {
           double f0 = Math.Clamp((epsY - previousEps) / Math.Max(1e-12, eeps - previousEps), 0, 1);
@@ -111,14 +111,14 @@ public static partial class OpenSeesRunner
       var ex = Vec(bent["along"]); ex[2] = 0;
       ex = Scale(ex, 1 / Math.Max(1e-9, Len(ex)));
       var ez = new double[] { 0, 0, 1 };
-      var eyv = Cross(ez, ex);
+      var ey = Cross(ez, ex);
       var origin = new double[3];
       foreach (var c in columns) origin = Add(origin, Scale(Vec(c!["base"]), 1.0 / columns.Count));
-      double[] ToLocal(double[] p) { var d = Sub(p, origin); return new[] { Dot(d, ex), Dot(d, eyv), Dot(d, ez) }; }
+      double[] ToLocal(double[] p) { var d = Sub(p, origin); return new[] { Dot(d, ex), Dot(d, ey), Dot(d, ez) }; }
 
       // ---- the mesh -------------------------------------------------------
       double eI = My1 / Math.Max(phiY1, 1e-12);
-      double lp = Num(frame == "frame" ? monolith["lpFrame"] : monolith["lp"], 0.5);
+      double lp = Num(frame == "frame" ? column["lpFrame"] : column["lp"], 0.5);
       double ec0 = ConcreteE(Num(section["fc"], 0));
       bool circle = section["kind"]?.GetValue<string>() == "circle";
       double width = Num(section["b"], 0), height = Num(section["h"], 0);
@@ -127,11 +127,11 @@ public static partial class OpenSeesRunner
                          : Math.Min(width, height) * Math.Min(width, height) * Math.Min(width, height) * Math.Max(width, height) / 3;
       // The interior between the two fiber hinges is elastic at the secant
       // stiffness to first yield of the moment–curvature curve.
-      var tag = new StringBuilder();
+      var sb = new StringBuilder();
       using (UseSectionParameters(section))
-        WriteFiberSection(tag, section, 0, false);
-      tag.AppendLine($"section Elastic 5001 {D(ec0)} {D(ag)} {D(eI / ec0)} {D(eI / ec0)} {D(ec0 / P("concEOverG", 2.4))} {D(P("bentTorsionFactor", 0.2) * ig)}");
-      tag.AppendLine($"beamIntegration HingeRadau 6001 1001 {D(lp)} 1001 {D(lp)} 5001");
+        WriteFiberSection(sb, section, 0, false);
+      sb.AppendLine($"section Elastic 5001 {D(ec0)} {D(ag)} {D(eI / ec0)} {D(eI / ec0)} {D(ec0 / P("concEOverG", 2.4))} {D(P("bentTorsionFactor", 0.2) * ig)}");
+      sb.AppendLine($"beamIntegration HingeRadau 6001 1001 {D(lp)} 1001 {D(lp)} 5001");
 
       var tops = new List<(int node, double[] xyz, double n)>();
       var colIds = new List<int>();
@@ -141,13 +141,13 @@ public static partial class OpenSeesRunner
         e++;
         var b = ToLocal(Vec(c!["base"]));
         var t = ToLocal(Vec(c["top"]));
-        tag.AppendLine($"node {10 * e + 1} {D(b[0])} {D(b[1])} {D(b[2])}\nfix {10 * e + 1} 1 1 1 1 1 1");
-        tag.AppendLine($"node {10 * e + 2} {D(t[0])} {D(t[1])} {D(t[2])}");
+        sb.AppendLine($"node {10 * e + 1} {D(b[0])} {D(b[1])} {D(b[2])}\nfix {10 * e + 1} 1 1 1 1 1 1");
+        sb.AppendLine($"node {10 * e + 2} {D(t[0])} {D(t[1])} {D(t[2])}");
         var zm = Vec(c["z"]);
-        var vz = new[] { Dot(zm, ex), Dot(zm, eyv), Dot(zm, ez) };
+        var vz = new[] { Dot(zm, ex), Dot(zm, ey), Dot(zm, ez) };
         if (Math.Abs(vz[2]) > 0.9) vz = new[] { 1.0, 0.0, 0.0 };
-        tag.AppendLine($"geomTransf PDelta {e} {D(vz[0])} {D(vz[1])} {D(vz[2])}");
-        tag.AppendLine($"element forceBeamColumn {e} {10 * e + 1} {10 * e + 2} {e} 6001 -iter {PI("elementIterations", 50)} {D(P("elementTolerance", 1e-10))}");
+        sb.AppendLine($"geomTransf PDelta {e} {D(vz[0])} {D(vz[1])} {D(vz[2])}");
+        sb.AppendLine($"element forceBeamColumn {e} {10 * e + 1} {10 * e + 2} {e} 6001 -iter {PI("elementIterations", 50)} {D(P("elementTolerance", 1e-10))}");
         tops.Add((10 * e + 2, t, ColumnAxial(c!, axial, bent, columns.Count)));
         colIds.Add(e);
       }
@@ -164,7 +164,7 @@ public static partial class OpenSeesRunner
         double capE = Num(cap?["E"], ec0), capA = Num(cap?["A"], ag * 2);
         double capIy = Num(cap?["Iy"], P("capStiffFactor", 10) * eI / ec0);
         double capIz = Num(cap?["Iz"], P("capStiffFactor", 10) * eI / ec0);
-        tag.AppendLine("geomTransf Linear 100 0 0 1");
+        sb.AppendLine("geomTransf Linear 100 0 0 1");
         int seatId = 900;
         double midY = seat[1];
         var row = topLine.Select(t => (t.node, t.xyz)).ToList();
@@ -172,59 +172,59 @@ public static partial class OpenSeesRunner
         if (bend > 0 && Math.Abs(row[bend].xyz[1] - midY) > 1e-3 && Math.Abs(row[bend - 1].xyz[1] - midY) > 1e-3)
         {
           double seatZ = 0.5 * (row[bend].xyz[2] + row[bend - 1].xyz[2]);
-          double seatY = 0.5 * (row[bend].xyz[0] + row[bend - 1].xyz[0]);
-          tag.AppendLine($"node {seatId} {D(seatY)} {D(midY)} {D(seatZ)}");
-          row.Insert(bend, (seatId, new[] { seatY, midY, seatZ }));
+          double seatX = 0.5 * (row[bend].xyz[0] + row[bend - 1].xyz[0]);
+          sb.AppendLine($"node {seatId} {D(seatX)} {D(midY)} {D(seatZ)}");
+          row.Insert(bend, (seatId, new[] { seatX, midY, seatZ }));
         }
         for (int i = 1; i < row.Count; i++)
-          tag.AppendLine($"element elasticBeamColumn {MaxGaugeHistories + i} {row[i - 1].node} {row[i].node} {D(capA)} {D(capE)} {D(capE / P("concEOverG", 2.4))} {D(1e-6 * capIy)} {D(capIy)} {D(capIz)} 100");
+          sb.AppendLine($"element elasticBeamColumn {MaxGaugeHistories + i} {row[i - 1].node} {row[i].node} {D(capA)} {D(capE)} {D(capE / P("concEOverG", 2.4))} {D(1e-6 * capIy)} {D(capIy)} {D(capIz)} 100");
         masterNode = row.MinBy(t => Math.Abs(t.xyz[1] - midY)).node;
       }
       else masterNode = topLine[0].node;
-      tag.AppendLine($"node 999 {D(seat[0])} {D(seat[1])} {D(Math.Max(seat[2], tops.Max(t => t.xyz[2])))}");
-      tag.AppendLine($"rigidLink beam {masterNode} 999");
+      sb.AppendLine($"node 999 {D(seat[0])} {D(seat[1])} {D(Math.Max(seat[2], tops.Max(t => t.xyz[2])))}");
+      sb.AppendLine($"rigidLink beam {masterNode} 999");
 
       // gravity: the nominal load, applied before the pushover
-      tag.AppendLine("timeSeries Linear 1\npattern Plain 1 1 {");
-      foreach (var (node, _, nz) in tops) tag.AppendLine($"  load {node} 0 0 {D(-nz)} 0 0 0");
-      tag.AppendLine("}");
+      sb.AppendLine("timeSeries Linear 1\npattern Plain 1 1 {");
+      foreach (var (node, _, nz) in tops) sb.AppendLine($"  load {node} 0 0 {D(-nz)} 0 0 0");
+      sb.AppendLine("}");
       int gSteps = PI("gravitySteps", 10);
-      tag.AppendLine("constraints Transformation\nnumberer RCM\nsystem BandGeneral\n" +
+      sb.AppendLine("constraints Transformation\nnumberer RCM\nsystem BandGeneral\n" +
         $"test NormDispIncr {D(P("bentTol", 1e-8))} {PI("bentIterations", 50)} 0\n" +
         $"algorithm Newton\nintegrator LoadControl {D(1.0 / gSteps)}\nanalysis Static");
-      tag.AppendLine($"if {{[analyze {gSteps}] != 0}} {{error \"the gravity load did not converge\"}}\nloadConst -time 0.0");
+      sb.AppendLine($"if {{[analyze {gSteps}] != 0}} {{error \"the gravity load did not converge\"}}\nloadConst -time 0.0");
 
       // the pushover: the load node is displaced, and the base shear is the
       // reaction at the bases less its value after gravity
-      int dofSign = dir == "longitudinal" ? 1 : 2;
-      tag.AppendLine($"timeSeries Linear 2\npattern Plain 2 2 {{ load 999 {(dofSign == 1 ? 1 : 0)} {(dofSign == 2 ? 1 : 0)} 0 0 0 0 }}");
+      int dof = dir == "longitudinal" ? 1 : 2;
+      sb.AppendLine($"timeSeries Linear 2\npattern Plain 2 2 {{ load 999 {(dof == 1 ? 1 : 0)} {(dof == 2 ? 1 : 0)} 0 0 0 0 }}");
       // the push goes to a drift limit of the seat height in equal steps
       int steps = PI("bentSteps", 240);
       double length = Math.Max(0.5, seat[2]);
       double pushLimit = P("bentDriftLimit", 0.12) * length;
-      tag.AppendLine($"set bases {{{string.Join(' ', columns.Select((_, i) => 10 * (i + 1) + 1))}}}");
-      tag.AppendLine($"set cols {{{string.Join(' ', colIds)}}}");
-      tag.AppendLine($"set du {D(pushLimit / steps)}; set peak 0.0");
-      tag.AppendLine($"integrator DisplacementControl 999 {dofSign} $du");
-      tag.AppendLine("reactions");
-      tag.AppendLine($"set d0 [nodeDisp 999 {dofSign}]; set v0 0.0; foreach n $bases {{ set v0 [expr {{$v0 - [lindex [nodeReaction $n] {dofSign - 1}]}}] }}");
-      tag.AppendLine("puts $fh \"P 0 0.0 0.0\"");
-      tag.AppendLine($"for {{set k 1}} {{$k <= {steps}}} {{incr k}} {{");
-      tag.AppendLine("  set ok [analyze 1]");
-      tag.AppendLine("  if {$ok != 0} { foreach alg {{ModifiedNewton -initial} {KrylovNewton} {NewtonLineSearch 0.8}} { algorithm {*}$alg; set ok [analyze 1]; algorithm Newton; if {$ok == 0} break } }");
-      tag.AppendLine("  if {$ok != 0} { puts $fh \"STOP $k\"; break }");
-      tag.AppendLine("  reactions");
-      tag.AppendLine("  set v 0.0");
-      tag.AppendLine($"  foreach n $bases {{ set v [expr {{$v - [lindex [nodeReaction $n] {dofSign - 1}]}}] }}");
-      tag.AppendLine("  set v [expr {$v - $v0}]");
-      tag.AppendLine($"  puts $fh \"P $k [expr {{[nodeDisp 999 {dofSign}] - $d0}}] $v\"");
-      tag.AppendLine("  foreach e $cols { puts $fh \"S $k $e [eleResponse $e section 1 deformation] | [eleResponse $e section 6 deformation]\" }");
-      tag.AppendLine("  if {abs($v) > $peak} { set peak [expr {abs($v)}] }");
+      sb.AppendLine($"set bases {{{string.Join(' ', columns.Select((_, i) => 10 * (i + 1) + 1))}}}");
+      sb.AppendLine($"set cols {{{string.Join(' ', colIds)}}}");
+      sb.AppendLine($"set du {D(pushLimit / steps)}; set peak 0.0");
+      sb.AppendLine($"integrator DisplacementControl 999 {dof} $du");
+      sb.AppendLine("reactions");
+      sb.AppendLine($"set d0 [nodeDisp 999 {dof}]; set v0 0.0; foreach n $bases {{ set v0 [expr {{$v0 - [lindex [nodeReaction $n] {dof - 1}]}}] }}");
+      sb.AppendLine("puts $fh \"P 0 0.0 0.0\"");
+      sb.AppendLine($"for {{set k 1}} {{$k <= {steps}}} {{incr k}} {{");
+      sb.AppendLine("  set ok [analyze 1]");
+      sb.AppendLine("  if {$ok != 0} { foreach alg {{ModifiedNewton -initial} {KrylovNewton} {NewtonLineSearch 0.8}} { algorithm {*}$alg; set ok [analyze 1]; algorithm Newton; if {$ok == 0} break } }");
+      sb.AppendLine("  if {$ok != 0} { puts $fh \"STOP $k\"; break }");
+      sb.AppendLine("  reactions");
+      sb.AppendLine("  set v 0.0");
+      sb.AppendLine($"  foreach n $bases {{ set v [expr {{$v - [lindex [nodeReaction $n] {dof - 1}]}}] }}");
+      sb.AppendLine("  set v [expr {$v - $v0}]");
+      sb.AppendLine($"  puts $fh \"P $k [expr {{[nodeDisp 999 {dof}] - $d0}}] $v\"");
+      sb.AppendLine("  foreach e $cols { puts $fh \"S $k $e [eleResponse $e section 1 deformation] | [eleResponse $e section 6 deformation]\" }");
+      sb.AppendLine("  if {abs($v) > $peak} { set peak [expr {abs($v)}] }");
       // the run stops once the base shear falls below a fraction of its peak
-      tag.AppendLine($"  if {{$peak > 0 && abs($v) < {D(P("bentStopFraction", 0.5))} * $peak}} break");
-      tag.AppendLine("}");
+      sb.AppendLine($"  if {{$peak > 0 && abs($v) < {D(P("bentStopFraction", 0.5))} * $peak}} break");
+      sb.AppendLine("}");
 
-      var (pOut, pErr) = RunSmall(exe, ApplySettings(Wrap(tag.ToString()), settings), ct);
+      var (pOut, pErr) = RunSmall(exe, ApplySettings(Wrap(sb.ToString()), settings), ct);
       if (pOut == null)
       {
         note = "pushover failed (" + pErr + ")";
@@ -255,7 +255,7 @@ public static partial class OpenSeesRunner
             if (kv.Length >= 3)
             {
               var cur = strain.GetValueOrDefault(cid);
-              var (er, ecr, eeps) = StrainRatios(kv[0], kv[1], kv[2], cover, core, esu, ecu);
+              var (er, ecr, eeps) = StrainRatios(kv[0], kv[1], kv[2], bars, core, esu, ecu);
               strain[cid] = (Math.Max(cur.Item1, er), Math.Max(cur.Item2, ecr), Math.Max(cur.Item3, eeps));
             }
           }

@@ -17,7 +17,7 @@ public static partial class OpenSeesRunner
         var fixAll = new[] { true, true, true, true, true, true };
         sb.AppendLine("# Bridge: bearings, abutments (OpenSeesRunner.Bridge.cs)");
         // A uniaxialMaterial from its spec, $tag replaced by a new material tag; returns the tag.
-        int Dfe(string spec)
+        int DefineMaterial(string spec)
         {
             int tag = plan.NewMaterial();
             sb.AppendLine("uniaxialMaterial " + spec.Replace("$tag", tag.ToString(CultureInfo.InvariantCulture)));
@@ -25,9 +25,9 @@ public static partial class OpenSeesRunner
         }
         // A sliding direction: elastic-perfectly-plastic at the friction force, reached over the bearing's slip
         // displacement; free (a token stiffness) without friction.
-        int Dff(double friction) => friction > 0
-            ? Dfe($"ElasticPP $tag {D(friction / P("bearingSlip", 0.002))} {D(P("bearingSlip", 0.002))}")
-            : Dfe($"Elastic $tag {D(P("bearingFree", 1.0))}");
+        int SlidingMaterial(double friction) => friction > 0
+            ? DefineMaterial($"ElasticPP $tag {D(friction / P("bearingSlip", 0.002))} {D(P("bearingSlip", 0.002))}")
+            : DefineMaterial($"Elastic $tag {D(P("bearingFree", 1.0))}");
 
         foreach (JsonNode? n in bridge["bearings"] as JsonArray ?? new JsonArray())
         {
@@ -37,9 +37,9 @@ public static partial class OpenSeesRunner
             double[] along = Vec(n["along"]); along[2] = 0;
             along = Scale(along, 1 / Math.Max(1e-9, Len(along)));
             double friction = Num(n["friction"]);
-            int mV = Dfe($"Elastic $tag {D(Num(n["kv"], 1e10))}");
-            int mL = n["kAlong"] is JsonValue jl ? Dfe($"Elastic $tag {D(Num(jl))}") : Dff(friction);
-            int mA = n["kAcross"] is JsonValue ja ? Dfe($"Elastic $tag {D(Num(ja))}") : Dff(friction);
+            int mV = DefineMaterial($"Elastic $tag {D(Num(n["kv"], 1e10))}");
+            int mL = n["kAlong"] is JsonValue jl ? DefineMaterial($"Elastic $tag {D(Num(jl))}") : SlidingMaterial(friction);
+            int mA = n["kAcross"] is JsonValue ja ? DefineMaterial($"Elastic $tag {D(Num(ja))}") : SlidingMaterial(friction);
             sb.AppendLine($"element twoNodeLink {plan.NewElement()} {bottom} {top} -mat {mV} {mL} {mA} " +
                           $"-dir 1 2 3 -orient 0 0 1 {D(along[0])} {D(along[1])} 0");
         }
@@ -70,7 +70,7 @@ public static partial class OpenSeesRunner
                     double share = Num(backfill["K"]) / nodes.Count;
                     double force = Num(backfill["F"]) / nodes.Count;
                     double gap = Num(backfill["gap"], 0.025);
-                    mats.Add(Dfe($"HyperbolicGapMaterial $tag {D(share)} {D(share)} {D(P("abutRf", 0.7))} " +
+                    mats.Add(DefineMaterial($"HyperbolicGapMaterial $tag {D(share)} {D(share)} {D(P("abutRf", 0.7))} " +
                                  $"{D(-force)} {D(-Math.Max(gap, 1e-6))}"));
                     dirs.Add(1);
                 }
@@ -78,9 +78,9 @@ public static partial class OpenSeesRunner
                 {
                     double k = Num(shear["K"]), fy = Num(shear["F"]);
                     double gap = Math.Max(Num(shear["gap"]), 1e-6);
-                    int positive = Dfe($"ElasticPPGap $tag {D(k)} {D(fy)} {D(gap)}");
-                    int negative = Dfe($"ElasticPPGap $tag {D(k)} {D(-fy)} {D(-gap)}");
-                    mats.Add(Dfe($"Parallel $tag {positive} {negative}")); dirs.Add(2);
+                    int positive = DefineMaterial($"ElasticPPGap $tag {D(k)} {D(fy)} {D(gap)}");
+                    int negative = DefineMaterial($"ElasticPPGap $tag {D(k)} {D(-fy)} {D(-gap)}");
+                    mats.Add(DefineMaterial($"Parallel $tag {positive} {negative}")); dirs.Add(2);
                 }
                 if (mats.Count == 0) continue;
                 sb.AppendLine($"element zeroLength {plan.NewElement()} {ground} {d} -mat {string.Join(' ', mats)} " +
@@ -140,17 +140,17 @@ public static partial class OpenSeesRunner
             && input["timeHistory"] is JsonObject th)
         {
             plan.BridgeMultiSupport = true;
-            if (ms["delays"] is JsonObject mr)
-                foreach (var kv in mr)
+            if (ms["delays"] is JsonObject delays)
+                foreach (var kv in delays)
                     if (int.TryParse(kv.Key, NumberStyles.Integer, CultureInfo.InvariantCulture, out int d))
                         plan.BridgeDelays[d] = Num(kv.Value);
             // A joint counts as held in the shake when either a support or an
             // abutment anchor keeps it.
             var held = new Dictionary<int, bool[]>();
-            foreach (var (Node, DofFixed) in supports.Concat(extra))
+            foreach (var (node, fixedDofs) in supports.Concat(extra))
             {
-                if (!held.TryGetValue(Node, out bool[]? previous)) previous = held[Node] = new bool[3];
-                for (int k = 0; k < 3 && k < DofFixed.Length; k++) previous[k] |= DofFixed[k];
+                if (!held.TryGetValue(node, out bool[]? previous)) previous = held[node] = new bool[3];
+                for (int k = 0; k < 3 && k < fixedDofs.Length; k++) previous[k] |= fixedDofs[k];
             }
             WriteMultiSupport(sb, plan, th, pos,
                 held.Where(kv => kv.Value[0] || kv.Value[1]).ToDictionary(kv => kv.Key, kv => kv.Value),
@@ -168,8 +168,8 @@ public static partial class OpenSeesRunner
         double len = Math.Sqrt(x * x + y * y);
         if (len <= 1e-9) return (1, 0);
         (x, y) = (x / len, y / len);
-        double vertical = alongY ? y : x, auxiliary = alongY ? x : y;
-        return Math.Abs(auxiliary) < 1e-6 ? (Math.Sign(vertical) < 0 ? -1 : 1, 0) : (vertical, auxiliary);
+        double along = alongY ? y : x, across = alongY ? x : y;
+        return Math.Abs(across) < 1e-6 ? (Math.Sign(along) < 0 ? -1 : 1, 0) : (along, across);
     }
 
     // The shake direction as a JSON vector in model axes.
@@ -225,10 +225,10 @@ public static partial class OpenSeesRunner
         int gi = 0;
         foreach (var g in groups)
         {
-            sb.AppendLine($"  timeSeries Path {tag += 1} -dt {D(dt)} -values {{{Dia(a, false)}}}");
-            sb.AppendLine($"  timeSeries Path {tag += 1} -dt {D(dt)} -values {{{Dia(v, false)}}}");
-            sb.AppendLine($"  timeSeries Path {tag += 1} -dt {D(dt)} -values {{{Dia(d, true)}}}");
-            string Dia(double[] series, bool kt) =>
+            sb.AppendLine($"  timeSeries Path {tag += 1} -dt {D(dt)} -values {{{Delayed(a, false)}}}");
+            sb.AppendLine($"  timeSeries Path {tag += 1} -dt {D(dt)} -values {{{Delayed(v, false)}}}");
+            sb.AppendLine($"  timeSeries Path {tag += 1} -dt {D(dt)} -values {{{Delayed(d, true)}}}");
+            string Delayed(double[] series, bool kt) =>
                 string.Join(' ', Enumerable.Range(0, series.Length).Select(i => D(series[
                     Math.Min(series.Length - 1, Math.Max(0, i - (int)Math.Round(g.Key / dt)))])))
                 + (kt ? " " + D((maxShift + 50) * dt, "G0") : "");
@@ -255,11 +255,11 @@ public static partial class OpenSeesRunner
             int gj = 0;
             foreach (var g in groups)
             {
-                sb.AppendLine($"  if {{$shakeS == 0}} {{ timeSeries Path {baseTag + 3 * gj + 1} -dt {D(dt)} -values {{{Dib(da, false)}}} }}");
-                sb.AppendLine($"  if {{$shakeS == 0}} {{ timeSeries Path {baseTag + 3 * gj + 2} -dt {D(dt)} -values {{{Dib(dv, false)}}} }}");
-                sb.AppendLine($"  if {{$shakeS == 0}} {{ timeSeries Path {baseTag + 3 * gj + 3} -dt {D(dt)} -values {{{Dib(dd, true)}}} }}");
+                sb.AppendLine($"  if {{$shakeS == 0}} {{ timeSeries Path {baseTag + 3 * gj + 1} -dt {D(dt)} -values {{{Delayed(da, false)}}} }}");
+                sb.AppendLine($"  if {{$shakeS == 0}} {{ timeSeries Path {baseTag + 3 * gj + 2} -dt {D(dt)} -values {{{Delayed(dv, false)}}} }}");
+                sb.AppendLine($"  if {{$shakeS == 0}} {{ timeSeries Path {baseTag + 3 * gj + 3} -dt {D(dt)} -values {{{Delayed(dd, true)}}} }}");
                 gj++;
-                string Dib(double[] series, bool kt) =>
+                string Delayed(double[] series, bool kt) =>
                     string.Join(' ', Enumerable.Range(0, series.Length).Select(i => D(series[
                         Math.Min(series.Length - 1, Math.Max(0, i - (int)Math.Round(g.Key / dt)))])))
                     + (kt ? " " + D((maxShift + 50) * dt, "G0") : "");

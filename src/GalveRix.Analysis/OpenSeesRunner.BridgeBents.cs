@@ -49,12 +49,12 @@ public static partial class OpenSeesRunner
             lock (output) log = output.ToString();
             var lines = log.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToList();
             string fail = lines.FirstOrDefault(l => l.StartsWith("FEA_ERROR ", StringComparison.Ordinal));
-            string rp = Path.Combine(dir, "results.txt");
-            if (fail != null || !lines.Contains("FEA_DONE") || !File.Exists(rp))
+            string resultsPath = Path.Combine(dir, "results.txt");
+            if (fail != null || !lines.Contains("FEA_DONE") || !File.Exists(resultsPath))
             {
                 return (null, fail != null ? fail.Substring("FEA_ERROR ".Length) : (lines.LastOrDefault() ?? "no output"));
             }
-            return (File.ReadAllText(rp), "");
+            return (File.ReadAllText(resultsPath), "");
         }
         finally
         {
@@ -113,7 +113,7 @@ exit
     /// For the strain plane e0, kz, ky: the largest bar strain over esuR and the largest
     /// core compression over ecu. The third item is the largest bar strain itself.
     /// </summary>
-    private static (double Compression, double Tension, double Shift) StrainRatios(double e0, double kz, double ky,
+    private static (double Steel, double Concrete, double BarStrain) StrainRatios(double e0, double kz, double ky,
         List<(double X, double Y)> bars, List<(double X, double Y)> core, double esuR, double ecu)
     {
         double steel = bars.Count > 0 ? bars.Max(q => e0 - q.X * kz + q.Y * ky) : 0;
@@ -225,14 +225,14 @@ exit
                 ["dirs"] = dirsObj
             });
         }
-        var gw = new JsonObject
+        var result = new JsonObject
         {
             ["bents"] = outBents,
             ["design"] = bridge["design"]?.DeepClone()
         };
-        gw["notes"] = new JsonArray((bridge["notes"] as JsonArray ?? new JsonArray())
+        result["notes"] = new JsonArray((bridge["notes"] as JsonArray ?? new JsonArray())
             .Select(n => (JsonNode)n.GetValue<string>()).Concat(notes.Select(n => (JsonNode)n)).ToArray());
-        return gw;
+        return result;
     }
 
     // The column's axial load from its first element, or the bent's weight shared

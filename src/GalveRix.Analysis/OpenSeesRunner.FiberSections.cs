@@ -27,7 +27,7 @@ public static partial class OpenSeesRunner
         int coreTag = st + 2;
 
         bool circ = s["kind"]?.GetValue<string>() == "circle";
-        double B1 = Num(s["b"], 0), H = Num(s["h"], 0), g = Num(s["cover"], 0), fc = Num(s["fc"], 0), fy = Num(s["fy"], 0), Es = Num(s["Es"], 2.0e11);
+        double B = Num(s["b"], 0), H = Num(s["h"], 0), coverDepth = Num(s["cover"], 0), fc = Num(s["fc"], 0), fy = Num(s["fy"], 0), Es = Num(s["Es"], 2.0e11);
         var core = s["core"];
         double fcc = core != null ? Num(core["fcc"], 0) : fc, ecc = core != null ? Num(core["ecc"], 0) : P("concE0", 0.002);
         double ecu = core != null ? Num(core["ecu"], 0) : P("concEcuCore", 0.004);
@@ -43,7 +43,7 @@ public static partial class OpenSeesRunner
         d.ftCm = ft > 0 ? ft : P("concFtCoef", 0.33) * Math.Sqrt(fc / 1e6) * 1e6;
         // The concrete material d.model names, compression negative: Concrete01; Concrete02 with the tension d.ft;
         // Concrete04 (Mander) on d.ecMander; ConcreteCM with its tension d.ftCm.
-        static string uw(int tag, double fc, double e0, double residual, double ecu, ref ConcreteState d)
+        static string ConcreteMaterial(int tag, double fc, double e0, double residual, double ecu, ref ConcreteState d)
         {
             string curve = $"{D(-Math.Abs(fc))} {D(-Math.Abs(e0))}";
             return d.model switch
@@ -55,19 +55,19 @@ public static partial class OpenSeesRunner
             };
         }
 
-        sb.AppendLine(uw(d.cover, fc, P("concE0", 0.002), P("concCoverResidual", 0d) * fc, P("concEcuCover", 0.006), ref d));
-        sb.AppendLine(uw(coreTag, fcc, ecc, -P("concCoreResidual", 0.2) * fcc, ecu, ref d));
+        sb.AppendLine(ConcreteMaterial(d.cover, fc, P("concE0", 0.002), P("concCoverResidual", 0d) * fc, P("concEcuCover", 0.006), ref d));
+        sb.AppendLine(ConcreteMaterial(coreTag, fcc, ecc, -P("concCoreResidual", 0.2) * fcc, ecu, ref d));
 
         double Ec = ConcreteE(fc);
         double G = Ec / P("concEOverG", 2.4);
-        double J = RcTorsion(circ, B1, H);
+        double J = RcTorsion(circ, B, H);
         sb.AppendLine($"section Fiber {integration} -GJ {D(P("torsionFactor", 0.1) * G * J)} {{");
 
         var watch = new FiberWatch { IntegrationTag = integration, SteelTag = st, CoreTag = coreTag, Ey = fy / Es, Ecu = ecu, ElasticTag = hinge ? 300000 + index + 1 : 0 };
 
         if (circ)
         {
-            double R = B1 / 2.0, core0 = R - g;
+            double R = B / 2.0, core0 = R - coverDepth;
             sb.AppendLine($"  patch circ {coreTag} {PI("fiberCircSectors", 16, 1)} {PI("fiberCircCoreRings", 6, 1)} 0 0 0 {D(core0)} 0 360");
             sb.AppendLine($"  patch circ {d.cover} {PI("fiberCircSectors", 16, 1)} {PI("fiberCoverLayers", 2, 1)} 0 0 {D(core0)} {D(R)} 0 360");
             foreach (var (x, y) in new[] { (0.0, 0.97 * core0), (0.0, -0.97 * core0), (0.97 * core0, 0.0), (-0.97 * core0, 0.0) })
@@ -75,25 +75,25 @@ public static partial class OpenSeesRunner
         }
         else
         {
-            double core0 = B1 / 2.0 - g, core1 = H / 2.0 - g;
+            double core0 = B / 2.0 - coverDepth, core1 = H / 2.0 - coverDepth;
             double fiberSize = Math.Max(0.002, P("fiberSize", 0.04)); int fiberMin = PI("fiberMin", 4, 1), fiberMax = Math.Max(fiberMin, PI("fiberMax", 12, 1)), cover = PI("fiberCoverLayers", 2, 1);
-            int nB = Math.Clamp((int)Math.Round(B1 / fiberSize), fiberMin, fiberMax), nH = Math.Clamp((int)Math.Round(H / fiberSize), fiberMin, fiberMax);
+            int nB = Math.Clamp((int)Math.Round(B / fiberSize), fiberMin, fiberMax), nH = Math.Clamp((int)Math.Round(H / fiberSize), fiberMin, fiberMax);
             if (s["widthFibres"] is JsonValue nBj && nBj.TryGetValue<int>(out var nBv) && nBv > 0) nB = Math.Min(nB, nBv);
             sb.AppendLine($"  patch rect {coreTag} {nB} {nH} {D(-core0)} {D(-core1)} {D(core0)} {D(core1)}");
-            sb.AppendLine($"  patch rect {d.cover} {nB} {cover} {D(-B1 / 2)} {D(core1)} {D(B1 / 2)} {D(H / 2)}");
-            sb.AppendLine($"  patch rect {d.cover} {nB} {cover} {D(-B1 / 2)} {D(-H / 2)} {D(B1 / 2)} {D(-core1)}");
+            sb.AppendLine($"  patch rect {d.cover} {nB} {cover} {D(-B / 2)} {D(core1)} {D(B / 2)} {D(H / 2)}");
+            sb.AppendLine($"  patch rect {d.cover} {nB} {cover} {D(-B / 2)} {D(-H / 2)} {D(B / 2)} {D(-core1)}");
             int nV = cover;
-            sb.AppendLine($"  patch rect {d.cover} {nV} {nH} {D(-B1 / 2)} {D(-core1)} {D(-core0)} {D(core1)}");
-            sb.AppendLine($"  patch rect {d.cover} {nV} {nH} {D(core0)} {D(-core1)} {D(B1 / 2)} {D(core1)}");
+            sb.AppendLine($"  patch rect {d.cover} {nV} {nH} {D(-B / 2)} {D(-core1)} {D(-core0)} {D(core1)}");
+            sb.AppendLine($"  patch rect {d.cover} {nV} {nH} {D(core0)} {D(-core1)} {D(B / 2)} {D(core1)}");
 
             // Flange cells on either side of the web, at the top of the section.
-            var fit = s["flange"];
-            if (fit != null && Num(fit["bf"], 0) > B1 + 1e-6 && Num(fit["hf"], 0) > 0)
+            var flange = s["flange"];
+            if (flange != null && Num(flange["bf"], 0) > B + 1e-6 && Num(flange["hf"], 0) > 0)
             {
-                double bf = Num(fit["bf"], 0), hfe = Math.Min(Num(fit["hf"], 0), H);
-                int nf = Math.Clamp((int)Math.Round((bf - B1) / 2.0 / 0.04), 2, 12), mf = Math.Clamp((int)Math.Round(hfe / 0.03), 2, 8);
-                sb.AppendLine($"  patch rect {d.cover} {nf} {mf} {D(-bf / 2)} {D(H / 2 - hfe)} {D(-B1 / 2)} {D(H / 2)}");
-                sb.AppendLine($"  patch rect {d.cover} {nf} {mf} {D(B1 / 2)} {D(H / 2 - hfe)} {D(bf / 2)} {D(H / 2)}");
+                double bf = Num(flange["bf"], 0), hfe = Math.Min(Num(flange["hf"], 0), H);
+                int nf = Math.Clamp((int)Math.Round((bf - B) / 2.0 / 0.04), 2, 12), mf = Math.Clamp((int)Math.Round(hfe / 0.03), 2, 8);
+                sb.AppendLine($"  patch rect {d.cover} {nf} {mf} {D(-bf / 2)} {D(H / 2 - hfe)} {D(-B / 2)} {D(H / 2)}");
+                sb.AppendLine($"  patch rect {d.cover} {nf} {mf} {D(B / 2)} {D(H / 2 - hfe)} {D(bf / 2)} {D(H / 2)}");
             }
 
             foreach (var (sx, sy) in new[] { (-1, -1), (-1, 1), (1, -1), (1, 1) })
@@ -119,9 +119,9 @@ public static partial class OpenSeesRunner
             sb.AppendLine($"uniaxialMaterial Concrete01 {jid} {D(-fcc)} {D(-epscr)} {D(-0.2 * fcc)} {D(-5.0 * epscr)}");
             sb.AppendLine($"section Fiber {did} -GJ {D(10.0 * G * J)} {{");
             if (circ)
-                sb.AppendLine($"  patch circ {jid} 16 6 0 0 0 {D(B1 / 2)} 0 360");
+                sb.AppendLine($"  patch circ {jid} 16 6 0 0 0 {D(B / 2)} 0 360");
             else
-                sb.AppendLine($"  patch rect {jid} 10 10 {D(-B1 / 2)} {D(-H / 2)} {D(B1 / 2)} {D(H / 2)}");
+                sb.AppendLine($"  patch rect {jid} 10 10 {D(-B / 2)} {D(-H / 2)} {D(B / 2)} {D(H / 2)}");
             foreach (var (bx, by, ba) in bars)
                 sb.AppendLine($"  fiber {D(bx)} {D(by)} {D(ba)} {sid}");
             sb.AppendLine("}");
@@ -132,7 +132,7 @@ public static partial class OpenSeesRunner
         var sh = s["shear"];
         watch.Vy = sh is not null ? Math.Max(Num(sh["Vy"], 0), 0) : 0;
         watch.Vz = sh is not null ? Math.Max(Num(sh["Vz"], 0), 0) : 0;
-        watch.ShearArea = P("shearAreaFactor", 5.0 / 6.0) * (circ ? Math.PI * B1 * B1 / 4.0 : B1 * H);
+        watch.ShearArea = P("shearAreaFactor", 5.0 / 6.0) * (circ ? Math.PI * B * B / 4.0 : B * H);
         watch.ShearG = Ec / P("concEOverG", 2.4);
         if (!hinge)
         {
@@ -141,26 +141,26 @@ public static partial class OpenSeesRunner
         else
         {
             string? member = s["member"]?.GetValue<string>();
-            double kv = Num(s["ieff"], member == "column" ? P("crackedColumn", 0.7) : member == "beam" ? P("crackedBeam", 0.35) : 1.0);
-            var Ac = circ ? Math.PI * B1 * B1 / 4.0 : B1 * H;
-            var Iz = circ ? Math.PI * Math.Pow(B1, 4) / 64.0 : B1 * H * H * H / 12.0;
-            var Iy = circ ? Iz : H * B1 * B1 * B1 / 12.0;
+            double ieff = Num(s["ieff"], member == "column" ? P("crackedColumn", 0.7) : member == "beam" ? P("crackedBeam", 0.35) : 1.0);
+            var Ac = circ ? Math.PI * B * B / 4.0 : B * H;
+            var Iz = circ ? Math.PI * Math.Pow(B, 4) / 64.0 : B * H * H * H / 12.0;
+            var Iy = circ ? Iz : H * B * B * B / 12.0;
             var fl = s["flange"];
-            if (!circ && fl != null && Num(fl["bf"], 0) > B1 + 1e-6 && Num(fl["hf"], 0) > 0)
+            if (!circ && fl != null && Num(fl["bf"], 0) > B + 1e-6 && Num(fl["hf"], 0) > 0)
             {
-                double bf = Num(fl["bf"], 0), hf = Math.Min(Num(fl["hf"], 0), H), A = (bf - B1) * hf, zf = H / 2 - hf / 2;
+                double bf = Num(fl["bf"], 0), hf = Math.Min(Num(fl["hf"], 0), H), A = (bf - B) * hf, zf = H / 2 - hf / 2;
                 Ac += A;
-                double zc = (B1 * H * 0 + A * zf) / Ac;
-                Iz += B1 * H * zc * zc + (bf - B1) * hf * hf * hf / 12.0 + A * Math.Pow(H / 2 - hf / 2 - zc, 2);
-                Iy += hf * (Math.Pow(bf, 3) - Math.Pow(B1, 3)) / 12.0;
+                double zc = (B * H * 0 + A * zf) / Ac;
+                Iz += B * H * zc * zc + (bf - B) * hf * hf * hf / 12.0 + A * Math.Pow(H / 2 - hf / 2 - zc, 2);
+                Iy += hf * (Math.Pow(bf, 3) - Math.Pow(B, 3)) / 12.0;
             }
             watch.ElasticE = Ec;
             watch.ElasticA = Ac;
-            watch.ElasticIz = kv * Iy;
-            watch.ElasticIy = kv * Iz;
+            watch.ElasticIz = ieff * Iy;
+            watch.ElasticIy = ieff * Iz;
             watch.ElasticG = G;
             watch.ElasticJ = P("torsionFactor", 0.1) * J;
-            sb.AppendLine($"section Elastic {watch.ElasticTag} {D(Ec)} {D(Ac)} {D(kv * Iy)} {D(kv * Iz)} {D(G)} {D(P("torsionFactor", 0.1) * J)}");
+            sb.AppendLine($"section Elastic {watch.ElasticTag} {D(Ec)} {D(Ac)} {D(ieff * Iy)} {D(ieff * Iz)} {D(G)} {D(P("torsionFactor", 0.1) * J)}");
         }
 
         // Extreme bars of the cage, each once
@@ -172,11 +172,11 @@ public static partial class OpenSeesRunner
     }
 
     /// <summary>The torsion constant of a circle (diameter b) or a b × h rectangle.</summary>
-    private static double RcTorsion(bool circ, double B1, double H)
+    private static double RcTorsion(bool circ, double B, double H)
     {
         if (circ)
-            return Math.PI * Math.Pow(B1, 4) / 32.0;
-        double a = Math.Max(B1, H), b1 = Math.Min(B1, H);
+            return Math.PI * Math.Pow(B, 4) / 32.0;
+        double a = Math.Max(B, H), b1 = Math.Min(B, H);
         return b1 * b1 * b1 * a * (1.0 / 3.0 - 0.21 * b1 / a * (1.0 - Math.Pow(b1, 4) / (12.0 * Math.Pow(a, 4))));
     }
 
@@ -199,9 +199,9 @@ public static partial class OpenSeesRunner
         var targets = new List<double>();
         if (cyc is not null)
         {
-            int half = Math.Max(1, (int)Num(cyc["cycles"], 2)); // full reversals per amplitude
+            int cycles = Math.Max(1, (int)Num(cyc["cycles"], 2)); // full reversals per amplitude
             var amps = cyc["amplitudes"] as JsonArray ?? new JsonArray();
-            foreach (var aj in amps) for (int k = 0; k < half; k++) { targets.Add(Num(aj, 0) * height); targets.Add(-Num(aj, 0) * height); }
+            foreach (var aj in amps) for (int k = 0; k < cycles; k++) { targets.Add(Num(aj, 0) * height); targets.Add(-Num(aj, 0) * height); }
             targets.Add(0); // back to zero at the end
         }
         else targets.Add(Num(fp["targetDrift"], 0.02) * height);

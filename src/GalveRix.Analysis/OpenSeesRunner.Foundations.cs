@@ -12,8 +12,8 @@ public static partial class OpenSeesRunner
     {
         var ground = new List<(int, bool[])>();
         var all = new[] { true, true, true, true, true, true };
-        bool head = soil["mode"]?.GetValue<string>() == "nonlinear";
-        bool nonlinear = soil["mode"]?.GetValue<string>() == "uplift" || head;
+        bool bnwf = soil["mode"]?.GetValue<string>() == "nonlinear";
+        bool nonlinear = soil["mode"]?.GetValue<string>() == "uplift" || bnwf;
         int grid = Math.Clamp((int)Num(soil["grid"], 5), 2, 10);
         bool radiation = soil["radiation"]?.GetValue<bool>() ?? false;
         // A new node at p, fixed in every direction: a ground point of the springs.
@@ -60,10 +60,10 @@ public static partial class OpenSeesRunner
                     continue;
                 }
                 // Uplift: both horizontal directions and the twist about the vertical; nonlinear: the twist only.
-                double[] dir = head ? [R[2]] : [K[0], K[1], R[2]];
-                int[] mat = dir.Select(v => ElasticSpring(sb, plan, v / n)).ToArray();
+                double[] stiffness = bnwf ? [R[2]] : [K[0], K[1], R[2]];
+                int[] mat = stiffness.Select(v => ElasticSpring(sb, plan, v / n)).ToArray();
                 int spring = plan.NewElement();
-                sb.AppendLine($"element zeroLength {spring} {point} {acting} -mat {string.Join(' ', mat)} -dir {(head ? "6" : "1 2 6")} {orient}");
+                sb.AppendLine($"element zeroLength {spring} {point} {acting} -mat {string.Join(' ', mat)} -dir {(bnwf ? "6" : "1 2 6")} {orient}");
                 if (radiation)
                 {
                     WriteDashpots(sb, plan, soil, f, point, acting, orient, n, false);
@@ -78,7 +78,7 @@ public static partial class OpenSeesRunner
                 }
                 double L = Num(f["L"], 0), B = Num(f["B"], 0);
                 double[] centre = Vec(f["centre"]);
-                if (head)
+                if (bnwf)
                 {
                     WriteBnwf(sb, plan, soil, f, work[0], grid, along, perp, centre, L, B, K, R, GroundNode);
                 }
@@ -134,34 +134,34 @@ public static partial class OpenSeesRunner
         }
         // End-zone factor: bisection on [1, 50]; without a sign change it is 1 or 50.
         double lo = 1, hi = 50;
-        double fc = 1;
+        double endFactor = 1;
         if (Eval(lo) < 0 && Eval(hi) > 0)
         {
             for (int iter = 0; iter < 60; iter++)
             {
-                fc = (lo + hi) / 2;
-                if (Eval(fc) < 0)
+                endFactor = (lo + hi) / 2;
+                if (Eval(endFactor) < 0)
                 {
-                    lo = fc;
+                    lo = endFactor;
                 }
                 else
                 {
-                    hi = fc;
+                    hi = endFactor;
                 }
             }
         }
         else
         {
-            fc = Eval(lo) >= 0 ? 1 : hi;
+            endFactor = Eval(lo) >= 0 ? 1 : hi;
         }
-        // Summed cell weights, the end cells counting fc.
-        double torsion = cells.Sum(s => s.End ? fc : 1.0);
-        double rocking = L * B / cells.Count;
-        int mat = plan.NewMaterial();
-        sb.AppendLine($"frictionModel Coulomb {mat} {D(mu)}");
-        int vertical = plan.NewMaterial();
-        sb.AppendLine($"uniaxialMaterial Elastic {vertical} {D(1e-6 * Math.Max(R[0], 1))}");
-        double axial = (K[0] + K[1]) / 2 / cells.Count;     // horizontal stiffness shared by the cells
+        // Summed cell weights, the end cells counting endFactor.
+        double cellWeights = cells.Sum(s => s.End ? endFactor : 1.0);
+        double cellArea = L * B / cells.Count;
+        int friction = plan.NewMaterial();
+        sb.AppendLine($"frictionModel Coulomb {friction} {D(mu)}");
+        int soft = plan.NewMaterial();
+        sb.AppendLine($"uniaxialMaterial Elastic {soft} {D(1e-6 * Math.Max(R[0], 1))}");
+        double horizontal = (K[0] + K[1]) / 2 / cells.Count;     // horizontal stiffness shared by the cells
         foreach ((double px, double py, bool end) in cells)
         {
             double[] point = Add(c, Add(Scale(x, px), Scale(y, py)));
@@ -169,11 +169,11 @@ public static partial class OpenSeesRunner
             sb.AppendLine($"node {acting} {D(point[0])} {D(point[1])} {D(point[2])}");
             sb.AppendLine($"rigidLink beam {master} {acting}");
             int grounded = ground(point);
-            double t1 = K[2] * (end ? fc : 1) / torsion;     // this cell's vertical stiffness
-            double q1 = qc > 0 ? qc * rocking : 1000 * t1;   // cell capacity; without qc it follows the vertical stiffness
+            double t1 = K[2] * (end ? endFactor : 1) / cellWeights;     // this cell's vertical stiffness
+            double q1 = qc > 0 ? qc * cellArea : 1000 * t1;   // cell capacity; without qc it follows the vertical stiffness
             int law = plan.NewMaterial();
             sb.AppendLine($"uniaxialMaterial QzSimple1 {law} 1 {D(q1)} {D(0.525 * q1 / t1)} 0.0 0.0");
-            sb.AppendLine($"element flatSliderBearing {plan.NewElement()} {grounded} {acting} {mat} {D(axial)} -P {law} -T {vertical} -My {vertical} -Mz {vertical} -orient 0 0 1 {D(x[0])} {D(x[1])} {D(x[2])}");
+            sb.AppendLine($"element flatSliderBearing {plan.NewElement()} {grounded} {acting} {friction} {D(horizontal)} -P {law} -T {soft} -My {soft} -Mz {soft} -orient 0 0 1 {D(x[0])} {D(x[1])} {D(x[2])}");
         }
     }
 
@@ -187,7 +187,7 @@ public static partial class OpenSeesRunner
 
     // Radiation damping: viscous dashpots c = ρ·V·A shared among the footing's points; horizontal with the shear-wave velocity,
     // vertical with Lysmer's analog velocity.
-    private static void WriteDashpots(StringBuilder sb, Plan plan, JsonNode soil, JsonNode f, int g, int node, string orient, int shared, bool vertical)
+    private static void WriteDashpots(StringBuilder sb, Plan plan, JsonNode soil, JsonNode f, int ground, int node, string orient, int shared, bool vertical)
     {
         int Dash(double p)
         {
@@ -207,7 +207,7 @@ public static partial class OpenSeesRunner
         double vert = P("dashpotVertical", 1.0) * rho * lysmer * area / shared;
         int[] m = vertical ? [Dash(horiz), Dash(horiz), Dash(vert)] : [Dash(horiz), Dash(horiz)];
         int element = plan.NewElement();
-        sb.AppendLine($"element zeroLength {element} {g} {node} -mat {string.Join(' ', m)} -dir {(vertical ? "1 2 3" : "1 2")} {orient}");
+        sb.AppendLine($"element zeroLength {element} {ground} {node} -mat {string.Join(' ', m)} -dir {(vertical ? "1 2 3" : "1 2")} {orient}");
         plan.Dashpots.Add(element);
     }
 
@@ -246,8 +246,8 @@ public static partial class OpenSeesRunner
         double area = wall > 0 && wall < diameter / 2 ? Math.PI / 4 * (diameter * diameter - Math.Pow(diameter - 2 * wall, 2)) : Math.PI * diameter * diameter / 4;
         double inertia = wall > 0 && wall < diameter / 2 ? Math.PI / 64 * (Math.Pow(diameter, 4) - Math.Pow(diameter - 2 * wall, 4)) : Math.PI * Math.Pow(diameter, 4) / 64;
         // One linear transformation shared by every pile of this group.
-        int vertical = 600_000 + plan.Piles.Count;
-        sb.AppendLine($"geomTransf Linear {vertical} 1 0 0");
+        int transf = 600_000 + plan.Piles.Count;
+        sb.AppendLine($"geomTransf Linear {transf} 1 0 0");
         for (int r = 0; r < rows; r++)
         {
             for (int c = 0; c < cols; c++)
@@ -269,7 +269,7 @@ public static partial class OpenSeesRunner
                 sb.AppendLine($"rigidLink beam {nodes[0]} {colNodes[0].Node}");
                 for (int s = 0; s < pieces; s++)
                 {
-                    sb.AppendLine($"element elasticBeamColumn {plan.NewElement()} {colNodes[s].Node} {colNodes[s + 1].Node} {D(area)} {D(E)} {D(E / P("concEOverG", 2.4))} {D(2 * inertia)} {D(inertia)} {D(inertia)} {vertical}");
+                    sb.AppendLine($"element elasticBeamColumn {plan.NewElement()} {colNodes[s].Node} {colNodes[s + 1].Node} {D(area)} {D(E)} {D(E / P("concEOverG", 2.4))} {D(2 * inertia)} {D(inertia)} {D(inertia)} {transf}");
                 }
                 // Soil springs along the pile.
                 double lp = wall > 0 && wall < diameter / 2 ? wall : diameter / 2;
@@ -299,9 +299,9 @@ public static partial class OpenSeesRunner
         int tag = 1000 + index + 1;
         int material = 100_000 + 10 * index + 1;   // one steel material per section
         string kind = s["kind"]?.GetValue<string>() ?? "I";
-        JsonNode t = s["steel"];
+        JsonNode steel = s["steel"];
         double outer = Num(s["b"], 0), depth = Num(s["h"], 0);
-        double flange = Num(t["tf"], 0), web = Num(t["tw"], 0), thick = Num(t["t"], web);   // pipe/box: t
+        double flange = Num(steel["tf"], 0), web = Num(steel["tw"], 0), thick = Num(steel["t"], web);   // pipe/box: t
         double fy = Num(s["fy"], 0), es = Num(s["Es"], 200e9), gMod = es / P("steelEOverG", 2.6);
         // With fatigue, the steel is wrapped in a Fatigue material.
         if (members?["fatigue"]?.GetValue<bool>() == true)
@@ -313,8 +313,8 @@ public static partial class OpenSeesRunner
         {
             sb.AppendLine(SteelMaterial("steelModel", material, fy, es, Num(s["hardening"], P("steelHardening", 0.01))));
         }
-        sb.AppendLine($"section Fiber {tag} -GJ {D(gMod * Num(t["J"], 0))} {{");
-        var m = new FiberWatch { IntegrationTag = tag, SteelTag = material, CoreTag = 0, Ey = fy / es, Ecu = 1, ElasticTag = hinge ? 300_000 + index + 1 : 0 };
+        sb.AppendLine($"section Fiber {tag} -GJ {D(gMod * Num(steel["J"], 0))} {{");
+        var watch = new FiberWatch { IntegrationTag = tag, SteelTag = material, CoreTag = 0, Ey = fy / es, Ecu = 1, ElasticTag = hinge ? 300_000 + index + 1 : 0 };
         switch (kind)
         {
             case "pipe":
@@ -325,7 +325,7 @@ public static partial class OpenSeesRunner
                 double strainRing = r - thick / 8;
                 foreach ((double z, double y) in new[] { (0.0, strainRing), (0.0, -strainRing), (strainRing, 0.0), (-strainRing, 0.0) })
                 {
-                    m.Steel.Add((z, y));
+                    watch.Steel.Add((z, y));
                 }
                 break;
             }
@@ -338,7 +338,7 @@ public static partial class OpenSeesRunner
                 sb.AppendLine($"  patch rect {material} 3 12 {D(outer / 2 - thick)} {D(-yi)} {D(outer / 2)} {D(yi)}");
                 foreach ((double z, double y) in new[] { (0.0, yo - f), (0.0, -yo + f), (zo - f, 0.0), (f - zo, 0.0) })
                 {
-                    m.Steel.Add((z, y));
+                    watch.Steel.Add((z, y));
                 }
                 break;
             }
@@ -350,29 +350,29 @@ public static partial class OpenSeesRunner
                 sb.AppendLine($"  patch rect {material} 2 14 {D(-web / 2)} {D(-depth / 2 + flange)} {D(web / 2)} {D(depth / 2 - flange)}");
                 foreach ((double z, double y) in new[] { (0.0, depth / 2 - flange / 8), (0.0, -depth / 2 + flange / 8), (outer / 2 - outer / 16, depth / 2 - flange / 2), (-outer / 2 + outer / 16, depth / 2 - flange / 2) })
                 {
-                    m.Steel.Add((z, y));
+                    watch.Steel.Add((z, y));
                 }
                 break;
             }
         }
         sb.AppendLine("}");
-        m.SectionTag = tag;
-        m.Vy = s["shear"] == null ? 0 : Math.Max(Num(s["shear"]["Vy"], 0), 0);
-        m.Vz = s["shear"] == null ? 0 : Math.Max(Num(s["shear"]["Vz"], 0), 0);
+        watch.SectionTag = tag;
+        watch.Vy = s["shear"] == null ? 0 : Math.Max(Num(s["shear"]["Vy"], 0), 0);
+        watch.Vz = s["shear"] == null ? 0 : Math.Max(Num(s["shear"]["Vz"], 0), 0);
         if (!hinge)
         {
             sb.AppendLine($"beamIntegration Lobatto {tag} {tag} 5");
-            return m;
+            return watch;
         }
         // Hinged members also get an elastic section with the steel's gross properties.
-        m.ElasticE = es;
-        m.ElasticA = Num(t["A"], 0);
-        m.ElasticIz = Num(t["Iz"], 0);
-        m.ElasticIy = Num(t["Iy"], 0);
-        m.ElasticG = gMod;
-        m.ElasticJ = Num(t["J"], 0);
-        sb.AppendLine($"section Elastic {m.ElasticTag} {D(es)} {D(m.ElasticA)} {D(m.ElasticIz)} {D(m.ElasticIy)} {D(gMod)} {D(m.ElasticJ)}");
-        return m;
+        watch.ElasticE = es;
+        watch.ElasticA = Num(steel["A"], 0);
+        watch.ElasticIz = Num(steel["Iz"], 0);
+        watch.ElasticIy = Num(steel["Iy"], 0);
+        watch.ElasticG = gMod;
+        watch.ElasticJ = Num(steel["J"], 0);
+        sb.AppendLine($"section Elastic {watch.ElasticTag} {D(es)} {D(watch.ElasticA)} {D(watch.ElasticIz)} {D(watch.ElasticIy)} {D(gMod)} {D(watch.ElasticJ)}");
+        return watch;
     }
 
     // Bar material: the plain steel model, or ReinforcingSteel with optional buckling and fatigue, wrapped in a MinMax strain
@@ -386,8 +386,8 @@ public static partial class OpenSeesRunner
             sb.AppendLine(SteelMaterial("barModel", tag, fy, es, Num(s["hardening"], P("steelHardening", 0.01))));
             return;
         }
-        var dia = (s["bars"] as JsonArray ?? []).Select(x => Num(x[2], 0)).Where(a => a > 0).ToList();
-        double d = dia.Count > 0 ? Math.Sqrt(4 * dia.Max() / Math.PI) : 0.025;   // bar diameter from the largest bar area, m
+        var areas = (s["bars"] as JsonArray ?? []).Select(x => Num(x[2], 0)).Where(a => a > 0).ToList();
+        double d = areas.Count > 0 ? Math.Sqrt(4 * areas.Max() / Math.PI) : 0.025;   // bar diameter from the largest bar area, m
         double db = d * 1000;   // mm
         // Strain-hardening onset by bar size; ultimate strain 0.12 up to 33 mm, 0.09 above; fu ≈ 1.25·fy.
         double esh = P("rsEsh", 0) > 0 ? P("rsEsh", 0) : db <= 26 ? 0.015 : db <= 30 ? 0.0125 : db <= 37 ? 0.0115 : db <= 45 ? 0.0075 : 0.005;
@@ -399,9 +399,9 @@ public static partial class OpenSeesRunner
             // Tie spacing over bar diameter for the buckling model, clamped to [2, 30]; 6 without ties.
             JsonNode? ties = s["ties"];
             double sPrime = ties != null && Num(ties["s"], 0) > 0 ? Math.Clamp(Num(ties["s"], 0) / d, 2, 30) : P("rsLsrDefault", 6.0);
-            string amp = (buckling ? $" -DMBuck {D(sPrime)} {D(P("rsDmAlpha", 1.0))}" : "") +
+            string options = (buckling ? $" -DMBuck {D(sPrime)} {D(P("rsDmAlpha", 1.0))}" : "") +
                 (fatigue ? $" -CMFatigue {D(P("cmFatigueCf", 0.26))} {D(P("cmFatigueAlpha", 0.506))} {D(P("cmFatigueCd", 0.389))}" : "");
-            sb.AppendLine($"uniaxialMaterial ReinforcingSteel {mat} {D(fy)} {D(fu)} {D(es)} {D(r)} {D(esh)} {D(esu)}{amp}");
+            sb.AppendLine($"uniaxialMaterial ReinforcingSteel {mat} {D(fy)} {D(fu)} {D(es)} {D(r)} {D(esh)} {D(esu)}{options}");
         }
         else
         {
@@ -422,15 +422,15 @@ public static partial class OpenSeesRunner
     // Seismic weight: the downward (-Z) loads of every non-base joint, summed onto the model's own nodes.
     private static void AppendWeights(StringBuilder sb, Dictionary<int, double[]> loads, HashSet<int> baseSet, Plan plan)
     {
-        var by = new SortedDictionary<int, double>();
+        var weights = new SortedDictionary<int, double>();
         foreach ((int joint, double[] force) in loads)
         {
             if (force[2] < 0 && !baseSet.Contains(joint))
             {
-                by[plan.Own(joint)] = (by.TryGetValue(plan.Own(joint), out double w) ? w : 0) - force[2];
+                weights[plan.Own(joint)] = (weights.TryGetValue(plan.Own(joint), out double w) ? w : 0) - force[2];
             }
         }
-        foreach ((int node, double weight) in by)
+        foreach ((int node, double weight) in weights)
         {
             sb.AppendLine($"puts $fh \"W {node} {D(weight)}\"");
         }

@@ -6,7 +6,7 @@ namespace GalveRix.Analysis;
 
 public static partial class OpenSeesRunner
 {
-    private const double RendererTolerance = 1e-6;
+    private const double SameFrequencyTolerance = 1e-6;
 
     public static JsonObject ParseResults(string text, JsonObject input, Plan plan)
     {
@@ -17,17 +17,17 @@ public static partial class OpenSeesRunner
         int ndf = plan.Ndf;
         JsonObject Frame(string label, double? frequency, Dictionary<int, double[]> shape, double scale)
         {
-            var ax = new JsonArray(); var cn = new JsonArray();
-            foreach (int cx in plan.NodeIds)
+            var u = new JsonArray(); var r = new JsonArray();
+            foreach (int id in plan.NodeIds)
             {
-                double[] cy = shape.GetValueOrDefault(cx) ?? new double[ndf];
-                for (int cz = 0; cz < 3; cz++) ax.Add(cy[cz] * scale);
-                if (ndf == 6) for (int dc = 3; dc < 6; dc++) cn.Add(cy[dc] * scale);
+                double[] v = shape.GetValueOrDefault(id) ?? new double[ndf];
+                for (int i = 0; i < 3; i++) u.Add(v[i] * scale);
+                if (ndf == 6) for (int i = 3; i < 6; i++) r.Add(v[i] * scale);
             }
-            var d = new JsonObject { ["label"] = label, ["time"] = 0.0, ["u"] = ax };
-            if (frequency is double cs) d["frequency"] = cs;
-            if (ndf == 6) d["r"] = cn;
-            return d;
+            var frame = new JsonObject { ["label"] = label, ["time"] = 0.0, ["u"] = u };
+            if (frequency is double f) frame["frequency"] = f;
+            if (ndf == 6) frame["r"] = r;
+            return frame;
         }
         var disp = new Dictionary<int, double[]>();
         var rx = new Dictionary<int, double[]>();
@@ -56,7 +56,7 @@ public static partial class OpenSeesRunner
             {
                 if (eig <= 0) continue;
                 double frequency = Math.Sqrt(eig) / (2 * Math.PI);
-                if (lastFrequency is double last && Math.Abs(frequency - last) <= RendererTolerance * Math.Max(frequency, 1)) continue;
+                if (lastFrequency is double last && Math.Abs(frequency - last) <= SameFrequencyTolerance * Math.Max(frequency, 1)) continue;
                 if (frames.Count >= plan.Modes) break;
                 lastFrequency = frequency;
                 double peak = shape.Values.Select(d => Math.Sqrt(d[0] * d[0] + d[1] * d[1] + d[2] * d[2])).DefaultIfEmpty(0).Max();
@@ -93,16 +93,16 @@ public static partial class OpenSeesRunner
     private static (double Major, double Minor) Principal(double[] s)
     {
         var (a, b, c, d, e, f) = (s[0], s[1], s[2], s[3], s[4], s[5]);
-        double mean = (a + b + c) / 3, det = (a - mean) * (a - mean) + (b - mean) * (b - mean)
+        double mean = (a + b + c) / 3, squares = (a - mean) * (a - mean) + (b - mean) * (b - mean)
             + (c - mean) * (c - mean) + 2 * (d * d + e * e + f * f);
-        double rot = Math.Sqrt(det / 6);
-        double B(double v) => v / rot;
-        if (rot < 1e-30) return (mean, mean);
+        double scale = Math.Sqrt(squares / 6);
+        double B(double v) => v / scale;
+        if (scale < 1e-30) return (mean, mean);
         double p1 = B(a - mean), p2 = B(b - mean), p3 = B(c - mean);
         double q1 = B(d), q2 = B(e), q3 = B(f);
-        double detC = (p1 * (p2 * p3 - q2 * q2) - q1 * (q1 * p3 - q2 * q3) + q3 * (q1 * q2 - p2 * q3)) / 2;
-        double theta = Math.Acos(Math.Clamp(detC, -1, 1)) / 3;
-        return (mean + 2 * rot * Math.Cos(theta), mean + 2 * rot * Math.Cos(theta + 2 * Math.PI / 3));
+        double halfDetB = (p1 * (p2 * p3 - q2 * q2) - q1 * (q1 * p3 - q2 * q3) + q3 * (q1 * q2 - p2 * q3)) / 2;
+        double theta = Math.Acos(Math.Clamp(halfDetB, -1, 1)) / 3;
+        return (mean + 2 * scale * Math.Cos(theta), mean + 2 * scale * Math.Cos(theta + 2 * Math.PI / 3));
     }
 
     /// <summary>A solid member's stress from its corner displacements: isoparametric strains
@@ -141,12 +141,12 @@ public static partial class OpenSeesRunner
             double r = inv[j, 0] * d[a][0] + inv[j, 1] * d[a][1] + inv[j, 2] * d[a][2];
             B[i, j] += x[a][i] * r;
         }
-        double o = B[0, 0], p = B[1, 1], q = B[2, 2], gx = B[0, 1] + B[1, 0], gy = B[1, 2] + B[2, 1], gz = B[0, 2] + B[2, 0];
-        double f = m.E * m.Nu / ((1 + m.Nu) * (1 - 2 * m.Nu));
-        double g = m.E / (2 * (1 + m.Nu));
-        double t = o + p + q;
+        double exx = B[0, 0], eyy = B[1, 1], ezz = B[2, 2], gx = B[0, 1] + B[1, 0], gy = B[1, 2] + B[2, 1], gz = B[0, 2] + B[2, 0];
+        double lambda = m.E * m.Nu / ((1 + m.Nu) * (1 - 2 * m.Nu));
+        double mu = m.E / (2 * (1 + m.Nu));
+        double volumetric = exx + eyy + ezz;
         double eps = m.Eps0 != 0 ? m.E * m.Eps0 / (1 - 2 * m.Nu) : 0;
-        return new[] { f * t + 2 * g * o - eps, f * t + 2 * g * p - eps, f * t + 2 * g * q - eps, g * gx, g * gy, g * gz };
+        return new[] { lambda * volumetric + 2 * mu * exx - eps, lambda * volumetric + 2 * mu * eyy - eps, lambda * volumetric + 2 * mu * ezz - eps, mu * gx, mu * gy, mu * gz };
     }
 
     /// <summary>A plate or wall panel's top/bottom stress from the displacement field: membrane

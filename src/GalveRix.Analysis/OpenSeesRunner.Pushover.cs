@@ -37,11 +37,11 @@ public static partial class OpenSeesRunner
         sb.AppendLine("loadConst -time 0.0");
         sb.AppendLine("timeSeries Linear 2");
         sb.AppendLine("pattern Plain 2 2 {");
-        foreach (var (f, gq) in force.OrderBy(x => x.Key))
+        foreach (var (node, q) in force.OrderBy(x => x.Key))
         {
-            double a = po.ShakeC * gq / sum;
-            double b = po.ShakeS * gq / sum;
-            sb.AppendLine($"  load {f} {string.Join(' ', (po.Dof == 1
+            double a = po.ShakeC * q / sum;
+            double b = po.ShakeS * q / sum;
+            sb.AppendLine($"  load {node} {string.Join(' ', (po.Dof == 1
                 ? new double[] { a, b, 0, 0, 0, 0 } : new double[] { b, a, 0, 0, 0, 0 }).Select(D))}");
         }
         sb.AppendLine("}");

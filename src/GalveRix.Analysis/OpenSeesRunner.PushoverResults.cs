@@ -20,7 +20,7 @@ public static partial class OpenSeesRunner
         var slipYields = new Dictionary<(int, int), double>();
         bool stopped = false, shearStop = false;
         string? fallback = null;
-        var fnodes = new List<int>();
+        var frameSteps = new List<int>();
         var fU = new Dictionary<int, Dictionary<int, double[]>>();
         var fR = new Dictionary<int, Dictionary<int, double[]>>();
         var fL = new Dictionary<int, Dictionary<int, (double Fy, double MCap)>>();
@@ -28,12 +28,12 @@ public static partial class OpenSeesRunner
         var wStrain = new Dictionary<int, SortedDictionary<int, (double S1, double S2)>>();
         var wGauge = new Dictionary<int, SortedDictionary<int, (double Drift, double Prestress)>>();
         var wGaugePeak = new Dictionary<int, (double Phi, double Drift, double Prestress)>();
-        var wMass = new Dictionary<int, double>();
+        var weights = new Dictionary<int, double>();
         foreach (string line in text.Split('\n'))
         {
             string[] f = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (f.Length < 2) continue;
-            int el = int.Parse(f[1], CultureInfo.InvariantCulture);
+            int id = int.Parse(f[1], CultureInfo.InvariantCulture);
             switch (f[0])
             {
                 case "P": disp.Add(double.Parse(f[2], CultureInfo.InvariantCulture));
@@ -41,7 +41,7 @@ public static partial class OpenSeesRunner
                 case "C":
                 case "Y":
                 {
-                    yields.Add((el, int.Parse(f[2]), int.Parse(f[3]), f[0] == "Y" ? "yield" : "crush"));
+                    yields.Add((id, int.Parse(f[2]), int.Parse(f[3]), f[0] == "Y" ? "yield" : "crush"));
                     if (f[0] == "Y" && f.Length > 4)
                         dispYields[(int.Parse(f[2]), int.Parse(f[3]))] =
                             double.Parse(f[4], CultureInfo.InvariantCulture);
@@ -52,39 +52,39 @@ public static partial class OpenSeesRunner
                 }
                 case "V":
                 {
-                    yields.Add((el, int.Parse(f[2]), int.Parse(f[3]), "shear"));
+                    yields.Add((id, int.Parse(f[2]), int.Parse(f[3]), "shear"));
                     break;
                 }
                 case "H":
                 {
                     var key = (int.Parse(f[2]), int.Parse(f[3]));
                     if (!hist.TryGetValue(key, out SortedDictionary<int, double>? hp)) hist[key] = hp = new();
-                    hp[el] = double.Parse(f[4], CultureInfo.InvariantCulture);
+                    hp[id] = double.Parse(f[4], CultureInfo.InvariantCulture);
                     if (f.Length > 5)
                     {
                         if (!hist2.TryGetValue(key, out SortedDictionary<int, double>? hp2)) hist2[key] = hp2 = new();
-                        hp2[el] = double.Parse(f[5], CultureInfo.InvariantCulture);
+                        hp2[id] = double.Parse(f[5], CultureInfo.InvariantCulture);
                     }
                     if (f.Length > 6)
                     {
                         if (!slips.TryGetValue(key, out SortedDictionary<int, double>? sp)) slips[key] = sp = new();
-                        sp[el] = double.Parse(f[6], CultureInfo.InvariantCulture);
+                        sp[id] = double.Parse(f[6], CultureInfo.InvariantCulture);
                     }
                     break;
                 }
                 case "STOP": stopped = true; break;
-                case "NEQ": if (f.Length >= 4) fallback = $"step {el}, the solution a fall-back accepted, has {ParseD(f[3]) / 1000d:0} kN of reactions against {ParseD(f[2]) / 1000d:0} kN of lateral load"; break;
+                case "NEQ": if (f.Length >= 4) fallback = $"step {id}, the solution a fall-back accepted, has {ParseD(f[3]) / 1000d:0} kN of reactions against {ParseD(f[2]) / 1000d:0} kN of lateral load"; break;
                 case "SHEAR": shearStop = true; break;
                 case "WS": ReadWallStrain(f, wStrain); break;
                 case "WG": ReadWallGauge(f, wGauge); break;
                 case "WGX": ReadWallGaugePeak(f, wGaugePeak); break;
-                case "W": wMass[el] = double.Parse(f[2], CultureInfo.InvariantCulture); break;
-                case "F": fnodes.Add(el); break;
-                case "U": CollapseSlot(fU, el)[int.Parse(f[2])] = Numbers(f, 3); break;
-                case "R": CollapseSlot(fR, el)[int.Parse(f[2])] = Numbers(f, 3); break;
-                case "B": CollapseSlot(fB, el)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "W": weights[id] = double.Parse(f[2], CultureInfo.InvariantCulture); break;
+                case "F": frameSteps.Add(id); break;
+                case "U": CollapseSlot(fU, id)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "R": CollapseSlot(fR, id)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "B": CollapseSlot(fB, id)[int.Parse(f[2])] = Numbers(f, 3); break;
                 case "S":
-                    CollapseSlot(fL, el)[int.Parse(f[2])] = (
+                    CollapseSlot(fL, id)[int.Parse(f[2])] = (
                         double.Parse(f[3], CultureInfo.InvariantCulture),
                         double.Parse(f[4], CultureInfo.InvariantCulture));
                     break;
@@ -93,7 +93,7 @@ public static partial class OpenSeesRunner
         if (disp.Count < 2)
             throw new InvalidOperationException(
                 "OpenSees returned no pushover steps (the first step did not converge).");
-        var frames = BuildFrames(plan, fnodes, fU, fR, fL, fB, k => k == 0 ? "Gravity loads" :
+        var frames = BuildFrames(plan, frameSteps, fU, fR, fL, fB, k => k == 0 ? "Gravity loads" :
             $"Step {k} · drift {100.0 * disp[Math.Min(k, disp.Count - 1)] / po.Height:0.00} %",
             k => k == 0 ? 0.0 : disp[Math.Min(k, disp.Count - 1)]);
         int iPeak = 0;
@@ -113,8 +113,8 @@ public static partial class OpenSeesRunner
             ["baseShear"] = new JsonArray(shear.Select(x => (JsonNode?)Sig(x)).ToArray()),
             ["peak"] = pk,
             ["stopped"] = stopped,
-            // The masses read back per node, ordered by node id.
-            ["weights"] = new JsonArray(wMass.OrderBy(kv => kv.Key).Select(kv =>
+            // The weights read back per node, ordered by node id.
+            ["weights"] = new JsonArray(weights.OrderBy(kv => kv.Key).Select(kv =>
                 (JsonNode?)new JsonObject { ["node"] = kv.Key, ["w"] = kv.Value }).ToArray()),
         };
         if (po.ShakeS != 0)

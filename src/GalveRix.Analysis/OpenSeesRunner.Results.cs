@@ -59,10 +59,10 @@ public static partial class OpenSeesRunner {
           }
           break;
         case "Bar" when barN.TryGetValue(m.Id, out var n):
-          var axis = n - m.E * m.A * m.Eps0;
-          mag = Math.Abs(axis) / m.A; maxPrincipal = Math.Max(0, axis / m.A); minPrincipal = Math.Min(0, axis / m.A);
-          samples[0] = axis / m.A;
-          bars.Add(new JsonObject { ["id"] = m.Id, ["N"] = axis }); break;
+          var axialForce = n - m.E * m.A * m.Eps0;
+          mag = Math.Abs(axialForce) / m.A; maxPrincipal = Math.Max(0, axialForce / m.A); minPrincipal = Math.Min(0, axialForce / m.A);
+          samples[0] = axialForce / m.A;
+          bars.Add(new JsonObject { ["id"] = m.Id, ["N"] = axialForce }); break;
       }
       id.Add(m.Id); vm.Add(mag); s1.Add(maxPrincipal); s3.Add(minPrincipal);
       ev.Add(m.E > 0 ? mag / m.E : 0); traces.Add(new JsonArray(samples.Select(x => (JsonNode)x).ToArray()));
@@ -129,34 +129,34 @@ public static partial class OpenSeesRunner {
           // materials for axial, torsion and the two bending directions, local x along global Z
           string axis = $"-P {vertical} -T {rigid} -My {rigid} -Mz {rigid} -orient 0 0 1 1 0 0";
           foreach (var structural in nodes) {
-            var az = plan.NewNode();
+            var ground = plan.NewNode();
             var p = pos[structural];
-            sb.AppendLine($"node {az} {D(p[0])} {D(p[1])} {D(p[2])}");
-            sb.AppendLine($"fix {az} 1 1 1 1 1 1");
-            pos[az] = p;
-            watched.Add((az, [true, true, true, true, true, true]));
+            sb.AppendLine($"node {ground} {D(p[0])} {D(p[1])} {D(p[2])}");
+            sb.AppendLine($"fix {ground} 1 1 1 1 1 1");
+            pos[ground] = p;
+            watched.Add((ground, [true, true, true, true, true, true]));
             switch (kind) {
               case "friction":
                 // initial stiffness from the sticking displacement, never below 1e5
                 double mu = Num(d["mu"], 0.05);
                 int muMat = plan.NewMaterial();
                 sb.AppendLine($"frictionModel Coulomb {muMat} {D(mu)}");
-                sb.AppendLine($"element singleFPBearing {Bearing()} {az} {structural} {muMat} {D(Num(d["R"], 2.0))} {D(Math.Max(1e5, mu * gravity / P("fpStick", 1e-3)))} {axis} -iter {PI("bearingIterations", 100, 1)} {D(P("bearingTolerance", 1e-8))}");
+                sb.AppendLine($"element singleFPBearing {Bearing()} {ground} {structural} {muMat} {D(Num(d["R"], 2.0))} {D(Math.Max(1e5, mu * gravity / P("fpStick", 1e-3)))} {axis} -iter {PI("bearingIterations", 100, 1)} {D(P("bearingTolerance", 1e-8))}");
                 break;
               case "tfp":
                 var muMats = new int[3];
                 for (int i = 0; i < 3; i++) { muMats[i] = plan.NewMaterial(); sb.AppendLine($"frictionModel Coulomb {muMats[i]} {D(Num(d[$"mu{i + 1}"], new[] { 0.012, 0.052, 0.12 }[i]))}"); }
                 double l1 = Num(d["L1"], 0.3), l2 = Num(d["L2"], 2.0), l3 = Num(d["L3"], 2.0);
                 double h1 = Num(d["d1"], 0.05), h2 = Num(d["d2"], 0.25), h3 = Num(d["d3"], 0.25);
-                sb.AppendLine($"element TripleFrictionPendulum {Bearing()} {az} {structural} {muMats[0]} {muMats[1]} {muMats[2]} {vertical} {rigid} {rigid} {rigid} {D(l1)} {D(l2)} {D(l3)} {D(h1)} {D(h2)} {D(h3)} {D(gravity)} {D(P("tfpUy", 1e-3))} {D(kv > 0 ? kv : P("bearingRigid", 1e13))} {D(P("tfpMinFv", 1e-3) * gravity)} {D(P("tfpTol", 1e-6))}");
+                sb.AppendLine($"element TripleFrictionPendulum {Bearing()} {ground} {structural} {muMats[0]} {muMats[1]} {muMats[2]} {vertical} {rigid} {rigid} {rigid} {D(l1)} {D(l2)} {D(l3)} {D(h1)} {D(h2)} {D(h3)} {D(gravity)} {D(P("tfpUy", 1e-3))} {D(kv > 0 ? kv : P("bearingRigid", 1e13))} {D(P("tfpMinFv", 1e-3) * gravity)} {D(P("tfpTol", 1e-6))}");
                 break;
               case "hdr":
                 double hKu = Num(d["Ku"], 1e7), hKd = Num(d["Kd"], 1e6), hQd = Num(d["Qd"], 5e4);
-                sb.AppendLine($"element elastomericBearingBoucWen {Bearing()} {az} {structural} {D(hKu)} {D(hQd)} {D(hKd / hKu)} 0.0 {D(P("bearingMu", 2.0))} {D(P("boucWenEta", 1.0))} {D(P("boucWenBeta", 0.5))} {D(P("boucWenGamma", 0.5))} {axis}");
+                sb.AppendLine($"element elastomericBearingBoucWen {Bearing()} {ground} {structural} {D(hKu)} {D(hQd)} {D(hKd / hKu)} 0.0 {D(P("bearingMu", 2.0))} {D(P("boucWenEta", 1.0))} {D(P("boucWenBeta", 0.5))} {D(P("boucWenGamma", 0.5))} {axis}");
                 break;
               default:
                 double ku = Num(d["Ku"], 1e7), kd = Num(d["Kd"], 1e6), qd = Num(d["Qd"], 5e4);
-                sb.AppendLine($"element elastomericBearingPlasticity {Bearing()} {az} {structural} {D(ku)} {D(qd)} {D(kd / ku)} 0.0 {D(P("bearingMu", 2.0))} {axis}");
+                sb.AppendLine($"element elastomericBearingPlasticity {Bearing()} {ground} {structural} {D(ku)} {D(qd)} {D(kd / ku)} 0.0 {D(P("bearingMu", 2.0))} {axis}");
                 break;
             }
           }

@@ -38,10 +38,10 @@ public static partial class OpenSeesRunner
             var mine = own.Select(n => n!.GetValue<int>()).ToHashSet();
             var along = Vec(f["along"]);
             var across = Cross(new[] { 0, 0, 1.0 }, along);
-            var cen = Vec(f["centre"]);
+            var centre = Vec(f["centre"]);
             // A frame's reactions summed over this footing's nodes, in the footing's axes: the vertical load, the shears
             // along and across, and the moments about the centre around the along and the across axis.
-            (double P, double gx, double gy, double wy, double wz) F(JsonNode? frame)
+            (double P, double Along, double Across, double MAlong, double MAcross) Reactions(JsonNode? frame)
             {
                 var force = new double[3];
                 var moment = new double[3];
@@ -50,12 +50,12 @@ public static partial class OpenSeesRunner
                     if (r?["node"]?.GetValue<int>() is not int node || !mine.Contains(node)) continue;
                     var fr = Vec(r["f"]);
                     force = Add(force, fr);
-                    moment = Add(moment, Add(Vec(r["m"]), nodes.TryGetValue(node, out var at) ? Cross(Sub(at, cen), fr) : new double[3]));
+                    moment = Add(moment, Add(Vec(r["m"]), nodes.TryGetValue(node, out var at) ? Cross(Sub(at, centre), fr) : new double[3]));
                 }
                 return (force[2], Dot(force, along), Dot(force, across), Dot(moment, along), Dot(moment, across));
             }
             // The gravity load that arrived at this footing from the run.
-            var grav = F(frames.FirstOrDefault());
+            var grav = Reactions(frames.FirstOrDefault());
             double P0 = grav.P;
             if (!(P0 > 0))
             {
@@ -64,21 +64,21 @@ public static partial class OpenSeesRunner
                 continue;
             }
             // Demand in footing-local axes: the peak state less the gravity state.
-            var peak = frames.Select(F).MaxBy(x => Math.Abs(x.gx - grav.gx) + Math.Abs(x.gy - grav.gy));
-            double Vx = Math.Abs(peak.gx - grav.gx), Vy = Math.Abs(peak.gy - grav.gy);
-            double My = Math.Abs(peak.wz - grav.wz), Mx = Math.Abs(peak.wy - grav.wy);
+            var peak = frames.Select(Reactions).MaxBy(x => Math.Abs(x.Along - grav.Along) + Math.Abs(x.Across - grav.Across));
+            double Vx = Math.Abs(peak.Along - grav.Along), Vy = Math.Abs(peak.Across - grav.Across);
+            double My = Math.Abs(peak.MAcross - grav.MAcross), Mx = Math.Abs(peak.MAlong - grav.MAlong);
             double Ls = Num(f["L"], 0), Bs = Num(f["B"], 0);
-            foreach (var across_ in new[] { true, false })
+            foreach (var alongAxis in new[] { true, false })
             {
-                double demV = across_ ? Vx : Vy;
-                double demM = across_ ? My : Mx;
+                double demV = alongAxis ? Vx : Vy;
+                double demM = alongAxis ? My : Mx;
                 if (demV < 0.05 * Math.Max(Vx, Vy) || demV <= 1e-6 * P0) continue;
                 double ratio = Math.Clamp(demM / demV, 0.3, 30);
-                var r = RunShallow(exe, sh, Num(soil["G"], 0), across_ ? Ls : Bs, across_ ? Bs : Ls,
+                var r = RunShallow(exe, sh, Num(soil["G"], 0), alongAxis ? Ls : Bs, alongAxis ? Bs : Ls,
                     Num(f["h"], 0.5), Num(f["depth"], 0), P0, ratio, ct);
-                if (r == null) { warnings.Add($"ShallowFoundationGen: the 2D run of {name} ({(across_ ? "along" : "across")}) failed."); continue; }
+                if (r == null) { warnings.Add($"ShallowFoundationGen: the 2D run of {name} ({(alongAxis ? "along" : "across")}) failed."); continue; }
                 r["name"] = name;
-                r["direction"] = across_ ? "along" : "across";
+                r["direction"] = alongAxis ? "along" : "across";
                 r["demandV"] = demV;
                 r["demandM"] = demM;
                 results.Add(r);

@@ -28,13 +28,13 @@ public static partial class OpenSeesRunner
     internal static JsonObject? ApplySiteResponse(JsonObject input, string exe, CancellationToken ct)
     {
         if (input["openSees"]?["site"] is not JsonObject site ||
-            input["timeHistory"] is not JsonObject h) return null;
-        double dtIn = Num(h["dt"], 0);
-        var site_result = new JsonObject { ["status"] = SiteStatus };
+            input["timeHistory"] is not JsonObject timeHistory) return null;
+        double dtIn = Num(timeHistory["dt"], 0);
+        var siteResult = new JsonObject { ["status"] = SiteStatus };
         var comps = new JsonArray();
         foreach (var which in new[] { "accel", "accel2" })
         {
-            if (h[which] is not JsonArray a || a.Count < 2) continue;
+            if (timeHistory[which] is not JsonArray a || a.Count < 2) continue;
             var inp = a.Select(x => Num(x, 0)).ToArray();
             var dir = Path.Combine(Path.GetTempPath(), $"fea-opensees-site-{Guid.NewGuid():N}");
             Directory.CreateDirectory(dir);
@@ -66,7 +66,7 @@ public static partial class OpenSeesRunner
                 // Report the motion on the input's own time step.
                 var outSig = new double[inp.Length];
                 for (int i = 0; i < inp.Length; i++) outSig[i] = i < surf.Count ? surf[i] : 0;
-                h[which] = new JsonArray(outSig.Select(x => (JsonNode)x).ToArray());
+                timeHistory[which] = new JsonArray(outSig.Select(x => (JsonNode)x).ToArray());
                 comps.Add(new JsonObject
                 {
                     ["component"] = which == "accel" ? "H1" : "H2",
@@ -78,8 +78,8 @@ public static partial class OpenSeesRunner
             }
             finally { if (Environment.GetEnvironmentVariable("FEA_OPENSEES_KEEP") is not { Length: > 0 }) try { Directory.Delete(dir, true); } catch { } }
         }
-        site_result["components"] = comps;
-        return site_result;
+        siteResult["components"] = comps;
+        return siteResult;
     }
 
     /// <summary>The nodes that take a soil spring: every node a footing's spring row lands on.</summary>

@@ -35,7 +35,7 @@ public static partial class OpenSeesRunner
     public static double[] ResponseSpectrum(
         double dt, double[] a1, double[]? a2, double[] periods, double xi = 0.05)
     {
-        double At(double[] cn, int cs) => cs < cn.Length ? cn[cs] : 0.0;
+        double At(double[] series, int step) => step < series.Length ? series[step] : 0.0;
         var sa = new double[periods.Length];
         for (var pi = 0; pi < periods.Length; pi++)
         {
@@ -51,13 +51,13 @@ public static partial class OpenSeesRunner
                 continue;
             }
             double w = 2.0 * Math.PI / t, wd = w * Math.Sqrt(1.0 - xi * xi), e = Math.Exp(-xi * w * dt);
-            double sn = Math.Sin(wd * dt), cs2 = Math.Cos(wd * dt), zd = xi / Math.Sqrt(1.0 - xi * xi), k = w * w;
-            double a11 = e * (zd * sn + cs2), a12 = e * sn / wd;
-            double a21 = 1.0 / k * (2.0 * xi / (w * dt) + e * (((1 - 2 * xi * xi) / (wd * dt) - zd) * sn - (1 + 2 * xi / (w * dt)) * cs2));
-            double a22 = 1.0 / k * (1 - 2 * xi / (w * dt) + e * ((2 * xi * xi - 1) / (wd * dt) * sn + 2 * xi / (w * dt) * cs2));
-            double a31 = -e * (w / (t > 0 ? Math.Sqrt(1.0 - xi * xi) : 1.0)) * sn, a32 = e * (cs2 - zd * sn);
-            double a41 = 1.0 / k * (-1 / dt + e * ((w / Math.Sqrt(1.0 - xi * xi) + xi / dt / Math.Sqrt(1.0 - xi * xi)) * sn + cs2 / dt));
-            double a42 = 1.0 / (k * dt) * (1 - e * (zd * sn + cs2));
+            double sn = Math.Sin(wd * dt), cs = Math.Cos(wd * dt), zd = xi / Math.Sqrt(1.0 - xi * xi), k = w * w;
+            double a11 = e * (zd * sn + cs), a12 = e * sn / wd;
+            double a21 = 1.0 / k * (2.0 * xi / (w * dt) + e * (((1 - 2 * xi * xi) / (wd * dt) - zd) * sn - (1 + 2 * xi / (w * dt)) * cs));
+            double a22 = 1.0 / k * (1 - 2 * xi / (w * dt) + e * ((2 * xi * xi - 1) / (wd * dt) * sn + 2 * xi / (w * dt) * cs));
+            double a31 = -e * (w / (t > 0 ? Math.Sqrt(1.0 - xi * xi) : 1.0)) * sn, a32 = e * (cs - zd * sn);
+            double a41 = 1.0 / k * (-1 / dt + e * ((w / Math.Sqrt(1.0 - xi * xi) + xi / dt / Math.Sqrt(1.0 - xi * xi)) * sn + cs / dt));
+            double a42 = 1.0 / (k * dt) * (1 - e * (zd * sn + cs));
             double p = 0, q = 0, vv = 0, ww = 0, peakSa = 0;
             var nsteps = Math.Max(a1.Length, a2?.Length ?? 0);
             for (var i = 0; i + 1 < nsteps; i++)
@@ -123,11 +123,11 @@ public static partial class OpenSeesRunner
         int dof = po.Dof; double c = po.ShakeC, s = po.ShakeS;
         var arr = new JsonArray();
         if (rows.Count == 0 || th.Floors.Count == 0) return arr;
-        var col = th.Floors.SelectMany(f => f.Item2).Distinct().Select((n, i) => (n, i))
+        var col = th.Floors.SelectMany(f => f.Nodes).Distinct().Select((n, i) => (n, i))
                            .ToDictionary(x => x.n, x => 1 + 2 * x.i);
         var t = new List<double> { 0.0 };
         t.AddRange(rows.Select(r => r[0]));
-        JsonArray Arr(double[] cs) => new(cs.Select(ct => (JsonNode)Sig(ct)).ToArray());
+        JsonArray Arr(double[] values) => new(values.Select(v => (JsonNode)Sig(v)).ToArray());
         for (var k = 0; k < th.Floors.Count; k++)
         {
             var (z, nodes, mass) = th.Floors[k];
@@ -188,5 +188,5 @@ public static partial class OpenSeesRunner
     }
 
     private static JsonObject ParseTimeHistory(string text, Plan plan)
-        => ParseTimeHistory((IEnumerable<string>)text.Split('\n'), plan);
+        => ParseTimeHistory(text.Split('\n'), plan);
 }

@@ -47,10 +47,10 @@ public static partial class OpenSeesRunner
         for (int lv = 0; lv < Math.Max(0, sorted.Count - 1); lv++) cols.Add(new());
         foreach (var at in held.GroupBy(x => x.k))
         {
-            var at_ = at.OrderBy(x => x.lvl).ToList();
-            for (int i = 0; i + 1 < at_.Count; i++)
-                if (at_[i + 1].lvl == at_[i].lvl + 1)
-                    cols[at_[i].lvl].Add((at_[i].n, at_[i + 1].n, sorted[at_[i + 1].lvl] - sorted[at_[i].lvl]));
+            var byLevel = at.OrderBy(x => x.lvl).ToList();
+            for (int i = 0; i + 1 < byLevel.Count; i++)
+                if (byLevel[i + 1].lvl == byLevel[i].lvl + 1)
+                    cols[byLevel[i].lvl].Add((byLevel[i].n, byLevel[i + 1].n, sorted[byLevel[i + 1].lvl] - sorted[byLevel[i].lvl]));
         }
         return (sorted, cols);
     }
@@ -132,16 +132,16 @@ public static partial class OpenSeesRunner
 
     internal static void AppendModesAndDamping(StringBuilder sb, SortedDictionary<int, double> mass, Dictionary<int, double>? elementMass = null)
     {
-        var mass_ = new SortedDictionary<int, double>(mass);
-        if (elementMass is not null) foreach (var (n, m) in elementMass) mass_[n] = mass_.GetValueOrDefault(n) + m;
+        var allMass = new SortedDictionary<int, double>(mass);
+        if (elementMass is not null) foreach (var (n, m) in elementMass) allMass[n] = allMass.GetValueOrDefault(n) + m;
         // The nodes' translational mass is the lumped mass; their rotational inertia is a share of it together with the members' own mass.
         double rot = P("rotInertia", 1e-4);
-        foreach (var (n, m) in mass_)
+        foreach (var (n, m) in allMass)
         {
             double mt = mass.GetValueOrDefault(n);
             sb.AppendLine($"mass {n} {D(mt)} {D(mt)} {D(mt)} {D(rot * m)} {D(rot * m)} {D(rot * m)}");
         }
-        mass = mass_;
+        mass = allMass;
         sb.AppendLine($"set massNodes {{{string.Join(' ', mass.Keys)}}}");
         foreach (var (n, m) in mass) sb.AppendLine($"set nmass({n}) {D(m)}");
         sb.AppendLine($"set feaModeCap {PI("thModes", 12, 1)}; set feaMassTarget {D(P("thMassTarget", 0.9))}");

@@ -225,7 +225,7 @@ public static partial class OpenSeesRunner
             "}");
     }
 
-    private static double Gn(string s) =>
+    private static double FiniteOrZero(string s) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : 0;
 
     private static void ReadWallGauge(string[] p, Dictionary<int, SortedDictionary<int, (double, double)>> hist)
@@ -234,13 +234,13 @@ public static partial class OpenSeesRunner
         int id = int.Parse(p[2], CultureInfo.InvariantCulture);
         if (!hist.TryGetValue(id, out var steps))
             hist[id] = steps = new SortedDictionary<int, (double, double)>();
-        steps[int.Parse(p[1], CultureInfo.InvariantCulture)] = (Gn(p[3]), Gn(p[4]));
+        steps[int.Parse(p[1], CultureInfo.InvariantCulture)] = (FiniteOrZero(p[3]), FiniteOrZero(p[4]));
     }
 
     private static void ReadWallGaugePeak(string[] p, Dictionary<int, (double, double, double)> peaks)
     {
         if (p.Length < 5) return;
-        peaks[int.Parse(p[1], CultureInfo.InvariantCulture)] = (Gn(p[2]), Gn(p[3]), Gn(p[4]));
+        peaks[int.Parse(p[1], CultureInfo.InvariantCulture)] = (FiniteOrZero(p[2]), FiniteOrZero(p[3]), FiniteOrZero(p[4]));
     }
 
     private static JsonArray WallGaugeResults(Dictionary<int, SortedDictionary<int, (double, double)>> hist, Dictionary<int, (double, double, double)> peaks) =>
