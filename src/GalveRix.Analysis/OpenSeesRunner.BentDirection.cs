@@ -45,7 +45,7 @@ public static partial class OpenSeesRunner
       // The moment binds one DOF about the axis normal to the bend's plane.
       int mDof = aboutY ? 5 : 6;
       double dPhi = P("bentCurvatureFactor", 1.3) * (ecu + esu) / Math.Max(0.1, depth);
-      int mcSteps = PI("bentMcSteps", MaxLinks);
+      int mcSteps = PI("bentMcSteps", 300);
       mc.AppendLine("node 1 0 0 0\nnode 2 0 0 0\nfix 1 1 1 1 1 1 1");
       mc.AppendLine($"fix 2 0 1 1 1 {(!aboutY ? 1 : 0)} {(aboutY ? 1 : 0)}");
       mc.AppendLine("element zeroLengthSection 1 1 2 1001");
@@ -177,7 +177,7 @@ public static partial class OpenSeesRunner
           row.Insert(bend, (seatId, new[] { seatX, midY, seatZ }));
         }
         for (int i = 1; i < row.Count; i++)
-          sb.AppendLine($"element elasticBeamColumn {MaxGaugeHistories + i} {row[i - 1].node} {row[i].node} {D(capA)} {D(capE)} {D(capE / P("concEOverG", 2.4))} {D(1e-6 * capIy)} {D(capIy)} {D(capIz)} 100");
+          sb.AppendLine($"element elasticBeamColumn {200 + i} {row[i - 1].node} {row[i].node} {D(capA)} {D(capE)} {D(capE / P("concEOverG", 2.4))} {D(1e-6 * capIy)} {D(capIy)} {D(capIz)} 100");
         masterNode = row.MinBy(t => Math.Abs(t.xyz[1] - midY)).node;
       }
       else masterNode = topLine[0].node;
