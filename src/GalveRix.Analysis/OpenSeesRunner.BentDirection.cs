@@ -15,7 +15,7 @@ public static partial class OpenSeesRunner
     // on a loss of strength.
     internal static JsonObject BentDirection(JsonObject bent, string dir, JsonArray sections,
                                            Dictionary<int, double> axial, string exe, CancellationToken ct,
-                                           out string? note, System.Text.Json.Nodes.JsonNode? settings = null)
+                                           out string? note, JsonNode? settings = null)
     {
       using var parameters = UseParameters(settings);
       note = null;
@@ -264,7 +264,7 @@ public static partial class OpenSeesRunner
       // the yield is where the largest steel strain among the columns passes
       // the yield strain
       double dY = 0, vY = 0, dU = 0, vU = 0;
-      string why = stopped ? "end" : "end";
+      string why = "end";
       double maxV = 0;
       for (int i = 1; i < ds.Count; i++)
       {

@@ -16,7 +16,7 @@ public static partial class OpenSeesRunner
         public double ecMander, ftCm;
     }
 
-    private static FiberWatch WriteFiberSection(StringBuilder sb, System.Text.Json.Nodes.JsonNode s, int index, bool hinge, System.Text.Json.Nodes.JsonNode? members = null)
+    private static FiberWatch WriteFiberSection(StringBuilder sb, JsonNode s, int index, bool hinge, JsonNode? members = null)
     {
         if (s["member"]?.GetValue<string>() == "steel")
             return WriteSteelFiberSection(sb, s, index, hinge, members);
@@ -109,13 +109,13 @@ public static partial class OpenSeesRunner
         if (sl != null)
         {
             double sy = Num(sl["sy"], 0), su = Num(sl["su"], 0), fu = Num(sl["fu"], 0);
-            double fyB = fy, bP = su > sy ? (fu - fyB) / (su - sy) / (fyB / sy) : 0.01;
+            double bP = su > sy ? (fu - fy) / (su - sy) / (fy / sy) : 0.01;
             int sid = 600000 + 10 * index + 1;
             int jid = sid + 1;
             int did = sid + 2;
             double Ei = P("slipConcreteStiffness", 100d) * Ec;
             double epscr = 2.0 * fcc / Ei;
-            sb.AppendLine($"uniaxialMaterial Bond_SP01 {sid} {D(fyB)} {D(sy)} {D(fu)} {D(su)} {D(bP)} {D(P("bondR", 0.5))}");
+            sb.AppendLine($"uniaxialMaterial Bond_SP01 {sid} {D(fy)} {D(sy)} {D(fu)} {D(su)} {D(bP)} {D(P("bondR", 0.5))}");
             sb.AppendLine($"uniaxialMaterial Concrete01 {jid} {D(-fcc)} {D(-epscr)} {D(-0.2 * fcc)} {D(-5.0 * epscr)}");
             sb.AppendLine($"section Fiber {did} -GJ {D(10.0 * G * J)} {{");
             if (circ)
@@ -136,7 +136,7 @@ public static partial class OpenSeesRunner
         watch.ShearG = Ec / P("concEOverG", 2.4);
         if (!hinge)
         {
-         sb.AppendLine($"beamIntegration {S("integration", "Lobatto")} {integration} {watch.SectionTag} {PI("integrationPoints", 5, 2)}");
+            sb.AppendLine($"beamIntegration {S("integration", "Lobatto")} {integration} {watch.SectionTag} {PI("integrationPoints", 5, 2)}");
         }
         else
         {
@@ -180,7 +180,7 @@ public static partial class OpenSeesRunner
         return b1 * b1 * b1 * a * (1.0 / 3.0 - 0.21 * b1 / a * (1.0 - Math.Pow(b1, 4) / (12.0 * Math.Pow(a, 4))));
     }
 
-    private static PushoverPlan PushoverSetup(System.Text.Json.Nodes.JsonNode fp, Dictionary<int, double[]> loads, List<(int n, bool[] kind)> supports, Dictionary<int, double[]> pos, HashSet<int>? tied = null)
+    private static PushoverPlan PushoverSetup(JsonNode fp, Dictionary<int, double[]> loads, List<(int n, bool[] kind)> supports, Dictionary<int, double[]> pos, HashSet<int>? tied = null)
     {
         int dof = fp["direction"]?.GetValue<string>() == "Y" ? 2 : 1;
         // only supports that hold the model in the push direction
@@ -205,7 +205,7 @@ public static partial class OpenSeesRunner
             targets.Add(0); // back to zero at the end
         }
         else targets.Add(Num(fp["targetDrift"], 0.02) * height);
-        var bridge = fp["bridge"] as System.Text.Json.Nodes.JsonObject; var (shakeC, shakeS) = ShakeComponents(bridge, dof == 2);
+        var bridge = fp["bridge"] as JsonObject; var (shakeC, shakeS) = ShakeComponents(bridge, dof == 2);
         return new PushoverPlan
         {
             ShakeC = shakeC, ShakeS = shakeS,

@@ -228,10 +228,10 @@ public static partial class OpenSeesRunner
             Bottom = Num(l["bottom"], 1000),
             Type = l["type"]?.GetValue<string>() ?? "sand",
             Gamma = Num(l["gamma"], 9000),
-            CuTop = (double?)(l["cu"] == null ? null : Num(l["cu"], 0)),
-            CuBottom = (double?)(l["cu"] == null ? null : Num(l["cu"], 0)),
-            Phi = (double?)(l["phi"] == null ? null : Num(l["phi"], 0)),
-            Eps50 = (double?)(l["eps50"] == null ? null : Num(l["eps50"], 0)),
+            CuTop = l["cu"] == null ? null : Num(l["cu"], 0),
+            CuBottom = l["cu"] == null ? null : Num(l["cu"], 0),
+            Phi = l["phi"] == null ? null : Num(l["phi"], 0),
+            Eps50 = l["eps50"] == null ? null : Num(l["eps50"], 0),
             Density = l["density"]?.GetValue<string>(),
         }).ToList();
         if (layers.Count == 0)

@@ -180,8 +180,7 @@ public static partial class OpenSeesRunner
         r["hinges"] = hinges;
         if (wStrain.Count > 0)
         {
-            JsonArray ws = WallResults(wStrain);
-            r["walls"] = ws;
+            r["walls"] = WallResults(wStrain);
         }
         if (wGauge.Count > 0 || wGaugePeak.Count > 0)
         {

@@ -132,7 +132,7 @@ public static partial class OpenSeesRunner
         sb.AppendLine("loadConst -time 0.0");
         sb.AppendLine("pattern Plain 2 1 { load 2 1.0 0.0 0.0 }");
         sb.AppendLine($"integrator DisplacementControl 2 1 {D(0.1 * h / 100)}");
-        sb.AppendLine($"for {{set k 1}} {{$k <= {100}}} {{incr k}} {{");
+        sb.AppendLine("for {set k 1} {$k <= 100} {incr k} {");
         sb.AppendLine("  set ok [analyze 1]");
         sb.AppendLine("  if {$ok != 0} { algorithm KrylovNewton; set ok [analyze 1]; algorithm Newton }");
         sb.AppendLine("  if {$ok != 0} break");
@@ -140,7 +140,7 @@ public static partial class OpenSeesRunner
         sb.AppendLine("}");
         sb.AppendLine("close $fh");
         sb.AppendLine("puts FEA_DONE");
-        var runOut = RunSmall(exe, sb.ToString(), ct).Item1;
+        var runOut = RunSmall(exe, sb.ToString(), ct).Results;
         if (runOut == null) return null;
         // The springs by their role, from their materials.
         var mats = new Dictionary<string, (string kind, double q)>();
