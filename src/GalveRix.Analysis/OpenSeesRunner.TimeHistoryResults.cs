@@ -15,7 +15,7 @@ public static partial class OpenSeesRunner
         // Each curve starts at t = 0; the P lines append the live steps.
         var time = new List<double> { 0 };
         var roof = new List<double> { 0 };
-        var basePos = new List<double> { 0 };
+        var baseShear = new List<double> { 0 };
         var roofB = new List<double> { 0 };                 // roof motion along the second direction
         var baseB = new List<double> { 0 };                 // base shear along the second direction
         var damage = new List<(int Step, int Element, int End, string Kind)>();
@@ -36,9 +36,9 @@ public static partial class OpenSeesRunner
         var removals = new List<(int Step, int Element, double Time, string Reason)>();
         var steps = new List<int>();                                // the snapshot steps
         var disp = new Dictionary<int, Dictionary<int, double[]>>();    // step → node → displacements
-        var dispDia = new Dictionary<int, Dictionary<int, double[]>>();
-        var flipped = new Dictionary<int, Dictionary<int, (double, double)>>();
-        var sps = new Dictionary<int, Dictionary<int, double[]>>();     // step → member → end forces
+        var reactions = new Dictionary<int, Dictionary<int, double[]>>();
+        var strains = new Dictionary<int, Dictionary<int, (double, double)>>();
+        var endForces = new Dictionary<int, Dictionary<int, double[]>>();     // step → member → end forces
         var weights = new Dictionary<int, double>();
         var wallStrains = new Dictionary<int, SortedDictionary<int, (double, double)>>();
         var wallGauges = new Dictionary<int, SortedDictionary<int, (double, double)>>();
@@ -59,7 +59,7 @@ public static partial class OpenSeesRunner
                     if (int.Parse(t[1], CultureInfo.InvariantCulture) <= 0) break;
                     time.Add(Dbl(t[2]));
                     roof.Add(Dbl(t[3]));
-                    basePos.Add(Dbl(t[4]));
+                    baseShear.Add(Dbl(t[4]));
                     roofB.Add(t.Length > 5 ? Dbl(t[5]) : 0);
                     baseB.Add(t.Length > 6 ? Dbl(t[6]) : 0);
                     break;
@@ -157,13 +157,13 @@ public static partial class OpenSeesRunner
                     CollapseSlot(disp, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "R":
-                    CollapseSlot(dispDia, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    CollapseSlot(reactions, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "B":
-                    CollapseSlot(sps, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    CollapseSlot(endForces, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "S":
-                    CollapseSlot(flipped, int.Parse(t[1]))[int.Parse(t[2])] = (Dbl(t[3]), Dbl(t[4]));
+                    CollapseSlot(strains, int.Parse(t[1]))[int.Parse(t[2])] = (Dbl(t[3]), Dbl(t[4]));
                     break;
                 case "FA":
                     floorAccel.Add(Numbers(t, 1));
@@ -220,10 +220,10 @@ public static partial class OpenSeesRunner
                     for (int n = 0; n < 6; n++) f[n] = -f[n];
                     forces[beams[k]] = f;
                 }
-                sps[int.MaxValue] = forces;
+                endForces[int.MaxValue] = forces;
             }
-            if (flipped.TryGetValue(steps[steps.Count - 1], out var lastFlip))
-                flipped[int.MaxValue] = lastFlip;
+            if (strains.TryGetValue(steps[steps.Count - 1], out var lastStrains))
+                strains[int.MaxValue] = lastStrains;
             steps.Add(int.MaxValue);
         }
         // A sample's time: the P line of that sample (time[0] is the gravity state); the envelope stands at the end of the run.
@@ -234,7 +234,7 @@ public static partial class OpenSeesRunner
         // A curve's peak and its time: from the PK line (peak, time for each curve) or else from the list.
         (double Peak, double Time) Crest(int curve, List<double> list, int at) =>
             peaks != null && peaks.Length > 2 * curve + 1 ? (peaks[2 * curve], peaks[2 * curve + 1]) : (list[at], time[at]);
-        var frameData = BuildFrames(plan, steps, disp, dispDia, flipped, sps, FrameLabel, FrameTime);
+        var frameData = BuildFrames(plan, steps, disp, reactions, strains, endForces, FrameLabel, FrameTime);
         if (steps.Count > 0 && steps[steps.Count - 1] == int.MaxValue)
             frameData[frameData.Count - 1]["envelope"] = true;
         // the step of the largest absolute value of each curve
@@ -242,12 +242,12 @@ public static partial class OpenSeesRunner
         for (int i = 1; i < roof.Count; i++)
         {
             if (Math.Abs(roof[i]) > Math.Abs(roof[piA])) piA = i;
-            if (Math.Abs(basePos[i]) > Math.Abs(basePos[piB])) piB = i;
+            if (Math.Abs(baseShear[i]) > Math.Abs(baseShear[piB])) piB = i;
             if (Math.Abs(roofB[i]) > Math.Abs(roofB[piC])) piC = i;
             if (Math.Abs(baseB[i]) > Math.Abs(baseB[piD])) piD = i;
         }
         var (roofPeak, roofT) = Crest(0, roof, piA);
-        var (basePosPeak, basePosT) = Crest(1, basePos, piB);
+        var (baseShearPeak, baseShearT) = Crest(1, baseShear, piB);
         var (roofBPeak, roofBT) = Crest(2, roofB, piC);
         var (baseBPeak, baseBT) = Crest(3, baseB, piD);
         var stories = new JsonArray();
@@ -287,7 +287,7 @@ public static partial class OpenSeesRunner
                      .Where(k => plan.Curves.ContainsKey(k))
                      .OrderBy(k => k.Item1).ThenBy(k => k.Item2))
         {
-            var (teW, coW) = hingeMax.GetValueOrDefault(key);
+            var (phiMax, vMax) = hingeMax.GetValueOrDefault(key);
             var h = hinge.GetValueOrDefault(key);
             var rec = new JsonObject
             {
@@ -295,8 +295,8 @@ public static partial class OpenSeesRunner
                 ["end"] = key.Item2,
                 ["phiY"] = yieldMoments.TryGetValue(key, out var ph) ? ph : null,
                 ["phi"] = new JsonArray((h?.Values ?? Enumerable.Empty<double>()).Select(x => (JsonNode?)Sig(x)).ToArray()),
-                ["phiMax"] = Math.Max(teW, h is { Count: > 0 } ? h.Values.Max() : 0),
-                ["vMax"] = coW,
+                ["phiMax"] = Math.Max(phiMax, h is { Count: > 0 } ? h.Values.Max() : 0),
+                ["vMax"] = vMax,
             };
             if (fullTh) rec["v"] = new JsonArray(
                 (hingeV.GetValueOrDefault(key) ?? new SortedDictionary<int, double>())
@@ -323,14 +323,14 @@ public static partial class OpenSeesRunner
                 : new JsonArray(th.Accel.Select(x => (JsonNode?)Sig(x)).ToArray()),
             ["time"] = new JsonArray(time.Select(x => (JsonNode?)Sig(x)).ToArray()),
             ["roof"] = new JsonArray(roof.Select(x => (JsonNode?)Sig(x)).ToArray()),
-            ["baseShear"] = new JsonArray(basePos.Select(x => (JsonNode?)Sig(x)).ToArray()),
+            ["baseShear"] = new JsonArray(baseShear.Select(x => (JsonNode?)Sig(x)).ToArray()),
             ["peak"] = new JsonObject
             {
                 ["roof"] = roofPeak,
                 ["roofTime"] = roofT,
                 ["roofDrift"] = Math.Abs(roofPeak) / po.Height,
-                ["shear"] = basePosPeak,
-                ["shearTime"] = basePosT,
+                ["shear"] = baseShearPeak,
+                ["shearTime"] = baseShearT,
                 ["storyDrift"] = maxDrift,
             },
             ["residualRoof"] = roof[roof.Count - 1],
