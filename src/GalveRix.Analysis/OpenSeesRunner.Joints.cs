@@ -181,7 +181,7 @@ public static partial class OpenSeesRunner
             string[] f = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (f.Length >= 4) { int n = int.Parse(f[2], CultureInfo.InvariantCulture); worst[n] = Math.Max(worst.GetValueOrDefault(n), double.Parse(f[3], CultureInfo.InvariantCulture)); }
         }
-        result["jointRotations"] = new JsonArray(plan.Joints.Select(j => (JsonNode)new JsonObject { ["node"] = j.Item1, ["rotation"] = Sig(worst.GetValueOrDefault(j.Item1)) }).ToArray());
+        result["jointRotations"] = new JsonArray(plan.Joints.Select(j => (JsonNode)new JsonObject { ["node"] = j.Node, ["rotation"] = Sig(worst.GetValueOrDefault(j.Node)) }).ToArray());
     }
 
     private static string CleanWords(string s) => Regex.Replace(s ?? "", "[^A-Za-z0-9_.\\-+ ]", " ").Trim();
