@@ -13,7 +13,7 @@ public static partial class OpenSeesRunner
         var disp = new List<double>();
         var shear = new List<double>();
         var yields = new List<(int Step, int Element, int End, string Kind)>();
-        var dispYields = new Dictionary<(int, int), double>();
+        var phiYields = new Dictionary<(int, int), double>();
         var hist = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var hist2 = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var slips = new Dictionary<(int, int), SortedDictionary<int, double>>();
@@ -43,7 +43,7 @@ public static partial class OpenSeesRunner
                 {
                     yields.Add((id, int.Parse(f[2]), int.Parse(f[3]), f[0] == "Y" ? "yield" : "crush"));
                     if (f[0] == "Y" && f.Length > 4)
-                        dispYields[(int.Parse(f[2]), int.Parse(f[3]))] =
+                        phiYields[(int.Parse(f[2]), int.Parse(f[3]))] =
                             double.Parse(f[4], CultureInfo.InvariantCulture);
                     if (f[0] == "Y" && f.Length > 5)
                         slipYields[(int.Parse(f[2]), int.Parse(f[3]))] =
@@ -164,7 +164,7 @@ public static partial class OpenSeesRunner
             var h = new JsonObject
             {
                 ["element"] = e, ["end"] = end,
-                ["phiY"] = dispYields.TryGetValue((e, end), out double py) ? (JsonNode?)py : null,
+                ["phiY"] = phiYields.TryGetValue((e, end), out double py) ? (JsonNode?)py : null,
                 ["phi"] = new JsonArray(kv.Value.OrderBy(x => x.Key).Select(
                     x => (JsonNode?)Sig(x.Value)).ToArray()),
                 ["v"] = new JsonArray((hist2.GetValueOrDefault((e, end)) ?? new())

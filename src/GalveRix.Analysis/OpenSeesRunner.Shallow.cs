@@ -146,7 +146,7 @@ public static partial class OpenSeesRunner
         var mats = new Dictionary<string, (string kind, double q)>();
         var axial = new List<string>();
         double settle = 0;
-        var Vp = new JsonArray(); var Vs = new JsonArray(); var Vt = new JsonArray(); var Vr = new JsonArray(); var colMom = new JsonArray();
+        var shear = new JsonArray(); var slide = new JsonArray(); var settlement = new JsonArray(); var rotation = new JsonArray(); var top = new JsonArray();
         foreach (var raw in runOut.Split('\n'))
         {
             var t = raw.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -161,15 +161,15 @@ public static partial class OpenSeesRunner
             else if (t[0] == "W" && t.Length >= 4) settle = Dbl(t[2]);
             else if (t[0] == "P" && t.Length >= 7)
             {
-                Vp.Add(Dbl(t[2])); Vs.Add(Dbl(t[3])); Vt.Add(Dbl(t[4]));
-                Vr.Add(Dbl(t[5])); colMom.Add(Dbl(t[6]));
+                shear.Add(Dbl(t[2])); slide.Add(Dbl(t[3])); settlement.Add(Dbl(t[4]));
+                rotation.Add(Dbl(t[5])); top.Add(Dbl(t[6]));
             }
         }
         double Sum(string kind) => mats.Values.Where(m => m.kind == kind).Sum(m => m.q);
         double qult = axial.Sum(a => mats.TryGetValue(a, out var m) && m.kind == "QzSimple2" ? m.q : 0);
         double tult = Sum("TzSimple2");
         double pp = Sum("PySimple2");
-        double peakV = Vp.Count > 0 ? Vp.Max(v => Math.Abs(v!.GetValue<double>())) : 0;
+        double peakV = shear.Count > 0 ? shear.Max(v => Math.Abs(v!.GetValue<double>())) : 0;
         return new JsonObject
         {
             ["L"] = Lf, ["B"] = Bf, ["W"] = W, ["h"] = h, ["settlement"] = settle,
@@ -178,7 +178,7 @@ public static partial class OpenSeesRunner
             ["rockingM"] = qult > 0 ? W * Lf / 2 * (1 - W / qult) : 0,
             ["push"] = new JsonObject
             {
-                ["V"] = Vp, ["slide"] = Vs, ["settle"] = Vt, ["rot"] = Vr, ["top"] = colMom
+                ["V"] = shear, ["slide"] = slide, ["settle"] = settlement, ["rot"] = rotation, ["top"] = top
             }
         };
     }

@@ -19,7 +19,7 @@ public static partial class OpenSeesRunner
         var roofB = new List<double> { 0 };                 // roof motion along the second direction
         var baseB = new List<double> { 0 };                 // base shear along the second direction
         var damage = new List<(int Step, int Element, int End, string Kind)>();
-        var yieldMoments = new Dictionary<(int Element, int End), double>();
+        var yieldPhi = new Dictionary<(int Element, int End), double>();
         var slipY = new Dictionary<(int Element, int End), double>();
         var hinge = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var hingeV = new Dictionary<(int, int), SortedDictionary<int, double>>();
@@ -68,7 +68,7 @@ public static partial class OpenSeesRunner
                     damage.Add((int.Parse(t[1]), int.Parse(t[2]), int.Parse(t[3]),
                         t[0] == "Y" ? "yield" : "crush"));
                     if (t[0] == "Y" && t.Length > 4)
-                        yieldMoments[(int.Parse(t[2]), int.Parse(t[3]))] = Dbl(t[4]);
+                        yieldPhi[(int.Parse(t[2]), int.Parse(t[3]))] = Dbl(t[4]);
                     if (t[0] == "Y" && t.Length > 5)
                         slipY[(int.Parse(t[2]), int.Parse(t[3]))] = Dbl(t[5]);
                     break;
@@ -293,7 +293,7 @@ public static partial class OpenSeesRunner
             {
                 ["element"] = key.Item1,
                 ["end"] = key.Item2,
-                ["phiY"] = yieldMoments.TryGetValue(key, out var ph) ? ph : null,
+                ["phiY"] = yieldPhi.TryGetValue(key, out var ph) ? ph : null,
                 ["phi"] = new JsonArray((h?.Values ?? Enumerable.Empty<double>()).Select(x => (JsonNode?)Sig(x)).ToArray()),
                 ["phiMax"] = Math.Max(phiMax, h is { Count: > 0 } ? h.Values.Max() : 0),
                 ["vMax"] = vMax,
