@@ -5,9 +5,9 @@ namespace GalveRix.Analysis;
 public static partial class OpenSeesRunner
 {
     /// <summary>The end forces of the beams merged away (plan.MergedBeams), from the element each went into.</summary>
-    /// The element carries no span load (the loads of the inner nodes went to its ends), so along it the axial force,
+    /// <remarks>The element carries no span load (the loads of the inner nodes went to its ends), so along it the axial force,
     /// shears and torsion stay those of its first end and the bending moments change with the shears. Each beam's entry
-    /// is written as BuildFrames writes one (end 1 with reversed sign), in place of the whole element's.
+    /// is written as BuildFrames writes one (end 1 with reversed sign), in place of the whole element's.</remarks>
     private static void MergedBeamForces(Plan plan, Dictionary<int, double[]> forces, JsonArray beams)
     {
         foreach (var whole in beams.Where(b => plan.MergedBeams.ContainsKey(b!["id"]!.GetValue<int>())).ToList()) beams.Remove(whole);

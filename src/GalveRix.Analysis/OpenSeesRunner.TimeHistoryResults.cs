@@ -28,7 +28,7 @@ public static partial class OpenSeesRunner
         var storyPeaks = new Dictionary<int, (double Drift, double Time, double Residual)>(); // X storey
         var storyPeaks2 = new Dictionary<int, (double Drift, double Time, double Residual)>();
         var mods = new List<(int, double, double, double)>();
-        var ray = new double[5];                            // the Rayleigh coefficients (α, β, i, j)
+        var ray = new double[5];                            // the Rayleigh coefficients (α, β), their two modes and the total mass
         double stopT = -1;
         double collapseT = -1;
         double timeoutT = -1;
