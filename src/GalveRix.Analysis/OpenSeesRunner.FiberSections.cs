@@ -180,11 +180,11 @@ public static partial class OpenSeesRunner
         return b1 * b1 * b1 * a * (1.0 / 3.0 - 0.21 * b1 / a * (1.0 - Math.Pow(b1, 4) / (12.0 * Math.Pow(a, 4))));
     }
 
-    private static PushoverPlan PushoverSetup(JsonNode fp, Dictionary<int, double[]> loads, List<(int n, bool[] kind)> supports, Dictionary<int, double[]> pos, HashSet<int>? tied = null)
+    private static PushoverPlan PushoverSetup(JsonNode fp, Dictionary<int, double[]> loads, List<(int n, bool[] fix)> supports, Dictionary<int, double[]> pos, HashSet<int>? tied = null)
     {
         int dof = fp["direction"]?.GetValue<string>() == "Y" ? 2 : 1;
         // only supports that hold the model in the push direction
-        var baseNodes = supports.Where(s => s.kind.Length >= dof && s.kind[dof - 1]).Select(s => s.n).Distinct().ToList();
+        var baseNodes = supports.Where(s => s.fix.Length >= dof && s.fix[dof - 1]).Select(s => s.n).Distinct().ToList();
         if (baseNodes.Count == 0) throw new NotSupportedException("The frame pushover needs supports that hold the model in the push direction.");
         double zMax = pos.Values.Max(p => p[2]), zBase = baseNodes.Min(n => pos[n][2]);
         // nodes on the highest level
