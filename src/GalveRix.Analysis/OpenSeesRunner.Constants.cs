@@ -329,7 +329,6 @@ public static partial class OpenSeesRunner
     internal const int MaxOutputRows = 4000;
     internal const int MaxOutputColumns = 2400;
     private const int MaxGaugeHistories = 200;
-    internal const int MaxLinks = 300;
     private static JsonObject? BridgeOf(JsonObject input) => input["framePushover"]?["bridge"] as JsonObject;
 
     /// <summary>The bars the declared bearings take out of the model (bridge.bearings, each with drop: [bar…]).</summary>

@@ -47,7 +47,7 @@ public static partial class OpenSeesRunner
         public required double Xi { get; init; }
 
         // Per-floor recorded response: (Z, nodes, directions).
-        public List<(double Z, int[] Nodes, double[] Dirs)> Floors { get; } = [];
+        public List<(double Z, int[] Nodes, double[] Masses)> Floors { get; } = [];
 
         public required double DriftLimit { get; init; }
 
