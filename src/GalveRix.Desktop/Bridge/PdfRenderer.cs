@@ -15,10 +15,10 @@ namespace GalveRix.Desktop.Bridge;
 /// </summary>
 public sealed class PdfRenderer
 {
-    private readonly Microsoft.Extensions.Logging.ILogger<PdfRenderer> _logger;
+    private readonly ILogger<PdfRenderer> _logger;
     private HybridWebView? _webView;
 
-    public PdfRenderer(Microsoft.Extensions.Logging.ILogger<PdfRenderer> logger) => _logger = logger;
+    public PdfRenderer(ILogger<PdfRenderer> logger) => _logger = logger;
 
     public void Attach(HybridWebView webView) => _webView = webView;
 
@@ -33,8 +33,7 @@ public sealed class PdfRenderer
             ?? throw new InvalidOperationException("No native window to host the PDF renderer.");
         var hwnd = (ulong)WinRT.Interop.WindowNative.GetWindowHandle(host);
 
-        var temp = Path.GetTempPath();
-        var file = Path.Combine(temp, "fea-print-" + Guid.NewGuid().ToString("N") + ".html");
+        var file = Path.Combine(Path.GetTempPath(), "fea-print-" + Guid.NewGuid().ToString("N") + ".html");
 
         var controller = await first.Environment.CreateCoreWebView2ControllerAsync(CoreWebView2ControllerWindowReference.CreateFromWindowHandle(hwnd));
         try
