@@ -191,9 +191,7 @@ internal static class WindowState
         }
 
         var offset = WorkspaceOffset();
-        bool storedMaximized;
-        RECT rect;
-        if (TryLoad(out rect, out storedMaximized))
+        if (TryLoad(out var rect, out var storedMaximized))
         {
             // Stored values are in workspace coordinates; moved into screen coordinates
             // for the checks below.
