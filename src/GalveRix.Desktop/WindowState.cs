@@ -219,6 +219,8 @@ internal static class WindowState
         placement.showCmd = storedMaximized ? SW_SHOWMAXIMIZED : SW_SHOWNORMAL;
         placement.flags = 0;
 
+        // Twice: the first call may move the window onto a monitor of another DPI, which rescales
+        // it; the second sets the size asked for.
         SetWindowPlacement(hwnd, ref placement);
         SetWindowPlacement(hwnd, ref placement);
     }

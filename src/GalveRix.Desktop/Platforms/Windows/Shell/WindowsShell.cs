@@ -233,7 +233,7 @@ public sealed class WindowsShell
         }
         catch (Exception) { /* buttons are still black on black */ }
         var dark = IsDark ? 1 : 0;
-        // Before 1809 the attribute was 19; the value is ignored on a build that predates it.
+        // 20 is DWMWA_USE_IMMERSIVE_DARK_MODE; builds before 20H1 (18985) numbered it 19 and ignore 20.
         NativeMethods.DwmSetWindowAttribute(WindowNative.GetWindowHandle(window), 20, ref dark, sizeof(int));
     }
 
