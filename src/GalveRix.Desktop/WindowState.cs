@@ -191,9 +191,7 @@ internal static class WindowState
         }
 
         var offset = WorkspaceOffset();
-        bool storedMaximized;
-        RECT rect;
-        if (TryLoad(out rect, out storedMaximized))
+        if (TryLoad(out var rect, out var storedMaximized))
         {
             // Stored values are in workspace coordinates; moved into screen coordinates
             // for the checks below.
@@ -221,6 +219,8 @@ internal static class WindowState
         placement.showCmd = storedMaximized ? SW_SHOWMAXIMIZED : SW_SHOWNORMAL;
         placement.flags = 0;
 
+        // Twice: the first call may move the window onto a monitor of another DPI, which rescales
+        // it; the second sets the size asked for.
         SetWindowPlacement(hwnd, ref placement);
         SetWindowPlacement(hwnd, ref placement);
     }
