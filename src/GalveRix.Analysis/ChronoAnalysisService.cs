@@ -54,7 +54,7 @@ public sealed class ChronoAnalysisService : IAnalysisService
                 return new AnalysisResult(false, "This study runs on OpenSees, separate software under its own licence. Run it from GalveRix, which shows the OpenSees licence notice first.");
         }
 
-        // A case settings list handles each of its cases on its own; the solve itself is one.
+        // A static study set per load case solves each case on its own; any other study is one solve.
         if (ModelTranslator.IsPerCase(project, studyType, studyId))
             return await RunCasesAsync(project, studyId, progress, cancellation);
 
@@ -192,8 +192,8 @@ public sealed class ChronoAnalysisService : IAnalysisService
     private static string SolveRuns(FeaProject project, string studyType, int? studyId,
         Translation translation, Action<double, string>? report, CancellationToken cancellation)
     {
-        // A frame time history makes one model per analysis window and sweeps the ground
-        // motions over them; the user's pick stays the default selection.
+        // A frame time history with a record suite or an incremental dynamic analysis runs each
+        // record at each scale; the run of the chosen record stays the main result.
         if (studyType == "FrameTimeHistory" && OpenSeesTimeHistory.IsSuite(project, studyId))
             return OpenSeesTimeHistory.RunSuite(project, studyId, translation, report, cancellation);
         if (studyType == "FrameTimeHistory" && OpenSeesTimeHistory.IsIda(project, studyId))
@@ -207,7 +207,7 @@ public sealed class ChronoAnalysisService : IAnalysisService
     }
 
     /// <summary>
-    /// Run each load case of a case settings list and return the cases as one result, each
+    /// Run each load case of a per-case static study and return the cases as one result, each
     /// marked with the case's name. Cases share the solve sequentially: several model loops
     /// at once would each want the cores and the run cache.
     /// </summary>

@@ -7,8 +7,8 @@ namespace GalveRix.Analysis;
 /// Pushover: capacity study on pinned `pipe` columns. Pipe members are joined
 /// into column units that carry their plastic capacities (Mp, Np), and classical
 /// bow imperfections (ISO 19902 §12.4) are applied as nodal offsets for
-/// quasi-static runs. The translator emits the json; the tool owns the loads and
-/// the checks.
+/// quasi-static runs. The translator only writes the JSON; the solver (Chrono)
+/// applies the loads and makes the checks.
 /// </summary>
 public static class PushoverTranslator
 {
@@ -16,15 +16,15 @@ public static class PushoverTranslator
     public static JsonObject Build(FeaProject p, FeaStudy study, IReadOnlyList<LineMember> members, Dictionary<int, FeaNode> nodes, List<string> warnings, bool dynamic = false)
     {
         var options = study?.Options ?? new StudyOptions();
-        double fy = options.Fy is > 0 ? options.Fy.Value : 355e6; // study-wide fallback (A-grade default)
+        double fy = options.Fy is > 0 ? options.Fy.Value : 355e6; // study-wide fallback (S355)
         var materials = p.Materials.ToDictionary(m => m.Name);
 
         (double x, double y, double z) Pos(int id) => (nodes[id].X, nodes[id].Y, nodes[id].Z);
 
-        // Topology above the resampled members: which curves touch each node, and
-        // the geometric ENDS (a support or a curve vertex). A resampled member
-        // that merely passes THROUGH a node which another curve also touches is
-        // NOT a hinge — M=0 there would turn the whole chain into a mechanism.
+        // Topology over the resampled members: which curves touch each node, and
+        // the geometric ENDS (a node of two or more curves, a support or a curve
+        // vertex). A node that only its own curve's resampled members pass THROUGH
+        // is NOT a hinge — M=0 there would turn the whole chain into a mechanism.
         var curvesAt = new Dictionary<int, HashSet<int>>();
         foreach (var m in members)
             foreach (var n in m.Element.Nodes)
