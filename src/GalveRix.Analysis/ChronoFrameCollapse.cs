@@ -111,11 +111,11 @@ public static class ChronoFrameCollapse
                 warnings.Add(name + ": " + errors[i]);
                 continue;
             }
-            var items = r["frameCollapse"]!["scenarios"]![0]!.DeepClone().AsObject();
+            var scenario = r["frameCollapse"]!["scenarios"]![0]!.DeepClone().AsObject();
             var shapes = r["frames"]!.AsArray();
-            items["ok"] = true;
-            items["frameStart"] = frames.Count;
-            items["frameCount"] = shapes.Count;
+            scenario["ok"] = true;
+            scenario["frameStart"] = frames.Count;
+            scenario["frameCount"] = shapes.Count;
             foreach (var node in shapes)
             {
                 var frame = node!.DeepClone().AsObject();
@@ -123,22 +123,22 @@ public static class ChronoFrameCollapse
                 frame["label"] = name + " · " + frame["label"]?.GetValue<string>();
                 frames.Add(frame);
             }
-            if (items.ContainsKey("gravityYield"))
+            if (scenario.ContainsKey("gravityYield"))
             {
-                var gy = items["gravityYield"]?.GetValue<int>() ?? 0;
-                items.Remove("gravityYield");
+                var gy = scenario["gravityYield"]?.GetValue<int>() ?? 0;
+                scenario.Remove("gravityYield");
                 if (gy > 0)
                     warnings.Add($"{name}: {gy} plastic hinge{(gy == 1 ? "" : "s")} already yield under the gravity loads of the intact frame: those members are too weak for them.");
             }
-            var limit = items["limit"]?.GetValue<double>() ?? 0;
-            if (items["collapse"]?["reason"]?.GetValue<string>() == "displacement")
+            var limit = scenario["limit"]?.GetValue<double>() ?? 0;
+            if (scenario["collapse"]?["reason"]?.GetValue<string>() == "displacement")
                 warnings.Add($"{name}: collapse — the node above the removed column dropped more than {limit * 1000:0} mm.");
-            else if (items["collapse"] != null)
+            else if (scenario["collapse"] != null)
                 warnings.Add(name + ": the analysis stopped, it did not converge after the column removal (the frame has probably collapsed).");
-            if (items["procedure"]?.GetValue<string>() == "static" && items["collapse"] == null
-                && (items["omegaStep"]?.GetValue<int>() ?? 0) < 0)
-                warnings.Add($"{name}: the pushdown did not reach the dynamic increase factor Ω_N = {items["omega"]?.GetValue<double>():0.00} (capacity {items["capacity"]?.GetValue<double>():0.00}).");
-            scenarioOut.Add(items);
+            if (scenario["procedure"]?.GetValue<string>() == "static" && scenario["collapse"] == null
+                && (scenario["omegaStep"]?.GetValue<int>() ?? 0) < 0)
+                warnings.Add($"{name}: the pushdown did not reach the dynamic increase factor Ω_N = {scenario["omega"]?.GetValue<double>():0.00} (capacity {scenario["capacity"]?.GetValue<double>():0.00}).");
+            scenarioOut.Add(scenario);
             foreach (var w in r["warnings"] as JsonArray ?? []) warnings.Add(name + ": " + w?.GetValue<string>());
             foreach (var line in r["log"] as JsonArray ?? [])
                 if (log.Count < 12) log.Add(line?.GetValue<string>());

@@ -158,9 +158,9 @@ public static class ChronoFrameHinges
     {
         var x = (b - a).Normalized;
         V3 r = up ?? new V3(0, 0, 1);
-        var y = r - x * V3.Dot(r, x);
-        if (y.Length < 1e-6) { r = new V3(1, 0, 0); y = r - x * V3.Dot(r, x); }
-        y = y.Normalized;
-        return (V3.Cross(y, x), y);
+        var z = r - x * V3.Dot(r, x);
+        if (z.Length < 1e-6) { r = new V3(1, 0, 0); z = r - x * V3.Dot(r, x); }
+        z = z.Normalized;
+        return (V3.Cross(z, x), z);
     }
 }

@@ -235,11 +235,11 @@ public static partial class OpenSeesJacket
         var cm = o?.Coefficients?.CmRough is { } cc && cc > 0 ? cc : 1.6;
         var byId = p.Geometry.Curves.ToDictionary(c => c.Id);
 
-        void Add(int node, double ix, double iy, double iz)
+        void Add(int node, double mx, double my, double mz)
         {
             m.Mass[node] = m.Mass.TryGetValue(node, out var v)
-                ? new[] { v[0] + ix, v[1] + iy, v[2] + iz }
-                : new[] { ix, iy, iz };
+                ? new[] { v[0] + mx, v[1] + my, v[2] + mz }
+                : new[] { mx, my, mz };
         }
 
         foreach (var l in m.Elems)
@@ -256,17 +256,17 @@ public static partial class OpenSeesJacket
             if ((m.Pos[l.I][2] + m.Pos[l.J][2]) / 2 > m.Msl) continue;
             var hydro = byId.TryGetValue(l.Curve, out var c) ? c.Offshore : null;
             if (hydro is { Wet: false }) continue;
-            var outside = l.Radius * 2;
+            var diameter = l.Radius * 2;
             var d = Unit(Sub(m.Pos[l.J], m.Pos[l.I]));
-            var below = rhoW * Math.Max(0, (hydro?.Cm ?? cm) - 1)
-                        * Math.PI * outside * outside / 4 * l.Length / 2;
+            var added = rhoW * Math.Max(0, (hydro?.Cm ?? cm) - 1)
+                        * Math.PI * diameter * diameter / 4 * l.Length / 2;
             var inside = hydro?.Flooded == true
-                ? rhoW * Math.PI * Math.Pow(Math.Max(0, outside - 2 * Pipe(l.Prof).Item2), 2) / 4
+                ? rhoW * Math.PI * Math.Pow(Math.Max(0, diameter - 2 * Pipe(l.Prof).Item2), 2) / 4
                   * l.Length / 2
                 : 0;
             foreach (var n in new[] { l.I, l.J })
-                Add(n, below * (1 - d[0] * d[0]) + inside, below * (1 - d[1] * d[1]) + inside,
-                    below * (1 - d[2] * d[2]) + inside);
+                Add(n, added * (1 - d[0] * d[0]) + inside, added * (1 - d[1] * d[1]) + inside,
+                    added * (1 - d[2] * d[2]) + inside);
         }
 
         // 3. Downward point forces in the requested load cases travel with the structure: their

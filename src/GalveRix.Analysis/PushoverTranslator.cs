@@ -74,11 +74,11 @@ public static class PushoverTranslator
                     var c0 = Pos(chain[0]); var c1 = Pos(chain[^1]);
                     double unitLength = Math.Sqrt((c1.x - c0.x) * (c1.x - c0.x) + (c1.y - c0.y) * (c1.y - c0.y) + (c1.z - c0.z) * (c1.z - c0.z));
                     int mid = unit.Count / 2, midNode = chain[mid];
-                    var joint = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fyUnit * zp, ["Np"] = fyUnit * area,
+                    var unitJson = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fyUnit * zp, ["Np"] = fyUnit * area,
                         ["startEnd"] = unit[0].Element.Nodes[0] == chain[0] ? 0 : 1, ["endEnd"] = unit[^1].Element.Nodes[1] == chain[^1] ? 1 : 0,
                         ["midHinge"] = unit.Count >= 2 && options.MidSpanHinges != false, ["midEnd"] = unit.Count >= 2 && unit[mid].Element.Nodes[0] == midNode ? 0 : 1,
                         ["length"] = unitLength };
-                    memberArray.Add(joint);
+                    memberArray.Add(unitJson);
                     if (a0 > 0 && unit.Count >= 2 && unitLength > 0)
                     {
                         // bow realised as ACTUAL nodal offsets: every interior unit

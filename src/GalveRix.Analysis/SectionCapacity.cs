@@ -144,7 +144,7 @@ public static class SectionCapacity
         {
             var proj = f.Select(x => x.Y * dirY + x.Z * dirZ).ToArray();
             var min = proj.Min() - 1e-9; var max = proj.Max() + 1e-9;
-            var pts = new List<(double N, double M, double Mz)>(601);
+            var pts = new List<(double N, double My, double Mz)>(601);
             for (var k = 0; k <= 600; k++)
             {
                 var n0 = max - (max - min) * k / 600;
@@ -181,7 +181,7 @@ public static class SectionCapacity
                 { top = Math.Max(top, proj[i] + half[i]); bot = Math.Min(bot, proj[i] - half[i]); }
             var span = top - bot;
 
-            var curve = new List<(double N, double M, double Mz)>();
+            var curve = new List<(double N, double My, double Mz)>();
             // pure tension: every bar yields at +Fy.
             double pn = 0, pmy = 0, pmz = 0;
             foreach (var x in f.Where(x => x.Steel)) { pn += fy * x.A; pmy += fy * x.A * x.Z; pmz -= fy * x.A * x.Y; }
@@ -226,10 +226,10 @@ public static class SectionCapacity
     /// families of a fibre layout, read each onto the shared axial grid.
     /// Sign convention: N = tension +; Dir=(0,±1) ⇒ My; Dir=(±1,0) ⇒ Mz.
     /// </summary>
-    private static PmTable Table(List<Fibre> f, Func<double, double, List<(double N, double M, double Mz)>> sweep)
+    private static PmTable Table(List<Fibre> f, Func<double, double, List<(double N, double My, double Mz)>> sweep)
     {
-        var yPos = sweep(0, -1).Select(p => (p.N, p.M)).ToList();   // sagging My+ (+curvature)
-        var yNeg = sweep(0, 1).Select(p => (p.N, -p.M)).ToList();   // hogging My− (−curvature)
+        var yPos = sweep(0, -1).Select(p => (p.N, p.My)).ToList();   // sagging My+ (+curvature)
+        var yNeg = sweep(0, 1).Select(p => (p.N, -p.My)).ToList();   // hogging My− (−curvature)
         var zPos = sweep(1, 0).Select(p => (p.N, p.Mz)).ToList();
         var zNeg = sweep(-1, 0).Select(p => (p.N, -p.Mz)).ToList();
         var all = yPos.Concat(yNeg).Concat(zPos).Concat(zNeg).ToList();
