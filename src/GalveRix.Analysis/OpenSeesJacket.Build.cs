@@ -29,14 +29,14 @@ public static partial class OpenSeesJacket
             Orig = source,
             I = i,
             J = j,
-            Kind = pile ? "pile" : l.E.Type == "Truss" ? "truss" : Pipe(l.P).Item1 > 0 ? "fiber" : "elastic",
+            Kind = pile ? "pile" : l.E.Type == "Truss" ? "truss" : Pipe(l.P).OD > 0 ? "fiber" : "elastic",
             Fy = PushoverTranslator.YieldStrength(materials[l.E.Material].Grade, 355e6),
             Vecxz = Vecxz(m.Pos[i], m.Pos[j], l.C?.Section?.Roll ?? 0),
             Curve = l.C?.Id ?? 0,
             Mat = materials[l.E.Material],
             Prof = l.P,
             Length = Len(Sub(m.Pos[j], m.Pos[i])),
-            Radius = Pipe(l.P).Item1 / 2,
+            Radius = Pipe(l.P).OD / 2,
         };
 
         // The local x-z plane holds the member's local z (MemberAxes): never parallel to the member.
@@ -261,7 +261,7 @@ public static partial class OpenSeesJacket
             var added = rhoW * Math.Max(0, (hydro?.Cm ?? cm) - 1)
                         * Math.PI * diameter * diameter / 4 * l.Length / 2;
             var inside = hydro?.Flooded == true
-                ? rhoW * Math.PI * Math.Pow(Math.Max(0, diameter - 2 * Pipe(l.Prof).Item2), 2) / 4
+                ? rhoW * Math.PI * Math.Pow(Math.Max(0, diameter - 2 * Pipe(l.Prof).Wall), 2) / 4
                   * l.Length / 2
                 : 0;
             foreach (var n in new[] { l.I, l.J })
