@@ -20,7 +20,7 @@ public static partial class OpenSeesJacket
         sb.AppendLine("model BasicBuilder -ndm 3 -ndf 6");
 
         int matTag = 0;
-        var staticMats = new Dictionary<(double, double), int>();
+        var steelMats = new Dictionary<(double, double), int>();
         var sects = new Dictionary<(double, double, double, double, string), (int mat, int sect)>();
 
         foreach (var kv in m.Pos.OrderBy(kv => kv.Key))
@@ -43,19 +43,19 @@ public static partial class OpenSeesJacket
             {
                 case "fiber":
                 case "pile":
-                    if (!staticMats.TryGetValue((e.Fy, e.Mat.E), out int fiberMat))
+                    if (!steelMats.TryGetValue((e.Fy, e.Mat.E), out int fiberMat))
                     {
                         fiberMat = ++matTag;
-                        staticMats[(e.Fy, e.Mat.E)] = fiberMat;
+                        steelMats[(e.Fy, e.Mat.E)] = fiberMat;
                         sb.AppendLine(OpenSeesRunner.SteelMaterial("steelModel", fiberMat, e.Fy, e.Mat.E, OpenSeesRunner.P("steelHardening", 0.01)));
                     }
                     var (outer, wall) = Pipe(e.Prof);
-                    var ss = (outer, wall, e.Fy, e.Mat.E, e.Kind);
-                    if (!sects.TryGetValue(ss, out var st))
+                    var sectionKey = (outer, wall, e.Fy, e.Mat.E, e.Kind);
+                    if (!sects.TryGetValue(sectionKey, out var st))
                     {
                         int s = sects.Count + 1;
                         st = (s, s);
-                        sects[ss] = st;
+                        sects[sectionKey] = st;
                         double ro = outer / 2, ri = Math.Max(0.0, ro - wall), J = Math.PI / 2.0 * (Math.Pow(ro, 4) - Math.Pow(ri, 4));
                         sb.AppendLine($"section Fiber {s} -GJ {F(G * J)} {{");
                         sb.AppendLine($"  patch circ {fiberMat} {OpenSeesRunner.PI("fiberCircSectors", 16)} {OpenSeesRunner.PI("jacketTubeRings", 2)} 0 0 {F(ri)} {F(ro)} 0 360");
