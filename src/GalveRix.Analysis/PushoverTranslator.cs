@@ -7,8 +7,8 @@ namespace GalveRix.Analysis;
 /// Pushover: capacity study on pinned `pipe` columns. Pipe members are joined
 /// into column units that carry their plastic capacities (Mp, Np), and classical
 /// bow imperfections (ISO 19902 §12.4) are applied as nodal offsets for
-/// quasi-static runs. The translator emits the json; the tool owns the loads and
-/// the checks.
+/// quasi-static runs. The translator only writes the JSON; the solver (Chrono)
+/// applies the loads and makes the checks.
 /// </summary>
 public static class PushoverTranslator
 {
@@ -16,15 +16,15 @@ public static class PushoverTranslator
     public static JsonObject Build(FeaProject p, FeaStudy study, IReadOnlyList<LineMember> members, Dictionary<int, FeaNode> nodes, List<string> warnings, bool dynamic = false)
     {
         var options = study?.Options ?? new StudyOptions();
-        double fy = options.Fy is > 0 ? options.Fy.Value : 355e6; // study-wide fallback (A-grade default)
+        double fy = options.Fy is > 0 ? options.Fy.Value : 355e6; // study-wide fallback (S355)
         var materials = p.Materials.ToDictionary(m => m.Name);
 
         (double x, double y, double z) Pos(int id) => (nodes[id].X, nodes[id].Y, nodes[id].Z);
 
-        // Topology above the resampled members: which curves touch each node, and
-        // the geometric ENDS (a support or a curve vertex). A resampled member
-        // that merely passes THROUGH a node which another curve also touches is
-        // NOT a hinge — M=0 there would turn the whole chain into a mechanism.
+        // Topology over the resampled members: which curves touch each node, and
+        // the geometric ENDS (a node of two or more curves, a support or a curve
+        // vertex). A node that only its own curve's resampled members pass THROUGH
+        // is NOT a hinge — M=0 there would turn the whole chain into a mechanism.
         var curvesAt = new Dictionary<int, HashSet<int>>();
         foreach (var m in members)
             foreach (var n in m.Element.Nodes)
@@ -74,11 +74,11 @@ public static class PushoverTranslator
                     var c0 = Pos(chain[0]); var c1 = Pos(chain[^1]);
                     double unitLength = Math.Sqrt((c1.x - c0.x) * (c1.x - c0.x) + (c1.y - c0.y) * (c1.y - c0.y) + (c1.z - c0.z) * (c1.z - c0.z));
                     int mid = unit.Count / 2, midNode = chain[mid];
-                    var joint = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fyUnit * zp, ["Np"] = fyUnit * area,
+                    var unitJson = new JsonObject { ["elements"] = new JsonArray([.. unit.Select(m => (JsonNode)m.Element.Id)]), ["Mp"] = fyUnit * zp, ["Np"] = fyUnit * area,
                         ["startEnd"] = unit[0].Element.Nodes[0] == chain[0] ? 0 : 1, ["endEnd"] = unit[^1].Element.Nodes[1] == chain[^1] ? 1 : 0,
                         ["midHinge"] = unit.Count >= 2 && options.MidSpanHinges != false, ["midEnd"] = unit.Count >= 2 && unit[mid].Element.Nodes[0] == midNode ? 0 : 1,
                         ["length"] = unitLength };
-                    memberArray.Add(joint);
+                    memberArray.Add(unitJson);
                     if (a0 > 0 && unit.Count >= 2 && unitLength > 0)
                     {
                         // bow realised as ACTUAL nodal offsets: every interior unit
