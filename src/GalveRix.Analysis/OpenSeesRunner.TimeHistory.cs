@@ -90,9 +90,9 @@ public static partial class OpenSeesRunner
         sb.AppendLine($"set nlev {stories.Count}");
         for (int i = 0; i < stories.Count; i++)
         {
-            var cols = i > 0 ? columns[i - 1] : (columns.Count > 0 && columns[0].Count > 0 ? columns[0].Select(c => c.Eid).Distinct()
-                : plan.NodeIds.Where(n => Math.Abs(pos[n][2] - levels[0]) <= tol)).Select(n => (Eid: 0, Nid: n, Z: stories[0].H)).ToList();
-            sb.AppendLine($"set storeyCols({i + 1}) {{{string.Join(' ', cols.Select(c => $"{{{c.Eid} {c.Nid} {D(c.Z)}}}"))}}}");
+            var cols = i > 0 ? columns[i - 1] : (columns.Count > 0 && columns[0].Count > 0 ? columns[0].Select(c => c.Lower).Distinct()
+                : plan.NodeIds.Where(n => Math.Abs(pos[n][2] - levels[0]) <= tol)).Select(n => (Lower: 0, Upper: n, H: stories[0].H)).ToList();
+            sb.AppendLine($"set storeyCols({i + 1}) {{{string.Join(' ', cols.Select(c => $"{{{c.Lower} {c.Upper} {D(c.H)}}}"))}}}");
         }
         AppendDampingSettings(sb, plan, input);
         AppendModesAndDamping(sb, mass, memberMass);

@@ -9,7 +9,7 @@ public static partial class OpenSeesRunner
     /// <summary>The storeys and their column lines, from the model geometry alone: a storey is a height above the base where the model has horizontal beams or slabs,
     /// and its columns join the nodes of vertical members and walls at one plan position from that storey to the next one up.
     /// Returns (storey heights from the base up, for each storey the lower node, upper node and storey height of its columns).</summary>
-    private static (List<double> Z, List<List<(int Eid, int Nid, double Z)>> Cols) FindStoreys(
+    private static (List<double> Z, List<List<(int Lower, int Upper, double H)>> Cols) FindStoreys(
         List<JsonObject> beams, List<JsonObject> shells, Dictionary<int, double[]> pos, PushoverPlan po)
     {
         double tol = 1e-3 * Math.Max(1, po.Height), baseZ = po.BaseNodes.Min(bp => pos[bp][2]);
