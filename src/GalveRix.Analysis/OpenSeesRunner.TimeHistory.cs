@@ -9,7 +9,7 @@ namespace GalveRix.Analysis;
 // frame; the storey drifts and the peaks close the results.
 public static partial class OpenSeesRunner
 {
-    // The samples of a record (the P lines) and the frames of a run, about at most.
+    // At most about this many samples of a record (the P lines) and frames of a run.
     private const int ThSamples = 2000;
     private const int ThFrames = 40;
 

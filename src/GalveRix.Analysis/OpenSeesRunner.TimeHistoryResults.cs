@@ -25,7 +25,7 @@ public static partial class OpenSeesRunner
         var hingeV = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var hingeS = new Dictionary<(int, int), SortedDictionary<int, double>>();   // debonding slip
         var hingeMax = new Dictionary<(int, int), (double Phi, double V)>();        // per member and end
-        var storyPeaks = new Dictionary<int, (double Drift, double Time, double Residual)>(); // X storey
+        var storyPeaks = new Dictionary<int, (double Drift, double Time, double Residual)>(); // along the push axis ($dof)
         var storyPeaks2 = new Dictionary<int, (double Drift, double Time, double Residual)>();
         var mods = new List<(int, double, double, double)>();
         var ray = new double[5];                            // the Rayleigh coefficients (α, β), their two modes and the total mass
@@ -111,10 +111,10 @@ public static partial class OpenSeesRunner
                 case "HM":      // peak phi and V per member end
                     hingeMax[(int.Parse(t[1]), int.Parse(t[2]))] = (Dbl(t[3]), Dbl(t[4]));
                     break;
-                case "ST":      // per-storey peaks along X: (drift, time, residual drift)
+                case "ST":      // per-storey peaks along the push axis ($dof): (drift, time, residual drift)
                     storyPeaks[int.Parse(t[1])] = (Dbl(t[2]), Dbl(t[3]), Dbl(t[4]));
                     break;
-                case "ST2":     // per-storey peaks along Y (bidirectional runs)
+                case "ST2":     // per-storey peaks along the other horizontal ($dof2; bidirectional runs)
                     storyPeaks2[int.Parse(t[1])] = (Dbl(t[2]), Dbl(t[3]), Dbl(t[4]));
                     break;
                 case "M":

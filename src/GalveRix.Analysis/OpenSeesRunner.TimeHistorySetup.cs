@@ -61,7 +61,7 @@ public static partial class OpenSeesRunner
     internal static double WeightGravity(JsonObject input, List<string>? warnings)
     {
         double g = Len(Vec(input["gravity"]));
-        // [0.5g, 2g]: a physical downward gravity, include any body-force load factor the study's combinations carry.
+        // [0.5g, 2g]: a physical gravity, times any load factor the study's combinations put on the self-weight.
         if (!double.IsFinite(g) || g <= 0) return StandardGravity;
         if (g is >= 0.5 * StandardGravity and <= 2 * StandardGravity) return g;
         warnings?.Add($"The study's self-weight gravity is {g:G3} m/s² ({g / StandardGravity:G3} g), not a physical one: its loads were turned into mass with the standard g = {StandardGravity} m/s² instead. Check the self-weight (Gravity) load and its factor in the study's load combination.");
