@@ -143,11 +143,11 @@ public static partial class OpenSeesRunner
                     var coli = col[nodes[q]];
                     if (coli + 1 < r.Length) { sum += mass[q] * r[coli]; sumn += mass[q] * r[coli + 1]; }
                 }
-                double dispc = (dof == 1 ? sum : sumn) / total, dispn = (dof == 1 ? sumn : sum) / total;
+                double aDof = (dof == 1 ? sum : sumn) / total, aDof2 = (dof == 1 ? sumn : sum) / total;
                 double gc = th.Absolute ? 0.0 : GroundAt(th.Accel, th.Dt, r[0]);
                 double gn = th.Absolute ? 0.0 : GroundAt(th.Accel2, th.Dt, r[0]);
-                ax.Add((c * dispc + s * dispn + gc) / StandardGravity);
-                ay.Add((c * dispn - s * dispc + gn) / StandardGravity);
+                ax.Add((c * aDof + s * aDof2 + gc) / StandardGravity);
+                ay.Add((c * aDof2 - s * aDof + gn) / StandardGravity);
             }
             var au = Resample(t, ax, th.Dt);
             var av = Resample(t, ay, th.Dt);
@@ -173,7 +173,7 @@ public static partial class OpenSeesRunner
     /// The modes' results: each mode's period and its effective mass along and across the shaking as shares of the total mass.
     /// </summary>
     private static JsonArray ModeResults(
-        List<(int Mode, double Omega, double Pf1, double Pf2)> modes, double totalMass)
+        List<(int Mode, double Omega, double EffectiveMass, double EffectiveMass2)> modes, double totalMass)
     {
         var arr = new JsonArray();
         foreach (var m in modes)
@@ -181,8 +181,8 @@ public static partial class OpenSeesRunner
             {
                 ["mode"] = m.Mode,
                 ["period"] = m.Omega > 0 ? 2.0 * Math.PI / m.Omega : 0.0,
-                ["effectiveMass"] = totalMass > 0 ? m.Pf1 / totalMass : 0.0,
-                ["effectiveMass2"] = totalMass > 0 ? m.Pf2 / totalMass : 0.0,
+                ["effectiveMass"] = totalMass > 0 ? m.EffectiveMass / totalMass : 0.0,
+                ["effectiveMass2"] = totalMass > 0 ? m.EffectiveMass2 / totalMass : 0.0,
             });
         return arr;
     }
