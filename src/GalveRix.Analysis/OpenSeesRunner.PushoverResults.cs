@@ -15,7 +15,7 @@ public static partial class OpenSeesRunner
         var yields = new List<(int Step, int Element, int End, string Kind)>();
         var phiYields = new Dictionary<(int, int), double>();
         var hist = new Dictionary<(int, int), SortedDictionary<int, double>>();
-        var hist2 = new Dictionary<(int, int), SortedDictionary<int, double>>();
+        var histV = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var slips = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var slipYields = new Dictionary<(int, int), double>();
         bool stopped = false, shearStop = false;
@@ -23,11 +23,11 @@ public static partial class OpenSeesRunner
         var frameSteps = new List<int>();
         var fU = new Dictionary<int, Dictionary<int, double[]>>();
         var fR = new Dictionary<int, Dictionary<int, double[]>>();
-        var fL = new Dictionary<int, Dictionary<int, (double Fy, double MCap)>>();
+        var fS = new Dictionary<int, Dictionary<int, (double Strain, double Stress)>>();
         var fB = new Dictionary<int, Dictionary<int, double[]>>();
-        var wStrain = new Dictionary<int, SortedDictionary<int, (double S1, double S2)>>();
-        var wGauge = new Dictionary<int, SortedDictionary<int, (double Drift, double Prestress)>>();
-        var wGaugePeak = new Dictionary<int, (double Phi, double Drift, double Prestress)>();
+        var wStrain = new Dictionary<int, SortedDictionary<int, (double Max, double Min)>>();
+        var wGauge = new Dictionary<int, SortedDictionary<int, (double Value, double Shear)>>();
+        var wGaugePeak = new Dictionary<int, (double Max, double Min, double VMax)>();
         var weights = new Dictionary<int, double>();
         foreach (string line in text.Split('\n'))
         {
@@ -62,7 +62,7 @@ public static partial class OpenSeesRunner
                     hp[id] = double.Parse(f[4], CultureInfo.InvariantCulture);
                     if (f.Length > 5)
                     {
-                        if (!hist2.TryGetValue(key, out SortedDictionary<int, double>? hp2)) hist2[key] = hp2 = new();
+                        if (!histV.TryGetValue(key, out SortedDictionary<int, double>? hp2)) histV[key] = hp2 = new();
                         hp2[id] = double.Parse(f[5], CultureInfo.InvariantCulture);
                     }
                     if (f.Length > 6)
@@ -84,7 +84,7 @@ public static partial class OpenSeesRunner
                 case "R": CollapseSlot(fR, id)[int.Parse(f[2])] = Numbers(f, 3); break;
                 case "B": CollapseSlot(fB, id)[int.Parse(f[2])] = Numbers(f, 3); break;
                 case "S":
-                    CollapseSlot(fL, id)[int.Parse(f[2])] = (
+                    CollapseSlot(fS, id)[int.Parse(f[2])] = (
                         double.Parse(f[3], CultureInfo.InvariantCulture),
                         double.Parse(f[4], CultureInfo.InvariantCulture));
                     break;
@@ -93,7 +93,7 @@ public static partial class OpenSeesRunner
         if (disp.Count < 2)
             throw new InvalidOperationException(
                 "OpenSees returned no pushover steps (the first step did not converge).");
-        var frames = BuildFrames(plan, frameSteps, fU, fR, fL, fB, k => k == 0 ? "Gravity loads" :
+        var frames = BuildFrames(plan, frameSteps, fU, fR, fS, fB, k => k == 0 ? "Gravity loads" :
             $"Step {k} · drift {100.0 * disp[Math.Min(k, disp.Count - 1)] / po.Height:0.00} %",
             k => k == 0 ? 0.0 : disp[Math.Min(k, disp.Count - 1)]);
         int iPeak = 0;
@@ -167,7 +167,7 @@ public static partial class OpenSeesRunner
                 ["phiY"] = phiYields.TryGetValue((e, end), out double py) ? (JsonNode?)py : null,
                 ["phi"] = new JsonArray(kv.Value.OrderBy(x => x.Key).Select(
                     x => (JsonNode?)Sig(x.Value)).ToArray()),
-                ["v"] = new JsonArray((hist2.GetValueOrDefault((e, end)) ?? new())
+                ["v"] = new JsonArray((histV.GetValueOrDefault((e, end)) ?? new())
                     .OrderBy(x => x.Key).Select(x => (JsonNode?)Sig(x.Value)).ToArray()),
                 ["slip"] = slips.TryGetValue((e, end), out SortedDictionary<int, double>? slipP) &&
                     slipP.Values.Any(v => v > 0) ? new JsonArray(slipP.OrderBy(x => x.Key)
