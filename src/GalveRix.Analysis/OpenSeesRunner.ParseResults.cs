@@ -31,8 +31,8 @@ public static partial class OpenSeesRunner
         }
         var disp = new Dictionary<int, double[]>();
         var rx = new Dictionary<int, double[]>();
-        var shell = new Dictionary<int, double[]>();
-        var temp = new Dictionary<int, double>();
+        var beamForces = new Dictionary<int, double[]>();
+        var barForces = new Dictionary<int, double>();
         var rows = new SortedDictionary<int, (double, Dictionary<int, double[]>)>();
         foreach (string raw in text.Split('\n'))
         {
@@ -42,8 +42,8 @@ public static partial class OpenSeesRunner
             {
                 case "U": disp[int.Parse(cols[1])] = Pad(Numbers(cols, 2), ndf); break;
                 case "R": rx[int.Parse(cols[1])] = Pad(Numbers(cols, 2), ndf); break;
-                case "B": shell[int.Parse(cols[1])] = Numbers(cols, 2); break;
-                case "T": temp[int.Parse(cols[1])] = double.Parse(cols[2], CultureInfo.InvariantCulture); break;
+                case "B": beamForces[int.Parse(cols[1])] = Numbers(cols, 2); break;
+                case "T": barForces[int.Parse(cols[1])] = double.Parse(cols[2], CultureInfo.InvariantCulture); break;
                 case "M": rows[int.Parse(cols[1])] = (double.Parse(cols[2], CultureInfo.InvariantCulture), new Dictionary<int, double[]>()); break;
                 case "V": rows[int.Parse(cols[1])].Item2[int.Parse(cols[2])] = Pad(Numbers(cols, 3), ndf); break;
             }
@@ -70,7 +70,7 @@ public static partial class OpenSeesRunner
             if (disp.Values.SelectMany(d => d).Any(v => !double.IsFinite(v) || Math.Abs(v) > 1e9)) throw new InvalidOperationException(
                 "The OpenSees solution is not finite: the model is a mechanism or its stiffness is singular.");
             var frame = Frame("Static", null, disp, 1);
-            frame["elements"] = ElementResults(plan, disp, shell, temp);
+            frame["elements"] = ElementResults(plan, disp, beamForces, barForces);
             var reactions = new JsonArray();
             foreach (int n in plan.SupportNodes)
             {
