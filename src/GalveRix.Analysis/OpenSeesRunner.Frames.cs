@@ -79,8 +79,8 @@ public static partial class OpenSeesRunner
 								for (int i = 0; i < 3; i++) uArr.Add(Sig(val[i]));
 								for (int i = 3; i < 6; i++) rArr.Add(Sig(val[i]));
 						}
-						// results by member: the second strain value goes to vm and s1, s3 stays
-						// zero, the first goes to ev; beams also get their end forces
+						// results by member: the peak stress goes to vm and s1, s3 stays zero,
+						// the peak strain goes to ev; beams also get their end forces
 						var elements = new JsonArray();
 						var vmArr = new JsonArray();
 						var s1Arr = new JsonArray();
