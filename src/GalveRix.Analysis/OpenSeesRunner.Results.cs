@@ -101,12 +101,12 @@ public static partial class OpenSeesRunner {
   /// nodes. Returns the new fixed nodes with their restraints.</summary>
   private static List<(int node, bool[] fix)> WriteDevices(StringBuilder sb, Plan plan, JsonObject input,
       Dictionary<int, double[]> pos, Dictionary<int, double[]> loads) {
-    var watched = new List<(int, bool[])>();
+    var fixedNodes = new List<(int, bool[])>();
     var devices = Devices(input).ToList();
-    if (devices.Count == 0) return watched;
+    if (devices.Count == 0) return fixedNodes;
     // downward load shared out over every bearing node
     int bearings = devices.Where(IsBearing).Sum(d => d!["nodes"]!.AsArray().Count);
-    double gravity = loads.Values.Sum(l => Math.Max(0, -l[2])) / Math.Max(1, bearings);
+    double weight = loads.Values.Sum(l => Math.Max(0, -l[2])) / Math.Max(1, bearings);
     // a new element tag, remembered as a bearing
     int Bearing() { int tag = plan.NewElement(); plan.Bearings.Add(tag); return tag; }
 
@@ -134,21 +134,21 @@ public static partial class OpenSeesRunner {
             sb.AppendLine($"node {ground} {D(p[0])} {D(p[1])} {D(p[2])}");
             sb.AppendLine($"fix {ground} 1 1 1 1 1 1");
             pos[ground] = p;
-            watched.Add((ground, [true, true, true, true, true, true]));
+            fixedNodes.Add((ground, [true, true, true, true, true, true]));
             switch (kind) {
               case "friction":
                 // initial stiffness from the sticking displacement, never below 1e5
                 double mu = Num(d["mu"], 0.05);
                 int muMat = plan.NewMaterial();
                 sb.AppendLine($"frictionModel Coulomb {muMat} {D(mu)}");
-                sb.AppendLine($"element singleFPBearing {Bearing()} {ground} {structural} {muMat} {D(Num(d["R"], 2.0))} {D(Math.Max(1e5, mu * gravity / P("fpStick", 1e-3)))} {axis} -iter {PI("bearingIterations", 100, 1)} {D(P("bearingTolerance", 1e-8))}");
+                sb.AppendLine($"element singleFPBearing {Bearing()} {ground} {structural} {muMat} {D(Num(d["R"], 2.0))} {D(Math.Max(1e5, mu * weight / P("fpStick", 1e-3)))} {axis} -iter {PI("bearingIterations", 100, 1)} {D(P("bearingTolerance", 1e-8))}");
                 break;
               case "tfp":
                 var muMats = new int[3];
                 for (int i = 0; i < 3; i++) { muMats[i] = plan.NewMaterial(); sb.AppendLine($"frictionModel Coulomb {muMats[i]} {D(Num(d[$"mu{i + 1}"], new[] { 0.012, 0.052, 0.12 }[i]))}"); }
                 double l1 = Num(d["L1"], 0.3), l2 = Num(d["L2"], 2.0), l3 = Num(d["L3"], 2.0);
                 double h1 = Num(d["d1"], 0.05), h2 = Num(d["d2"], 0.25), h3 = Num(d["d3"], 0.25);
-                sb.AppendLine($"element TripleFrictionPendulum {Bearing()} {ground} {structural} {muMats[0]} {muMats[1]} {muMats[2]} {vertical} {rigid} {rigid} {rigid} {D(l1)} {D(l2)} {D(l3)} {D(h1)} {D(h2)} {D(h3)} {D(gravity)} {D(P("tfpUy", 1e-3))} {D(kv > 0 ? kv : P("bearingRigid", 1e13))} {D(P("tfpMinFv", 1e-3) * gravity)} {D(P("tfpTol", 1e-6))}");
+                sb.AppendLine($"element TripleFrictionPendulum {Bearing()} {ground} {structural} {muMats[0]} {muMats[1]} {muMats[2]} {vertical} {rigid} {rigid} {rigid} {D(l1)} {D(l2)} {D(l3)} {D(h1)} {D(h2)} {D(h3)} {D(weight)} {D(P("tfpUy", 1e-3))} {D(kv > 0 ? kv : P("bearingRigid", 1e13))} {D(P("tfpMinFv", 1e-3) * weight)} {D(P("tfpTol", 1e-6))}");
                 break;
               case "hdr":
                 double hKu = Num(d["Ku"], 1e7), hKd = Num(d["Kd"], 1e6), hQd = Num(d["Qd"], 5e4);
@@ -169,7 +169,7 @@ public static partial class OpenSeesRunner {
           break;
       }
     }
-    return watched;
+    return fixedNodes;
   }
 
 internal static bool IsDampingGroup(string id) => id is "damper" or "dashpot";
