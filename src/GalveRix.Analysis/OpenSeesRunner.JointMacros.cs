@@ -53,10 +53,10 @@ public static partial class OpenSeesRunner
     }
 
     /// <summary>The Krawinkler panel zone of a column from the girders on one axis: its backbone.</summary>
-    private static double[] ColumnPanelZone(List<(int joint, JsonNode col, double[] d, bool vertical)> girders, ref PanelZone pz)
+    private static double[] ColumnPanelZone(List<(int member, JsonNode section, double[] d, bool vertical)> girders, ref PanelZone pz)
     {
         // The deepest girder sets the panel's height; the moment is the panel shear over it (NIST GCR 17-917-46v2).
-        double db = girders.Select(g => Num(g.col["h"])).DefaultIfEmpty(0).Max();
+        double db = girders.Select(g => Num(g.section["h"])).DefaultIfEmpty(0).Max();
         if (db <= 0 || pz.Dc <= 0 || pz.Tp <= 0) return [];
         double vy = 0.6 * pz.Fy * pz.Dc * pz.Tp, ke = pz.G * pz.Dc * pz.Tp, gy = vy / ke;
         double vp = vy * (1 + 3 * pz.Bcf * pz.Tcf * pz.Tcf / (db * pz.Dc * pz.Tp));

@@ -29,7 +29,7 @@ public static partial class OpenSeesRunner
         var panel = new Dictionary<int, (HashSet<int>, double[] X, double[] Y)>();
         if (Flag(mems, "panelZones"))
         {
-            var atConnection = new Dictionary<int, List<(int joint, JsonNode col, double[] d, bool vertical)>>();
+            var atConnection = new Dictionary<int, List<(int member, JsonNode section, double[] d, bool vertical)>>();
             foreach (var b in beams)
             {
                 int id = b["id"]!.GetValue<int>();
@@ -47,15 +47,15 @@ public static partial class OpenSeesRunner
             {
                 var colRow = rows.FirstOrDefault(x => x.vertical);
                 var gir = rows.Where(x => !x.vertical).ToList();
-                if (colRow.col is null || gir.Count == 0) continue;
+                if (colRow.section is null || gir.Count == 0) continue;
                 if (joints.ContainsKey(jointNode)) continue;
-                var col = colRow.col;
+                var col = colRow.section;
                 {
                     var pz = new PanelZone { Dc = Num(col["h"]), Bcf = Num(col["b"]), Tcf = Num(col["steel"]!["tf"]), Tp = Num(col["steel"]!["tw"]), Fy = Num(col["fy"]), G = Num(col["Es"], 2e11) / P("steelEOverG", 2.6) };
                     // girders at this joint, split by their axis
                     double[] vx = ColumnPanelZone([.. gir.Where(x => Math.Abs(x.d[1]) > Math.Abs(x.d[0]))], ref pz);
                     double[] vy = ColumnPanelZone([.. gir.Where(x => Math.Abs(x.d[0]) >= Math.Abs(x.d[1]))], ref pz);
-                    panel[jointNode] = (gir.Select(x => x.joint).ToHashSet(), vx, vy);
+                    panel[jointNode] = (gir.Select(x => x.member).ToHashSet(), vx, vy);
                 }
             }
         }
