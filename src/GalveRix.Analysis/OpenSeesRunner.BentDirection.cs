@@ -22,8 +22,8 @@ public static partial class OpenSeesRunner
       var columns = new List<JsonNode?>(bent["columns"] as JsonArray ?? new JsonArray());
       if (columns.Count == 0) return null;
       var column = columns[0]!;
-      int k0 = (int)Num(column["section"], 0);
-      var section = sections[k0]!;
+      int sectionIndex = (int)Num(column["section"], 0);
+      var section = sections[sectionIndex]!;
       bool aboutY = BendsAboutY(column, bent, dir);
       var (bars, core) = SectionPoints(section);
       var barsList = section["bars"] as JsonArray ?? new JsonArray();
@@ -75,19 +75,19 @@ public static partial class OpenSeesRunner
         if (f.Length < 6 || f[0] != "MC") continue;
         var vals = f.Skip(1).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
         double phiNow = Math.Abs(vals[0]), mom = Math.Abs(vals[1]);
-        var (ec, econ, eeps) = StrainRatios(vals[2], vals[3], vals[4], bars, core, esu, ecu);
-        if (phiY1 == 0 && eeps >= epsY)
+        var (steelRatio, concreteRatio, barStrain) = StrainRatios(vals[2], vals[3], vals[4], bars, core, esu, ecu);
+        if (phiY1 == 0 && barStrain >= epsY)
         {
-          double f0 = Math.Clamp((epsY - previousEps) / Math.Max(1e-12, eeps - previousEps), 0, 1);
+          double f0 = Math.Clamp((epsY - previousEps) / Math.Max(1e-12, barStrain - previousEps), 0, 1);
           My1 = moment[^1] + f0 * (mom - moment[^1]);
           phiY1 = phi[^1] + f0 * (phiNow - phi[^1]);
         }
-        double ecapacity = Math.Max(ec, econ);
+        double ecapacity = Math.Max(steelRatio, concreteRatio);
         if (phiU == 0 && ecapacity >= 1.0)
         {
           // The first strain ratio to reach its limit ends the curve,
           // interpolated within the step where it is reached.
-          reason = ec >= econ ? "steel" : "concrete";
+          reason = steelRatio >= concreteRatio ? "steel" : "concrete";
           double f1 = Math.Clamp((1 - previousEcc) / Math.Max(1e-12, ecapacity - previousEcc), 0, 1);
           Mu = moment[^1] + f1 * (mom - moment[^1]);
           phiU = phi[^1] + f1 * (phiNow - phi[^1]);
@@ -95,7 +95,7 @@ public static partial class OpenSeesRunner
           break;
         }
         phi.Add(phiNow); moment.Add(mom);
-        previousEps = eeps;
+        previousEps = barStrain;
         previousEcc = ecapacity;
       }
       if (phiY1 == 0 && phi.Count > 2) { phiY1 = phi[1]; My1 = moment[1]; }
@@ -247,16 +247,16 @@ public static partial class OpenSeesRunner
         }
         else if (f[0] == "S" && f.Length >= 4)
         {
-          int cid = int.Parse(f[1], CultureInfo.InvariantCulture);
+          int step = int.Parse(f[1], CultureInfo.InvariantCulture);
           foreach (var pair in string.Join(' ', f.Skip(3)).Split('|'))
           {
-            var kv = pair.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            var plane = pair.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                           .Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-            if (kv.Length >= 3)
+            if (plane.Length >= 3)
             {
-              var cur = strain.GetValueOrDefault(cid);
-              var (er, ecr, eeps) = StrainRatios(kv[0], kv[1], kv[2], bars, core, esu, ecu);
-              strain[cid] = (Math.Max(cur.Item1, er), Math.Max(cur.Item2, ecr), Math.Max(cur.Item3, eeps));
+              var cur = strain.GetValueOrDefault(step);
+              var (steelRatio, concreteRatio, barStrain) = StrainRatios(plane[0], plane[1], plane[2], bars, core, esu, ecu);
+              strain[step] = (Math.Max(cur.Item1, steelRatio), Math.Max(cur.Item2, concreteRatio), Math.Max(cur.Item3, barStrain));
             }
           }
         }
