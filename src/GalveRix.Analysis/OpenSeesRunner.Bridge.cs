@@ -98,22 +98,22 @@ public static partial class OpenSeesRunner
             var column = bent["columns"]?[0];
             if (column?["elements"] is not JsonArray) continue;
             var colBase = Vec(column["base"]);
-            int colA = pos.Where(kv => Math.Abs(kv.Value[0] - colBase[0]) < 1e-6
-                                    && Math.Abs(kv.Value[1] - colBase[1]) < 1e-6
-                                    && Math.Abs(kv.Value[2] - colBase[2]) < 1e-6)
+            int baseNode = pos.Where(kv => Math.Abs(kv.Value[0] - colBase[0]) < 1e-6
+                                        && Math.Abs(kv.Value[1] - colBase[1]) < 1e-6
+                                        && Math.Abs(kv.Value[2] - colBase[2]) < 1e-6)
                 .Select(kv => kv.Key).DefaultIfEmpty(-1).First();
             var colTop = Vec(column["top"]);
-            int colB = bearingBottoms.Count > 0
+            int seatNode = bearingBottoms.Count > 0
                 ? bearingBottoms.MinBy(b => Len(Sub(pos[b], seat))) : -1;
-            if (colB < 0 || Len(Sub(pos[colB], seat)) > 5.0)
-                colB = pos.Where(kv =>
+            if (seatNode < 0 || Len(Sub(pos[seatNode], seat)) > 5.0)
+                seatNode = pos.Where(kv =>
                     Math.Abs(kv.Value[0] - colTop[0]) < 1e-3
                     && Math.Abs(kv.Value[1] - colTop[1]) < 1e-3
                     && Math.Abs(kv.Value[2] - (colTop[2] - 800.0)) < 1e-3).Select(kv => kv.Key)
                     .DefaultIfEmpty(-1).First();
-            if (colA < 0 || colB < 0) continue;
+            if (baseNode < 0 || seatNode < 0) continue;
             var along = Vec(bent["along"]); var across = Vec(bent["across"]);
-            watch.Add($"{{{colB} {colA} {D(along[0])} {D(along[1])} {D(across[0])} {D(across[1])}}}");
+            watch.Add($"{{{seatNode} {baseNode} {D(along[0])} {D(along[1])} {D(across[0])} {D(across[1])}}}");
         }
         sb.AppendLine($"set brWatch {{{string.Join(' ', watch)}}}");
         sb.AppendLine("proc fea_bridge {} {\n" +
@@ -242,9 +242,9 @@ public static partial class OpenSeesRunner
         // Separate second-horizontal and vertical records, used only when the
         // shake is not inclined.
         var dirs = new List<(double[] A, double[] V, double[] D, string Which, int Base)>();
-        var spans = new List<(string Name, string Axis)> { ("accel2", "$dof2"), ("accelV", "3") };
+        var components = new List<(string Name, string Axis)> { ("accel2", "$dof2"), ("accelV", "3") };
         int groupCount = groups.Count;
-        foreach (var (name, which) in spans)
+        foreach (var (name, which) in components)
         {
             if (th[name] is not JsonArray arr || arr.Count < 2) continue;
             var vals = arr.Select(x => Num(x)).ToList();
