@@ -21,10 +21,10 @@ public static partial class OpenSeesRunner
         if (s["member"]?.GetValue<string>() == "steel")
             return WriteSteelFiberSection(sb, s, index, hinge, members);
 
-        int integration = 1000 + index + 1, st = 100000 + 10 * index + 1;
+        int integration = 1000 + index + 1, steelTag = 100000 + 10 * index + 1;
 
-        var d = new ConcreteState { cover = st + 1 };
-        int coreTag = st + 2;
+        var d = new ConcreteState { cover = steelTag + 1 };
+        int coreTag = steelTag + 2;
 
         bool circ = s["kind"]?.GetValue<string>() == "circle";
         double B = Num(s["b"], 0), H = Num(s["h"], 0), coverDepth = Num(s["cover"], 0), fc = Num(s["fc"], 0), fy = Num(s["fy"], 0), Es = Num(s["Es"], 2.0e11);
@@ -32,7 +32,7 @@ public static partial class OpenSeesRunner
         double fcc = core != null ? Num(core["fcc"], 0) : fc, ecc = core != null ? Num(core["ecc"], 0) : P("concE0", 0.002);
         double ecu = core != null ? Num(core["ecu"], 0) : P("concEcuCore", 0.004);
 
-        WriteBarMaterial(sb, s, st, fy, Es, members);
+        WriteBarMaterial(sb, s, steelTag, fy, Es, members);
         double ft = Num(s["ft"], 0); d.ft = ConcreteTension() ? ft : 0;
         bool mander = s["mander"]?.GetValue<bool>() ?? false;
 
@@ -63,7 +63,7 @@ public static partial class OpenSeesRunner
         double J = RcTorsion(circ, B, H);
         sb.AppendLine($"section Fiber {integration} -GJ {D(P("torsionFactor", 0.1) * G * J)} {{");
 
-        var watch = new FiberWatch { IntegrationTag = integration, SteelTag = st, CoreTag = coreTag, Ey = fy / Es, Ecu = ecu, ElasticTag = hinge ? 300000 + index + 1 : 0 };
+        var watch = new FiberWatch { IntegrationTag = integration, SteelTag = steelTag, CoreTag = coreTag, Ey = fy / Es, Ecu = ecu, ElasticTag = hinge ? 300000 + index + 1 : 0 };
 
         if (circ)
         {
@@ -102,7 +102,7 @@ public static partial class OpenSeesRunner
 
         var bars = (s["bars"] as JsonArray ?? new JsonArray()).Select(x => (X: Num(x[0], 0), Y: Num(x[1], 0), A: Num(x[2], 0))).ToList();
         foreach (var (bx, by, ba) in bars)
-            sb.AppendLine($"  fiber {D(bx)} {D(by)} {D(ba)} {st}");
+            sb.AppendLine($"  fiber {D(bx)} {D(by)} {D(ba)} {steelTag}");
         sb.AppendLine("}");
 
         var sl = s["slip"];
@@ -110,22 +110,22 @@ public static partial class OpenSeesRunner
         {
             double sy = Num(sl["sy"], 0), su = Num(sl["su"], 0), fu = Num(sl["fu"], 0);
             double bP = su > sy ? (fu - fy) / (su - sy) / (fy / sy) : 0.01;
-            int sid = 600000 + 10 * index + 1;
-            int jid = sid + 1;
-            int did = sid + 2;
+            int bondTag = 600000 + 10 * index + 1;
+            int slipConcrete = bondTag + 1;
+            int slipSection = bondTag + 2;
             double Ei = P("slipConcreteStiffness", 100d) * Ec;
             double epscr = 2.0 * fcc / Ei;
-            sb.AppendLine($"uniaxialMaterial Bond_SP01 {sid} {D(fy)} {D(sy)} {D(fu)} {D(su)} {D(bP)} {D(P("bondR", 0.5))}");
-            sb.AppendLine($"uniaxialMaterial Concrete01 {jid} {D(-fcc)} {D(-epscr)} {D(-0.2 * fcc)} {D(-5.0 * epscr)}");
-            sb.AppendLine($"section Fiber {did} -GJ {D(10.0 * G * J)} {{");
+            sb.AppendLine($"uniaxialMaterial Bond_SP01 {bondTag} {D(fy)} {D(sy)} {D(fu)} {D(su)} {D(bP)} {D(P("bondR", 0.5))}");
+            sb.AppendLine($"uniaxialMaterial Concrete01 {slipConcrete} {D(-fcc)} {D(-epscr)} {D(-0.2 * fcc)} {D(-5.0 * epscr)}");
+            sb.AppendLine($"section Fiber {slipSection} -GJ {D(10.0 * G * J)} {{");
             if (circ)
-                sb.AppendLine($"  patch circ {jid} 16 6 0 0 0 {D(B / 2)} 0 360");
+                sb.AppendLine($"  patch circ {slipConcrete} 16 6 0 0 0 {D(B / 2)} 0 360");
             else
-                sb.AppendLine($"  patch rect {jid} 10 10 {D(-B / 2)} {D(-H / 2)} {D(B / 2)} {D(H / 2)}");
+                sb.AppendLine($"  patch rect {slipConcrete} 10 10 {D(-B / 2)} {D(-H / 2)} {D(B / 2)} {D(H / 2)}");
             foreach (var (bx, by, ba) in bars)
-                sb.AppendLine($"  fiber {D(bx)} {D(by)} {D(ba)} {sid}");
+                sb.AppendLine($"  fiber {D(bx)} {D(by)} {D(ba)} {bondTag}");
             sb.AppendLine("}");
-            watch.SlipSection = did;
+            watch.SlipSection = slipSection;
         }
         watch.SectionTag = integration;
 
