@@ -169,10 +169,10 @@ public static partial class OpenSeesRunner
             sb.AppendLine($"node {acting} {D(point[0])} {D(point[1])} {D(point[2])}");
             sb.AppendLine($"rigidLink beam {master} {acting}");
             int grounded = ground(point);
-            double t1 = K[2] * (end ? endFactor : 1) / cellWeights;     // this cell's vertical stiffness
-            double q1 = qc > 0 ? qc * cellArea : 1000 * t1;   // cell capacity; without qc it follows the vertical stiffness
+            double stiffness = K[2] * (end ? endFactor : 1) / cellWeights;     // this cell's vertical stiffness
+            double capacity = qc > 0 ? qc * cellArea : 1000 * stiffness;   // cell capacity; without qc it follows the vertical stiffness
             int law = plan.NewMaterial();
-            sb.AppendLine($"uniaxialMaterial QzSimple1 {law} 1 {D(q1)} {D(0.525 * q1 / t1)} 0.0 0.0");
+            sb.AppendLine($"uniaxialMaterial QzSimple1 {law} 1 {D(capacity)} {D(0.525 * capacity / stiffness)} 0.0 0.0");
             sb.AppendLine($"element flatSliderBearing {plan.NewElement()} {grounded} {acting} {friction} {D(horizontal)} -P {law} -T {soft} -My {soft} -Mz {soft} -orient 0 0 1 {D(x[0])} {D(x[1])} {D(x[2])}");
         }
     }
@@ -255,7 +255,7 @@ public static partial class OpenSeesRunner
                 double di = spacing * (r - (rows - 1) / 2.0), dj = spacing * (c - (cols - 1) / 2.0);
                 double[] cap = Add(centre, Add(Scale(along, di), Scale(perp, dj)));
                 // Pile nodes from the cap down the pile's length.
-                var colNodes = new List<(int Node, double Depth)>();
+                var pileNodes = new List<(int Node, double Depth)>();
                 for (int s = 0; s <= pieces; s++)
                 {
                     double depth = length * s / pieces;
@@ -263,17 +263,17 @@ public static partial class OpenSeesRunner
                     double[] xyz = [cap[0], cap[1], cap[2] - depth];
                     sb.AppendLine($"node {node} {D(xyz[0])} {D(xyz[1])} {D(xyz[2])}");
                     pos[node] = xyz;
-                    colNodes.Add((node, depth));
+                    pileNodes.Add((node, depth));
                 }
                 // The pile head rides the cap.
-                sb.AppendLine($"rigidLink beam {nodes[0]} {colNodes[0].Node}");
+                sb.AppendLine($"rigidLink beam {nodes[0]} {pileNodes[0].Node}");
                 for (int s = 0; s < pieces; s++)
                 {
-                    sb.AppendLine($"element elasticBeamColumn {plan.NewElement()} {colNodes[s].Node} {colNodes[s + 1].Node} {D(area)} {D(E)} {D(E / P("concEOverG", 2.4))} {D(2 * inertia)} {D(inertia)} {D(inertia)} {transf}");
+                    sb.AppendLine($"element elasticBeamColumn {plan.NewElement()} {pileNodes[s].Node} {pileNodes[s + 1].Node} {D(area)} {D(E)} {D(E / P("concEOverG", 2.4))} {D(2 * inertia)} {D(inertia)} {D(inertia)} {transf}");
                 }
                 // Soil springs along the pile.
                 double lp = wall > 0 && wall < diameter / 2 ? wall : diameter / 2;
-                List<PileSpring> springs = ApiPileSprings.Springs(layers, colNodes, diameter, lp, false, 0);
+                List<PileSpring> springs = ApiPileSprings.Springs(layers, pileNodes, diameter, lp, false, 0);
                 foreach ((int node, int grounded, int pyMat, int tzMat) in ApiPileSprings.Write(sb, springs, diameter, [0, 0, -1], pos, plan.NewNode, plan.NewElement, plan.NewMaterial))
                 {
                     ground.Add((grounded, [true, true, true, true, true, true]));
@@ -286,7 +286,7 @@ public static partial class OpenSeesRunner
                         plan.Springs.Add(tzMat);
                     }
                 }
-                plan.Piles.Add(colNodes.Select(i => i.Node).ToList());
+                plan.Piles.Add(pileNodes.Select(i => i.Node).ToList());
             }
         }
         return ground;
