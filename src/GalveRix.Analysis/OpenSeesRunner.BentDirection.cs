@@ -31,8 +31,8 @@ public static partial class OpenSeesRunner
       double barDiameter = barArea > 0 ? Math.Sqrt(4 * barArea / Math.PI) : 0.032;
       double esu = Num(section["esuR"],
         barDiameter * 1000 <= 33 ? P("fractureEsuSmall", 0.09) : P("fractureEsuLarge", 0.06));
-      var core1 = section["core"];
-      double ecu = core1 != null ? Num(core1["ecu"], P("concEcuCore", 0.004)) : P("concEcuCore", 0.004);
+      var coreSpec = section["core"];
+      double ecu = coreSpec != null ? Num(coreSpec["ecu"], P("concEcuCore", 0.004)) : P("concEcuCore", 0.004);
       double epsY = Num(section["fy"], 0) / Num(section["Es"], 2e11);
       double n = ColumnAxial(column, axial, bent, columns.Count);
       double depth = SectionDepth(section, column, bent, dir);
@@ -42,7 +42,7 @@ public static partial class OpenSeesRunner
       var mc = new StringBuilder();
       using (UseSectionParameters(section))
         WriteFiberSection(mc, section, 0, false);
-      // The moment binds one DOF about the axis normal to the bend's plane.
+      // The moment and the curvature act on one DOF: the rotation about the axis normal to the plane of bending.
       int mDof = aboutY ? 5 : 6;
       double dPhi = P("bentCurvatureFactor", 1.3) * (ecu + esu) / Math.Max(0.1, depth);
       int mcSteps = PI("bentMcSteps", 300);
@@ -168,13 +168,13 @@ public static partial class OpenSeesRunner
         int seatId = 900;
         double midY = seat[1];
         var row = topLine.Select(t => (t.node, t.xyz)).ToList();
-        int bend = row.FindIndex(t => t.xyz[1] > midY);
-        if (bend > 0 && Math.Abs(row[bend].xyz[1] - midY) > 1e-3 && Math.Abs(row[bend - 1].xyz[1] - midY) > 1e-3)
+        int pastSeat = row.FindIndex(t => t.xyz[1] > midY);
+        if (pastSeat > 0 && Math.Abs(row[pastSeat].xyz[1] - midY) > 1e-3 && Math.Abs(row[pastSeat - 1].xyz[1] - midY) > 1e-3)
         {
-          double seatZ = 0.5 * (row[bend].xyz[2] + row[bend - 1].xyz[2]);
-          double seatX = 0.5 * (row[bend].xyz[0] + row[bend - 1].xyz[0]);
+          double seatZ = 0.5 * (row[pastSeat].xyz[2] + row[pastSeat - 1].xyz[2]);
+          double seatX = 0.5 * (row[pastSeat].xyz[0] + row[pastSeat - 1].xyz[0]);
           sb.AppendLine($"node {seatId} {D(seatX)} {D(midY)} {D(seatZ)}");
-          row.Insert(bend, (seatId, new[] { seatX, midY, seatZ }));
+          row.Insert(pastSeat, (seatId, new[] { seatX, midY, seatZ }));
         }
         for (int i = 1; i < row.Count; i++)
           sb.AppendLine($"element elasticBeamColumn {200 + i} {row[i - 1].node} {row[i].node} {D(capA)} {D(capE)} {D(capE / P("concEOverG", 2.4))} {D(1e-6 * capIy)} {D(capIy)} {D(capIz)} 100");
