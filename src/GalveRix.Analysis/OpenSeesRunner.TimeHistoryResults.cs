@@ -238,18 +238,18 @@ public static partial class OpenSeesRunner
         if (steps.Count > 0 && steps[steps.Count - 1] == int.MaxValue)
             frameData[frameData.Count - 1]["envelope"] = true;
         // the step of the largest absolute value of each curve
-        int piA = 0, piB = 0, piC = 0, piD = 0;
+        int iRoof = 0, iBaseShear = 0, iRoofB = 0, iBaseB = 0;
         for (int i = 1; i < roof.Count; i++)
         {
-            if (Math.Abs(roof[i]) > Math.Abs(roof[piA])) piA = i;
-            if (Math.Abs(baseShear[i]) > Math.Abs(baseShear[piB])) piB = i;
-            if (Math.Abs(roofB[i]) > Math.Abs(roofB[piC])) piC = i;
-            if (Math.Abs(baseB[i]) > Math.Abs(baseB[piD])) piD = i;
+            if (Math.Abs(roof[i]) > Math.Abs(roof[iRoof])) iRoof = i;
+            if (Math.Abs(baseShear[i]) > Math.Abs(baseShear[iBaseShear])) iBaseShear = i;
+            if (Math.Abs(roofB[i]) > Math.Abs(roofB[iRoofB])) iRoofB = i;
+            if (Math.Abs(baseB[i]) > Math.Abs(baseB[iBaseB])) iBaseB = i;
         }
-        var (roofPeak, roofT) = Crest(0, roof, piA);
-        var (baseShearPeak, baseShearT) = Crest(1, baseShear, piB);
-        var (roofBPeak, roofBT) = Crest(2, roofB, piC);
-        var (baseBPeak, baseBT) = Crest(3, baseB, piD);
+        var (roofPeak, roofT) = Crest(0, roof, iRoof);
+        var (baseShearPeak, baseShearT) = Crest(1, baseShear, iBaseShear);
+        var (roofBPeak, roofBT) = Crest(2, roofB, iRoofB);
+        var (baseBPeak, baseBT) = Crest(3, baseB, iBaseB);
         var stories = new JsonArray();
         for (int i = 0; i < th.Stories.Count; i++)
         {
