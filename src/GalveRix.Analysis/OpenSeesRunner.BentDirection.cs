@@ -22,8 +22,8 @@ public static partial class OpenSeesRunner
       var columns = new List<JsonNode?>(bent["columns"] as JsonArray ?? new JsonArray());
       if (columns.Count == 0) return null;
       var column = columns[0]!;
-      int k0 = (int)Num(column["section"], 0);
-      var section = sections[k0]!;
+      int sectionIndex = (int)Num(column["section"], 0);
+      var section = sections[sectionIndex]!;
       bool aboutY = BendsAboutY(column, bent, dir);
       var (bars, core) = SectionPoints(section);
       var barsList = section["bars"] as JsonArray ?? new JsonArray();
@@ -31,8 +31,8 @@ public static partial class OpenSeesRunner
       double barDiameter = barArea > 0 ? Math.Sqrt(4 * barArea / Math.PI) : 0.032;
       double esu = Num(section["esuR"],
         barDiameter * 1000 <= 33 ? P("fractureEsuSmall", 0.09) : P("fractureEsuLarge", 0.06));
-      var core1 = section["core"];
-      double ecu = core1 != null ? Num(core1["ecu"], P("concEcuCore", 0.004)) : P("concEcuCore", 0.004);
+      var coreSpec = section["core"];
+      double ecu = coreSpec != null ? Num(coreSpec["ecu"], P("concEcuCore", 0.004)) : P("concEcuCore", 0.004);
       double epsY = Num(section["fy"], 0) / Num(section["Es"], 2e11);
       double n = ColumnAxial(column, axial, bent, columns.Count);
       double depth = SectionDepth(section, column, bent, dir);
@@ -42,7 +42,7 @@ public static partial class OpenSeesRunner
       var mc = new StringBuilder();
       using (UseSectionParameters(section))
         WriteFiberSection(mc, section, 0, false);
-      // The moment binds one DOF about the axis normal to the bend's plane.
+      // The moment and the curvature act on one DOF: the rotation about the axis normal to the plane of bending.
       int mDof = aboutY ? 5 : 6;
       double dPhi = P("bentCurvatureFactor", 1.3) * (ecu + esu) / Math.Max(0.1, depth);
       int mcSteps = PI("bentMcSteps", 300);
@@ -75,19 +75,19 @@ public static partial class OpenSeesRunner
         if (f.Length < 6 || f[0] != "MC") continue;
         var vals = f.Skip(1).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
         double phiNow = Math.Abs(vals[0]), mom = Math.Abs(vals[1]);
-        var (ec, econ, eeps) = StrainRatios(vals[2], vals[3], vals[4], bars, core, esu, ecu);
-        if (phiY1 == 0 && eeps >= epsY)
+        var (steelRatio, concreteRatio, barStrain) = StrainRatios(vals[2], vals[3], vals[4], bars, core, esu, ecu);
+        if (phiY1 == 0 && barStrain >= epsY)
         {
-          double f0 = Math.Clamp((epsY - previousEps) / Math.Max(1e-12, eeps - previousEps), 0, 1);
+          double f0 = Math.Clamp((epsY - previousEps) / Math.Max(1e-12, barStrain - previousEps), 0, 1);
           My1 = moment[^1] + f0 * (mom - moment[^1]);
           phiY1 = phi[^1] + f0 * (phiNow - phi[^1]);
         }
-        double ecapacity = Math.Max(ec, econ);
+        double ecapacity = Math.Max(steelRatio, concreteRatio);
         if (phiU == 0 && ecapacity >= 1.0)
         {
           // The first strain ratio to reach its limit ends the curve,
           // interpolated within the step where it is reached.
-          reason = ec >= econ ? "steel" : "concrete";
+          reason = steelRatio >= concreteRatio ? "steel" : "concrete";
           double f1 = Math.Clamp((1 - previousEcc) / Math.Max(1e-12, ecapacity - previousEcc), 0, 1);
           Mu = moment[^1] + f1 * (mom - moment[^1]);
           phiU = phi[^1] + f1 * (phiNow - phi[^1]);
@@ -95,7 +95,7 @@ public static partial class OpenSeesRunner
           break;
         }
         phi.Add(phiNow); moment.Add(mom);
-        previousEps = eeps;
+        previousEps = barStrain;
         previousEcc = ecapacity;
       }
       if (phiY1 == 0 && phi.Count > 2) { phiY1 = phi[1]; My1 = moment[1]; }
@@ -168,13 +168,13 @@ public static partial class OpenSeesRunner
         int seatId = 900;
         double midY = seat[1];
         var row = topLine.Select(t => (t.node, t.xyz)).ToList();
-        int bend = row.FindIndex(t => t.xyz[1] > midY);
-        if (bend > 0 && Math.Abs(row[bend].xyz[1] - midY) > 1e-3 && Math.Abs(row[bend - 1].xyz[1] - midY) > 1e-3)
+        int pastSeat = row.FindIndex(t => t.xyz[1] > midY);
+        if (pastSeat > 0 && Math.Abs(row[pastSeat].xyz[1] - midY) > 1e-3 && Math.Abs(row[pastSeat - 1].xyz[1] - midY) > 1e-3)
         {
-          double seatZ = 0.5 * (row[bend].xyz[2] + row[bend - 1].xyz[2]);
-          double seatX = 0.5 * (row[bend].xyz[0] + row[bend - 1].xyz[0]);
+          double seatZ = 0.5 * (row[pastSeat].xyz[2] + row[pastSeat - 1].xyz[2]);
+          double seatX = 0.5 * (row[pastSeat].xyz[0] + row[pastSeat - 1].xyz[0]);
           sb.AppendLine($"node {seatId} {D(seatX)} {D(midY)} {D(seatZ)}");
-          row.Insert(bend, (seatId, new[] { seatX, midY, seatZ }));
+          row.Insert(pastSeat, (seatId, new[] { seatX, midY, seatZ }));
         }
         for (int i = 1; i < row.Count; i++)
           sb.AppendLine($"element elasticBeamColumn {200 + i} {row[i - 1].node} {row[i].node} {D(capA)} {D(capE)} {D(capE / P("concEOverG", 2.4))} {D(1e-6 * capIy)} {D(capIy)} {D(capIz)} 100");
@@ -247,16 +247,16 @@ public static partial class OpenSeesRunner
         }
         else if (f[0] == "S" && f.Length >= 4)
         {
-          int cid = int.Parse(f[1], CultureInfo.InvariantCulture);
+          int step = int.Parse(f[1], CultureInfo.InvariantCulture);
           foreach (var pair in string.Join(' ', f.Skip(3)).Split('|'))
           {
-            var kv = pair.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            var plane = pair.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                           .Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-            if (kv.Length >= 3)
+            if (plane.Length >= 3)
             {
-              var cur = strain.GetValueOrDefault(cid);
-              var (er, ecr, eeps) = StrainRatios(kv[0], kv[1], kv[2], bars, core, esu, ecu);
-              strain[cid] = (Math.Max(cur.Item1, er), Math.Max(cur.Item2, ecr), Math.Max(cur.Item3, eeps));
+              var cur = strain.GetValueOrDefault(step);
+              var (steelRatio, concreteRatio, barStrain) = StrainRatios(plane[0], plane[1], plane[2], bars, core, esu, ecu);
+              strain[step] = (Math.Max(cur.Item1, steelRatio), Math.Max(cur.Item2, concreteRatio), Math.Max(cur.Item3, barStrain));
             }
           }
         }

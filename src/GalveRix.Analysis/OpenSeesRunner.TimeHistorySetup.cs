@@ -9,7 +9,7 @@ public static partial class OpenSeesRunner
     /// <summary>The storeys and their column lines, from the model geometry alone: a storey is a height above the base where the model has horizontal beams or slabs,
     /// and its columns join the nodes of vertical members and walls at one plan position from that storey to the next one up.
     /// Returns (storey heights from the base up, for each storey the lower node, upper node and storey height of its columns).</summary>
-    private static (List<double> Z, List<List<(int Eid, int Nid, double Z)>> Cols) FindStoreys(
+    private static (List<double> Z, List<List<(int Lower, int Upper, double H)>> Cols) FindStoreys(
         List<JsonObject> beams, List<JsonObject> shells, Dictionary<int, double[]> pos, PushoverPlan po)
     {
         double tol = 1e-3 * Math.Max(1, po.Height), baseZ = po.BaseNodes.Min(bp => pos[bp][2]);
@@ -61,7 +61,7 @@ public static partial class OpenSeesRunner
     internal static double WeightGravity(JsonObject input, List<string>? warnings)
     {
         double g = Len(Vec(input["gravity"]));
-        // [0.5g, 2g]: a physical downward gravity, include any body-force load factor the study's combinations carry.
+        // [0.5g, 2g]: a physical gravity, times any load factor the study's combinations put on the self-weight.
         if (!double.IsFinite(g) || g <= 0) return StandardGravity;
         if (g is >= 0.5 * StandardGravity and <= 2 * StandardGravity) return g;
         warnings?.Add($"The study's self-weight gravity is {g:G3} m/s² ({g / StandardGravity:G3} g), not a physical one: its loads were turned into mass with the standard g = {StandardGravity} m/s² instead. Check the self-weight (Gravity) load and its factor in the study's load combination.");
