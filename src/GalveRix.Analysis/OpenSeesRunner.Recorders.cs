@@ -223,7 +223,7 @@ public static partial class OpenSeesRunner
         paramStack.Push(openSees?["params"] as JsonObject);
         return new ParamScope();
     }
-    /// A section's `params` map (from its recipe) shadows the model params while its passes are translated.
+    /// A section's `params` map (from its recipe) shadows the model params until the returned scope is disposed.
     internal static IDisposable UseSectionParameters(JsonNode? section)
     {
         paramStack ??= new Stack<JsonObject>();

@@ -46,7 +46,7 @@ public static partial class OpenSeesRunner
         public bool Bidirectional => Accel2 is not null;
         public required double Xi { get; init; }
 
-        // Per-floor recorded response: (Z, nodes, directions).
+        // Per-floor recorded response: (Z, nodes, their masses).
         public List<(double Z, int[] Nodes, double[] Masses)> Floors { get; } = [];
 
         public required double DriftLimit { get; init; }
@@ -56,7 +56,7 @@ public static partial class OpenSeesRunner
         public double TotalMass { get; init; }
 
         // Ductility-based element removal.
-        public bool Absolute { get; set; }
+        public bool Absolute { get; set; }              // the floor accelerations are absolute (multiple-support excitation): no ground motion added
         public RemovalPlan? Removal { get; init; }
         public double FloorDamping { get; init; } = 0.05;
         public int HingeEvery { get; init; } = 1;

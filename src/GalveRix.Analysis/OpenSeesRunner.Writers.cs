@@ -355,7 +355,7 @@ foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info 
     }
 
     /// <summary>The rigid floors of the condensed model (rigidDiaphragm lines), leaving out the nodes to keep free.</summary>
-    /// The node nearest the floor's centre is retained; the others are tied to it and so not picked as the control node.
+    /// <remarks>The node nearest the floor's centre is retained; the others are tied to it and so not picked as the control node.</remarks>
     private static void WriteDiaphragms(StringBuilder sb, Plan plan, Condensed condensed, Dictionary<int, double[]> pos, HashSet<int> keep)
     {
         foreach (var (_, nodes) in condensed.Diaphragms)
