@@ -30,11 +30,11 @@ public static partial class OpenSeesRunner
         var phi = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var vShear = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var hingePeak = new Dictionary<(int, int), (double Phi, double V)>();
-        var modes = new List<(int n, double f, double mass, double area)>();
+        var modes = new List<(int n, double omega, double mass, double area)>();
         var columns = new JsonArray();
         var verticalMode = Array.Empty<double>();
         int omegaStep = -1, stopStep = -1, collapseStep = -1, removed = -1;
-        double removalArea = 0;
+        double areaLoad = 0;
         var steps = new List<int>();
         var dispBy = new Dictionary<int, Dictionary<int, double[]>>();
         var reactionBy = new Dictionary<int, Dictionary<int, double[]>>();
@@ -75,7 +75,7 @@ public static partial class OpenSeesRunner
                     collapseStep = Int(f[1]);
                     break;
                 case "AREA":
-                    removalArea = Dbl(f[1]);
+                    areaLoad = Dbl(f[1]);
                     break;
                 case "C":
                 case "Y":
@@ -190,7 +190,7 @@ public static partial class OpenSeesRunner
             entry["modes"] = new JsonArray(modes.Select(m => (JsonNode?)new JsonObject
             {
                 ["mode"] = m.n,
-                ["period"] = m.f > 0 ? 2 * Math.PI / m.f : 0.0,
+                ["period"] = m.omega > 0 ? 2 * Math.PI / m.omega : 0.0,
                 ["verticalMass"] = m.mass,
             }).ToArray());
             if (verticalMode.Length >= 5)
@@ -210,7 +210,7 @@ public static partial class OpenSeesRunner
             entry["omega"] = collapse.Omega;
             entry["omegaStep"] = omegaStep;
             entry["capacity"] = factor.Max();
-            entry["areaLoad"] = removalArea;
+            entry["areaLoad"] = areaLoad;
             if (removed >= 0) entry["removalDisp"] = At(disp, removed);
         }
 

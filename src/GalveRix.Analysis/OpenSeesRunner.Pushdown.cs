@@ -19,16 +19,16 @@ public static partial class OpenSeesRunner
         Dictionary<int, double[]> loads, Dictionary<int, double[]> pos, JsonNode scenario, int node, List<int> orphans)
     {
         var area = scenario["area"];
-        double dX0 = Num(area?["x0"], double.NegativeInfinity), dX1 = Num(area?["x1"], double.PositiveInfinity),
-               dY0 = Num(area?["y0"], double.NegativeInfinity), dY1 = Num(area?["y1"], double.PositiveInfinity),
+        double x0 = Num(area?["x0"], double.NegativeInfinity), x1 = Num(area?["x1"], double.PositiveInfinity),
+               y0 = Num(area?["y0"], double.NegativeInfinity), y1 = Num(area?["y1"], double.PositiveInfinity),
                zMin = Num(area?["z"], pos[node][2] - 0.001);
         var skip = orphans.ToHashSet();
         var areaLoads = loads.Where(kv => kv.Value[2] < 0 && !skip.Contains(kv.Key) && pos.TryGetValue(kv.Key, out var p)
-            && p[0] >= dX0 - 0.001 && p[0] <= dX1 + 0.001 && p[1] >= dY0 - 0.001 && p[1] <= dY1 + 0.001
+            && p[0] >= x0 - 0.001 && p[0] <= x1 + 0.001 && p[1] >= y0 - 0.001 && p[1] <= y1 + 0.001
             && p[2] >= zMin - 0.001).OrderBy(kv => kv.Key).ToList();
         if (areaLoads.Count == 0) throw new NotSupportedException("The pushdown found no gravity loads on the bays around the removed column.");
         sb.AppendLine($"set cnode {node}");
-        sb.AppendLine($"puts $fh \"AREA {D(areaLoads.Sum(kv => -kv.Value[2]))}\""); // area tributary to the removed column
+        sb.AppendLine($"puts $fh \"AREA {D(areaLoads.Sum(kv => -kv.Value[2]))}\""); // the gravity load on the area around the removed column
         // recovery tiers for the load-controlled steps: pairs of substep count and tolerance, the last one looser
         sb.AppendLine($"set cTiers {{{PI("subSteps1", 10, 1)} 1.0e-8 {PI("subSteps2", 100, 1)} 1.0e-8 {PI("subSteps2", 100, 1)} {D(P("lastResortTolStatic", 1e-6))}}}; set cTierIter {PI("lastResortIterations", 100, 1)}; set cRemoval {PI("pushdownRemovalSteps", 10, 1)}");
         // fea_lstep pat dl: one load-controlled step worth dl of the pattern's factor, retried in tiers over the remaining factor gap
