@@ -94,9 +94,9 @@ public static partial class OpenSeesRunner
 
         var condensedNodes = rigid.SelectMany(s => s).Where(state.IsUnreferenced).ToHashSet();
         state.parent = condensedNodes.ToDictionary(n => n, n => n);
-        foreach (var col in rigid)
+        foreach (var group in rigid)
         {
-            int[] inGroup = col.Where(condensedNodes.Contains).ToArray();
+            int[] inGroup = group.Where(condensedNodes.Contains).ToArray();
             for (int k = 1; k < inGroup.Length; k++)
             {
                 int ra = state.RootOf(inGroup[0]), rb = state.RootOf(inGroup[k]);
@@ -105,13 +105,13 @@ public static partial class OpenSeesRunner
         }
 
         var interior = new Dictionary<int, HashSet<int>>();
-        foreach (var col in rigid)
+        foreach (var group in rigid)
         {
-            int anchor = col.FirstOrDefault(condensedNodes.Contains);
+            int anchor = group.FirstOrDefault(condensedNodes.Contains);
             if (anchor == 0 && !condensedNodes.Contains(0)) continue;
             int root = state.RootOf(anchor);
             if (!interior.TryGetValue(root, out var set)) interior[root] = set = new HashSet<int>();
-            foreach (int n in col) if (!condensedNodes.Contains(n)) set.Add(n);
+            foreach (int n in group) if (!condensedNodes.Contains(n)) set.Add(n);
         }
 
         int dropped = 0;
@@ -140,7 +140,7 @@ public static partial class OpenSeesRunner
         for (int k = 0; k < state.sections.Count; k++)
             foreach (var id in state.sections[k]["elements"] as JsonArray ?? new JsonArray()) state.sectionOf[id.GetValue<int>()] = k;
 
-        int mergedInto = 0;
+        int mergedAway = 0;
         var beamsOut = inputBeams;
         if (beams && !ImkMode(input))
         {
@@ -149,9 +149,9 @@ public static partial class OpenSeesRunner
             foreach (var e in inputBeams) foreach (int tag in ElementNodes(e))
             { if (!beam.beamRefs.TryGetValue(tag, out var r)) beam.beamRefs[tag] = r = new(); r.Add(e); }
 
-            var heads = new Dictionary<int, JsonObject>();
+            var nextOf = new Dictionary<int, JsonObject>();
             var tails = new HashSet<int>();
-            foreach (var b in inputBeams) { int i = ElementNodes(b)[1]; if (!beam.IsChainJoint(i)) continue; var m = beam.beamRefs[i].First(x => !ReferenceEquals(x, b)); heads[b["id"].GetValue<int>()] = m; tails.Add(m["id"].GetValue<int>()); }
+            foreach (var b in inputBeams) { int i = ElementNodes(b)[1]; if (!beam.IsChainJoint(i)) continue; var m = beam.beamRefs[i].First(x => !ReferenceEquals(x, b)); nextOf[b["id"].GetValue<int>()] = m; tails.Add(m["id"].GetValue<int>()); }
 
             var rigidEnds   = pushover["rigid"]         as JsonObject;
             var plastic     = pushover["plasticLength"] as JsonObject;
@@ -167,7 +167,7 @@ public static partial class OpenSeesRunner
                 if (tails.Contains(id)) continue;
 
                 var chain = new List<JsonObject> { b };
-                while (heads.TryGetValue(chain[^1]["id"].GetValue<int>(), out var m) && chain.Count < 10000) chain.Add(m);
+                while (nextOf.TryGetValue(chain[^1]["id"].GetValue<int>(), out var m) && chain.Count < 10000) chain.Add(m);
                 if (chain.Count == 1) { beamsOut.Add(b); continue; }
 
                 var boundary = new List<int> { ElementNodes(chain[0])[0] };
@@ -182,7 +182,7 @@ public static partial class OpenSeesRunner
                 var merged = (JsonObject)b.DeepClone();
                 merged["n"] = new JsonArray(first, last);
                 beamsOut.Add(merged);
-                mergedInto += chain.Count - 1;
+                mergedAway += chain.Count - 1;
 
                 for (int i = 0; i < chain.Count; i++)
                 {
@@ -271,7 +271,7 @@ public static partial class OpenSeesRunner
             }
         }
 
-        state.result.Notes.Add($"Condensed analysis model: {nodes.Count - state.written.Count:N0} of {nodes.Count:N0} nodes and {condensedSlabShells:N0} slab shells, {mergedWallShells.Count:N0} wall shells and {mergedInto:N0} beam elements merged away; {state.result.Diaphragms.Count} rigid floors.");
+        state.result.Notes.Add($"Condensed analysis model: {nodes.Count - state.written.Count:N0} of {nodes.Count:N0} nodes and {condensedSlabShells:N0} slab shells, {mergedWallShells.Count:N0} wall shells and {mergedAway:N0} beam elements merged away; {state.result.Diaphragms.Count} rigid floors.");
         return state.result;
     }
 }
