@@ -98,7 +98,7 @@ public static partial class OpenSeesRunner
         public JsonObject? Series()
         {
             if (_en.Count == 0) return null;
-            var times = _en.Keys.ToList();
+            var samples = _en.Keys.ToList();
             var t = new List<double> { 0 };
 
             var map = new Dictionary<string, List<double>>();
@@ -107,7 +107,7 @@ public static partial class OpenSeesRunner
             var work = _groups.ToDictionary(g => g, _ => new List<double> { 0 });
             var strain = _groups.ToDictionary(g => g, _ => new List<double> { 0 });
 
-            foreach (int i in times)
+            foreach (int i in samples)
             {
                 var e = _en[i];
                 var (restoring, es, sup, groups) = Split(e[4], _eg.GetValueOrDefault(i) ?? []);

@@ -194,7 +194,7 @@ public static partial class OpenSeesRunner
     {
         static double[] Row(string l) => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(ParseD).ToArray();
         var e = Array.Empty<double>();
-        double[]? prevF = null, prevD = null; double prevT = double.NaN; bool pre = false;
+        double[]? prevF = null, prevD = null; double prevT = double.NaN; bool gravityCleared = false;
         using var f = fLines.GetEnumerator();
         foreach (var dl in dLines)
         {
@@ -203,7 +203,7 @@ public static partial class OpenSeesRunner
             if (fl is null) break;
             var d = Row(dl); var fr = Row(fl);
             double t = d.Length > 0 ? d[0] : double.NaN;
-            if (!pre && AfterGravity(prevT, t)) { Array.Clear(e); pre = true; }
+            if (!gravityCleared && AfterGravity(prevT, t)) { Array.Clear(e); gravityCleared = true; }
             if (e.Length < d.Length) Array.Resize(ref e, d.Length);
             if (prevD is not null && prevF is not null)
                 for (int k = 1; k < Math.Min(d.Length, fr.Length); k++)

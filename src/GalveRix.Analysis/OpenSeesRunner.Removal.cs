@@ -299,19 +299,19 @@ proc fea_integrator {} { global feaIntegrator; integrator {*}$feaIntegrator }
 
         var lines = src.Split('\n');
         var depth = new int[lines.Length + 1];
-        var defineLine = -1; var firstUseLine = -1; var off = 0;
+        var wipeDepth = -1; var firstUseLine = -1; var off = 0;
         for (var i = 0; i < lines.Length; i++)
         {
-            if (defineLine < 0 && off >= wipeStart.Index) defineLine = depth[i];
+            if (wipeDepth < 0 && off >= wipeStart.Index) wipeDepth = depth[i];
             if (firstUseLine < 0 && off + lines[i].Length >= firstUse.Index) firstUseLine = i;
             depth[i + 1] = depth[i] + lines[i].Count(c => c == '{') - lines[i].Count(c => c == '}');
             off += lines[i].Length + 1;
         }
-        if (defineLine < 0 || firstUseLine < 0) return defs + src;
+        if (wipeDepth < 0 || firstUseLine < 0) return defs + src;
         // The header goes before the first use, at a line no deeper than the wipe: never inside a
         // multi-line statement (an `if {...} {` spanning lines).
         var at = firstUseLine;
-        while (at > 0 && depth[at] > defineLine) at--;
+        while (at > 0 && depth[at] > wipeDepth) at--;
         return string.Join('\n', lines.Take(at)) + (at > 0 ? "\n" : "") + defs + string.Join('\n', lines.Skip(at));
     }
 

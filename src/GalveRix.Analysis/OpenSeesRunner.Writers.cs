@@ -285,13 +285,13 @@ foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info 
         double Ks(double ei) => (n + 1) * 6 * ei / clear;
         if (s["member"]?.GetValue<string>() == "steel")
         {
-            var t = s["steel"]!;
-            double es = Num(s["Es"], 2e11), area = Num(t["A"], 0), tf = Num(t["tf"], 0), tw = Num(t["tw"], Num(t["t"], 0));
-            double iy = Num(t["Iy"], 0), iz = Num(t["Iz"], 0), ratio = Math.Clamp(Math.Max(0, axial) / Math.Max(1e-9, area * fy), 0, 0.95);
+            var profile = s["steel"]!;
+            double es = Num(s["Es"], 2e11), area = Num(profile["A"], 0), tf = Num(profile["tf"], 0), tw = Num(profile["tw"], Num(profile["t"], 0));
+            double iy = Num(profile["Iy"], 0), iz = Num(profile["Iz"], 0), ratio = Math.Clamp(Math.Max(0, axial) / Math.Max(1e-9, area * fy), 0, 0.95);
             double ht = Math.Max(1, (h - 2 * tf) / Math.Max(tw, 1e-9)), bt = Math.Max(1, b / Math.Max(2 * tf, 1e-9));
             double lry = clear / Math.Sqrt(Math.Max(Math.Min(iy, iz), 1e-12) / Math.Max(area, 1e-12)), fyMpa = fy / 1e6;
             string model = S("imkModel", "IMKBilin");
-            bool shape = Text(s["kind"], "I") == "I";
+            bool iShape = Text(s["kind"], "I") == "I";
             ImkSpec Steel(double mp, double ei)
             {
                 if (column)
@@ -303,19 +303,19 @@ foreach id $fibEl { foreach pe $hingeEnds($id) { lassign $pe sec end; if {[info 
                         : 268000 * Math.Pow(ht, -2.30) * Math.Pow(lry, -1.30) * Math.Pow(1 - ratio, 1.19);
                     return new ImkSpec(model, Ks(ei), my,
                         Math.Clamp(12.5 * Math.Pow(ht, -0.2) * Math.Pow(lry, -0.4) * Math.Pow(1 - ratio, 0.4), 1.0, 1.3),
-                        shape ? Math.Min(0.2, 294 * Math.Pow(ht, -1.7) * Math.Pow(lry, -0.7) * Math.Pow(1 - ratio, 1.6)) : P("imkThetaP", 0.03),
-                        shape ? Math.Min(0.3, 90 * Math.Pow(ht, -0.8) * Math.Pow(lry, -0.8) * Math.Pow(1 - ratio, 2.5)) : P("imkThetaPc", 0.1),
+                        iShape ? Math.Min(0.2, 294 * Math.Pow(ht, -1.7) * Math.Pow(lry, -0.7) * Math.Pow(1 - ratio, 1.6)) : P("imkThetaP", 0.03),
+                        iShape ? Math.Min(0.3, 90 * Math.Pow(ht, -0.8) * Math.Pow(lry, -0.8) * Math.Pow(1 - ratio, 2.5)) : P("imkThetaPc", 0.1),
                         P("imkThetaU", 0.2), 0.5 - 0.4 * ratio, Math.Min(3.0, lambda));
                 }
                 // Lignos & Krawinkler (2011), other than RBS: θp, θpc and Λ (Eq. 13); My = 1.1 Mp, Mc/My = 1.1, residual 0.4.
                 double ld = clear / 2 / Math.Max(h, 1e-9), dd = h / 0.533, ff = fyMpa / 355;
                 return new ImkSpec(model, Ks(ei), 1.1 * mp, 1.1,
-                    shape ? 0.0865 * Math.Pow(ht, -0.365) * Math.Pow(bt, -0.14) * Math.Pow(ld, 0.34) * Math.Pow(dd, -0.721) * Math.Pow(ff, -0.23) : P("imkThetaP", 0.03),
-                    shape ? 5.63 * Math.Pow(ht, -0.565) * Math.Pow(bt, -0.8) * Math.Pow(dd, -0.28) * Math.Pow(ff, -0.43) : P("imkThetaPc", 0.1),
+                    iShape ? 0.0865 * Math.Pow(ht, -0.365) * Math.Pow(bt, -0.14) * Math.Pow(ld, 0.34) * Math.Pow(dd, -0.721) * Math.Pow(ff, -0.23) : P("imkThetaP", 0.03),
+                    iShape ? 5.63 * Math.Pow(ht, -0.565) * Math.Pow(bt, -0.8) * Math.Pow(dd, -0.28) * Math.Pow(ff, -0.43) : P("imkThetaPc", 0.1),
                     P("imkThetaU", 0.2), 0.4, 495 * Math.Pow(ht, -1.34) * Math.Pow(bt, -0.595) * Math.Pow(ff, -0.36));
             }
             var (myp0, myn0, mzp0, mzn0) = pm.AtZero();
-            return (es, area, es / P("steelEOverG", 2.6), Num(t["J"], 0), iy, iz,
+            return (es, area, es / P("steelEOverG", 2.6), Num(profile["J"], 0), iy, iz,
                 Steel((myp0 + myn0) / 2, es * iy), Steel((mzp0 + mzn0) / 2, es * iz));
         }
 
