@@ -11,8 +11,6 @@ public static partial class OpenSeesRunner
 
     [ThreadStatic] internal static Action<string>? BentScriptObserver;
 
-    [ThreadStatic] private static string? buildAnalysis;
-
     private const string EnergyProcs = """
         namespace eval fe {
           # 4×4 inverse (Gauss–Jordan, partial pivoting) of a row-major list; {} when singular.
@@ -327,7 +325,6 @@ public static partial class OpenSeesRunner
     private const int WallSteel = 450002;
 
     internal const int MaxOutputRows = 4000;
-    internal const int MaxOutputColumns = 2400;
     private const int MaxGaugeHistories = 200;
     private static JsonObject? BridgeOf(JsonObject input) => input["framePushover"]?["bridge"] as JsonObject;
 
