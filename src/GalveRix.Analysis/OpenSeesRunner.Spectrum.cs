@@ -97,7 +97,7 @@ public static partial class OpenSeesRunner
             double eigenMax = ratio.GetValueOrDefault((mode, slot));
             var modal = Flatten(StateFrame(plan, state, "", 0, true, true));
             perFrames[k] = new double[n];
-            // Modes at essential-null frequency (DOFs not connected to the model, no mass
+            // Modes with next to no participating mass (DOFs not connected to the model, no mass
             // there) carry no response: their unit displacement is meaningless.
             bool responds = Math.Abs(eigenMax) * w[k] * w[k] * Math.Abs(eigenMax) * w[k] * w[k] > 1e-14 * Math.Max(1, freeMass.Max());
             if (responds)
