@@ -26,7 +26,7 @@ public static partial class OpenSeesRunner
         var disp = new List<double> { 0 };
         var factor = new List<double> { 1 };                 // pushdown load factor / gravity multiplier
         var events = new List<(int step, int element, int end, string kind)>();
-        var hingeLimit = new Dictionary<(int Element, int End), double>();
+        var yieldPhi = new Dictionary<(int Element, int End), double>();
         var phi = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var vShear = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var hingePeak = new Dictionary<(int, int), (double Phi, double V)>();
@@ -80,7 +80,7 @@ public static partial class OpenSeesRunner
                 case "C":
                 case "Y":
                     events.Add((Int(f[1]), Int(f[2]), Int(f[3]), f[0] == "Y" ? "yield" : "crush"));
-                    if (f[0] == "Y" && f.Length > 4) hingeLimit[(Int(f[2]), Int(f[3]))] = Dbl(f[4]);
+                    if (f[0] == "Y" && f.Length > 4) yieldPhi[(Int(f[2]), Int(f[3]))] = Dbl(f[4]);
                     break;
                 case "V":
                     events.Add((Int(f[1]), Int(f[2]), Int(f[3]), "shear"));
@@ -140,7 +140,7 @@ public static partial class OpenSeesRunner
             hinges.Add(new JsonObject
             {
                 ["element"] = e, ["end"] = n,
-                ["phiY"] = hingeLimit.TryGetValue((e, n), out var yield) ? yield : null,
+                ["phiY"] = yieldPhi.TryGetValue((e, n), out var yield) ? yield : null,
                 ["phi"] = new JsonArray(rot.Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
                 ["phiMax"] = Math.Max(peak.Phi, rot.Values.Max()),
                 ["v"] = new JsonArray((vShear.GetValueOrDefault((e, n)) ?? new SortedDictionary<int, double>()).Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
