@@ -26,15 +26,15 @@ public static partial class OpenSeesRunner
         var disp = new List<double> { 0 };
         var factor = new List<double> { 1 };                 // pushdown load factor / gravity multiplier
         var events = new List<(int step, int element, int end, string kind)>();
-        var hingeLimit = new Dictionary<(int Element, int End), double>();
+        var yieldPhi = new Dictionary<(int Element, int End), double>();
         var phi = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var vShear = new Dictionary<(int, int), SortedDictionary<int, double>>();
         var hingePeak = new Dictionary<(int, int), (double Phi, double V)>();
-        var modes = new List<(int n, double f, double mass, double area)>();
+        var modes = new List<(int n, double omega, double mass, double area)>();
         var columns = new JsonArray();
         var verticalMode = Array.Empty<double>();
         int omegaStep = -1, stopStep = -1, collapseStep = -1, removed = -1;
-        double removalArea = 0;
+        double areaLoad = 0;
         var steps = new List<int>();
         var dispBy = new Dictionary<int, Dictionary<int, double[]>>();
         var reactionBy = new Dictionary<int, Dictionary<int, double[]>>();
@@ -75,12 +75,12 @@ public static partial class OpenSeesRunner
                     collapseStep = Int(f[1]);
                     break;
                 case "AREA":
-                    removalArea = Dbl(f[1]);
+                    areaLoad = Dbl(f[1]);
                     break;
                 case "C":
                 case "Y":
                     events.Add((Int(f[1]), Int(f[2]), Int(f[3]), f[0] == "Y" ? "yield" : "crush"));
-                    if (f[0] == "Y" && f.Length > 4) hingeLimit[(Int(f[2]), Int(f[3]))] = Dbl(f[4]);
+                    if (f[0] == "Y" && f.Length > 4) yieldPhi[(Int(f[2]), Int(f[3]))] = Dbl(f[4]);
                     break;
                 case "V":
                     events.Add((Int(f[1]), Int(f[2]), Int(f[3]), "shear"));
@@ -140,7 +140,7 @@ public static partial class OpenSeesRunner
             hinges.Add(new JsonObject
             {
                 ["element"] = e, ["end"] = n,
-                ["phiY"] = hingeLimit.TryGetValue((e, n), out var yield) ? yield : null,
+                ["phiY"] = yieldPhi.TryGetValue((e, n), out var yield) ? yield : null,
                 ["phi"] = new JsonArray(rot.Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
                 ["phiMax"] = Math.Max(peak.Phi, rot.Values.Max()),
                 ["v"] = new JsonArray((vShear.GetValueOrDefault((e, n)) ?? new SortedDictionary<int, double>()).Values.Select(v => (JsonNode?)Sig(v)).ToArray()),
@@ -190,7 +190,7 @@ public static partial class OpenSeesRunner
             entry["modes"] = new JsonArray(modes.Select(m => (JsonNode?)new JsonObject
             {
                 ["mode"] = m.n,
-                ["period"] = m.f > 0 ? 2 * Math.PI / m.f : 0.0,
+                ["period"] = m.omega > 0 ? 2 * Math.PI / m.omega : 0.0,
                 ["verticalMass"] = m.mass,
             }).ToArray());
             if (verticalMode.Length >= 5)
@@ -210,7 +210,7 @@ public static partial class OpenSeesRunner
             entry["omega"] = collapse.Omega;
             entry["omegaStep"] = omegaStep;
             entry["capacity"] = factor.Max();
-            entry["areaLoad"] = removalArea;
+            entry["areaLoad"] = areaLoad;
             if (removed >= 0) entry["removalDisp"] = At(disp, removed);
         }
 
