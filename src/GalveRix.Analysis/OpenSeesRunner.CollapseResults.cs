@@ -102,16 +102,16 @@ public static partial class OpenSeesRunner
                     steps.Add(Int(f[1]));
                     break;
                 case "U":
-                    CollapseSlot(dispBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    StepSlot(dispBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
                     break;
                 case "R":
-                    CollapseSlot(reactionBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    StepSlot(reactionBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
                     break;
                 case "B":
-                    CollapseSlot(forceBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
+                    StepSlot(forceBy, Int(f[1]))[Int(f[2])] = Numbers(f, 3);
                     break;
                 case "S":
-                    CollapseSlot(strainBy, Int(f[1]))[Int(f[2])] = (Dbl(f[3]), Dbl(f[4]));
+                    StepSlot(strainBy, Int(f[1]))[Int(f[2])] = (Dbl(f[3]), Dbl(f[4]));
                     break;
             }
         }
@@ -237,7 +237,7 @@ public static partial class OpenSeesRunner
         };
     }
 
-    private static Dictionary<int, T> CollapseSlot<T>(Dictionary<int, Dictionary<int, T>> d, int step)
+    private static Dictionary<int, T> StepSlot<T>(Dictionary<int, Dictionary<int, T>> d, int step)
     {
         if (!d.TryGetValue(step, out var m)) d[step] = m = new Dictionary<int, T>();
         return m;

@@ -80,11 +80,11 @@ public static partial class OpenSeesRunner
                 case "WGX": ReadWallGaugePeak(f, wGaugePeak); break;
                 case "W": weights[id] = double.Parse(f[2], CultureInfo.InvariantCulture); break;
                 case "F": frameSteps.Add(id); break;
-                case "U": CollapseSlot(fU, id)[int.Parse(f[2])] = Numbers(f, 3); break;
-                case "R": CollapseSlot(fR, id)[int.Parse(f[2])] = Numbers(f, 3); break;
-                case "B": CollapseSlot(fB, id)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "U": StepSlot(fU, id)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "R": StepSlot(fR, id)[int.Parse(f[2])] = Numbers(f, 3); break;
+                case "B": StepSlot(fB, id)[int.Parse(f[2])] = Numbers(f, 3); break;
                 case "S":
-                    CollapseSlot(fS, id)[int.Parse(f[2])] = (
+                    StepSlot(fS, id)[int.Parse(f[2])] = (
                         double.Parse(f[3], CultureInfo.InvariantCulture),
                         double.Parse(f[4], CultureInfo.InvariantCulture));
                     break;

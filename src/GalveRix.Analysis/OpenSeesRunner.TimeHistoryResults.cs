@@ -154,16 +154,16 @@ public static partial class OpenSeesRunner
                     steps.Add(int.Parse(t[1]));
                     break;
                 case "U":
-                    CollapseSlot(disp, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    StepSlot(disp, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "R":
-                    CollapseSlot(reactions, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    StepSlot(reactions, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "B":
-                    CollapseSlot(endForces, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
+                    StepSlot(endForces, int.Parse(t[1]))[int.Parse(t[2])] = Numbers(t, 3);
                     break;
                 case "S":
-                    CollapseSlot(strains, int.Parse(t[1]))[int.Parse(t[2])] = (Dbl(t[3]), Dbl(t[4]));
+                    StepSlot(strains, int.Parse(t[1]))[int.Parse(t[2])] = (Dbl(t[3]), Dbl(t[4]));
                     break;
                 case "FA":
                     floorAccel.Add(Numbers(t, 1));
