@@ -98,7 +98,7 @@ public static class ModelTranslator
         }
         // Profile names likewise translate to their first profile.
         var profiles = p.Profiles.GroupBy(x => x.Name).ToDictionary(g => g.Key, g => g.First());
-        var byId = p.Geometry.Curves.ToDictionary(c => c.Id);
+        var curves = p.Geometry.Curves.ToDictionary(c => c.Id);
         var surfaces = p.Geometry.Surfaces.ToDictionary(s => s.Id);
 
         // Temperature rise per node; a load without targets acts on every node.
@@ -165,7 +165,7 @@ public static class ModelTranslator
                     case "Beam" or "Truss" or "Cable":
                         if (el.Nodes.Count != 2) { errors.Add($"Element {el.Id} ({el.Type}) needs 2 nodes."); continue; }
                         string? profName = el.Profile ??
-                            (el.Source is { Kind: "curve" } cs && byId.TryGetValue(cs.Id, out var c)
+                            (el.Source is { Kind: "curve" } cs && curves.TryGetValue(cs.Id, out var c)
                                 ? c.Section?.Profile : null);
                         if (profName is null || !profiles.TryGetValue(profName, out var profile))
                         {
@@ -177,7 +177,7 @@ public static class ModelTranslator
                         var axis = xyz[1] - xyz[0];
                         if (axis.Length <= 0) { errors.Add($"Element {el.Id} has zero length."); continue; }
                         var src = el.Source;
-                        var lineCurve = src is { Kind: "curve" } && byId.TryGetValue(src.Id, out var lc) ? lc : null;
+                        var lineCurve = src is { Kind: "curve" } && curves.TryGetValue(src.Id, out var lc) ? lc : null;
                         // A beam can be offset: its nodes are the reference axis and the section hangs
                         // off it, so the thermal force acts on the same offset base the stiffness uses.
                         V3? eOff = null;
@@ -340,7 +340,7 @@ public static class ModelTranslator
                 var spring = l.Spring is { IsValid: true } sp0 ? sp0 : null;
                 if (l.Spring is not null && spring is null)
                     warnings.Add($"Rigid link {l.Id}: its rotational spring needs k > 0 and an axis; the link is rigid.");
-                bool[] dof = spring is null && l.Dofs is { Length: 6 } w ? w : [true, true, true, true, true, true];
+                bool[] dof = spring is null && l.Dofs is { Length: 6 } linkDofs ? linkDofs : [true, true, true, true, true, true];
                 var lk = new JsonObject
                 {
                     ["master"] = l.Master, ["slave"] = l.Slave,
@@ -495,7 +495,7 @@ public static class ModelTranslator
             warnings.Add($"Damaged condition: mooring line curve(s) {string.Join(", ", broken)} removed.");
 
         // --- Offshore and pushover sections -----------------------------------
-        var volumeOffshore = OffshoreTranslator.Build(p, studyType, study, members, errors, warnings);
+        var offshoreJson = OffshoreTranslator.Build(p, studyType, study, members, errors, warnings);
         // A pushover is elastic-plastic from the start; a dynamic study carries the same
         // hinges when it asks for plastic hinges.
         var pushoverJson =
@@ -626,7 +626,7 @@ public static class ModelTranslator
         }
         if (study?.Options?.OpenSees is JsonObject ossJ)
             root["openSees"] = ossJ.DeepClone();    // per-run OpenSees settings
-        if (volumeOffshore is not null) root["offshore"] = volumeOffshore;
+        if (offshoreJson is not null) root["offshore"] = offshoreJson;
         if (pushoverJson is not null) root["pushover"] = pushoverJson;
 
         // Extra mass from the named load cases: each case's downward nodal loads over g, scaled by
