@@ -46,7 +46,7 @@ internal static class AreaLoad
             var f = depth[e];                                       // tapered depth on this edge
             double tol = 1e-6 * Math.Max(1.0, len);
             bool OnEdge(V3 p) => Along(p) is var s && s >= -tol && s <= len + tol && (p - a - t * s).Length <= tol;
-            double share = mag * Integral(f, 0.0, len, len).f;
+            double share = mag * Integral(f, 0.0, len, len).area;
 
             double onMembers = 0.0;                                 // load over member-covered spans
             foreach (var m in members)
@@ -61,18 +61,18 @@ internal static class AreaLoad
                 var (area, moment) = Integral(f, Math.Min(s0, s1), Math.Max(s0, s1), len);
                 if (area <= 0) continue;
                 var mean = moment / area;
-                double qEnd = mag * area;
-                add(pa, dir * (qEnd * (s1 - mean) / (s1 - s0)), default);
-                add(pb, dir * (qEnd * (mean - s0) / (s1 - s0)), default);
+                double spanLoad = mag * area;
+                add(pa, dir * (spanLoad * (s1 - mean) / (s1 - s0)), default);
+                add(pb, dir * (spanLoad * (mean - s0) / (s1 - s0)), default);
                 if (m.Element.Type == "Beam")                  // moment the opposite way at the two ends
                 {
                     var L = vb - va;
                     double Lm = L.Length;
-                    var endMoment = V3.Cross(L / Lm, dir * (qEnd / Lm)) * (Lm * Lm / 12.0);
+                    var endMoment = V3.Cross(L / Lm, dir * (spanLoad / Lm)) * (Lm * Lm / 12.0);
                     add(pa, default, endMoment);
                     add(pb, default, endMoment * -1.0);
                 }
-                onMembers += qEnd;
+                onMembers += spanLoad;
             }
 
             double rest = share - onMembers;                               // imposed on the corner/edge nodes
@@ -230,7 +230,7 @@ internal static class AreaLoad
 
     /// <summary>∫fds and ∫sf ds over [s0,s1], split at a 64-step grid of the edge with
     /// Simpson's rule on each piece.</summary>
-    private static (double f, double moment) Integral(Func<double, double> depth, double s0, double s1, double len)
+    private static (double area, double moment) Integral(Func<double, double> depth, double s0, double s1, double len)
     {
         var cuts = new SortedSet<double> { s0, s1 };
         for (int i = 1; i < 64; i++) { double s = len * i / 64.0; if (s > s0 && s < s1) cuts.Add(s); }
