@@ -66,14 +66,14 @@ public static class OpenSeesExport {
             // FromInputs arranges them into model.tcl and the Python twin and adds the recorders and the README.
             if (ModelTranslator.IsPerCase(project, studyType, studyId))
             {
-                List<(string Name, Translation Script)> all = ModelTranslator.TranslateCases(project, studyId);
+                List<(string Name, Translation Translation)> all = ModelTranslator.TranslateCases(project, studyId);
                 if (all.Count == 0)
                     return Fail("No load case has loads (or the self-weight): add loads to the load cases first.");
-                List<string> errs = all.SelectMany(c => c.Script.Errors).Distinct().ToList();
+                List<string> errs = all.SelectMany(c => c.Translation.Errors).Distinct().ToList();
                 if (errs.Count > 0)
                     return Fail(string.Join(" ", errs.Take(8)));
-                return FromInputs(all.Select(c => (c.Name, c.Script.Input)).ToList(), info, external,
-                    all.SelectMany(c => c.Script.Warnings).Distinct().ToList());
+                return FromInputs(all.Select(c => (c.Name, c.Translation.Input)).ToList(), info, external,
+                    all.SelectMany(c => c.Translation.Warnings).Distinct().ToList());
             }
             Translation tr = ModelTranslator.Translate(project, studyType, studyId);
             if (tr.Errors.Count > 0)
