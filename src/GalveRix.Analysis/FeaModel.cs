@@ -88,7 +88,7 @@ public sealed class FeaCurve
     public MemberHydro? Offshore { get; set; }
 }
 
-/// <summary>Plate/shell thickness variant.</summary>
+/// <summary>Shell section of a <see cref="FeaSurface"/>: thickness, offset from the surface and material.</summary>
 public sealed class ShellSection
 {
     public double Thickness { get; set; }
@@ -254,8 +254,8 @@ public sealed class FeaModelTarget
     public int Id { get; set; }
 }
 
-/// <summary>Supports/drivers; also the natural target vocabulary for sets and
-/// displacement conditions</summary>
+/// <summary>A support: the freedoms it holds at its target nodes, by type or, for
+/// Custom, as given</summary>
 public sealed class FeaConstraint
 {
     public int Id { get; set; }
@@ -326,13 +326,13 @@ public sealed class StudyOptions
     public int? ThSubSteps { get; set; }
     /// <summary>1-based mode numbers used for time-history damping</summary>
     public List<int>? ThDampModes { get; set; }
-    /// <summary>Seed a time-history run from an incremental-dynamic study artifact</summary>
+    /// <summary>Incremental dynamic analysis: the scales the record is run at</summary>
     public JsonNode? ThIda { get; set; }
     public string? RunCache { get; set; }
     public JsonNode? ThRemoval { get; set; }
     public JsonNode? Jacket { get; set; }
-    // Dynamic response: xy|x|y gate which excitation components are used; swap enables the
-    // swap; frameStride thins the recorded history; floorDamping overrides the global floor
+    // Time history: components picks the record's components (h1|h1h2|all); swap exchanges the
+    // two horizontal ones; frameStride thins the recorded history; floorDamping overrides the global floor
     public string? ThComponents { get; set; }
     public bool? ThSwap { get; set; }
     public double? ThFrameStride { get; set; }
@@ -345,7 +345,7 @@ public sealed class StudyOptions
     /// <summary>OpenSees translation block</summary>
     public JsonNode? OpenSees { get; set; }
 
-    /// <summary>Design load computation; every option is omitted when unset.</summary>
+    // Offshore design loads; every option is omitted when unset.
     public int? SeaState { get; set; }
     public int? PhaseSteps { get; set; }
     public double? PermanentFactor { get; set; }
@@ -355,7 +355,7 @@ public sealed class StudyOptions
     public bool? StaticStart { get; set; }
     public string? Integrator { get; set; }
     public string? Radiation { get; set; }
-    /// <summary>Empty = all individual sea states</summary>
+    /// <summary>Design case ids of a Wave or Pushover study; none = the study's sea state</summary>
     public List<int>? Cases { get; set; }
     public bool? AllPhases { get; set; }
     public List<double>? Headings { get; set; }  // degrees
@@ -371,7 +371,7 @@ public sealed class StudyOptions
     public int? BreakLine { get; set; }          // curve id of the line that fails
     public double? BreakTime { get; set; }
     public bool? ForceHistory { get; set; }
-    /// <summary>"native" (default) | "opensees"</summary>
+    /// <summary>"native" (default) | "opensees" | "mfem" | "chrono" (frame studies)</summary>
     public string? Solver { get; set; }
     public bool? OpenSeesLicence { get; set; }
     public int? Order { get; set; }
@@ -380,7 +380,7 @@ public sealed class StudyOptions
     // Response-spectrum table
     public SpectrumTable? Spectrum { get; set; }
 
-    public List<double>? Directions { get; set; } // wave/spectrum headings (deg)
+    public List<double>? Directions { get; set; } // spectrum: X, Y, Z excitation factors
     public string? Combination { get; set; }
     public GroundMotion? GroundMotion { get; set; }
     public string? PushoverPattern { get; set; }
@@ -440,7 +440,7 @@ public sealed class OffshoreSettings
     public string Code { get; set; } = "";           // template / wave code id
     public double WaterDensity { get; set; } = 1025;
     public double WaterDepth { get; set; }           // metres below still water (down-positive)
-    public double MslZ { get; set; }                 // mean sea level, down-positive
+    public double MslZ { get; set; }                 // z of mean sea level (z up)
     public double KinematicsFactor { get; set; } = 1;
     public HydroCoefficients? Coefficients { get; set; }
     public SeabedSettings? Seabed { get; set; }
@@ -488,7 +488,7 @@ public sealed class WindSettings
     public double Heading { get; set; }      // degrees, direction of travel
     public string Profile { get; set; } = "npd";  // exp|npd|api|noble
     public double? Exponent { get; set; }    // exp power-law
-    public double? Averaging { get; set; }   // exp: metres averaged above ground
+    public double? Averaging { get; set; }   // mean-wind averaging time, s
     public string Spectrum { get; set; } = "none"; // none|kaimal|davenport
     public double? Intensity { get; set; }   // > 0
     public int? Seed { get; set; }
@@ -580,8 +580,8 @@ public sealed class GrowthZone
 public sealed class HullMember
 {
     [JsonPropertyName("D")] public double D { get; set; }      // Cylinder diameter; 0 for a Beam section
-    public double[] A { get; set; } = new double[3];           // end A node
-    public double[] B { get; set; } = new double[3];           // end B node
+    public double[] A { get; set; } = new double[3];           // end A point
+    public double[] B { get; set; } = new double[3];           // end B point
     [JsonPropertyName("Cd")] public double Cd { get; set; } = 1;
 }
 
