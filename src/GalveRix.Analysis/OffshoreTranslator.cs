@@ -501,7 +501,7 @@ public static class OffshoreTranslator
                     ? Point(new JsonObject { ["kind"] = "body", ["body"] = owner[fair], ["p"] = Coords(b) })
                     : Point(new JsonObject { ["kind"] = "free", ["p"] = Coords(b), ["mass"] = buoys[chain[i]].Mass,
                         ["volume"] = buoys[chain[i]].Volume,
-                        ["CdA"] = buoys[chain[i]].CdA is double k ? k : Math.PI * Math.Pow(3 * buoys[chain[i]].Volume / (4 * Math.PI), 2.0 / 3.0),
+                        ["CdA"] = buoys[chain[i]].CdA is double cdA ? cdA : Math.PI * Math.Pow(3 * buoys[chain[i]].Volume / (4 * Math.PI), 2.0 / 3.0),
                         ["Ca"] = 0.5 });
                 lines.Add(new JsonObject
                 {
